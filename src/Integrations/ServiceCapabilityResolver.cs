@@ -1,0 +1,25 @@
+using Mddso.Common.Models;
+using Mddso.Common.Services.Interfaces;
+
+namespace Jalridex.Mddso.SourceCode.Integrations
+{
+    internal class ServiceCapabilityResolver : IServiceCapabilityResolver
+    {
+        /// <summary>
+        /// The capabilities this service advertises: discovery and query.
+        /// </summary>
+        public List<ServiceCapability> GetSupportedCapabilities()
+        {
+            return [ServiceCapability.Discovery, ServiceCapability.Query];
+        }
+
+        /// <summary>
+        /// Six protocol types are reported here, a wider set than the integration client factory
+        /// accepts.
+        /// </summary>
+        public List<ProtocolType> GetSupportedProtocolTypes()
+        {
+            return [ProtocolType.Gitlab, ProtocolType.Svn, ProtocolType.Bitbucket, ProtocolType.Github, ProtocolType.AzureDevOps, ProtocolType.Gitea];
+        }
+    }
+}
