@@ -1,0 +1,1 @@
+namespace Jalridex.Mddso.SourceCode; public static class Program { public static void Main() {} }
