@@ -1,1 +1,40 @@
-namespace Jalridex.Mddso.SourceCode; public static class Program { public static void Main() {} }
+using Jalridex.Mddso.SourceCode.Handlers;
+using Jalridex.Mddso.SourceCode.Helpers;
+using Jalridex.Mddso.SourceCode.Integrations;
+using Mddso.Common.Helpers;
+using Mddso.Common.Services.Interfaces;
+using Mddso.Common.Services.Interfaces.ServiceSpecific;
+using Serilog;
+
+Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+
+var builder = Host.CreateApplicationBuilder(args);
+Program.AddService(builder.Services);
+builder.Build().Run();
+
+/// <summary>
+/// The service's start; its registrations are shared with the tests.
+/// </summary>
+public partial class Program
+{
+    public static IServiceCollection AddService(IServiceCollection services)
+    {
+        services.AddSerilog();
+        services.AddHttpClient("SecureClient");
+        services.AddHttpClient("InsecureClient").ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+        });
+        services.AddMediatR(configuration => configuration.RegisterServicesFromAssemblies(typeof(Program).Assembly, typeof(IDiscoveryHelper).Assembly));
+
+        services
+            .AddTransient<ICredentialsDeserializer, CredentialsDeserializer>()
+            .AddTransient<IDiscoveryHelper, DiscoveryHelper>()
+            .AddTransient<IProtocolValidator, ProtocolValidator>()
+            .AddTransient<IVendorValidator, VendorValidator>()
+            .AddTransient<IRetrieverHandlerHelper, RetrieverHandlerHelper>()
+            .AddTransient<IServiceCapabilityResolver, ServiceCapabilityResolver>()
+            .AddTransient<IStorageResourcesHandler, StorageResourcesHandler>();
+        return services;
+    }
+}

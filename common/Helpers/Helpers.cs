@@ -49,7 +49,7 @@ namespace Mddso.Common.Helpers
             }
 
             var decoded = Encoding.UTF8.GetString(bytes, 0, length);
-            var separator = decoded.IndexOf(Separator);
+            var separator = decoded.LastIndexOf(Separator);
             return separator < 0 ? null : decoded[(separator + 1)..];
         }
     }

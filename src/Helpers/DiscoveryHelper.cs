@@ -32,8 +32,8 @@ namespace Jalridex.Mddso.SourceCode.Helpers
         {
             return protocolType switch
             {
-                global::Mddso.Common.Models.ProtocolType.Github => CreateMessage<Models.GitHub.GitHubCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.Gitlab => CreateMessage<Models.GitLab.GitLabCredentialsMessage>(storage, protocolType, credentials),
+                global::Mddso.Common.Models.ProtocolType.GitHub => CreateMessage<Models.GitHub.GitHubCredentialsMessage>(storage, protocolType, credentials),
+                global::Mddso.Common.Models.ProtocolType.GitLab => CreateMessage<Models.GitLab.GitLabCredentialsMessage>(storage, protocolType, credentials),
                 global::Mddso.Common.Models.ProtocolType.Svn => CreateMessage<Models.Svn.SvnCredentialsMessage>(storage, protocolType, credentials),
                 global::Mddso.Common.Models.ProtocolType.AzureDevOps => CreateMessage<AzureDevOpsCredentialsMessage>(storage, protocolType, credentials),
                 global::Mddso.Common.Models.ProtocolType.Bitbucket => CreateMessage<BitbucketCredentialsMessage>(storage, protocolType, credentials),

@@ -15,8 +15,8 @@ public sealed class ProtocolValidator : IProtocolValidator
     /// Must stay in step with the protocol types the capability resolver reports.
     /// </summary>
     private static readonly IEnumerable<ProtocolType> ExpectedProtocolsType = new[] { 
-        ProtocolType.Github, 
-        ProtocolType.Gitlab, 
+        ProtocolType.GitHub, 
+        ProtocolType.GitLab, 
         ProtocolType.Bitbucket, 
         ProtocolType.Gitea, 
         ProtocolType.AzureDevOps, 

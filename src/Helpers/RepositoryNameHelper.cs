@@ -24,7 +24,7 @@ public class RepositoryNameHelper(IGitHubClientFactory gitHubClientFactory, IGit
     {
         switch (protocolType)
         {
-            case ProtocolType.Github:
+            case ProtocolType.GitHub:
                 var gitHubCredentials = credentialsMessage as GitHubCredentialsMessage
                     ?? throw new ArgumentException("Invalid GitHub credentials", nameof(credentialsMessage));
                 var gitHubClient = gitHubClientFactory.CreateGitHubClient(gitHubCredentials);
@@ -32,7 +32,7 @@ public class RepositoryNameHelper(IGitHubClientFactory gitHubClientFactory, IGit
                 var repo = await gitHubClient.Repository.Get(long.Parse(repositoryId));
                 return InjectUserInfo(repo.CloneUrl, BuildAuthToken(gitHubCredentials));
 
-            case ProtocolType.Gitlab:
+            case ProtocolType.GitLab:
                 var gitLabCredentials = credentialsMessage as GitLabCredentialsMessage
                     ?? throw new ArgumentException("Invalid GitLab credentials", nameof(credentialsMessage));
                 var gitLabClient = gitLabClientFactory.CreateGitLabClient(gitLabCredentials);

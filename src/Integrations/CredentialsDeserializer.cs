@@ -29,10 +29,10 @@ namespace Jalridex.Mddso.SourceCode.Integrations
             new Dictionary<ProtocolType, Type>
             {
                 {ProtocolType.GitLab, typeof(GitLabCredentialsMessage) },
-                {ProtocolType.Subversion, typeof(SvnCredentialsMessage) },
+                {ProtocolType.Svn, typeof(SvnCredentialsMessage) },
                 {ProtocolType.Bitbucket, typeof(BitbucketCredentialsMessage)},
                 {ProtocolType.GitHub, typeof(GitHubCredentialsMessage) },
-                {ProtocolType.Ado, typeof(AzureDevOpsCredentialsMessage)},
+                {ProtocolType.AzureDevOps, typeof(AzureDevOpsCredentialsMessage)},
                 {ProtocolType.Gitea, typeof(GiteaCredentialsMessage) },
             }.ToImmutableDictionary();
     }

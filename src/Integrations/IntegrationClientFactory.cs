@@ -43,7 +43,7 @@ public sealed class IntegrationClientFactory : IIntegrationClientFactory
         // no per-repository state is kept here.
         return protocolType switch
         {
-            ProtocolType.Github => new GitHubIntegrationClient(
+            ProtocolType.GitHub => new GitHubIntegrationClient(
                 _gitHubClientFactory,
                 credentials as GitHubCredentialsMessage ?? throw new ArgumentException("Expected GitHubCredentialsMessage for GitHub.", nameof(credentials)),
                 _httpClientProvider),
@@ -51,7 +51,7 @@ public sealed class IntegrationClientFactory : IIntegrationClientFactory
                 _bitbucketClientFactory,
                 credentials as BitbucketCredentialsMessage ?? throw new ArgumentException("Expected BitbucketCredentialsMessage for Bitbucket.", nameof(credentials)),
                 _httpClientProvider),
-            ProtocolType.Gitlab => new GitLabIntegrationClient(
+            ProtocolType.GitLab => new GitLabIntegrationClient(
                 _gitLabClientFactory,
                 credentials as GitLabCredentialsMessage ?? throw new ArgumentException("Expected GitLabCredentialsMessage for GitLab.", nameof(credentials)),
                 _httpClientProvider),

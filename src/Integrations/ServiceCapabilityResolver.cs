@@ -19,7 +19,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
         /// </summary>
         public List<ProtocolType> GetSupportedProtocolTypes()
         {
-            return [ProtocolType.Gitlab, ProtocolType.Svn, ProtocolType.Bitbucket, ProtocolType.Github, ProtocolType.AzureDevOps, ProtocolType.Gitea];
+            return [ProtocolType.GitLab, ProtocolType.Svn, ProtocolType.Bitbucket, ProtocolType.GitHub, ProtocolType.AzureDevOps, ProtocolType.Gitea];
         }
     }
 }

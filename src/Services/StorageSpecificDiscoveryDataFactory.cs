@@ -28,7 +28,7 @@ public class StorageSpecificDiscoveryDataFactory : IStorageSpecificDiscoveryData
             ProtocolType.Bitbucket => BitbucketDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
             ProtocolType.GitLab => GitLabDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
             ProtocolType.AzureDevOps => AzureDevOpsDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
-            ProtocolType.SVN => SvnDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
+            ProtocolType.Svn => SvnDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
             ProtocolType.Gitea => GiteaDiscoveryData.FromRequestDiscoveryStartEvent(scanComposite),
             _ => throw new InvalidOperationException($"Unsupported protocol type: {protocolType}")
         };

@@ -19,7 +19,7 @@ internal sealed class BitbucketDiscoveryStorageMessage : DiscoveryStorageMessage
         BitbucketCredentialsMessage bitBucketCredentials)
     {
         Name = name;
-        StorageType = new StorageTypeMessage(ProtocolType.BITBUCKET_DATA_CENTER);
+        StorageType = new StorageTypeMessage(ProtocolType.Bitbucket);
         BitbucketSource = source;
         BitbucketCredentials = bitBucketCredentials;
     }

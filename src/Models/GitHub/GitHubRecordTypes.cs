@@ -2,7 +2,6 @@ using System.Text.Json.Serialization;
 using Mddso.Common.Exceptions;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
-using Jalridex.Mddso.SourceCode.Controllers;
 
 namespace Jalridex.Mddso.SourceCode.Models.GitHub;
 
@@ -41,7 +40,7 @@ public sealed record GitHubPersonalTokenCredentialsMessage(
     string Domain,
     [property: JsonConverter(typeof(JsonStringConverter<GitHubPersonalTokenSecret>))]
     GitHubPersonalTokenSecret Secret) 
-    : GitHubCredentialsMessage(CredentialsType.GitHubPersonalToken, Domain)
+    : GitHubCredentialsMessage(CredentialsType.PersonalToken, Domain)
 {
     /// <summary>
     /// This serves as a utility for getting an access token without writing something like

@@ -5,13 +5,13 @@ using Mddso.Common.Models;
 namespace Jalridex.Mddso.SourceCode.Models.GitLab;
 
 using System.Text.Json.Serialization;
-using Mddso.Common.Services.Interfaces.ServiceSpecific;
+using global::Mddso.Common.Services.Interfaces.ServiceSpecific;
 
 /// <summary>
 /// The base class for credential messages of GitLab.
 /// </summary>
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "CredentialsType")]
-[JsonDerivedType(typeof(GitLabPersonalTokenCredentialsMessage), (int)CredentialsType.Token)]
+[JsonDerivedType(typeof(GitLabPersonalTokenCredentialsMessage), (int)CredentialsType.PersonalToken)]
 public abstract record GitLabCredentialsMessage : CredentialsMessage
 {
     /// <summary>
@@ -111,7 +111,7 @@ public sealed record GitLabPersonalTokenCredentialsMessage
     /// without its property breaks deserialization.
     /// </summary>
     public GitLabPersonalTokenCredentialsMessage(string Domain, GitLabPersonalTokenSecret Secret) :
-        base(CredentialsType.Token, Domain) =>
+        base(CredentialsType.PersonalToken, Domain) =>
         this.Secret = Secret;
     
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Jalridex.Mddso.SourceCode.Models.GitLab;
 
-using Mddso.Common.Models;
+using global::Mddso.Common.Models;
 
 /// <summary>
 /// The details of a GitLab directory.

@@ -1,7 +1,7 @@
 namespace Jalridex.Mddso.SourceCode.Models.GitLab;
 
 using System.Text.Json.Serialization;
-using Mddso.Common.Services.Interfaces.ServiceSpecific;
+using global::Mddso.Common.Services.Interfaces.ServiceSpecific;
 
 /// <summary>
 /// Represents a response for GitLab Git API v3 https://docs.gitlab.com/ee/api/repositories.html#list-repository-branches

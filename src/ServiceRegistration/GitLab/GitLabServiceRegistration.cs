@@ -9,7 +9,7 @@ namespace Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
 
 /// <summary>
 /// Registers the GitLab client factory and pagination helper as transient. It then binds the three
-/// GitLab enumeration strategies to ProtocolType.Gitlab in the shared discovery services.
+/// GitLab enumeration strategies to ProtocolType.GitLab in the shared discovery services.
 /// </summary>
 public static class GitLabServiceRegistration
 {
@@ -25,7 +25,7 @@ public static class GitLabServiceRegistration
             .AddDiscoveryServices<
                 GitLabEnumerateReferencesStrategy,
                 GitLabEnumerateStorageContentStrategy,
-                GitLabEnumerateWorkspaceStrategy>(ProtocolType.Gitlab);
+                GitLabEnumerateWorkspaceStrategy>(ProtocolType.GitLab);
 
         return services;
     }

@@ -29,9 +29,9 @@ namespace Jalridex.Mddso.SourceCode.Services.Classes
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(
                 RequestDeleteFilesRemediationEventHandler, ProtocolType.Bitbucket, cancellationToken);
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(
-                RequestDeleteFilesRemediationEventHandler, ProtocolType.Github, cancellationToken);
+                RequestDeleteFilesRemediationEventHandler, ProtocolType.GitHub, cancellationToken);
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(
-                RequestDeleteFilesRemediationEventHandler, ProtocolType.Gitlab, cancellationToken);
+                RequestDeleteFilesRemediationEventHandler, ProtocolType.GitLab, cancellationToken);
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(
                 RequestDeleteFilesRemediationEventHandler, ProtocolType.LocalFolder, cancellationToken);
         }

@@ -33,7 +33,7 @@ internal sealed class RetrieverService(
         cancellationToken.ThrowIfCancellationRequested();
         await eventBusService.SubscribeToRequestDownloadObjectInformationRpcEvent(
             RetryDownloadInformationEventHandler,
-            protocolType: ProtocolType.Github,
+            protocolType: ProtocolType.GitHub,
             cancellationToken: cancellationToken);
         await eventBusService.SubscribeToRequestDownloadObjectInformationRpcEvent(
             RetryDownloadInformationEventHandler,
@@ -72,7 +72,7 @@ internal sealed class RetrieverService(
             // into an ERROR response.
             var storageMessage = protocolType switch
             {
-                ProtocolType.Github => await discoveryHelper.GetStorageMessage(
+                ProtocolType.GitHub => await discoveryHelper.GetStorageMessage(
                     generateDownloadObjectInformationEvent.StorageMessage, protocolType, cancellationToken),
                 ProtocolType.Bitbucket => await discoveryHelper.GetStorageMessage(
                     generateDownloadObjectInformationEvent.StorageMessage, protocolType, cancellationToken),

@@ -132,11 +132,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete
             // logged below.
             var credentials = protocol switch
             {
-                ProtocolType.gitlab => JsonSerializer.Deserialize<GitLabCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
-                ProtocolType.bitbucket => JsonSerializer.Deserialize<BitbucketCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
-                ProtocolType.github => JsonSerializer.Deserialize<GitHubCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
-                ProtocolType.azuredevops => JsonSerializer.Deserialize<AzureDevOpsCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
-                ProtocolType.gitea => JsonSerializer.Deserialize<Models.Gitea.GiteaCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
+                ProtocolType.GitLab => JsonSerializer.Deserialize<GitLabCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
+                ProtocolType.Bitbucket => JsonSerializer.Deserialize<BitbucketCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
+                ProtocolType.GitHub => JsonSerializer.Deserialize<GitHubCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
+                ProtocolType.AzureDevOps => JsonSerializer.Deserialize<AzureDevOpsCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
+                ProtocolType.Gitea => JsonSerializer.Deserialize<Models.Gitea.GiteaCredentialsMessage>(account.Credentials, JsonSerializerHelper.CaseInsensitiveSerializerOptions),
                 _ => (object?)null
             };
 

@@ -1,13 +1,13 @@
-using Pritenex.Common.Events;
-using Pritenex.Common.Events.Discovery;
-using Pritenex.Common.Events.Interfaces;
-using Pritenex.Common.Exceptions;
+using Mddso.Common.Events;
+using Mddso.Common.Events.Discovery;
+using Mddso.Common.Events.Interfaces;
+using Jalridex.Mddso.SourceCode.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
-using Jalridex.Pritenex.SourceCode.Classes;
-using Jalridex.Pritenex.SourceCode.Services.Discovery.Bitbucket;
-using ProtocolType = Pritenex.Common.Models.ProtocolType;
+using Jalridex.Mddso.SourceCode.Classes;
+using Jalridex.Mddso.SourceCode.Services.Discovery.Bitbucket;
+using ProtocolType = Mddso.Common.Models.ProtocolType;
 
-namespace Jalridex.Pritenex.SourceCode.Services.Discovery
+namespace Jalridex.Mddso.SourceCode.Services.Discovery
 {
     /// <summary>
     /// Maps a repository's protocol type plus the strategy configured for it to one discovery
@@ -43,13 +43,13 @@ namespace Jalridex.Pritenex.SourceCode.Services.Discovery
             // of falling back to a default.
             return discoveryInformation.StorageProtocolType switch
             {
-                ProtocolType.Gitlab => _gitLabDiscoveryStrategy switch
+                ProtocolType.GitLab => _gitLabDiscoveryStrategy switch
                 {
-                    DiscoveryStrategy.Archive => GetService<GitLabRepositoryArchiveDiscovery>(),
+                    DiscoveryStrategy.FullRepositoryDownload => GetService<GitLabRepositoryArchiveDiscovery>(),
                     DiscoveryStrategy.ArchiveExtraction => GetService<GitLabRepositoryArchiveExtractionDiscovery>(),
                     _ => throw new DiscoveryException($"GitLab only supports ArchiveExtractionDiscovery, but {_gitLabDiscoveryStrategy} was requested.")
                 },
-                ProtocolType.Subversion =>_svnDiscoveryStrategy switch
+                ProtocolType.Svn =>_svnDiscoveryStrategy switch
                 {
                     DiscoveryStrategy.Regular => GetService<SvnRegularDiscovery>(),
                     _ => throw new DiscoveryException($"SVN only supports RegularDiscovery, but {_svnDiscoveryStrategy} was requested.")
@@ -57,16 +57,16 @@ namespace Jalridex.Pritenex.SourceCode.Services.Discovery
                 ProtocolType.Bitbucket => _bitbucketDiscoveryStrategy switch
                 {
                     //Regular Discovery doesn't work for bitbucket because it only provides direct tar links
-                    DiscoveryStrategy.Archive => GetService<BitbucketRepositoryArchiveDiscovery>(),
+                    DiscoveryStrategy.FullRepositoryDownload => GetService<BitbucketRepositoryArchiveDiscovery>(),
                     DiscoveryStrategy.ArchiveExtraction => GetService<BitbucketArchiveExtractionDiscovery>(),
                     _ => throw new DiscoveryException($"Unsupported storage protocol type: {discoveryInformation.StorageProtocolType}")
                 },
-                ProtocolType.Github => _gitHubDiscoveryStrategy switch
+                ProtocolType.GitHub => _gitHubDiscoveryStrategy switch
                 {
                     DiscoveryStrategy.Regular => GetService<GitHubRegularDiscovery>(),
                     _ => throw new DiscoveryException($"Unsupported storage protocol type: {discoveryInformation.StorageProtocolType}")
                 },
-                ProtocolType.AzureDevOpsSvcUrl =>_azureDevOpsDiscoveryStrategy switch
+                ProtocolType.AzureDevOps =>_azureDevOpsDiscoveryStrategy switch
                 {
                     DiscoveryStrategy.ArchiveExtraction => GetService<AzureDevOpsArchiveExtractionDiscovery>(),
                     _ => throw new DiscoveryException($"Azure DevOps only supports ArchiveExtractionDiscovery, but {_azureDevOpsDiscoveryStrategy} was requested.")
