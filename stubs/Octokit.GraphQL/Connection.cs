@@ -1,0 +1,81 @@
+// Replacement of Octokit.GraphQL (GitHub's GraphQL client), which no package registry serves here. It
+// covers only the members src/ calls: the connection, which posts a compiled query to the GitHub GraphQL
+// endpoint, and ConnectionExtensions.Run, which maps the answer back. The endpoint is the setting
+// GITHUB_GRAPHQL_URL, by default https://api.github.com/graphql (the real library's fixed address).
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace Octokit.GraphQL;
+
+public interface IConnection
+{
+    Uri Uri { get; }
+
+    /// <summary>Posts a request payload ({"query":...,"variables":...}) and returns the answer's body.</summary>
+    Task<string> Run(string query, CancellationToken cancellationToken = default);
+}
+
+public class Connection : IConnection
+{
+    private const string DefaultGraphQLUrl = "https://api.github.com/graphql";
+    private static readonly HttpClient HttpClient = new();
+
+    private readonly ProductHeaderValue _productInformation;
+    private readonly string _token;
+
+    public Connection(ProductHeaderValue productInformation, string token)
+    {
+        _productInformation = productInformation ?? throw new ArgumentNullException(nameof(productInformation));
+        _token = token ?? throw new ArgumentNullException(nameof(token));
+        var url = Environment.GetEnvironmentVariable("GITHUB_GRAPHQL_URL");
+        Uri = new Uri(string.IsNullOrWhiteSpace(url) ? DefaultGraphQLUrl : url);
+    }
+
+    public Uri Uri { get; }
+
+    public async Task<string> Run(string query, CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, Uri);
+        request.Content = new StringContent(query, Encoding.UTF8, "application/json");
+        request.Headers.Authorization = new AuthenticationHeaderValue("bearer", _token);
+        request.Headers.UserAgent.Add(new ProductInfoHeaderValue(_productInformation.Name, _productInformation.Version));
+        request.Headers.UserAgent.Add(new ProductInfoHeaderValue("Octokit.GraphQL", null));
+
+        using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+    }
+}
+
+/// <summary>The product sent in the User-Agent header.</summary>
+public class ProductHeaderValue
+{
+    public ProductHeaderValue(string name)
+        : this(name, null)
+    {
+    }
+
+    public ProductHeaderValue(string name, string? version)
+    {
+        Name = name;
+        Version = version;
+    }
+
+    public string Name { get; }
+
+    public string? Version { get; }
+
+    public override string ToString() => Version == null ? Name : $"{Name}/{Version}";
+}
+
+public static class ConnectionExtensions
+{
+    public static Task<T> Run<T>(
+        this IConnection connection,
+        ICompiledQuery<T> query,
+        Dictionary<string, object>? variables = null,
+        CancellationToken cancellationToken = default)
+    {
+        return query.Execute(connection, variables, cancellationToken);
+    }
+}
