@@ -25,7 +25,7 @@ namespace jalridex.mdcs.common
     [System.Text.Json.Serialization.JsonDerivedType(typeof(RestNoSizeDownloadObjectInformation), "rest-no-size")]
     public abstract class DownloadObjectInformation
     {
-        public Dictionary<string, string> Headers { get; init; } = new();
+        public IDictionary<string, string> Headers { get; init; } = new Dictionary<string, string>();
         public required Uri DownloadEndpoint { get; init; }
         public DownloadProtocol Protocol { get; init; }
     }

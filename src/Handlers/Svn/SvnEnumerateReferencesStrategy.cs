@@ -131,16 +131,16 @@ internal class SvnEnumerateReferencesStrategy : IEnumerateReferencesStrategy
             if (prop == null) continue;
             var isCollection = prop.Element(dav + "resourcetype")?.Element(dav + "collection") != null;
 
-            // The prefix check uses the trimmed id but slicing uses the raw id length, so the id
-            // is expected to start with "/" for the two to line up.
+            // The prefix check and the slicing both use the trimmed id, so the root id "/" keeps
+            // each href whole and "repo/trunk" under id "/repo" becomes "trunk".
             var normalizedPath = href.StartsWith(repositoryId.Trim('/'))
-                ? href[repositoryId.Length..].Trim('/')
+                ? href[repositoryId.Trim('/').Length..].Trim('/')
                 : href.Trim('/');
 
             var segments = normalizedPath.Split('/');
             // Skips the entry for the repository folder itself, e.g. id "/repo" with last segment
-            // "repo".
-            if (repositoryId == "/" + segments[^1]) continue;
+            // "repo", or with nothing left once the id is sliced off.
+            if (normalizedPath.Length == 0 || repositoryId == "/" + segments[^1]) continue;
             if (isCollection)
             {
                 branches.Add(new SvnBranch

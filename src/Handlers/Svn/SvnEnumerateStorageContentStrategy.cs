@@ -66,7 +66,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = "Invalid credentials type for SVN"
                 };
             }
@@ -89,7 +89,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.ERROR,
+                        Result = RpcResponse.ResultType.Error,
                         ResponseMessage = "Invalid repository. The specified repository could not be found or accessed."
                     };
                 }
@@ -105,7 +105,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.ERROR,
+                        Result = RpcResponse.ResultType.Error,
                         ResponseMessage = "No repositories found in the connected account. Please verify the account has accessible repositories."
                     };
                 }
@@ -121,13 +121,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     var responseWhenNoReposFound = JsonSerializer.SerializeToElement(
                                         new EnumerateSvnRepositoriesResponse
                                         {
-                                            Result = RpcResponse.ResultType.ERROR,
+                                            Result = RpcResponse.ResultType.Error,
                                             Repositories = []
                                         });
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.ERROR,
+                        Result = RpcResponse.ResultType.Error,
                         Content = JsonObject.Create(responseWhenNoReposFound),
                         ResponseMessage = "Failed to retrieve repositories. Please check your connection and try again."
                     };
@@ -146,13 +146,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     var responseWhenNoReposFound = JsonSerializer.SerializeToElement(
                                             new EnumerateSvnRepositoriesResponse
                                             {
-                                                Result = RpcResponse.ResultType.SUCCESS,
+                                                Result = RpcResponse.ResultType.Success,
                                                 Repositories = []
                                             });
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         Content = JsonObject.Create(responseWhenNoReposFound),
                         ResponseMessage = "No repositories match your search criteria. Please try different search terms."
                     };
@@ -167,13 +167,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     var response = JsonSerializer.SerializeToElement(
                          new EnumerateSvnRepositoriesResponse
                          {
-                             Result = RpcResponse.ResultType.SUCCESS,
+                             Result = RpcResponse.ResultType.Success,
                              Repositories = searchFilteredRepositories
                          });
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         Content = JsonObject.Create(response),
                         ResponseMessage = "SVN repositories enumerated successfully"
                     };
@@ -190,7 +190,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 var validatedRepositoriesResult = await _svnPaginationHelper.GetValidatedScannedRepositories(
                                                       prioritizedRepositories,
-                                                      numberOfRequestedItems,
+                                                      (ushort)numberOfRequestedItems,
                                                       svnCredentials,
                                                       connectionName,
                                                       cancellationToken);
@@ -216,14 +216,14 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     // size of 5, 3 come back scanned and isEnd is true.
                     var allRequestedReposObtained = validatedScannedRepositories.Count == totalRepositories;
 
-                    var nextPagination = PaginationHelper.CreateNextPagination(paginationProps, objectHash, pageToken: null, isEnd: allRequestedReposObtained);
+                    var nextPagination = PaginationHelper.CreateNextPagination(paginationProps, objectHash, null, allRequestedReposObtained);
 
                     _logger.LogInformation("Retrieved {Count} prioritized SVN repositories", validatedScannedRepositories.Count);
 
                     var response = JsonSerializer.SerializeToElement(
                         new EnumerateSvnRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = validatedScannedRepositories,
                             Pagination = nextPagination,
                             PrioritizedRepositories = prioritizedRepositories
@@ -231,7 +231,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         Content = JsonObject.Create(response),
                         ResponseMessage = "SVN repositories enumerated successfully"
                     };
@@ -254,7 +254,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = "Failed to retrieve repositories. Please check your connection and try again."
                 };
             }
@@ -269,7 +269,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
         {
             // NumberOfRequestedItems is already reduced by the scanned repositories placed in this
             // page.
-            ushort remainingItems = paginationProps.NumberOfRequestedItems;
+            ushort remainingItems = (ushort)paginationProps.NumberOfRequestedItems;
             var currentPagination = paginationProps.Pagination;
 
             var currentStartIndex = PaginationHelper.ConvertCursorToOffset(paginationProps.Cursor);
@@ -291,7 +291,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
             // list.
             while (remainingItems > 0 && !isEnd)
             {
-                List<RepositoriesToValidate<SvnRepository>> unfetchedRepositories = allRepositories.Skip(currentStartIndex).Take(remainingItems).Select(repository => new RepositoriesToValidate<SvnRepository>{Repository = repository, Id = repository.Id.GetRepoNativeId()}).ToList();
+                List<RepositoriesToValidate<SvnRepository>> unfetchedRepositories = allRepositories.Skip(currentStartIndex).Take(remainingItems).Select(repository => new RepositoriesToValidate<SvnRepository>{Repository = repository, Id = MetadataHelper.GetRepoNativeId(repository.Id)}).ToList();
 
                 var result = RepositoryHelper.GetValidatedRepositories(allPrioritizedRepos, unfetchedRepositories);
 
@@ -310,7 +310,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
            var response = JsonSerializer.SerializeToElement(
                new EnumerateSvnRepositoriesResponse
                {
-                   Result = RpcResponse.ResultType.SUCCESS,
+                   Result = RpcResponse.ResultType.Success,
                    Repositories = newValidatedRepositories,
                    Pagination = PaginationHelper.CreateNextPagination(currentPagination,
                                                    allPrioritizedRepos.ComputeObjectHash(),
@@ -322,7 +322,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
             return new EnumerateStorageContentRpcResponse
             {
-                Result = RpcResponse.ResultType.SUCCESS,
+                Result = RpcResponse.ResultType.Success,
                 Content = JsonObject.Create(response),
                 ResponseMessage = "SVN repositories enumerated successfully"
             };

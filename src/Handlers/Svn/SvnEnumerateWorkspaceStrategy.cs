@@ -29,7 +29,7 @@ class SvnEnumerateWorkspaceStrategy : IEnumerateWorkspaceStrategy
         // workspaces.
         return Task.FromResult(new EnumerateStorageResourcesResponse()
         {
-            Result = ResultType.OPERATION_SUCCESS,
+            Result = ResultType.Success,
             ResponseMessage = "SVN does not support workspaces",
             Resources = Array.Empty<string>()
         });

@@ -51,7 +51,7 @@ public sealed class SvnHandler(
             
             // The trimmed path goes to the parser as well, so it must match the path sent in the
             // PROPFIND request.
-            return _paginationHelper.ParseSvnFilesFromMultiStatusResponse(xmlResponse, relativePath, fileContentsMode: false);
+            return _paginationHelper.ParseSvnFilesFromMultiStatusResponse(xmlResponse, relativePath, exitAtFirstFileFound: false);
         }
         catch (Exception ex)
         {

@@ -21,7 +21,7 @@ internal class SvnTestConnectionStrategy(
         cancellationToken.ThrowIfCancellationRequested();
         
         // A wrong credentials type throws here, outside the try block, so it reaches the caller
-        // instead of becoming a Service_Error response.
+        // instead of becoming an Error response.
         var svnCredMsg = request.Credentials as SvnCredentialsMessage ?? throw new InvalidOperationException("Invalid credentials type for SVN.");
         
         try
@@ -32,26 +32,26 @@ internal class SvnTestConnectionStrategy(
                 _logger.LogError("Could not retrieve Service name based on the given credentials during connection update");
                 return new TestConnectionCommandResponse
                 {
-                    Result = RpcResponse.ResultType.Fail,
+                    Result = RpcResponse.ResultType.Failure,
                     ResponseMessage = "Could not retrieve Service name based on the given credentials during connection update"
                 };
             }
-            // ValidateSvnCredentials already turns its own errors into false, so a plain Fail here
+            // ValidateSvnCredentials already turns its own errors into false, so a plain Failure here
             // usually comes from that path, and no message is attached.
             var result = await _svnHandler.ValidateSvnCredentials(svnCredMsg, cancellationToken);
             return new TestConnectionCommandResponse
             {
-                Result = result ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Fail,
+                Result = result ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Failure,
             };
         }
         catch (Exception ex)
         {
-            // Errors thrown outside the handler call end up here and return Service_Error, which
-            // is a different result from Fail.
+            // Errors thrown outside the handler call end up here and return Error, which
+            // is a different result from Failure.
             _logger.LogError(ex, "Unexpected error occured when trying to validate SVN service credentials.");
             return new TestConnectionCommandResponse
             {
-                Result = RpcResponse.ResultType.Service_Error,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = "Unexpected error occured when trying to validate SVN service credentials. Error: " + ex.Message
             };
         }

@@ -1,5 +1,4 @@
 using Mddso.Common.Data.Projections;
-using Mddso.Common.Data.Repositories.Generics;
 using Mddso.Common.Helpers;
 using Mddso.Common.Models;
 using Jalridex.Mddso.SourceCode.Exceptions;

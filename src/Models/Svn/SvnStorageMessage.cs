@@ -1,5 +1,5 @@
 namespace Jalridex.Mddso.SourceCode.Models.Svn;
-using Mddso.Common.Events.Discovery;
+using global::Mddso.Common.Events.Discovery;
 
 /// <summary>
 /// Adds no members. Being internal, it can only be used inside this assembly.

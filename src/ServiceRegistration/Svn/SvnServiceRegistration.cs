@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Mddso.Common.Models;
 using Mddso.Common.Extensions;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Jalridex.Mddso.SourceCode.Clients.Svn;
 using Jalridex.Mddso.SourceCode.Factories.Svn;
 using Jalridex.Mddso.SourceCode.Handlers.Svn;
@@ -27,6 +28,7 @@ public static class SvnServiceRegistration
             .AddTransient<ISvnClient, SvnClient>()
             .AddSingleton<ISvnClientFactory, SvnClientFactory>()
             .AddTransient<ISvnPaginationHelper, SvnPaginationHelper>()
+            .AddKeyedTransient<ITestConnectionStrategy, SvnTestConnectionStrategy>(ProtocolType.Svn)
             .AddDiscoveryServices<
                 SvnEnumerateReferencesStrategy,
                 SvnEnumerateStorageContentStrategy,

@@ -2,22 +2,22 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using Pritenex.Common.Data.Projections;
-using Pritenex.Common.Events;
-using Pritenex.Common.Events.Discovery;
-using Pritenex.Common.Events.Interfaces;
-using Pritenex.Common.Helpers;
-using Pritenex.Common.Models;
-using Pritenex.Common.Services.Interfaces;
+using Mddso.Common.Data.Projections;
+using Mddso.Common.Events;
+using Mddso.Common.Events.Discovery;
+using Mddso.Common.Events.Interfaces;
+using Mddso.Common.Helpers;
+using Mddso.Common.Models;
+using Mddso.Common.Services.Interfaces;
 using jalridex.mdss.eventbus.common;
-using Jalridex.Pritenex.SourceCode.Models;
-using Jalridex.Pritenex.SourceCode.Exceptions;
-using Jalridex.Pritenex.SourceCode.Handlers.Svn.Interfaces;
-using Jalridex.Pritenex.SourceCode.Models.Svn;
+using Jalridex.Mddso.SourceCode.Models;
+using Jalridex.Mddso.SourceCode.Exceptions;
+using Jalridex.Mddso.SourceCode.Handlers.Svn.Interfaces;
+using Jalridex.Mddso.SourceCode.Models.Svn;
 using jalridex.mdcs.common;
 using System.Text.Json;
 
-namespace Jalridex.Pritenex.SourceCode.Services.Discovery;
+namespace Jalridex.Mddso.SourceCode.Services.Discovery;
 
 /// <summary>
 /// Lists every file under the configured SVN path, downloads each one to hash it, and returns one
@@ -140,11 +140,11 @@ internal sealed class SvnRegularDiscovery : IDiscovery
                     LastModified = file.LastModified ?? DateTime.UtcNow,
                     ObjectStorageMetadata = JsonSerializer.Serialize(file)
                 },
-                ObjectDiscoveryType = ObjectDiscoveryType.Regular,
+                ObjectDiscoveryType = ObjectDiscoveryType.FILE,
                 DownloadObjectInformation = new jalridex.mdcs.common.RestDownloadObjectInformation
                 {
                     Length = fullFileSize,
-                    Protocol = DownloadProtocol.Rest,
+                    Protocol = DownloadProtocol.REST,
                     Headers = authorizationHeaders,
                     DownloadEndpoint = new Uri(downloadUrl)
                 },
@@ -174,7 +174,7 @@ internal sealed class SvnRegularDiscovery : IDiscovery
             using var result = await _objectDownloader.DownloadObjectAsync(new RestNoSizeDownloadObjectInformation
             {
                 Length = 0,
-                Protocol = DownloadProtocol.Rest,
+                Protocol = DownloadProtocol.REST,
                 Headers = authorizationHeaders,
                 FileName = fileName,
                 DownloadEndpoint = new Uri(downloadUrl)
