@@ -14,7 +14,6 @@ using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Xunit;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
@@ -39,7 +38,7 @@ public class SvnTests
         $"<?xml version=\"1.0\" encoding=\"utf-8\"?><D:multistatus xmlns:D=\"DAV:\">{string.Concat(entries)}</D:multistatus>";
 
     [Fact]
-    public void PropFindAnswerBecomesEntriesWithoutTheRequestedFolder()
+    public void Propfind_answer_becomes_entries_without_the_requested_folder()
     {
         var xml = MultiStatus(
             Entry("/svn/repo/projA/trunk/", "projA/trunk"),
@@ -64,7 +63,7 @@ public class SvnTests
     }
 
     [Fact]
-    public async Task ReferencesAreTheProjectsFoldersSearchedAndPaged()
+    public async Task References_are_the_folders_of_the_repository_searched_and_paged()
     {
         // Repository served at the URL root, so every href starts with the project's path.
         var client = new FixedSvnClient(MultiStatus(
@@ -85,7 +84,7 @@ public class SvnTests
     }
 
     [Fact]
-    public async Task JobsRunAgainstARealSubversionServer()
+    public async Task Test_connection_and_references_run_against_a_real_subversion_server()
     {
         var scripts = FindScripts();
         var port = FreePort();
@@ -98,10 +97,7 @@ public class SvnTests
         try
         {
             var domain = $"http://127.0.0.1:{port}/";
-            var services = new ServiceCollection().AddLogging();
-            services.AddHttpClient("SecureClient");
-            services.AddHttpClient("InsecureClient");
-            using var provider = services.AddSvnServices().BuildServiceProvider();
+            using var provider = Program.AddService(new ServiceCollection()).AddSvnServices().BuildServiceProvider();
             var testConnection = provider.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.Svn);
             var references = provider.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.Svn);
 
