@@ -58,9 +58,9 @@ namespace jalridex.mdcs.common
         public string Path { get; init; } = string.Empty;
         public string? Hash { get; init; }
         public long Size { get; init; }
-        public DateTime Created { get; init; }
-        public DateTime LastModified { get; init; }
-        public string ObjectStorageMetadata { get; init; } = string.Empty;
+        public DateTime Created { get; set; }
+        public DateTime LastModified { get; set; }
+        public string ObjectStorageMetadata { get; set; } = string.Empty;
     }
 
     public abstract class ObjectDownloadMetadata

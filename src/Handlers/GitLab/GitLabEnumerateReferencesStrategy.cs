@@ -57,7 +57,7 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
             string repositoryId = MetadataHelper.GetRepoNativeId(enumerateBranchesEvent.RepositoryId);
 
             // int.Parse throws on a non-numeric id; that lands in the general catch below and is
-            // reported as an Exception result, not an Error.
+            // reported with the unexpected-error message.
             var project = await gitLabClient.Projects.GetByIdAsync(int.Parse(repositoryId), new SingleProjectQuery(), cancellationToken);
             string defaultRef = project.DefaultBranch;
 
@@ -146,7 +146,7 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
 
             return new EnumerateRepositoryReferenceResponse
             {
-                Result = RpcResponse.ResultType.Exception,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = $"Unexpected error occurred when trying to enumerate GitLab branches. Error: {ex.Message}"
             };
         }
@@ -172,7 +172,7 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
         {
             Result = RpcResponse.ResultType.Success,
             References = [.. references],
-            TotalReferences = total,
+            TotalReferences = (int)total,
             DefaultReference = defaultReference,
             ResponseMessage = isSearching && total == 0
                 ? "No references match your search criteria. Please try different search terms."

@@ -49,7 +49,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
             logger.LogError("Invalid credentials type for GitLab storage content enumeration");
             return new EnumerateStorageContentRpcResponse
             {
-                Result = RpcResponse.ResultType.FAILURE,
+                Result = RpcResponse.ResultType.Failure,
                 ResponseMessage = "Invalid credentials type for GitLab"
             };
         }
@@ -75,7 +75,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 if (projects is null)
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.FAILURE,
+                        Result = RpcResponse.ResultType.Failure,
                         ResponseMessage =
                             "Failed to retrieve repositories. Please check your connection and try again."
                     };
@@ -89,11 +89,11 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 {
                     EnumerateStorageContentRpcResponse emptyResponse = new()
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         ResponseMessage = "No repositories match your search criteria. Please try different search terms.",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGitLabRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = []
                         }))
                     };
@@ -103,11 +103,11 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
 
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "GitLab repositories enumerated successfully",
                     Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGitLabRepositoriesResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         Repositories = repositories
                     }))
                 };
@@ -117,7 +117,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 var gitLabClient = gitLabClientFactory.CreateGitLabClient(gitLabCredentials);
                 // A missing PageSize becomes 0, which makes the prioritized step the only source
                 // of items.
-                var requestedItems = pagination.PageSize.GetValueOrDefault();
+                var requestedItems = (ushort)pagination.PageSize.GetValueOrDefault();
                 // Prioritized repositories apply only to plain listing. A search returns strict
                 // results, so nothing is put first. Repositories sent with the event take
                 // precedence over the stored scan history.
@@ -136,20 +136,21 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 requestedItems -= (ushort)repositories.Count;
 
                 // The page was filled entirely by prioritized repositories. A single-item probe
-                // after the last one decides whether the next pagination is marked as final.
+                // decides whether the next pagination is marked as final.
                 if (requestedItems == 0)
                 {
                     // The hash of the prioritized list, with its updated WasShown flags, travels
                     // in the pagination so the next request can be matched against this state.
                     var prioritizedRepositoriesHash = ObjectHashHelper.ComputeObjectHash(prioritizedRepositories);
-                    // Only the last repository added in this call is used as the probe cursor;
-                    // with none added, the next pagination stays marked as final.
+                    // The next page starts the regular listing from its beginning (its cursor is
+                    // null), so the probe asks for the listing's first project; with none added,
+                    // the next pagination stays marked as final.
                     var lastRepo = repositories.Count > 0 ? MetadataHelper.GetRepoNativeId(repositories[^1].Id) : null;
                     Pagination? nextPagination = PaginationHelper.CreateNextPagination(pagination, prioritizedRepositoriesHash, null, true);
 
                     if (lastRepo != null)
                     {
-                        var paginationUrl = gitLabPaginationHelper.CreatePaginationUrl(baseUrl, 1, lastRepo);
+                        var paginationUrl = gitLabPaginationHelper.CreatePaginationUrl(baseUrl, 1, null);
                         var projects2 = await gitLabPaginationHelper.GetGitLabProjects(paginationUrl, gitLabCredentials.AccessToken, cancellationToken);
 
                         if (projects2 is { Count: > 0 })
@@ -160,11 +161,11 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         ResponseMessage = "GitLab repositories enumerated successfully",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGitLabRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = repositories,
                             Pagination = nextPagination,
                             PrioritizedRepositories = prioritizedRepositories
@@ -192,7 +193,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
             logger.LogError(e, "Unexpected error occurred when enumerating GitLab repositories");
             return new EnumerateStorageContentRpcResponse
             {
-                Result = RpcResponse.ResultType.ERROR,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage =
                     $"Unexpected error occurred when enumerating GitLab repositories. Error: {e.Message}"
             };
@@ -207,13 +208,13 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
     /// <summary>
     /// A search containing '/' is taken as a group path: its projects and subgroups are listed, and
     /// the free-text search is left empty. Otherwise the search is applied to the projects the
-    /// token's user belongs to. The domain is expected to end with '/'.
+    /// token's user belongs to. The domain may end with '/' or not.
     /// </summary>
     private static string BuildProjectsBaseUrl(string domain, string? search)
     {
         return IsGroupPath(search)
-            ? $"{domain}api/v4/groups/{Uri.EscapeDataString(search!.Trim('/'))}/projects?include_subgroups=true&search="
-            : $"{domain}api/v4/projects?membership=true&search={Uri.EscapeDataString(search ?? string.Empty)}";
+            ? $"{domain.TrimEnd('/')}/api/v4/groups/{Uri.EscapeDataString(search!.Trim('/'))}/projects?include_subgroups=true&search="
+            : $"{domain.TrimEnd('/')}/api/v4/projects?membership=true&search={Uri.EscapeDataString(search ?? string.Empty)}";
     }
 
     /// <summary>
@@ -229,7 +230,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
         var numberOfRequestedItems = gitLabPaginationProps.NumberOfRequestedItems;
         var prioritizedRepositories = gitLabPaginationProps.PrioritizedRepositories;
         var pagination = gitLabPaginationProps.Pagination;
-        var cursor = gitLabPaginationProps.Cursor;
+        var cursor = (string?)gitLabPaginationProps.Cursor;
         var baseUrl = gitLabPaginationProps.BaseUrl;
         var connectionName = gitLabPaginationProps.ConnectionName;
         var noMoreRepositories = false;
@@ -246,7 +247,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
             if (projects is null)
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.FAILURE,
+                    Result = RpcResponse.ResultType.Failure,
                     ResponseMessage =
                         "Failed to retrieve repositories. Please check your connection and try again."
                 };
@@ -299,11 +300,11 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
         {
             EnumerateStorageContentRpcResponse emptyResponse = new()
             {
-                Result = RpcResponse.ResultType.SUCCESS,
+                Result = RpcResponse.ResultType.Success,
                 ResponseMessage = "No repositories match your search criteria. Please try different search terms.",
                 Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGitLabRepositoriesResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     Repositories = gitLabRepositories
                 }))
             };
@@ -313,11 +314,11 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
 
         return new EnumerateStorageContentRpcResponse
         {
-            Result = RpcResponse.ResultType.SUCCESS,
+            Result = RpcResponse.ResultType.Success,
             ResponseMessage = "GitLab repositories enumerated successfully",
             Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGitLabRepositoriesResponse
             {
-                Result = RpcResponse.ResultType.SUCCESS,
+                Result = RpcResponse.ResultType.Success,
                 Repositories = gitLabRepositories,
                 Pagination = PaginationHelper.CreateNextPagination(pagination,
                     ObjectHashHelper.ComputeObjectHash(prioritizedRepositories),

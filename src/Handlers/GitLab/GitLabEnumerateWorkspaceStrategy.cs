@@ -21,11 +21,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitLab
         public Task<EnumerateStorageResourcesResponse> EnumerateWorkspaces(CredentialsMessage credentialMessage)
         {
             _logger.LogInformation("GitLab does not support workspace enumeration");
-            // Completes synchronously with GeneralFailure; Resources is an empty array rather than
+            // Completes synchronously with Error; Resources is an empty array rather than
             // null, so callers can iterate it without a null check.
             return Task.FromResult(new EnumerateStorageResourcesResponse()
             {
-                Result = RpcResponse.ResultType.GeneralFailure,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = "GitLab does not support workspaces",
                 Resources = Array.Empty<string>()
             });

@@ -39,17 +39,17 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitLab
                     _logger.LogError("Could not retrieve Service name based on the given credentials during connection update");
                     return new TestConnectionCommandResponse
                     {
-                        Result = RpcResponse.ResultType.FAILED,
+                        Result = RpcResponse.ResultType.Failure,
                         ResponseMessage = $"Could not retrieve Service name based on the given credentials during connection update"
                     };
                 }
 
-                // A reachable GitLab that returns no projects also yields FAILED here, not ERROR.
+                // A reachable GitLab that returns no projects also yields Failure here, not Error.
                 var isConnectionOk = await ValidateGitLabCredentials(request.Credentials, cancellationToken);
 
                 return new TestConnectionCommandResponse
                 {
-                    Result = isConnectionOk ? RpcResponse.ResultType.OK : RpcResponse.ResultType.FAILED
+                    Result = isConnectionOk ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Failure
                 };
             }
             catch (Exception ex)
@@ -57,7 +57,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitLab
                 _logger.LogError(ex, "Unexpected error occured when trying to validate GitLab service credentials.");
                 return new TestConnectionCommandResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = $"Unexpected error occured when trying to validate GitLab service credentials. Error: {ex.Message}"
                 };
             }
@@ -79,7 +79,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitLab
             var gitLabDomain = string.IsNullOrEmpty(credentials.Domain) ? "https://gitlab.com/" : credentials.Domain;
             // membership=true limits the list to projects the token's user belongs to; the empty
             // search filters nothing.
-            var getProjectsUrl = $"{gitLabDomain}api/v4/projects?membership=true&search=";
+            var getProjectsUrl = $"{gitLabDomain.TrimEnd('/')}/api/v4/projects?membership=true&search=";
 
             try
             {

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Mddso.Common.Models;
 using Mddso.Common.Extensions;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Jalridex.Mddso.SourceCode.Factories.GitLab;
 using Jalridex.Mddso.SourceCode.Handlers.GitLab;
 using Jalridex.Mddso.SourceCode.Helpers.GitLab;
@@ -8,8 +9,9 @@ using Jalridex.Mddso.SourceCode.Helpers.GitLab;
 namespace Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
 
 /// <summary>
-/// Registers the GitLab client factory and pagination helper as transient. It then binds the three
-/// GitLab enumeration strategies to ProtocolType.GitLab in the shared discovery services.
+/// Registers the GitLab client factory and pagination helper as transient, and the test-connection
+/// strategy under ProtocolType.GitLab. It then binds the three GitLab enumeration strategies to
+/// ProtocolType.GitLab in the shared discovery services.
 /// </summary>
 public static class GitLabServiceRegistration
 {
@@ -22,6 +24,7 @@ public static class GitLabServiceRegistration
         services
             .AddTransient<IGitLabClientFactory, GitLabClientFactory>()
             .AddTransient<IGitLabPaginationHelper, GitLabPaginationHelper>()
+            .AddKeyedTransient<ITestConnectionStrategy, GitLabTestConnectionStrategy>(ProtocolType.GitLab)
             .AddDiscoveryServices<
                 GitLabEnumerateReferencesStrategy,
                 GitLabEnumerateStorageContentStrategy,

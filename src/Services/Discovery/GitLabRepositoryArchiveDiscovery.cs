@@ -68,7 +68,7 @@ public class GitLabRepositoryArchiveDiscovery : IDiscovery
             ScanId = discoveryData.ScanMessage.Id,
             ObjectInformation = objectInformation,
             DownloadObjectInformation = httpDownloadObjectInformation,
-            ObjectDiscoveryType = ObjectDiscoveryType.Specific
+            ObjectDiscoveryType = ObjectDiscoveryType.FILE
         }, cancellationToken);
     }
     

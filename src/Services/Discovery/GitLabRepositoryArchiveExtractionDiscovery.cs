@@ -56,7 +56,7 @@ public class GitLabRepositoryArchiveExtractionDiscovery : IDiscovery
             throw new DiscoveryException($"DiscoverArchiveCommandRequest {response.Result} : {response.ResponseMessage}");
         }
 
-        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Finished)
+        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success)
         {
             DiscoveredObjects = response.DiscoveredFiles
         };
