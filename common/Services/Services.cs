@@ -50,7 +50,7 @@ namespace Mddso.Common.RpcResponses
 {
     public class EnumerateStorageResourcesResponse : RpcResponse
     {
-        public IEnumerable<string> Resources { get; init; } = [];
+        public IEnumerable<string> Resources { get; set; } = [];
     }
 
     public class EnumerateStorageContentRpcResponse : RpcResponse

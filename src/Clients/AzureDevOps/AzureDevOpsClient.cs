@@ -499,6 +499,7 @@ public sealed class AzureDevOpsClient : IAzureDevOpsClient
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to delete file at path {Path} in repository {RepositoryId} on branch {Branch}", path, repositoryId, branch);
+            throw;
         }
     }
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Mddso.Common.Constants;
 using Mddso.Common.Events;
 using Mddso.Common.Helpers;
 using Mddso.Common.Helpers.SourceCode;
@@ -109,7 +108,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 {
                     return new EnumerateRepositoryReferenceResponse()
                     {
-                        Result = RpcResponse.ResultType.Succeed,
+                        Result = RpcResponse.ResultType.Success,
                         DefaultReference = defaultReference,
                         References = Array.Empty<string>(),
                         TotalReferences = 0,
@@ -119,7 +118,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
 
                 return new EnumerateRepositoryReferenceResponse
                 {
-                    Result = RpcResponse.ResultType.Succeed,
+                    Result = RpcResponse.ResultType.Success,
                     DefaultReference = defaultReference,
                     References = result.Page,
                     TotalReferences = result.Total
@@ -131,7 +130,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
 
                 return new EnumerateRepositoryReferenceResponse()
                 {
-                    Result = RpcResponse.ResultType.Exception,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = "Unexpected error occurred when enumerating Azure DevOps branches. Error: " + exception.Message
                 };
             }

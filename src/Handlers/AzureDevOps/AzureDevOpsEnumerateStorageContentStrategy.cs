@@ -50,14 +50,14 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
             cancellationToken.ThrowIfCancellationRequested();
 
             // Only Azure DevOps credentials are accepted. A null or different credentials type
-            // returns ERROR before any client is created.
+            // returns Error before any client is created.
             var azureDevOpsCredentials = credentialMessage as AzureDevOpsCredentialsMessage;
             if (azureDevOpsCredentials == null)
             {
                 _logger.LogError("Invalid credentials type for Azure DevOps storage content enumeration");
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = "Invalid credentials type for Azure DevOps"
                 };
             }
@@ -77,17 +77,17 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var contentFilter = pagination?.ContentFilter;
                 var allRepositories = await _paginationHelper.GetRepositories(azureDevOpsClient, connectionName!, contentFilter!, cancellationToken);
 
-                // An empty result is reported as ERROR, the same as a failed fetch, so a
+                // An empty result is reported as Error, the same as a failed fetch, so a
                 // connection with no repositories never reaches search or pagination.
                 if (allRepositories == null || allRepositories.Count == 0)
                 {
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.ERROR,
+                        Result = RpcResponse.ResultType.Error,
                         ResponseMessage = "Failed to retrieve repositories. Please check your connection and try again.",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateAzureDevOpsRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.ERROR,
+                            Result = RpcResponse.ResultType.Error,
                             Repositories = Array.Empty<AzureDevOpsRepository>()
                         }))
                     };
@@ -102,13 +102,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 {
                     var nonPaginatedResponse = new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         ResponseMessage = searchTerm != null && totalRepositories == 0 
                             ? "No repositories match your search criteria. Please try different search terms."
                             : "Azure DevOps repositories enumerated successfully",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateAzureDevOpsRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = filteredRepositories
                         }))
                     };
@@ -119,7 +119,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 // 5. Handle paginated requests
                 return await HandlePaginatedRequest(
                     azureDevOpsClient, 
-                    allRepositories, 
+                    filteredRepositories, 
                     connectionName!, 
                     connectionId!, 
                     pagination, 
@@ -129,11 +129,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
             catch (Exception ex)
             {
                 // Any exception, including cancellation during the remote fetch, is reported as
-                // FATAL with its message passed back to the caller.
+                // Error with its message passed back to the caller.
                 _logger.LogError(ex, "Unexpected error occurred when enumerating Azure DevOps repositories");
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.FATAL,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = $"Unexpected error occurred when enumerating Azure DevOps repositories. Error: {ex.Message}"
                 };
             }
@@ -199,11 +199,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "Azure DevOps repositories enumerated successfully",
                     Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateAzureDevOpsRepositoriesResponse
                     {
-                        Result = RpcResponse.ResultType.SUCCESS,
+                        Result = RpcResponse.ResultType.Success,
                         Repositories = validatedScannedRepositories,
                         Pagination = finalNextPagination,
                         PrioritizedRepositories = prioritizedRepositories
@@ -253,7 +253,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
             // dropped during the merge are still consumed. Example: offset 20, 5 wanted, 3 kept →
             // offset 25, 2 still wanted. The loop ends when the page is full, the list runs out or
             // cancellation is requested; on cancellation a partial page is still returned as
-            // SUCCESS.
+            // Success.
             while (remainingPageSize > 0 && !isLastPage && !cancellationToken.IsCancellationRequested)
             {
                 // Convert new repositories to the format expected by GetValidatedRepositories
@@ -292,11 +292,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
             // Return final response
             var response = new EnumerateStorageContentRpcResponse
             {
-                Result = RpcResponse.ResultType.SUCCESS,
+                Result = RpcResponse.ResultType.Success,
                 ResponseMessage = "Azure DevOps repositories enumerated successfully",
                 Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateAzureDevOpsRepositoriesResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     Repositories = finalRepositories,
                     Pagination = newPagination,
                     PrioritizedRepositories = workingPrioritizedRepositories

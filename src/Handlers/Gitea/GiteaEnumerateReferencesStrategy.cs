@@ -38,13 +38,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
 
             EnumerateRepositoryReferencesEvent enumerateBranchesEvent = request.EnumerateRepositoryReferencesEvent;
 
-            // Wrong credential types are reported as Failed before any client is built.
+            // Wrong credential types are reported as Failure before any client is built.
             if (credentials is not GiteaCredentialsMessage giteaCredentialsMessage)
             {
                 _logger.LogError("Invalid credentials type for Gitea");
                 return new EnumerateRepositoryReferenceResponse()
                 {
-                    Result = RpcResponse.ResultType.Failed,
+                    Result = RpcResponse.ResultType.Failure,
                     ResponseMessage = "Invalid credentials type for Gitea"
                 };
             }
@@ -62,20 +62,20 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                     _logger.LogError("Repository not found: {RepositoryFullName}", repositoryFullName);
                     return new EnumerateRepositoryReferenceResponse()
                     {
-                        Result = RpcResponse.ResultType.Failed,
+                        Result = RpcResponse.ResultType.Failure,
                         ResponseMessage = "Repository not found: " + repositoryFullName
                     };
                 }
 
                 var branches = await client.GetBranches(repositoryFullName, cancellationToken: cancellationToken);
                 // A repository with no branches has nothing to scan or pick as default, so it is
-                // Failed rather than an empty Success.
+                // Failure rather than an empty Success.
                 if (branches.Count == 0)
                 {
                     _logger.LogError("No branches found for repository: {RepositoryName}", repository.FullName);
                     return new EnumerateRepositoryReferenceResponse()
                     {
-                        Result = RpcResponse.ResultType.Failed,
+                        Result = RpcResponse.ResultType.Failure,
                         ResponseMessage = "No branches found for repository: " + repository.FullName
                     };
                 }

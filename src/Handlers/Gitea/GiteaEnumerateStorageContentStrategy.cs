@@ -81,11 +81,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                     {
                         return new EnumerateStorageContentRpcResponse
                         {
-                            Result = RpcResponse.ResultType.Successful,
+                            Result = RpcResponse.ResultType.Success,
                             ResponseMessage = "No repositories match your search criteria. Please try different search terms.",
                             Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGiteaRepositoriesResponse
                             {
-                                Result = RpcResponse.ResultType.Successful,
+                                Result = RpcResponse.ResultType.Success,
                                 Repositories = Array.Empty<GiteaRepository>()
                             }))
                         };
@@ -93,11 +93,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.Successful,
+                        Result = RpcResponse.ResultType.Success,
                         ResponseMessage = "Gitea repositories enumerated successfully",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGiteaRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.Successful,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = repositories
                         }))
                     };
@@ -109,7 +109,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                 // is loaded for the connection only on the first page.
                 var currentPrioritizedRepositories = search != null ? new List<PrioritizedRepositories> { } : (enumerateStorageContentEvent.PrioritizedRepositories ?? (await _repositoryHelper.GetScannedRepositories(connectionId, cancellationToken)));
 
-                var validatedRepositories = await _giteaPaginationHelper.GetValidatedScannedRepositories(giteaClient, connectionName, currentPrioritizedRepositories, numberOfRequestedItems, cancellationToken);
+                var validatedRepositories = await _giteaPaginationHelper.GetValidatedScannedRepositories(giteaClient, connectionName, currentPrioritizedRepositories, (ushort)numberOfRequestedItems, cancellationToken);
 
                 var repos = validatedRepositories.Repositories;
                 // The list returned by validation replaces the incoming one. This updated list is
@@ -132,15 +132,15 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                     // gives 60. That offset is used only to ask whether more pages exist.
                     var potentialOffset = currentOffset + repos.Count;
                     var isLastPage = await _giteaPaginationHelper.IsLastPage(giteaClient, potentialOffset, cancellationToken);
-                    var newPagination = PaginationHelper.CreateNextPagination(pagination, newHash, isLisLastPage: isLastPage);
+                    var newPagination = PaginationHelper.CreateNextPagination(pagination, newHash, isLastPage: isLastPage);
 
                     return new EnumerateStorageContentRpcResponse
                     {
-                        Result = RpcResponse.ResultType.Successful,
+                        Result = RpcResponse.ResultType.Success,
                         ResponseMessage = "Gitea repositories enumerated successfully",
                         Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGiteaRepositoriesResponse
                         {
-                            Result = RpcResponse.ResultType.Successful,
+                            Result = RpcResponse.ResultType.Success,
                             Repositories = repos,
                             Pagination = newPagination,
                             PrioritizedRepositories = currentPrioritizedRepositories
@@ -187,8 +187,8 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
             while (numberOfRequestedItems > 0 && !isLastPage)
             {
                 // Each request is sized to the items still missing, starting from the current
-                // offset.
-                var pageBasedPagination = PaginationHelper.ConvertOffsetToPageBasedPagination(currentOffset, numberOfRequestedItems);
+                // offset. Gitea answers at most 50 items a page unless configured otherwise.
+                var pageBasedPagination = PaginationHelper.ConvertOffsetToPageBasedPagination(currentOffset, numberOfRequestedItems, maximumTakeLimit: 50);
                 var giteaPage = await _giteaPaginationHelper.GetReposPage(giteaClient, pageBasedPagination, search, cancellationToken);
 
                 // A failed page discards everything gathered so far, including the prioritized
@@ -238,11 +238,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
             {
                 return new EnumerateStorageContentRpcResponse
                 {
-                    Result = RpcResponse.ResultType.Successful,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "No repositories match your search criteria. Please try different search terms.",
                     Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGiteaRepositoriesResponse
                     {
-                        Result = RpcResponse.ResultType.Successful,
+                        Result = RpcResponse.ResultType.Success,
                         Repositories = Array.Empty<GiteaRepository>()
                     }))
                 };
@@ -250,13 +250,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
 
             return new EnumerateStorageContentRpcResponse
             {
-                Result = RpcResponse.ResultType.Successful,
+                Result = RpcResponse.ResultType.Success,
                 ResponseMessage = "Gitea repositories enumerated successfully",
                 Content = JsonObject.Create(JsonSerializer.SerializeToElement(new EnumerateGiteaRepositoriesResponse
                 {
-                    Result = RpcResponse.ResultType.Successful,
+                    Result = RpcResponse.ResultType.Success,
                     Repositories = giteaRepositories,
-                    Pagination = PaginationHelper.CreateNextPagination(pagination, ObjectHashHelper.ComputeObjectHash(prioritizedRepositories), currentOffset.ToString(), isLisLastPage: isLastPage),
+                    Pagination = PaginationHelper.CreateNextPagination(pagination, ObjectHashHelper.ComputeObjectHash(prioritizedRepositories), currentOffset.ToString(), isLastPage: isLastPage),
                     PrioritizedRepositories = prioritizedRepositories
                 }))
             };

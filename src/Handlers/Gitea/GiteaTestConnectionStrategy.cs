@@ -60,7 +60,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
 
                 return new()
                 {
-                    Result = validationResult ? RpcResponse.ResultType.Successful : RpcResponse.ResultType.Error,
+                    Result = validationResult ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Error,
                     ResponseMessage = validationResult ? null : "Given Gitea credentials are not valid or expired!"
                 };
             }

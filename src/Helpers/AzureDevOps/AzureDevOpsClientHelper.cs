@@ -9,12 +9,12 @@ namespace Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 public static class AzureDevOpsClientHelper
 {
     /// <summary>
-    /// For example, repository "r1", reference "main" and an archive type whose extension is "zip"
+    /// For example, repository "r1", reference "main" and an archive type whose extension is ".zip"
     /// give "r1_main.zip". The reference is inserted as given.
     /// </summary>
     internal static string GenerateFilename(string repositoryId, string reference, ArchiveType archiveType)
     {
-        return $"{repositoryId}_{reference}.{archiveType.GetExtension()}";
+        return $"{repositoryId}_{reference}{archiveType.GetExtension()}";
     }
 
     /// <summary>

@@ -4,20 +4,19 @@ using Microsoft.TeamFoundation.Common;
 using Jalridex.Mddso.SourceCode.Exceptions.Gitea;
 using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
-using Jalridex.Mddso.SourceCode.Services.Interfaces.Certificates;
 
 namespace Jalridex.Mddso.SourceCode.Helpers.Gitea;
 
 public static class GiteaClientHelper
 {
     /// <summary>
-    /// For example, an id of "a", a reference of "main" and a zip archive give "a_main" followed by
-    /// the zip extension.
+    /// For example, an id of "owner/a", a reference of "main" and a zip archive give "owner_a_main"
+    /// followed by the zip extension.
     /// </summary>
     internal static string GenerateFilename(string repositoryId, string reference,
         ArchiveType archiveType)
     {
-        return repositoryId + "_" + reference + archiveType.GetExtension();
+        return repositoryId.Replace('/', '_') + "_" + reference + archiveType.GetExtension();
     }
 
     /// <summary>

@@ -48,7 +48,16 @@ public sealed class GiteaPaginationHelper : IGiteaPaginationHelper
             return null;
         }
 
-        return giteaPage;
+        // The page may start before the offset it was computed from; keep only the window asked
+        // for, so repositories of the previous page are not listed again. Repositories after the
+        // window are still to come, even on Gitea's last page.
+        var skip = pagination.SkipInsidePage ?? 0;
+        var take = pagination.Take ?? giteaPage.Repositories.Count;
+        return new GiteaPage
+        {
+            Repositories = giteaPage.Repositories.Skip(skip).Take(take).ToList(),
+            IsLastPage = giteaPage.IsLastPage && skip + take >= giteaPage.Repositories.Count
+        };
     }
 
     /// <summary>

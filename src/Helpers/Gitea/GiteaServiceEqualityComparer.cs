@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Mddso.Common.Events.Discovery;
-using Mddso.Common.Extensions.Services;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Jalridex.Mddso.SourceCode.Models;

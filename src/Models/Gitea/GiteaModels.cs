@@ -27,10 +27,10 @@ public sealed record GiteaRepo
     [JsonPropertyName("default_branch")]
     public string? DefaultBranch { get; init; }
 
-    [JsonPropertyName("created")]
+    [JsonPropertyName("created_at")]
     public DateTime? CreatedAt { get; init; }
 
-    [JsonPropertyName("updated")]
+    [JsonPropertyName("updated_at")]
     public DateTime? UpdatedAt { get; init; }
 
     [JsonPropertyName("empty")]

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Mddso.Common.Extensions;
 using Mddso.Common.Models;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Jalridex.Mddso.SourceCode.Factories.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Handlers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
@@ -18,7 +19,8 @@ public static class AzureDevOpsServiceRegistration
             .AddTransient<IAzureDevOpsClientFactory, AzureDevOpsClientFactory>()
             .AddDiscoveryServices<AzureDevOpsEnumerateReferencesStrategy,
                 AzureDevOpsEnumerateStorageContentStrategy,
-                AzureDevOpsEnumerateWorkspaceStrategy>(ProtocolType.AzureDevOps);
+                AzureDevOpsEnumerateWorkspaceStrategy>(ProtocolType.AzureDevOps)
+            .AddKeyedTransient<ITestConnectionStrategy, AzureDevOpsTestConnectionStrategy>(ProtocolType.AzureDevOps);
 
         return services;
     }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Mddso.Common.Extensions;
 using Mddso.Common.Models;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Jalridex.Mddso.SourceCode.Factories.Gitea;
 using Jalridex.Mddso.SourceCode.Handlers.Gitea;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
@@ -19,7 +20,8 @@ public static class GiteaServiceRegistration
             .AddTransient<IGiteaClientFactory, GiteaClientFactory>()
             .AddTransient<IGiteaPaginationHelper, GiteaPaginationHelper>()
             .AddDiscoveryServices<GiteaEnumerateReferencesStrategy, GiteaEnumerateStorageContentStrategy,
-                GiteaEnumerateWorkspaceStrategy>(ProtocolType.Gitea);
+                GiteaEnumerateWorkspaceStrategy>(ProtocolType.Gitea)
+            .AddKeyedTransient<ITestConnectionStrategy, GiteaTestConnectionStrategy>(ProtocolType.Gitea);
 
         return services;
     }

@@ -62,11 +62,11 @@ public class AzureDevOpsArchiveExtractionDiscovery : IDiscovery
         var downloadLink = urlBuilder
             .WithRepository(repositoryId)
             .WithBranch(branch)
-            .BuildRepositoryDownloadLink(ArchiveType.Zip_1);
+            .BuildRepositoryDownloadLink(ArchiveType.Zip);
 
-        // The link, the filename and the command all use Zip_1. Changing one without the others
+        // The link, the filename and the command all use Zip. Changing one without the others
         // would make the name and the declared type disagree with the archive.
-        var filename = AzureDevOpsClientHelper.GenerateFilename(repositoryId, branch, ArchiveType.Zip_1);
+        var filename = AzureDevOpsClientHelper.GenerateFilename(repositoryId, branch, ArchiveType.Zip);
         var authorizationInformation =
             AzureDevOpsClientHelper.GenerateAuthorizationInformation(azureDevOpsStorageMessage);
 
@@ -76,7 +76,7 @@ public class AzureDevOpsArchiveExtractionDiscovery : IDiscovery
         // A null handler response is treated as a failure instead of an empty discovery.
         var response = await _mediator.Send(new DiscoverArchiveCommandRequest
         {
-            ArchiveType = ArchiveType.Zip_1,
+            ArchiveType = ArchiveType.Zip,
             ScanId = discoveryData.ScanMessage.Id,
             DownloadInformation =
                 global::Mddso.Common.Services.Interfaces.DownloadHelper.GenerateZipDownloadInformation(

@@ -7,6 +7,7 @@ using Mddso.Common.Models;
 using Mddso.Common.Services.Interfaces;
 using Microsoft.Extensions.Logging;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
+using Jalridex.Mddso.SourceCode.Exceptions;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
@@ -78,9 +79,9 @@ public class GiteaArchiveExtractionDiscovery : IDiscovery
             throw new DiscoveryException($"Archive discovery failed with result: {response.Result}");
         }
 
-        // Finished with the unpacked files as discovered objects, unlike the single-object GitLab
+        // Success with the unpacked files as discovered objects, unlike the single-object GitLab
         // archive path.
-        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Finished)
+        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success)
         {
             DiscoveredObjects = response.DiscoveredFiles
         };

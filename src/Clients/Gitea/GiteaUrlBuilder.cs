@@ -1,10 +1,10 @@
 using Microsoft.AspNetCore.WebUtilities;
-using Pritenex.Common.Extensions;
-using Pritenex.Common.Helpers.SourceCode;
-using Pritenex.Common.Services.Interfaces;
+using Mddso.Common.Extensions;
+using Mddso.Common.Helpers.SourceCode;
+using Mddso.Common.Services.Interfaces;
 
 
-namespace Jalridex.Pritenex.SourceCode.Clients.Gitea;
+namespace Jalridex.Mddso.SourceCode.Clients.Gitea;
 
 internal sealed class GiteaUrlBuilder
 {
