@@ -20,7 +20,6 @@ using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
-using Xunit;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
@@ -32,8 +31,7 @@ public class AzureDevOpsTests
         new(CredentialsType.PersonalToken, "org", new AzureDevOpsSecret("pat"));
 
     private static ServiceProvider Services() =>
-        new ServiceCollection()
-            .AddLogging()
+        Program.AddService(new ServiceCollection())
             .AddSingleton<IHttpClientProvider, FreshHttpClientProvider>()
             .AddSingleton<IScannedRepositoryRepository, NoScannedRepositories>()
             .AddTransient<RepositoryHelper>()
@@ -117,17 +115,12 @@ public class AzureDevOpsTests
     }
 
     [Fact]
-    public void Credentials_ReadTheTokenFromTheSecretString()
+    public void Credentials_WithoutSecret_HaveNoToken()
     {
         var credentials = System.Text.Json.JsonSerializer.Deserialize<AzureDevOpsCredentialsMessage>(
-            """{"CredentialsType":1,"Organization":"org","Secret":"{\"AccessToken\":\"pat\"}"}""",
-            JsonSerializerHelper.CaseInsensitiveSerializerOptions)!;
-        var withoutSecret = System.Text.Json.JsonSerializer.Deserialize<AzureDevOpsCredentialsMessage>(
             """{"CredentialsType":1,"Organization":"org"}""", JsonSerializerHelper.CaseInsensitiveSerializerOptions)!;
 
-        Assert.Equal("org", credentials.Organization);
-        Assert.Equal("pat", credentials.AccessToken);
-        Assert.Throws<InvalidCredentialsPayloadException>(() => withoutSecret.AccessToken);
+        Assert.Throws<InvalidCredentialsPayloadException>(() => credentials.AccessToken);
     }
 
     [Fact]

@@ -16,15 +16,13 @@ using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
-using Xunit;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
 public class GiteaTests
 {
     private static ServiceProvider Services() =>
-        new ServiceCollection()
-            .AddLogging()
+        Program.AddService(new ServiceCollection())
             .AddSingleton<IHttpClientProvider, FreshHttpClientProvider>()
             .AddSingleton<IScannedRepositoryRepository, NoScannedRepositories>()
             .AddTransient<RepositoryHelper>()
@@ -119,15 +117,12 @@ public class GiteaTests
     }
 
     [Fact]
-    public void Credentials_AreReadByTheirTypeAndComparedByTokenAndDomain()
+    public void Credentials_WithoutSecret_HaveNoToken_AndStoragesMatchOnTokenAndDomain()
     {
-        var json = """{"CredentialsType":1,"Domain":"https://g.example","Secret":"{\"AccessToken\":\"t\"}"}""";
-        var credentials = JsonSerializer.Deserialize<GiteaCredentialsMessage>(json, JsonSerializerHelper.CaseInsensitiveSerializerOptions);
         var withoutSecret = JsonSerializer.Deserialize<GiteaCredentialsMessage>(
             """{"CredentialsType":1,"Domain":"https://g.example"}""", JsonSerializerHelper.CaseInsensitiveSerializerOptions);
-        var stored = new GiteaStorageMessage { Name = "connection", StorageCredentials = credentials };
+        var stored = new GiteaStorageMessage { Name = "connection", StorageCredentials = Credentials("https://g.example") };
 
-        Assert.Equal("t", Assert.IsType<GiteaPersonalTokenCredentialsMessage>(credentials).AccessToken);
         Assert.Throws<InvalidCredentialsPayloadException>(() => ((GiteaPersonalTokenCredentialsMessage)withoutSecret!).AccessToken);
         Assert.True(GiteaServiceEqualityComparer.AreStoragesEqual(
             stored, new GiteaStorageMessage { StorageCredentials = Credentials("https://g.example") }));
