@@ -1,9 +1,14 @@
+using Jalridex.Mddso.SourceCode.Factories;
 using Jalridex.Mddso.SourceCode.Handlers;
 using Jalridex.Mddso.SourceCode.Helpers;
 using Jalridex.Mddso.SourceCode.Integrations;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.AzureDevOps;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.Gitea;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.Svn;
+using Mddso.Platform;
 using Serilog;
 
 Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
@@ -34,7 +39,12 @@ public partial class Program
             .AddTransient<IVendorValidator, VendorValidator>()
             .AddTransient<IRetrieverHandlerHelper, RetrieverHandlerHelper>()
             .AddTransient<IServiceCapabilityResolver, ServiceCapabilityResolver>()
-            .AddTransient<IStorageResourcesHandler, StorageResourcesHandler>();
+            .AddTransient<IStorageResourcesHandler, StorageResourcesHandler>()
+            .AddSvnServices()
+            .AddAzureDevOpsServices()
+            .AddGiteaServices()
+            .AddPlatform(StorageTypeFactory.GetStorageType, (provider, credentials, protocol, cancellationToken) => provider
+                .GetRequiredService<IStorageResourcesHandler>().GetStorageResources(credentials, typeof(CredentialsMessage), protocol, cancellationToken));
         return services;
     }
 }

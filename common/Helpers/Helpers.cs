@@ -60,7 +60,7 @@ namespace Mddso.Common.Helpers
     /// </summary>
     public static class PaginationHelper
     {
-        public static Pagination? CreateNextPagination(Pagination? pagination, string contentFilter, string? cursor = null, bool isLastPage = false)
+        public static Pagination? CreateNextPagination(Pagination? pagination, string prioritizedRepositoriesHash, string? cursor = null, bool isLastPage = false)
         {
             if (isLastPage)
             {
@@ -72,7 +72,8 @@ namespace Mddso.Common.Helpers
                 PageSize = pagination?.PageSize,
                 Page = (pagination?.Page ?? 0) + 1,
                 Cursor = cursor,
-                ContentFilter = contentFilter
+                ContentFilter = pagination?.ContentFilter,
+                PrioritizedRepositoriesHash = prioritizedRepositoriesHash
             };
         }
 

@@ -73,9 +73,14 @@ namespace Mddso.Common.Models.Pagination
         public string? Cursor { get; set; }
 
         /// <summary>
-        /// The hash of the prioritized repositories the cursor belongs to.
+        /// What the listing is narrowed to, such as a project or a workspace.
         /// </summary>
         public string? ContentFilter { get; set; }
+
+        /// <summary>
+        /// The hash of the prioritized repositories the cursor belongs to.
+        /// </summary>
+        public string? PrioritizedRepositoriesHash { get; set; }
     }
 
     public class PageBasedPagination

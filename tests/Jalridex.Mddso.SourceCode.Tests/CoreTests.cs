@@ -80,7 +80,8 @@ public class CoreTests
         Assert.True(page.SkipInsidePage + page.Take <= page.PageSize);
         Assert.Equal(0, PaginationHelper.ConvertCursorToOffset(null));
         Assert.Null(PaginationHelper.CreateNextPagination(new Pagination(10, 1), "hash", "20", isLastPage: true));
-        Assert.Equal(("20", "hash"), (PaginationHelper.CreateNextPagination(new Pagination(10, 1), "hash", "20")!.Cursor, "hash"));
+        var next = PaginationHelper.CreateNextPagination(new Pagination(10, 1) { ContentFilter = "project" }, "hash", "20")!;
+        Assert.Equal(("20", "project", "hash"), (next.Cursor, next.ContentFilter, next.PrioritizedRepositoriesHash));
     }
 
     [Fact]
