@@ -14,10 +14,10 @@ public sealed class GitHubDiscoveryHandlerFactory(IGitHubDiscoveryHelper gitHubD
 {
     public IGitHubDiscoveryHandler CreateDiscoveryHandler(DiscoveryMode discoveryMode)
     {
-        // Only REGULAR is supported. Every other DiscoveryMode throws ArgumentOutOfRangeException.
+        // Only Storage is supported. Every other DiscoveryMode throws ArgumentOutOfRangeException.
         return discoveryMode switch
                {
-                   DiscoveryMode.REGULAR => new GitHubStorageDiscoveryHandler(gitHubDiscoveryHelper, logger),  
+                   DiscoveryMode.Storage => new GitHubStorageDiscoveryHandler(gitHubDiscoveryHelper, logger),  
                    _ => throw new ArgumentOutOfRangeException(nameof(discoveryMode), discoveryMode, null)
                };
     }

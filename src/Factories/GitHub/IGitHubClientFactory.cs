@@ -1,6 +1,7 @@
 using Octokit;
 using Octokit.GraphQL;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
+using Connection = Octokit.GraphQL.Connection;
 
 namespace Jalridex.Mddso.SourceCode.Factories.GitHub;
 

@@ -1,12 +1,10 @@
 using MediatR;
 using Microsoft.Extensions.Logging;
-using Mddso.Common.Enums;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using jalridex.mdss.eventbus.common;
-using Jalridex.Mddso.SourceCode.Constants.StatusCodes;
 using Jalridex.Mddso.SourceCode.Exceptions;
 using Jalridex.Mddso.SourceCode.Exceptions.GitHub;
 using Jalridex.Mddso.SourceCode.Factories.GitHub;
@@ -52,7 +50,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
 
                 return new EnumerateRepositoryReferenceResponse
                 {
-                    Result = RpcResponse.ResultType.FAILED,
+                    Result = RpcResponse.ResultType.Failure,
                     ResponseMessage = "Failed to parse the provided credentials. Please verify the credentials format is correct."
                 };
             }
@@ -80,7 +78,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
 
                     return new EnumerateRepositoryReferenceResponse
                     {
-                        Result = RpcResponse.ResultType.FAILED,
+                        Result = RpcResponse.ResultType.Failure,
                         ResponseMessage = $"No branches found for repository Id: {repositoryId}"
                     };
                 }
@@ -92,7 +90,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 // it is returned even when it is not in the current page or does not match the
                 // search.
                 var defaultReference = SourceCodeDefaultReferenceHelper.Resolve(
-                    repoDefaultReference: repository.DefaultBranch,
+                    defaultReference: repository.DefaultBranch,
                     references: branches.Select(b => b.Name));
 
                 // A whitespace-only search is treated as no search.
@@ -108,7 +106,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                     {
                         return new EnumerateRepositoryReferenceResponse
                         {
-                            Result = RpcResponse.ResultType.OK,
+                            Result = RpcResponse.ResultType.Success,
                             DefaultReference = defaultReference,
                             References = [],
                             TotalReferences = 0,
@@ -119,7 +117,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                     // filtered size.
                     return new EnumerateRepositoryReferenceResponse
                     {
-                        Result = RpcResponse.ResultType.OK,
+                        Result = RpcResponse.ResultType.Success,
                         DefaultReference = defaultReference,
                         References = searchResult.Page,
                         TotalReferences = searchResult.Total,
@@ -133,10 +131,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 // Without a search, the total is the full branch count regardless of page size.
                 return new EnumerateRepositoryReferenceResponse
                 {
-                    Result = RpcResponse.ResultType.OK,
+                    Result = RpcResponse.ResultType.Success,
                     DefaultReference = defaultReference,
                     References = referencesPaginated,
-                    TotalReferences = (uint)branchesTotal
+                    TotalReferences = branchesTotal
                 };
             }
             catch (GitHubHandlerException)
@@ -148,7 +146,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 _logger.LogError(ex, "Unexpected error occurred when trying to enumerate GitHub branches");
                 return new EnumerateRepositoryReferenceResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = $"Unexpected error occurred when trying to enumerate GitHub branches. Error: {ex.Message}"
                 };
             }

@@ -26,7 +26,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
             // no workspaces instead of an error.
             return Task.FromResult(new EnumerateStorageResourcesResponse
             {
-                Result = jalridex.mdss.eventbus.common.RpcResponse.ResultType.SUCCESS,
+                Result = jalridex.mdss.eventbus.common.RpcResponse.ResultType.Success,
                 ResponseMessage = "GitHub does not support workspaces",
                 Resources = Array.Empty<string>()
             });

@@ -39,7 +39,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
 
                 return new TestConnectionCommandResponse
                 {
-                    Result = isValid ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Failed
+                    Result = isValid ? RpcResponse.ResultType.Success : RpcResponse.ResultType.Failure
                 };
             }
             catch (Exception ex)
@@ -82,7 +82,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 // afterwards.
                 var repositories = gitHubCredentialsMessage.CredentialsType switch
                 {
-                    CredentialsType.PAT => await gitHubClient.Repository.GetAllForCurrent(apiOptions),
+                    CredentialsType.PersonalToken => await gitHubClient.Repository.GetAllForCurrent(apiOptions),
                     CredentialsType.GitHubApp => (await gitHubClient.GitHubApps.Installation.GetAllRepositoriesForCurrent(apiOptions)).Repositories,
                     _ => throw new GitHubHandlerException("Invalid Github credentials type!")
                 };

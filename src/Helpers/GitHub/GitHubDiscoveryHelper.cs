@@ -109,7 +109,7 @@ public sealed class GitHubDiscoveryHelper : IGitHubDiscoveryHelper
             ScanId = scanMessageId,
             ObjectInformation = info,
             DownloadObjectInformation = downloadInformation,
-            ObjectDiscoveryType = ObjectDiscoveryType.Data,
+            ObjectDiscoveryType = ObjectDiscoveryType.FILE,
         };
         return finishedEvent;
     }

@@ -6,7 +6,6 @@ using Octokit;
 using Octokit.GraphQL;
 using Jalridex.Mddso.SourceCode.Exceptions.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
-using Jalridex.Mddso.SourceCode.Repositories.Interfaces.GitHub;
 using Connection = Octokit.GraphQL.Connection;
 using GitHubRepository = Jalridex.Mddso.SourceCode.Models.GitHub.GitHubRepository;
 
@@ -199,7 +198,7 @@ public sealed class GitHubPaginationHelper : IGitHubPaginationHelper
             if (!repo.WasShown)
             {
                 // Ids that do not parse as integers are skipped without being marked as shown.
-                if (int.TryParse(repo.RepositoryId, out int repoId))
+                if (long.TryParse(repo.RepositoryId, out long repoId))
                 {
                     try
                     {

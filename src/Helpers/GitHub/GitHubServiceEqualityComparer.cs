@@ -1,5 +1,4 @@
 using Mddso.Common.Events.Discovery;
-using Mddso.Common.Extensions.Services;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Jalridex.Mddso.SourceCode.Models;
@@ -21,7 +20,7 @@ internal static class GitHubServiceEqualityComparer
             // The round trip through JSON rebuilds the credentials as GitHubCredentialsMessage
             // using case-insensitive property names. Which derived type comes back depends on how
             // that type is set up for deserialization.
-            GitHubCredentialsMessage? diffStorageCredentialsMessage = JsonSerializer.Deserialize<GitHubCredentialsMessage>(JsonSerializer.Serialize(diffStorageMessage.StorageCredentials),
+            GitHubCredentialsMessage? diffStorageCredentialsMessage = JsonSerializer.Deserialize<GitHubCredentialsMessage>(JsonSerializer.Serialize(diffStorageMessage.StorageCredentials as GitHubCredentialsMessage),
                 JsonSerializerHelper.CaseInsensitiveSerializerOptions);
             // Credentials of a different type, or no current credentials at all, count as changed.
             if (diffStorageCredentialsMessage is not null && diffStorageCredentialsMessage.CredentialsType == currentStorage.StorageCredentials?.CredentialsType)

@@ -2,6 +2,7 @@ using Mddso.Common.Models.Pagination;
 using Octokit;
 using Octokit.GraphQL;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
+using Connection = Octokit.GraphQL.Connection;
 
 namespace Jalridex.Mddso.SourceCode.Helpers.GitHub;
 

@@ -85,7 +85,7 @@ internal sealed class GitHubRegularDiscovery : IDiscovery
                       // serialized details; a null reference becomes an empty string.
                       Branch = scan.RepositoryReference ?? ""
                   },
-            DiscoveryMode.RegularDiscovery =>
+            DiscoveryMode.Storage =>
                 await CreateGitHubStorageDirectoryDetails(gitHubClient,
                     (GitHubDiscoveryData)discoveryData.StorageSpecificDiscoveryData, cancellationToken),
             _ => throw new DiscoveryException(

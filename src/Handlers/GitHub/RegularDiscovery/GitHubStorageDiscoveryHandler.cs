@@ -65,7 +65,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub.RegularDiscovery
                 // the catches below.
                 var result = await _gitHubDiscoveryHelper.GetFilesRecursively(gitHubDirectoryDetails, githubClient, scanMessageId);
 
-                return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Succesful)
+                return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success)
                 {
                     DiscoveredObjects = result
                 };
@@ -83,7 +83,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub.RegularDiscovery
                     reference);
                 // An empty repository or a missing path is treated as a finished scan with nothing
                 // found, not as a failure, so no objects are attached.
-                return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Succesful);
+                return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success);
             }
 
             catch (Exception ex)

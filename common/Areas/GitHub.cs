@@ -1,0 +1,7 @@
+namespace jalridex.mdcs.common
+{
+    public static class StringExtensions
+    {
+        public static bool IsNullOrWhiteSpace(this string? value) => string.IsNullOrWhiteSpace(value);
+    }
+}
