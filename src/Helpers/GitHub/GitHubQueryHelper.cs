@@ -4,6 +4,7 @@ using Mddso.Common.Exceptions;
 using Mddso.Common.Helpers;
 using Microsoft.Extensions.Options;
 using Octokit.GraphQL;
+using Octokit.GraphQL.Core;
 using Octokit.GraphQL.Model;
 using Jalridex.Mddso.SourceCode.Exceptions.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
@@ -18,6 +19,40 @@ public class GitHubQueryHelper : IGitHubQueryHelper
 {
     public GitHubQueryHelper()
     {
+    }
+
+    public ICompiledQuery<OctokitPage> GetRepositoriesQuery(ushort? pageSize, string? cursor = null)
+    {
+        return new Query()
+            .Viewer
+            .Repositories(
+                first: pageSize,
+                after: cursor is null ? default(Arg<string>?) : new Arg<string>(cursor),
+                affiliations: null,
+                ownerAffiliations: new Arg<IEnumerable<RepositoryAffiliation?>>(AllRepoAffiliations))
+            .Select(connection => new OctokitPage
+            {
+                HasNextPage = connection.PageInfo.HasNextPage,
+                EndCursor = connection.PageInfo.EndCursor,
+                TotalRepositories = connection.TotalCount,
+                Repositories = connection.Nodes.Select(repository => new OctokitRepository
+                {
+                    Id = repository.DatabaseId,
+                    Name = repository.Name,
+                    IsPrivate = repository.IsPrivate,
+                    // An empty repository has no default branch, and a repository may have no
+                    // licence: both read as "Unknown", as the REST path does.
+                    DefaultBranch = repository.DefaultBranchRef.Name ?? "Unknown",
+                    NameWithOwner = repository.NameWithOwner,
+                    LicenseName = repository.LicenseInfo.Name ?? "Unknown",
+                    Owner = repository.Owner.Login,
+                    IsInOrganization = repository.IsInOrganization,
+                    CreatedAt = repository.CreatedAt,
+                    PushedAt = repository.PushedAt,
+                    UpdatedAt = repository.UpdatedAt
+                }).ToList()
+            })
+            .Compile();
     }
     
     /// <summary>

@@ -18,8 +18,8 @@ internal static class GitHubServiceEqualityComparer
         if (storage is GitHubStorageMessage diffStorageMessage)
         {
             // The round trip through JSON rebuilds the credentials as GitHubCredentialsMessage
-            // using case-insensitive property names. Which derived type comes back depends on how
-            // that type is set up for deserialization.
+            // using case-insensitive property names. They are written as GitHubCredentialsMessage
+            // so that its CredentialsType discriminator picks the derived type on the way back.
             GitHubCredentialsMessage? diffStorageCredentialsMessage = JsonSerializer.Deserialize<GitHubCredentialsMessage>(JsonSerializer.Serialize(diffStorageMessage.StorageCredentials as GitHubCredentialsMessage),
                 JsonSerializerHelper.CaseInsensitiveSerializerOptions);
             // Credentials of a different type, or no current credentials at all, count as changed.

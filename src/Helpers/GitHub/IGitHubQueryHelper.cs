@@ -15,5 +15,5 @@ public interface IGitHubQueryHelper
     /// <param name="pageSize">Defines the size of the page to retrieve</param>
     /// <param name="cursor">Cursor for pagination, indicating the last item retrieved</param>
     /// <returns>An <see cref="ICompiledQuery{T}"/> that can be used to execute the query against the GitHub API.</returns>
-    ICompiledQuery<OctokitPage> GetRepositoriesQuery(ushort? pageSize, string? cursor);
+    ICompiledQuery<OctokitPage> GetRepositoriesQuery(ushort? pageSize, string? cursor = null);
 }

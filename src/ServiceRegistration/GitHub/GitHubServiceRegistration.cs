@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Mddso.Common.Extensions;
 using Mddso.Common.Models;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Jalridex.Mddso.SourceCode.Factories.GitHub;
 using Jalridex.Mddso.SourceCode.Handlers.GitHub;
 using Jalridex.Mddso.SourceCode.Helpers.GitHub;
@@ -9,7 +10,8 @@ namespace Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 
 /// <summary>
 /// Registers the GitHub helpers and factories as transient, so every resolve creates a new
-/// instance. The three enumerate strategies are then passed under ProtocolType.GitHub.
+/// instance. The test-connection strategy and the three enumerate strategies are keyed under
+/// ProtocolType.GitHub.
 /// </summary>
 public static class GitHubServiceRegistration
 {
@@ -21,6 +23,7 @@ public static class GitHubServiceRegistration
             .AddTransient<IGitHubClientFactory, GitHubClientFactory>()
             .AddTransient<IGithubDiscoveryHandlerFactory, GitHubDiscoveryHandlerFactory>()
             .AddTransient<IGitHubDiscoveryHelper, GitHubDiscoveryHelper>()
+            .AddKeyedTransient<ITestConnectionStrategy, GitHubTestConnectionStrategy>(ProtocolType.GitHub)
             .AddDiscoveryServices<GitHubEnumerateReferencesStrategy, GitHubEnumerateStorageContentStrategy,
                 GitHubEnumerateWorkspaceStrategy>(ProtocolType.GitHub);
 
