@@ -21,7 +21,6 @@ public class GitHubTests
 {
     private static readonly ServiceProvider Services = Program.AddService(new ServiceCollection())
         .AddGitHubServices()
-        .AddTransient(_ => new RepositoryHelper(null!))
         .BuildServiceProvider();
 
     [Fact]
