@@ -7,6 +7,7 @@ using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.AzureDevOps;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Gitea;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Svn;
 using Mddso.Platform;
 using Serilog;
@@ -43,6 +44,7 @@ public partial class Program
             .AddSvnServices()
             .AddAzureDevOpsServices()
             .AddGiteaServices()
+            .AddGitHubServices()
             .AddPlatform(StorageTypeFactory.GetStorageType, (provider, credentials, protocol, cancellationToken) => provider
                 .GetRequiredService<IStorageResourcesHandler>().GetStorageResources(credentials, typeof(CredentialsMessage), protocol, cancellationToken));
         return services;

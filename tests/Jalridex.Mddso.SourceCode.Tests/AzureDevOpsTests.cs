@@ -5,10 +5,7 @@ using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
-using Jalridex.Mddso.SourceCode.ServiceRegistration.AzureDevOps;
 using jalridex.mdss.eventbus.common;
-using Mddso.Common;
-using Mddso.Common.Data.Repositories;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Exceptions;
@@ -32,10 +29,6 @@ public class AzureDevOpsTests
 
     private static ServiceProvider Services() =>
         Program.AddService(new ServiceCollection())
-            .AddSingleton<IHttpClientProvider, FreshHttpClientProvider>()
-            .AddSingleton<IScannedRepositoryRepository, NoScannedRepositories>()
-            .AddTransient<RepositoryHelper>()
-            .AddAzureDevOpsServices()
             .BuildServiceProvider();
 
     [Fact]
@@ -146,20 +139,6 @@ public class AzureDevOpsTests
             ["remoteUrl"] = "https://example/git/" + name,
             ["size"] = 1
         }.ToJsonString();
-}
-
-/// <summary>
-/// A fresh HttpClient per call, as the service's factories need.
-/// </summary>
-internal sealed class FreshHttpClientProvider : IHttpClientProvider
-{
-    public HttpClient GetHttpClient() => new();
-}
-
-internal sealed class NoScannedRepositories : IScannedRepositoryRepository
-{
-    public Task<List<PrioritizedRepositories>> GetScannedRepositories(string storageId, bool includeShown, CancellationToken cancellationToken) =>
-        Task.FromResult(new List<PrioritizedRepositories>());
 }
 
 /// <summary>

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using jalridex.mdss.eventbus.common;
 using Jalridex.Mddso.SourceCode.Helpers.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
-using Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
 using Mddso.Common.Models;
@@ -20,7 +19,6 @@ namespace Jalridex.Mddso.SourceCode.Tests;
 public class GitHubTests
 {
     private static readonly ServiceProvider Services = Program.AddService(new ServiceCollection())
-        .AddGitHubServices()
         .BuildServiceProvider();
 
     [Fact]

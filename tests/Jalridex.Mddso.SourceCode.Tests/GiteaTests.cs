@@ -2,10 +2,7 @@ using System.Text.Json;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
-using Jalridex.Mddso.SourceCode.ServiceRegistration.Gitea;
 using jalridex.mdss.eventbus.common;
-using Mddso.Common;
-using Mddso.Common.Data.Repositories;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Exceptions;
@@ -23,10 +20,6 @@ public class GiteaTests
 {
     private static ServiceProvider Services() =>
         Program.AddService(new ServiceCollection())
-            .AddSingleton<IHttpClientProvider, FreshHttpClientProvider>()
-            .AddSingleton<IScannedRepositoryRepository, NoScannedRepositories>()
-            .AddTransient<RepositoryHelper>()
-            .AddGiteaServices()
             .BuildServiceProvider();
 
     private static GiteaPersonalTokenCredentialsMessage Credentials(string domain, string token = "t") =>

@@ -5,7 +5,6 @@ using Jalridex.Mddso.SourceCode.Clients.Svn;
 using Jalridex.Mddso.SourceCode.Handlers.Svn;
 using Jalridex.Mddso.SourceCode.Helpers.Svn;
 using Jalridex.Mddso.SourceCode.Models.Svn;
-using Jalridex.Mddso.SourceCode.ServiceRegistration.Svn;
 using Mddso.Common.Events;
 using Mddso.Common.Helpers;
 using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
@@ -97,7 +96,7 @@ public class SvnTests
         try
         {
             var domain = $"http://127.0.0.1:{port}/";
-            using var provider = Program.AddService(new ServiceCollection()).AddSvnServices().BuildServiceProvider();
+            using var provider = Program.AddService(new ServiceCollection()).BuildServiceProvider();
             var testConnection = provider.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.Svn);
             var references = provider.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.Svn);
 
