@@ -8,7 +8,6 @@ using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.GitLab;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
 using Jalridex.Mddso.SourceCode.Services.Discovery;
-using Mddso.Common;
 using Mddso.Common.Data.Projections;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
@@ -133,11 +132,7 @@ public class GitLabTests
             && context.Request.Headers["Authorization"] == "Bearer " + Token
                 ? Answer(context, 200, zip.ToArray())
                 : Answer(context, 404, "{}"u8.ToArray()));
-        using var provider = Services()
-            .AddSingleton<IObjectDownloader, ObjectDownloader>()
-            .AddSingleton<IFileHashHelper, FileHashHelper>()
-            .AddSingleton<IEventBusTenantProvider, Tenant>()
-            .BuildServiceProvider();
+        using var provider = Services().BuildServiceProvider();
         var discovery = ActivatorUtilities.CreateInstance<GitLabRepositoryArchiveExtractionDiscovery>(provider);
         var scan = new ScanCompositeProjectionSql { Id = "scan-2", RepositoryReference = "main" };
         var details = JsonSerializer.Serialize(new
@@ -175,8 +170,7 @@ public class GitLabTests
 
     private static IServiceCollection Services() =>
         Program.AddService(new ServiceCollection())
-            .AddGitLabServices()
-            .AddSingleton<IHttpClientProvider, FreshHttpClientProvider>();
+            .AddGitLabServices();
 
     private static GitLabPersonalTokenCredentialsMessage Credentials(string domain, string token = Token) =>
         new(domain, new GitLabPersonalTokenSecret(token));
@@ -221,11 +215,6 @@ public class GitLabTests
         context.Response.ContentLength64 = body.Length;
         await context.Response.OutputStream.WriteAsync(body);
         context.Response.Close();
-    }
-
-    private sealed class FreshHttpClientProvider : IHttpClientProvider
-    {
-        public HttpClient GetHttpClient() => new();
     }
 
     private sealed class Tenant : IEventBusTenantProvider
