@@ -2,7 +2,15 @@ namespace Jalridex.Mddso.SourceCode.Constants;
 
 public static class BitbucketConstants
 {
-    public const string BitbucketCloudApiUrl = "https://api.bitbucket.org/";
+    /// <summary>
+    /// The Cloud API, BITBUCKET_CLOUD_API_URL when set.
+    /// </summary>
+    public static string BitbucketCloudApiUrl => Environment.GetEnvironmentVariable("BITBUCKET_CLOUD_API_URL") ?? "https://api.bitbucket.org/";
+
+    /// <summary>
+    /// The Cloud site that serves clones and archives, BITBUCKET_CLOUD_URL when set.
+    /// </summary>
+    public static string BitbucketCloudUrl => Environment.GetEnvironmentVariable("BITBUCKET_CLOUD_URL") ?? "https://bitbucket.org/";
 
     public const string UnsupportedClientTypeError = "Unsupported Bitbucket client type.";
 

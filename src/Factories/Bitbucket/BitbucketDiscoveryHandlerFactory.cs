@@ -13,14 +13,14 @@ public sealed class BitbucketDiscoveryHandlerFactory(
 {
     public IBitbucketDiscoveryHandler CreateDiscoveryHandler(DiscoveryMode discoveryMode)
     {
-        // REGULAR and DIRECTORY share the helper, while OBJECT needs no dependencies. Other modes
+        // Storage and Directory share the helper, while Object needs no dependencies. Other modes
         // throw ArgumentOutOfRangeException. Each call returns a new handler.
         return discoveryMode switch
                {
-                   DiscoveryMode.REGULAR =>
+                   DiscoveryMode.Storage =>
                        new BitbucketStorageDiscoveryHandler(bitbucketDiscoveryHelper, logger),
-                   DiscoveryMode.DIRECTORY => new BitbucketDirectoryDiscoveryHandler(bitbucketDiscoveryHelper),
-                   DiscoveryMode.OBJECT    => new BitbucketObjectDiscoveryHandler(),
+                   DiscoveryMode.Directory => new BitbucketDirectoryDiscoveryHandler(bitbucketDiscoveryHelper),
+                   DiscoveryMode.Object    => new BitbucketObjectDiscoveryHandler(),
                    _                       => throw new ArgumentOutOfRangeException(nameof(discoveryMode), discoveryMode, null)
                };
     }

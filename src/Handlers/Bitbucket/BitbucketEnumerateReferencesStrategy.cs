@@ -120,10 +120,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Bitbucket
             string providerDefaultBranch,
             string? search)
         {
-            var totalReferences = (uint)totalBranches.Count;
+            var totalReferences = totalBranches.Count;
             var defaultReference = SourceCodeDefaultReferenceHelper.Resolve(providerDefaultBranch, totalBranches.Select(b => b.Name));
 
-            // Zero matches with a search term is an empty Successful result; zero branches with no
+            // Zero matches with a search term is an empty Success result; zero branches with no
             // search is an Error, because the repository then has no branches at all.
             if (totalReferences == 0)
             {
@@ -131,7 +131,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Bitbucket
                 {
                     return new EnumerateRepositoryReferenceResponse
                     {
-                        Result = RpcResponse.ResultType.Successful,
+                        Result = RpcResponse.ResultType.Success,
                         References = [],
                         TotalReferences = 0,
                         DefaultReference = defaultReference,
@@ -148,7 +148,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Bitbucket
 
             var response = new EnumerateRepositoryReferenceResponse
             {
-                Result = RpcResponse.ResultType.Successful,
+                Result = RpcResponse.ResultType.Success,
                 References = [.. paginatedBranches.Select(b => b.Name)],
                 TotalReferences = totalReferences,
                 DefaultReference = defaultReference

@@ -1,12 +1,10 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
-using Mddso.Common.Dto;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Extensions;
 using Mddso.Common.Helpers;
-using Mddso.Common.Logging;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
@@ -180,7 +178,7 @@ internal class BitbucketEnumerateStorageContentStrategy : IEnumerateStorageConte
             _logger.LogError(ex, "Unexpected error occurred when enumerating Bitbucket repositories");
             return new EnumerateStorageContentRpcResponse()
             {
-                Result = RpcResponse.ResultType.Failed,
+                Result = RpcResponse.ResultType.Failure,
                 ResponseMessage = $"Unexpected error occurred when enumerating Bitbucket repositories. Error: {ex.Message}"
             };
         }

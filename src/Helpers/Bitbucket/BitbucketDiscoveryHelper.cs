@@ -83,7 +83,7 @@ public sealed class BitbucketDiscoveryHelper : IBitbucketDiscoveryHelper
                         },
                         Length = repositoryContent.Size,
                         FileName = repositoryContent.Name,
-                        Protocol = DownloadProtocol.Rest,
+                        Protocol = DownloadProtocol.REST,
                         DownloadEndpoint = downloadUri
                     };
                     
@@ -97,7 +97,7 @@ public sealed class BitbucketDiscoveryHelper : IBitbucketDiscoveryHelper
                         ScanId = scanMessageId,
                         ObjectInformation = objectInformation,
                         DownloadObjectInformation = downloadObjectData,
-                        ObjectDiscoveryType = ObjectDiscoveryType.New
+                        ObjectDiscoveryType = ObjectDiscoveryType.FILE
                     }, cancellationToken);
                     break;
 

@@ -65,9 +65,9 @@ public class BitbucketArchiveExtractionDiscovery : IDiscovery
             identity.GetRepositoryOwnerFilter(),
             identity.GetRepositorySlug(),
             branch,
-            ArchiveType.Zip_1);
+            ArchiveType.Zip);
 
-        var filename = BitbucketClientHelper.GenerateFilename(identity, branch, ArchiveType.Zip_1);
+        var filename = BitbucketClientHelper.GenerateFilename(identity, branch, ArchiveType.Zip);
         // The authorization is taken from the same client that built the link, so the download
         // uses those credentials.
         var authorizationInformation = BitbucketClientHelper.GenerateAuthorizationInformation(bitbucketClient);
@@ -77,13 +77,21 @@ public class BitbucketArchiveExtractionDiscovery : IDiscovery
 
         var response = await _mediator.Send(new DiscoverArchiveCommandRequest
         {
-            ArchiveType = ArchiveType.Zip_1,
+            ArchiveType = ArchiveType.Zip,
             ScanId = discoveryData.ScanMessage.Id,
             DownloadInformation =
                 global::Mddso.Common.Services.Interfaces.DownloadHelper.GenerateZipDownloadInformation(
                     downloadLink, filename, authorizationInformation),
             DiscoveryData = discoveryData
         }, cancellationToken) ?? throw new DiscoveryException("DiscoverArchiveResponse is null!");
+
+        // A failed download or extraction ends the discovery with an error rather than an empty
+        // success.
+        if (response.Result != DiscoverArchiveCommandResponse.ResultType.Success)
+        {
+            _logger.LogError("Archive discovery failed for ScanId: {ScanId}. Result: {Result}", discoveryData.ScanMessage.Id, response.Result);
+            throw new DiscoveryException($"Archive discovery failed with result: {response.Result}");
+        }
 
         // The handler's discovered files are returned under the Success state.
         return new DiscoveryRequestFinishedInformation(

@@ -42,6 +42,17 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
     private readonly HttpClientRetryHandler HttpClientRetryHandler;
 
     /// <summary>
+    /// Takes an HttpClient that already carries the Data Center base address and the Bearer
+    /// authorization.
+    /// </summary>
+    public BitbucketDataCenterClient(HttpClient bitbucketHttpClient)
+    {
+      httpClient = BitbucketClientHelper.CheckBitbucketHttpClient(bitbucketHttpClient);
+      HttpClientRetryHandler = new HttpClientRetryHandler(httpClient, BitbucketClientHelper.BuildRetryPolicy());
+      ClientType = BitbucketClientType.DataCenter;
+    }
+
+    /// <summary>
     /// Authorization scheme used for the DefaultRequestHeaders.
     /// </summary>
     /// <returns>Authorization scheme</returns>
@@ -103,7 +114,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
           Name = encodedName,
           Slug = repository.Slug,
           FullName = encodedFullName,
-          Description = repository.StatusMessage,
+          Description = repository.Description,
           ParentWorkspace = null, // Data Center has no concept of workspace - the json body contains "project" and "user" for projects and user profiles respectively
           ParentBitbucketClientProject = new BitbucketClientProject()
           {
@@ -158,7 +169,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
         Name = encodedName,
         Slug = repository.Slug,
         FullName = encodedFullName,
-        Description = repository.StatusMessage,
+        Description = repository.Description,
         ParentWorkspace = null, // Data Center has no concept of workspace - the json body contains "project" and "user" for projects and user profiles respectively
         ParentBitbucketClientProject = new BitbucketClientProject()
         {
@@ -233,8 +244,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
         ownerFilter += "/";
       }
 
-      // Required for pages fetch
-      int startPage = 1;
+      // Required for pages fetch; Data Center's start is a 0-based offset
+      int startPage = 0;
       var baseUrl = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/branches";
 
       // Add filter parameter if search is not null
@@ -444,7 +455,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
     private async Task<BitbucketClientRepositoryContent> BuildContentItem(string ownerFilter, string repositorySlug, string? referenceName, BitbucketRepositoryContentPathChildren content, CancellationToken cancellationToken)
     {
       // Determine content type
-      var isFile = content.Type.Contains("FILES");
+      var isFile = content.Type.Contains("FILE");
       var objType = BitbucketObjectTypes.SubRepository;
 
       if (content.Type.Contains("DIRECTORY"))

@@ -1,8 +1,6 @@
 using System.Text;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket.Webhooks.Cloud;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket.Webhooks.DataCenter;
-using Jalridex.Mddso.Database.Models.Integrations.Ingestion.Models;
-using Jalridex.Mddso.Database.Models.Integrations.Ingestion.Models.Bitbucket;
 
 namespace Jalridex.Mddso.SourceCode.Models.Bitbucket.Webhooks;
 

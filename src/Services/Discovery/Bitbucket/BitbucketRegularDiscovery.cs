@@ -57,9 +57,9 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
         
         // The cast assumes the storage message is a Bitbucket one; any other type throws
         // InvalidCastException here rather than a discovery exception.
-        var bitbucketStorageMessage = (BitbucketDiscoveryStorageMessage)discoveryData.StorageMessage;
+        var bitbucketStorageMessage = (SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage>)discoveryData.StorageMessage;
 
-        var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbucketStorageMessage.BitbucketCredentials, "MDSecureSupplyChain");
+        var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbucketStorageMessage.Credentials, "MDSecureSupplyChain");
         // Directory details are resolved before the client type is checked, so a malformed
         // repository ID or bad directory JSON fails even for an unknown client.
         var bitbucketDirectoryDetails = GetBitbucketDirectoryDetails(discoveryData, scanComposite);
@@ -108,11 +108,11 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
         var reference = bitbucketDirectoryDetails.Branch;
 
         // A Data Center listing needs a branch or tag; without one the request is reported as
-        // FAILED instead of throwing, so the caller sees a normal finished state.
+        // Failed instead of throwing, so the caller sees a normal finished state.
         if (string.IsNullOrWhiteSpace(reference))
         {
             _logger.LogError("Discovery failed for repository ID: {_repositoryId} because there were no tags or branches provided!", bitbucketDirectoryDetails.RepositoryId);
-            return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.FAILED);
+            return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Failed);
         }
         
         _logger.LogInformation(
@@ -129,8 +129,8 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
         // leaves the earlier files already announced.
         await PublishFileDiscoveryEvents(listOfFiles, discoveryData, bitbucketDirectoryDetails, bitbucketClient, cancellationToken);
 
-        // Successful is returned even when the listing was empty and no event was published.
-        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Successful);
+        // Success is returned even when the listing was empty and no event was published.
+        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success);
     }
 
     private async Task PublishFileDiscoveryEvents(
@@ -213,13 +213,13 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
     private static BitbucketDirectoryDetails GetBitbucketDirectoryDetails(DiscoveryData discoveryData,
         ScanCompositeProjectionSql scanProps)
     {
-        // Only STORAGE and DIRECTORY modes are supported; STORAGE reads the storage-specific data,
-        // DIRECTORY reads JSON details plus the scan's repository reference.
+        // Only Storage and Directory modes are supported; Storage reads the storage-specific data,
+        // Directory reads JSON details plus the scan's repository reference.
         return discoveryData.DiscoveryInformation switch
         {
-            { DiscoveryMode: DiscoveryMode.STORAGE } => CreateStorageDirectoryDetails(
+            { DiscoveryMode: DiscoveryMode.Storage } => CreateStorageDirectoryDetails(
                 (BitbucketDiscoveryData)discoveryData.StorageSpecificDiscoveryData),
-            { DiscoveryMode: DiscoveryMode.DIRECTORY } =>  GetDirectoryDiscoveryDetails(discoveryData, scanProps),
+            { DiscoveryMode: DiscoveryMode.Directory } =>  GetDirectoryDiscoveryDetails(discoveryData, scanProps),
             _ => throw new DiscoveryException($"Unexpected discovery information: {discoveryData.DiscoveryInformation.GetType()}")
         };
     }

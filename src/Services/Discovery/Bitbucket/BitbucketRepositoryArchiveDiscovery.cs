@@ -59,11 +59,11 @@ internal sealed class BitbucketRepositoryArchiveDiscovery : IDiscovery
         var bitbucketDirectoryDetails = BitbucketClientHelper.GetBitbucketDirectoryDetails(discoveryData, scanComposite);
         var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbucketStorageMessage.Credentials, "MDSecureSupplyChain");
 
-        // The result is always Successful once the single archive event is published; no file
+        // The result is always Success once the single archive event is published; no file
         // listing is made.
         await HandleRepositoryArchiveDiscovery(bitbucketClient, bitbucketDirectoryDetails, discoveryData, cancellationToken);
 
-        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Successful);
+        return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Success);
     }
     
     /// <summary>
@@ -82,11 +82,11 @@ internal sealed class BitbucketRepositoryArchiveDiscovery : IDiscovery
             identity.GetRepositoryOwnerFilter(),
             identity.GetRepositorySlug(),
             reference,
-            ArchiveType.ZipArchive);
+            ArchiveType.Zip);
 
         // The filename and download link share identity, reference and archive type, so they must
         // be kept in step when changing the archive format.
-        var filename = BitbucketClientHelper.GenerateFilename(identity, reference, ArchiveType.ZipArchive);
+        var filename = BitbucketClientHelper.GenerateFilename(identity, reference, ArchiveType.Zip);
         var authorizationInformation = BitbucketClientHelper.GenerateAuthorizationInformation(bitbucketClient);
         
         _logger.LogInformation(

@@ -33,7 +33,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             List<BitbucketDataCenterProject> projects = [];
 
             var url = "rest/api/latest/projects";
-            int start = 1;
+            int start = 0;
 
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -63,7 +63,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
         {
             var repositories = new List<BitbucketDataCenterRepository>();
 
-            int start = 1;
+            int start = 0;
             var url = "rest/api/latest/repos";
             var isLastPage = false;
 
@@ -216,7 +216,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             }
 
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/browse{pathSubUrl}{refSubUrl}";
-            int start = 1;
+            int start = 0;
 
             while (true)
             {
@@ -233,7 +233,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
                     {
                         Path = new BitbucketRepositoryContentPathChildren.PathDetails()
                         {
-                            ToStringFormat = response.Path.ToStringFormat + "/" + child.Path.ToStringFormat,
+                            // At the root the browsed path is empty, so no leading '/' is added there.
+                            ToStringFormat = string.IsNullOrEmpty(response.Path.ToStringFormat) ? child.Path.ToStringFormat : response.Path.ToStringFormat + "/" + child.Path.ToStringFormat,
                             Parent = child.Path.Parent,
                             Name = child.Path.Name,
                             Components = child.Path.Components,
@@ -280,7 +281,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             }
 
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/files{refSubUrl}";
-            int start = 1;
+            int start = 0;
             BitbucketDataCenterResponse<string> response;
 
             do

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Mddso.Common.Extensions;
-using Jalridex.Mddso.SourceCode.Models.Common;
 
 namespace Jalridex.Mddso.SourceCode.Models.Bitbucket.Webhooks.DataCenter;
 
