@@ -52,11 +52,15 @@ public sealed class BitbucketPaginationHelper : IBitbucketPaginationHelper
             repositories = repositories.Skip(pageBasedPagination.SkipInsidePage.GetValueOrDefault()).Take(pageBasedPagination.Take.GetValueOrDefault()).ToList();
         }
 
+        // Once the page is cut to the window, the host's next offset and last-page flag describe
+        // the whole page, so they hold only when nothing of it was left after the window.
+        var isWholePageTaken = pageBasedPagination is null || bitbucketPage.Repositories.Count <= pageBasedPagination.SkipInsidePage.GetValueOrDefault() + repositories.Count;
+
         return new BitbucketClientPage
         {
             Repositories = repositories,
-            IsLastPage = bitbucketPage.IsLastPage,
-            NextCursor = bitbucketPage.NextCursor
+            IsLastPage = bitbucketPage.IsLastPage && isWholePageTaken,
+            NextCursor = isWholePageTaken ? bitbucketPage.NextCursor : null
         };
     }
 

@@ -20,9 +20,10 @@ internal static class BitbucketServiceEqualityComparer
         if (storage is BitbucketStorageMessage storageToCompare)
         {
             // The credentials are round-tripped through JSON so the incoming credentials object is
-            // rebuilt as a BitbucketCredentialsMessage with case-insensitive property matching.
+            // rebuilt as a BitbucketCredentialsMessage with case-insensitive property matching; they
+            // are written as that base type so the CredentialsType discriminator is written too.
             var storageToCompareCredentials = JsonSerializer.Deserialize<BitbucketCredentialsMessage>(
-                JsonSerializer.Serialize(storageToCompare.StorageCredentials),
+                JsonSerializer.Serialize(storageToCompare.StorageCredentials as BitbucketCredentialsMessage),
                 JsonSerializerHelper.CaseInsensitiveSerializerOptions);
 
             // If deserialization yields null, the storages are treated as unequal.
