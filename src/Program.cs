@@ -6,6 +6,7 @@ using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.AzureDevOps;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.Bitbucket;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Gitea;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Svn;
@@ -45,6 +46,7 @@ public partial class Program
             .AddAzureDevOpsServices()
             .AddGiteaServices()
             .AddGitHubServices()
+            .AddBitbucketServices()
             .AddPlatform(StorageTypeFactory.GetStorageType, (provider, credentials, protocol, cancellationToken) => provider
                 .GetRequiredService<IStorageResourcesHandler>().GetStorageResources(credentials, typeof(CredentialsMessage), protocol, cancellationToken));
         return services;
