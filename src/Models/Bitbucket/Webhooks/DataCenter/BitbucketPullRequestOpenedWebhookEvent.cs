@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Mddso.Common.Extensions;
-using Jalridex.Mddso.SourceCode.Models.Common;
 
 namespace Jalridex.Mddso.SourceCode.Models.Bitbucket.Webhooks.DataCenter;
 
@@ -46,7 +45,7 @@ public sealed record BitbucketPullRequestOpenedWebhookEvent : BitbucketWebhookEv
     /// <summary>
     /// All repository values come from the source side of the pull request, not its target.
     /// </summary>
-    public override string RepositoryName => PullRequest.FromRef.Repository.Project.Name + "/" + PullRequest.FromRef.Repository.Name;
+    public override string RepositoryName => PullRequest.FromRef.Repository.Project.Key + "/" + PullRequest.FromRef.Repository.Name;
 
     public override string RepositoryReferenceName => PullRequest.FromRef.DisplayId;
 
