@@ -22,13 +22,7 @@ namespace Mddso.Common.Data.Composites
         {
             public string Id { get; init; } = string.Empty;
             public string? StorageId { get; init; }
-            public ScanExtProps? ScanExtProps { get; init; }
-        }
-
-        public class ScanExtProps
-        {
-            public string? ProtocolType { get; init; }
-            public string? WorkflowId { get; init; }
+            public Projections.AdditionalProperties? ScanExtProps { get; init; }
         }
     }
 }

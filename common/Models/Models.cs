@@ -29,7 +29,10 @@ namespace Mddso.Common.Models
         public int VendorType { get; init; }
     }
 
-    public class StorageTypeMessage
+    /// <summary>
+    /// Compared by value: two storages have the same type when their protocols match.
+    /// </summary>
+    public record StorageTypeMessage
     {
         public StorageTypeMessage()
         {

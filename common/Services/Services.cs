@@ -96,6 +96,25 @@ namespace Mddso.Common.Services.Interfaces
             ProtocolType protocolType, CancellationToken cancellationToken);
 
         Task PublishObjectDiscoveryFinishedEvent(ObjectDiscoveryFinishedEvent objectDiscoveryFinishedEvent, CancellationToken cancellationToken);
+
+        Task SubscribeToExtractScanMetadataRequestEvent(
+            Func<Events.WebHooks.ExtractScanMetadataRequest, CancellationToken, Task<Events.WebHooks.ExtractScanMetadataResponse>> handler,
+            Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken);
+
+        Task SubscribeToGetWebhookEventTypesRequestEvent(
+            Func<Events.WebHooks.GetWebhookEventTypesRequest, CancellationToken, Task<Events.WebHooks.GetWebhookEventTypesResponse>> handler,
+            Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Sends a request to the platform and waits for its answer.
+        /// </summary>
+        Task<TResponse> PublishRpc<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The scanner's detailed result of a record (a repository at a revision).
+        /// </summary>
+        Task<DetailedScanResultResponse> GetDetailedScanResult(string tenantId, string? repoNativeId, string? recordRevisionId,
+            string? containerName, bool onlyFindings);
     }
 
     public interface IServiceCapabilityResolver
@@ -127,8 +146,10 @@ namespace Mddso.Common.Services.Interfaces.ServiceSpecific
     }
 
     /// <summary>
-    /// The credentials of a storage; each protocol reads its own subtype from JSON.
+    /// The credentials of a storage; each protocol reads its own subtype from JSON. Written as the
+    /// base type (a storage's StorageCredentials), they are written as their protocol's type.
     /// </summary>
+    [JsonConverter(typeof(CredentialsMessageJsonConverter))]
     public abstract record CredentialsMessage
     {
         protected CredentialsMessage(CredentialsType credentialsType) => CredentialsType = credentialsType;
@@ -138,6 +159,33 @@ namespace Mddso.Common.Services.Interfaces.ServiceSpecific
         /// </summary>
         [JsonIgnore]
         public CredentialsType CredentialsType { get; init; }
+    }
+
+    /// <summary>
+    /// Writes credentials declared as CredentialsMessage as their protocol's polymorphic type (the
+    /// nearest base with [JsonPolymorphic]), so the JSON carries the values and the
+    /// CredentialsType discriminator that reading them back as that type needs. Only a protocol
+    /// knows which type to read, so reading the base type is refused, as for any abstract type.
+    /// </summary>
+    public sealed class CredentialsMessageJsonConverter : JsonConverter<CredentialsMessage>
+    {
+        public override CredentialsMessage Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+            throw new NotSupportedException($"{nameof(CredentialsMessage)} is abstract; read the credentials as their protocol's type.");
+
+        public override void Write(Utf8JsonWriter writer, CredentialsMessage value, JsonSerializerOptions options)
+        {
+            var type = value.GetType();
+            for (var candidate = type; candidate is not null && candidate != typeof(CredentialsMessage); candidate = candidate.BaseType)
+            {
+                if (candidate.IsDefined(typeof(JsonPolymorphicAttribute), inherit: false))
+                {
+                    type = candidate;
+                    break;
+                }
+            }
+
+            JsonSerializer.Serialize(writer, value, type, options);
+        }
     }
 
     public interface ICredentialsDeserializer

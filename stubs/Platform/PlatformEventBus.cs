@@ -8,6 +8,7 @@ using Mddso.Common.Events.Discovery;
 using Mddso.Common.Models;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Interfaces;
+using Microsoft.Extensions.Logging;
 
 namespace Mddso.Platform;
 
@@ -17,7 +18,8 @@ namespace Mddso.Platform;
 /// events go to the outbox. Later subscriptions are added in further parts of this class, each
 /// through Subscribe.
 /// </summary>
-internal sealed partial class PlatformEventBus(PlatformOutbox outbox) : IStorageEventBusService
+internal sealed partial class PlatformEventBus(PlatformOutbox outbox, PlatformDataStore data, ILogger<PlatformEventBus> logger)
+    : IStorageEventBusService
 {
     /// <summary>
     /// Reads the body with the given options, calls the handler, and gives its response (null for
@@ -50,6 +52,7 @@ internal sealed partial class PlatformEventBus(PlatformOutbox outbox) : IStorage
     {
         _handlers[eventName + "/" + key] = async (body, options, ct) =>
             await handler(PlatformJson.Read<TRequest>(body, options, "body"), ct);
+        logger.LogInformation("Subscribed to {Event} for {Key}", eventName, key);
         return Task.CompletedTask;
     }
 }

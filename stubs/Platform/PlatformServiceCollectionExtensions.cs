@@ -2,10 +2,12 @@
 // this one work), which cannot be had here. Not part of the product.
 using System.Text.Json.Nodes;
 using jalridex.mdss.core.infrastructure;
+using jalridex.mdss.database.common;
 using jalridex.mdss.eventbus.common;
 using Mddso.Common;
 using Mddso.Common.Data.Repositories;
 using Mddso.Common.Helpers;
+using Mddso.Common.Logging;
 using Mddso.Common.Models;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Classes;
@@ -40,6 +42,9 @@ public static class PlatformServiceCollectionExtensions
         services.AddSingleton<IReadCachedProvider<AccountDto>>(sp => sp.GetRequiredService<PlatformDataStore>());
         services.AddSingleton<IScannedRepositoryRepository>(sp => sp.GetRequiredService<PlatformDataStore>());
         services.AddSingleton<IStorageClient>(sp => sp.GetRequiredService<PlatformDataStore>());
+        services.AddSingleton<IWorkflowRepository>(sp => sp.GetRequiredService<PlatformDataStore>());
+        services.AddSingleton<IFileRepository>(sp => sp.GetRequiredService<PlatformDataStore>());
+        services.AddSingleton<IAuditLogger, PlatformAuditLogger>();
 
         services.AddSingleton<ICrossDomainTransferTracker, PlatformTransferTracker>();
         services.AddSingleton<ITelemetryBootstrapper, PlatformTelemetryBootstrapper>();
@@ -49,6 +54,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddSingleton<IObjectDownloader, ObjectDownloader>();
         services.AddSingleton<IFileHashHelper, FileHashHelper>();
         services.AddSingleton<RepositoryHelper>();
+        services.AddTransient(typeof(RemediationHelper<>));
 
         services.AddHostedService<PlatformListener>();
         return services;

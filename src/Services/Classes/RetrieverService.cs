@@ -61,7 +61,7 @@ internal sealed class RetrieverService(
                 protocolTypeState.ErrorMessage);
             return new GenerateObjectDownloadInformationRpcResponse
             {
-                Result = RpcResponse.ResultType.ERROR,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = protocolTypeState.ErrorMessage,
             };
         }
@@ -85,7 +85,7 @@ internal sealed class RetrieverService(
                 logger.LogError("The received StorageMessage is invalid!");
                 return new GenerateObjectDownloadInformationRpcResponse
                 {
-                    Result = RpcResponse.ResultType.ERROR,
+                    Result = RpcResponse.ResultType.Error,
                     ResponseMessage = "The received StorageMessage is invalid!",
                 };
             }
@@ -98,7 +98,7 @@ internal sealed class RetrieverService(
             }, cancellationToken);
             return new GenerateObjectDownloadInformationRpcResponse
             {
-                Result = RpcResponse.ResultType.SUCCESS,
+                Result = RpcResponse.ResultType.Success,
                 DownloadObjectInformation = retryInfoProcessingResult.DownloadInformation,
             };
         }
@@ -109,7 +109,7 @@ internal sealed class RetrieverService(
                 generateDownloadObjectInformationEvent.ProtocolType);
             return new GenerateObjectDownloadInformationRpcResponse
             {
-                Result = RpcResponse.ResultType.ERROR,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = exception.Message,
             };
         }

@@ -75,7 +75,7 @@ internal sealed class WebhookService(
             logger.LogError("Invalid vendor type used: {ErrorMessage}", isValidVendor.ErrorMessage);
             return Task.FromResult(new ExtractScanMetadataResponse
             {
-                Result = RpcResponse.ResultType.ERROR,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = "Event-based scanning is not implemented for the requested vendor type.",
             });
         }
@@ -95,7 +95,7 @@ internal sealed class WebhookService(
                         var webhook = WebhookHandler.ProcessEvent<GitLabWebhookEvent>(storageVendorType, extractScanMetadataRequest.Payload, logger);
                         return Task.FromResult(new ExtractScanMetadataResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             RepositoryId = MetadataHelper.GenerateRepositoryId(extractScanMetadataRequest.StorageName, webhook.SourceRepositoryId),
                             RepositoryName = webhook.SourceRepositoryName,
                             ReferenceName = webhook.SourceRepositoryReference,
@@ -108,7 +108,7 @@ internal sealed class WebhookService(
                         var webhook = WebhookHandler.ProcessEvent<BitbucketWebhookEvent>(storageVendorType, extractScanMetadataRequest.Payload, logger);
                         return Task.FromResult(new ExtractScanMetadataResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             RepositoryId = webhook.RepositoryId,
                             RepositoryName = webhook.RepositoryName,
                             ReferenceName = webhook.RepositoryReferenceName,
@@ -121,7 +121,7 @@ internal sealed class WebhookService(
                         var webhook = WebhookHandler.ProcessEvent<GitHubWebhookEvent>(storageVendorType, extractScanMetadataRequest.Payload, logger);
                         return Task.FromResult(new ExtractScanMetadataResponse
                         {
-                            Result = RpcResponse.ResultType.SUCCESS,
+                            Result = RpcResponse.ResultType.Success,
                             RepositoryId = MetadataHelper.GenerateRepositoryId(extractScanMetadataRequest.StorageName, webhook.TargetRepositoryId),
                             RepositoryName = webhook.TargetRepositoryName,
                             ReferenceName = webhook.TargetRef,
@@ -141,7 +141,7 @@ internal sealed class WebhookService(
             logger.LogError(exception, "{ErrorMessage}", exception.Message);
             return Task.FromResult(new ExtractScanMetadataResponse
             {
-                Result = RpcResponse.ResultType.ERROR,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = exception.Message
             });
         }
@@ -162,21 +162,21 @@ internal sealed class WebhookService(
             VendorType.Bitbucket =>
                 Task.FromResult(new GetWebhookEventTypesResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "Supported webhook event types received with success",
                     SupportedEvents = WebhookHelper.GetSupportedEvents<BitbucketWebhookEvent>()
                 }),
             VendorType.Github =>
                 Task.FromResult(new GetWebhookEventTypesResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "Supported webhook event types received with success",
                     SupportedEvents = WebhookHelper.GetSupportedEvents<GitHubWebhookEvent>()
                 }),
             VendorType.Gitlab =>
                 Task.FromResult(new GetWebhookEventTypesResponse
                 {
-                    Result = RpcResponse.ResultType.SUCCESS,
+                    Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "Supported webook event types received with success",
                     SupportedEvents = WebhookHelper.GetSupportedEvents<GitLabWebhookEvent>()
                 }),

@@ -85,13 +85,13 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
         {
             _logger.LogError(gitLabException, "GitLab API error occurred while deleting file: Path:{Path}, RepositoryId:{RepositoryId}, Branch:{Branch}",
                 request.Path, request.RepositoryId, request.Branch);
-            return new RpcResponse { Result = RpcResponse.ResultType.Fail, ResponseMessage = "GitLab API error occurred." };
+            return new RpcResponse { Result = RpcResponse.ResultType.Failure, ResponseMessage = "GitLab API error occurred." };
         }
         catch (Exception e)
         {
             _logger.LogError(e, "Unexpected error occurred while deleting file: Path:{Path}, RepositoryId:{RepositoryId}, Branch:{Branch}",
                 request.Path, request.RepositoryId, request.Branch);
-            return new RpcResponse { Result = RpcResponse.ResultType.Fail, ResponseMessage = "An unexpected error occurred." };
+            return new RpcResponse { Result = RpcResponse.ResultType.Failure, ResponseMessage = "An unexpected error occurred." };
         }
     }
 
@@ -165,7 +165,7 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
         // GitHub needs the current blob SHA to delete a file, so the file's contents are read
         // first.
         var allContents = await github.Repository.Content.GetAllContentsByRef(repositoryId, request.Path, request.Branch);
-        // Only the first entry is used. An empty result throws, which Handle turns into a Fail
+        // Only the first entry is used. An empty result throws, which Handle turns into a Failure
         // response.
         var fileContent = allContents[0];
         var deleteFileRequest = new DeleteFileRequest(request.Message, fileContent.Sha, request.Branch);

@@ -105,7 +105,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete
 
             // A non-success result and a missing payload are treated the same, both as "storage
             // not found".
-            if (result.Result != RpcResponse.ResultType.SUCCESS || result.Content is null)
+            if (result.Result != RpcResponse.ResultType.Success || result.Content is null)
             {
                 _logger.LogError("{ErrorMessage}", "Storage not found. The specified storage does not exist or has been deleted.");
                 return;
@@ -124,9 +124,9 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete
             }
 
             // Unlike the earlier checks, a null protocol type throws instead of logging and
-            // returning. Enum.Parse is case-sensitive and also throws for names outside
-            // ProtocolType, so the value must match a member name exactly.
-            var protocol = Enum.Parse(typeof(ProtocolType), scanExtProps.ProtocolType ?? throw new InvalidOperationException("Protocol type cannot be null or invalid!"));
+            // returning. Enum.Parse ignores case (the database may keep "gitlab") and throws for
+            // names outside ProtocolType.
+            var protocol = Enum.Parse(typeof(ProtocolType), scanExtProps.ProtocolType ?? throw new InvalidOperationException("Protocol type cannot be null or invalid!"), ignoreCase: true);
             // The protocol type picks which credentials shape the account JSON is read as;
             // property names match case-insensitively. Any protocol not listed yields null and is
             // logged below.
@@ -163,14 +163,18 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete
                 case GitLabCredentialsMessage gitLabCredentials:
                     // For GitLab and Bitbucket the discovery strategy is read from the
                     // environment, so it must match the strategy in effect when the scan ran;
-                    // Hybrid is handled the same as RepositoryOnly, as regular files.
+                    // Hybrid is handled the same as RepositoryOnly, as regular files. The
+                    // discovery's own values count too: ArchiveExtraction discovers the files one
+                    // by one, FullRepositoryDownload scans the repository as one archive.
                     switch (EnvironmentVariable.GitLabDiscoveryStrategy)
                     {
                         case DiscoveryStrategy.RepositoryOnly:
                         case DiscoveryStrategy.Hybrid:
+                        case DiscoveryStrategy.ArchiveExtraction:
                             await _softDeleteOperator.ProcessRegularFiles(gitLabCredentials, files, scanExtProps, softDeleteRemediation, applyToAllowed, applyToBlocked, cancellationToken);
                             break;
                         case DiscoveryStrategy.ImageArchiveOnly:
+                        case DiscoveryStrategy.FullRepositoryDownload:
                             await _softDeleteOperator.ProcessImageArchiveFiles(gitLabCredentials, files, scanExtProps, softDeleteRemediation, applyToAllowed, applyToBlocked, cancellationToken);
                             break;
                         default:
@@ -185,9 +189,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete
                     {
                         case DiscoveryStrategy.RepositoryOnly:
                         case DiscoveryStrategy.Hybrid:
+                        case DiscoveryStrategy.ArchiveExtraction:
                             await _softDeleteOperator.ProcessRegularFiles(bitbucketCredentials, files, scanExtProps, softDeleteRemediation, applyToAllowed, applyToBlocked, cancellationToken);
                             break;
                         case DiscoveryStrategy.ImageArchiveOnly:
+                        case DiscoveryStrategy.FullRepositoryDownload:
                             await _softDeleteOperator.ProcessImageArchiveFiles(bitbucketCredentials, files, scanExtProps, softDeleteRemediation, applyToAllowed, applyToBlocked, cancellationToken);
                             break;
                         default:

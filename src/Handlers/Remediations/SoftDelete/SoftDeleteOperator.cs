@@ -299,7 +299,7 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
             Message = softDeleteRemediation.CommitMessage,
         }, cancellationToken);
         
-        // Any result other than Success is turned into UnknownError. The message carries the path,
+        // Any result other than Success is turned into Error. The message carries the path,
         // and the handler's ResponseKey is kept.
         if (response.Result != RpcResponse.ResultType.Success)
         {
@@ -307,7 +307,7 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
                 filePath, response.ResponseMessage);
             return new RpcResponse
             {
-                Result = RpcResponse.ResultType.UnknownError,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = $"Failed to soft delete file: {filePath}. Error: {response.ResponseMessage}",
                 ResponseKey = response.ResponseKey,
             };
