@@ -26,6 +26,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using File = jalridex.mdss.database.common.File;
 
 namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 
@@ -189,9 +190,8 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
             {
                 foreach (var cleanFile in cleanFilesInArchiveResult.DataIds!)
                 {
-                    // Only the first entry with a matching Data value is collected. Entries with a
-                    // null Data throw here, and nothing inside this loop catches that.
-                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.Data!.Equals(cleanFile));
+                    // Only the first entry with a matching data id is collected.
+                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.DataId == cleanFile);
                     if (cleanFileInArchive is not null)
                         filesToRemove.Add(cleanFileInArchive);
                 }
