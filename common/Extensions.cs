@@ -49,7 +49,5 @@ namespace Mddso.Common.Extensions
         public static string EncodeToBase64(this string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
 
         public static string DecodeFromBase64(this string value) => Encoding.UTF8.GetString(Convert.FromBase64String(value));
-
-        public static bool IsNullOrWhiteSpace(this string? value) => string.IsNullOrWhiteSpace(value);
     }
 }
