@@ -116,7 +116,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
                 BitbucketClientType.Cloud =>
                     (
                         $"2.0/repositories/{owner}/{repoSlug}/pullrequests",
-                        new
+                        (object)new
                         {
                             title,
                             source = new { branch = new { name = sourceBranch } },
@@ -126,7 +126,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
                 BitbucketClientType.DataCenter =>
                     (
                         $"rest/api/latest/{owner}{(owner.EndsWith('/') ? "" : "/")}repos/{repoSlug}/pull-requests",
-                        new
+                        (object)new
                         {
                             title = title,
                             fromRef = new { id = $"refs/heads/{sourceBranch}" },

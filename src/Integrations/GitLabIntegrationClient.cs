@@ -38,9 +38,9 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
         var project = await _client.Projects.GetByIdAsync(int.Parse(repositoryId), new NGitLab.Models.SingleProjectQuery(), cancellationToken);
         return new RepositoryInfo(
             Id:            project.Id.ToString(),
-            FullName:      project.PathWithNamespace,
+            Name:          project.PathWithNamespace,
             DefaultBranch: project.DefaultBranch,
-            CloneUrl:      project.HttpUrl);
+            HttpUrl:       project.HttpUrl);
     }
 
     public async Task<RepositoryInfo> GetRepositoryByName(
@@ -63,9 +63,9 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
 
         return new RepositoryInfo(
             Id:            p.Id.ToString(),
-            FullName:      p.PathWithNamespace,
+            Name:          p.PathWithNamespace,
             DefaultBranch: p.DefaultBranch,
-            CloneUrl:      cloneUrl);
+            HttpUrl:       cloneUrl);
     }
 
     public Task CreatePullRequest(
