@@ -9,6 +9,17 @@ using Jalridex.Mddso.SourceCode.ServiceRegistration.AzureDevOps;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Gitea;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 using Jalridex.Mddso.SourceCode.ServiceRegistration.Svn;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.Bitbucket;
+using Jalridex.Mddso.SourceCode.ServiceRegistration.Git;
+using Jalridex.Mddso.SourceCode.Extensions;
+using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
+using Jalridex.Mddso.SourceCode.Services;
+using Jalridex.Mddso.SourceCode.Services.Classes;
+using Jalridex.Mddso.SourceCode.Services.Interfaces;
+using Jalridex.Mddso.SourceCode.Services.Strategies;
+using Mddso.Common.Events.Interfaces;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Mddso.Platform;
 using Serilog;
 
@@ -45,6 +56,24 @@ public partial class Program
             .AddAzureDevOpsServices()
             .AddGiteaServices()
             .AddGitHubServices()
+            .AddGitLabServices()
+            .AddBitbucketServices()
+            .AddGitServices()
+            .AddDiscoveryServices()
+            .AddTransient<IDiscoveryFactory, DiscoveryFactory>()
+            .AddTransient<IStorageSpecificDiscoveryDataFactory, StorageSpecificDiscoveryDataFactory>()
+            .AddTransient<IServiceEqualityComparer, ServiceEqualityComparer>()
+            .AddTransient<IIntegrationClientFactory, IntegrationClientFactory>()
+            .AddTransient<IRepositoryNameHelper, RepositoryNameHelper>()
+            .AddTransient<IBundleImportStrategy, SourceCodeBundleImportStrategy>()
+            .AddTransient<IFileTransferStrategy, SourceCodeFileTransferStrategy>()
+            .AddTransient<ISoftDeleteFileHandler, SoftDeleteFileHandler>()
+            .AddTransient<ISoftDeleteOperator, SoftDeleteOperator>()
+            .AddTransient<ISoftDeleteFilesPipelineHandler, SoftDeleteFilesPipelineHandler>()
+            .AddTransient<IRemediationService, RemediationService>()
+            .AddTransient<IWebhookService, WebhookService>()
+            .AddTransient<IRetrieverService, RetrieverService>()
+            .AddHostedService<SourceCodeServiceHostedService>()
             .AddPlatform(StorageTypeFactory.GetStorageType, (provider, credentials, protocol, cancellationToken) => provider
                 .GetRequiredService<IStorageResourcesHandler>().GetStorageResources(credentials, typeof(CredentialsMessage), protocol, cancellationToken));
         return services;

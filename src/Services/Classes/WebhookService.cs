@@ -164,7 +164,8 @@ internal sealed class WebhookService(
                 {
                     Result = RpcResponse.ResultType.Success,
                     ResponseMessage = "Supported webhook event types received with success",
-                    SupportedEvents = WebhookHelper.GetSupportedEvents<BitbucketWebhookEvent>()
+                    // The Bitbucket models carry no EventType; their base lists the event keys.
+                    SupportedEvents = [.. BitbucketWebhookEvent.SupportedEventTypes]
                 }),
             VendorType.Github =>
                 Task.FromResult(new GetWebhookEventTypesResponse
