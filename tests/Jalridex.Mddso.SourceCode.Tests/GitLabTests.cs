@@ -252,6 +252,19 @@ public class GitLabTests
         public Task SubscribeToRequestDeleteFilesRemediationEvent(
             Func<RequestDeleteFilesRemediationEvent, CancellationToken, Task> handler,
             ProtocolType protocolType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task SubscribeToExtractScanMetadataRequestEvent(
+            Func<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataResponse>> handler,
+            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task SubscribeToGetWebhookEventTypesRequestEvent(
+            Func<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesResponse>> handler,
+            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<TResponse> PublishRpc<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<DetailedScanResultResponse> GetDetailedScanResult(string tenantId, string? repoNativeId, string? recordRevisionId,
+            string? containerName, bool onlyFindings) => throw new NotSupportedException();
     }
 
     /// <summary>
