@@ -27,8 +27,7 @@ namespace jalridex.mdss.core.infrastructure
     {
         Github,
         Gitlab,
-        Bitbucket,
-        BitbucketDC
+        Bitbucket
     }
 
     public interface IReadCachedProvider<T>

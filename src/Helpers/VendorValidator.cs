@@ -5,10 +5,10 @@ namespace Jalridex.Mddso.SourceCode.Helpers;
 public sealed class VendorValidator : IVendorValidator
 {
     /// <summary>
-    /// The vendors whose webhooks WebhookService reads (Bitbucket covers Cloud and Data Center
-    /// payloads); any other vendor gets an error message listing the allowed vendors.
+    /// Only Bitbucket passes; any other vendor gets an error message listing the allowed
+    /// vendors.
     /// </summary>
-    private static readonly IEnumerable<StorageVendorType> ExpectedVendorType = [StorageVendorType.Gitlab, StorageVendorType.Bitbucket, StorageVendorType.Github];
+    private static readonly IEnumerable<StorageVendorType> ExpectedVendorType = [StorageVendorType.Bitbucket];
 
     public VendorValidatorResult IsValid(StorageVendorType vendorType)
     {

@@ -120,7 +120,8 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
         {
             var extract = await (await service.Bus("ExtractScanMetadata", vendor, new { storageVendor = vendor, payload = "{}" }))
                 .Content.ReadFromJsonAsync<JsonObject>();
-            Assert.StartsWith($"Process Webhook event for {vendor} type failed", (string?)extract!["responseMessage"]);
+            Assert.StartsWith(vendor == "Bitbucket" ? "Process Webhook event for Bitbucket type failed" : "Event-based scanning is not implemented",
+                (string?)extract!["responseMessage"]);
 
             var eventTypes = await (await service.Bus("GetWebhookEventTypes", vendor, new { storageVendor = vendor }))
                 .Content.ReadFromJsonAsync<JsonObject>();
@@ -158,11 +159,6 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
 
     public static TheoryData<string, string, string, string, string, string?> Webhooks => new()
     {
-        { "Github", "github-push", MetadataHelper.GenerateRepositoryId("storage", "186853002"), "Hello-World", "main", "alice" },
-        { "Github", "github-pull_request", MetadataHelper.GenerateRepositoryId("storage", "186853002"), "Hello-World", "changes", "alice" },
-        { "Github", "github-create", MetadataHelper.GenerateRepositoryId("storage", "186853002"), "Hello-World", "simple-tag-branch", "alice" },
-        { "Gitlab", "gitlab-push", MetadataHelper.GenerateRepositoryId("storage", "15"), "mike/diaspora", "master", null },
-        { "Gitlab", "gitlab-merge_request", MetadataHelper.GenerateRepositoryId("storage", "14"), "awesome_space/awesome_project", "ms-viewport", null },
         // Bitbucket ids are the repository's own (base64), not combined with the storage name.
         { "Bitbucket", "bitbucket-cloud-push", "team_name/repo_name".EncodeToBase64(), "team_name/repo_name", "main", "alice" },
         { "Bitbucket", "bitbucket-dc-refs_changed", "projects/PROJ/repository".EncodeToBase64(), "PROJ/repository", "master", "alice" },
