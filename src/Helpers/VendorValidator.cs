@@ -5,10 +5,10 @@ namespace Jalridex.Mddso.SourceCode.Helpers;
 public sealed class VendorValidator : IVendorValidator
 {
     /// <summary>
-    /// Only Bitbucket Data Center passes; any other vendor gets an error message listing the
-    /// allowed vendors.
+    /// Only Bitbucket passes; any other vendor gets an error message listing the allowed
+    /// vendors.
     /// </summary>
-    private static readonly IEnumerable<StorageVendorType> ExpectedVendorType = [StorageVendorType.BitbucketDC];
+    private static readonly IEnumerable<StorageVendorType> ExpectedVendorType = [StorageVendorType.Bitbucket];
 
     public VendorValidatorResult IsValid(StorageVendorType vendorType)
     {

@@ -6,7 +6,6 @@ using jalridex.mdss.eventbus.common;
 using Jalridex.Mddso.SourceCode.Helpers.GitLab;
 using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.GitLab;
-using Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
 using Jalridex.Mddso.SourceCode.Services.Discovery;
 using Mddso.Common.Data.Projections;
 using Mddso.Common.Events;
@@ -133,7 +132,7 @@ public class GitLabTests
                 ? Answer(context, 200, zip.ToArray())
                 : Answer(context, 404, "{}"u8.ToArray()));
         using var provider = Services().BuildServiceProvider();
-        var discovery = ActivatorUtilities.CreateInstance<GitLabRepositoryArchiveExtractionDiscovery>(provider);
+        var discovery = provider.GetRequiredService<GitLabRepositoryArchiveExtractionDiscovery>();
         var scan = new ScanCompositeProjectionSql { Id = "scan-2", RepositoryReference = "main" };
         var details = JsonSerializer.Serialize(new
         {
@@ -168,9 +167,7 @@ public class GitLabTests
             new GitLabStorageMessage { StorageCredentials = Credentials("https://gitlab.other.com/") }, current));
     }
 
-    private static IServiceCollection Services() =>
-        Program.AddService(new ServiceCollection())
-            .AddGitLabServices();
+    private static IServiceCollection Services() => Program.AddService(new ServiceCollection());
 
     private static GitLabPersonalTokenCredentialsMessage Credentials(string domain, string token = Token) =>
         new(domain, new GitLabPersonalTokenSecret(token));
@@ -241,6 +238,19 @@ public class GitLabTests
         public Task SubscribeToRequestDeleteFilesRemediationEvent(
             Func<RequestDeleteFilesRemediationEvent, CancellationToken, Task> handler,
             ProtocolType protocolType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task SubscribeToExtractScanMetadataRequestEvent(
+            Func<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataResponse>> handler,
+            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task SubscribeToGetWebhookEventTypesRequestEvent(
+            Func<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesResponse>> handler,
+            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<TResponse> PublishRpc<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public Task<DetailedScanResultResponse> GetDetailedScanResult(string tenantId, string? repoNativeId, string? recordRevisionId,
+            string? containerName, bool onlyFindings) => throw new NotSupportedException();
     }
 
     /// <summary>

@@ -26,6 +26,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using File = jalridex.mdss.database.common.File;
 
 namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 
@@ -189,9 +190,8 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
             {
                 foreach (var cleanFile in cleanFilesInArchiveResult.DataIds!)
                 {
-                    // Only the first entry with a matching Data value is collected. Entries with a
-                    // null Data throw here, and nothing inside this loop catches that.
-                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.Data!.Equals(cleanFile));
+                    // Only the first entry with a matching data id is collected.
+                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.DataId == cleanFile);
                     if (cleanFileInArchive is not null)
                         filesToRemove.Add(cleanFileInArchive);
                 }
@@ -299,7 +299,7 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
             Message = softDeleteRemediation.CommitMessage,
         }, cancellationToken);
         
-        // Any result other than Success is turned into UnknownError. The message carries the path,
+        // Any result other than Success is turned into Error. The message carries the path,
         // and the handler's ResponseKey is kept.
         if (response.Result != RpcResponse.ResultType.Success)
         {
@@ -307,7 +307,7 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
                 filePath, response.ResponseMessage);
             return new RpcResponse
             {
-                Result = RpcResponse.ResultType.UnknownError,
+                Result = RpcResponse.ResultType.Error,
                 ResponseMessage = $"Failed to soft delete file: {filePath}. Error: {response.ResponseMessage}",
                 ResponseKey = response.ResponseKey,
             };
