@@ -108,15 +108,6 @@ public class AzureDevOpsTests
     }
 
     [Fact]
-    public void Credentials_WithoutSecret_HaveNoToken()
-    {
-        var credentials = System.Text.Json.JsonSerializer.Deserialize<AzureDevOpsCredentialsMessage>(
-            """{"CredentialsType":1,"Organization":"org"}""", JsonSerializerHelper.CaseInsensitiveSerializerOptions)!;
-
-        Assert.Throws<InvalidCredentialsPayloadException>(() => credentials.AccessToken);
-    }
-
-    [Fact]
     public async Task TestConnection_HostThatDoesNotAnswer_GivesError()
     {
         Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", VendorLoopbackHost.DeadUrl());

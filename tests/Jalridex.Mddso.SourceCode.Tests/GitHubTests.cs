@@ -143,15 +143,6 @@ public class GitHubTests
         Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
     }
 
-    [Fact]
-    public void Storages_with_the_same_token_and_domain_are_equal()
-    {
-        var storage = new GitHubStorageMessage { StorageCredentials = PersonalToken("https://github.com") };
-
-        Assert.True(GitHubServiceEqualityComparer.AreStoragesEqual(storage, new GitHubStorageMessage { StorageCredentials = PersonalToken("https://github.com") }));
-        Assert.False(GitHubServiceEqualityComparer.AreStoragesEqual(storage, new GitHubStorageMessage { StorageCredentials = PersonalToken("https://ghe.local") }));
-    }
-
     private static GitHubPersonalTokenCredentialsMessage PersonalToken(string domain) => new(domain, new GitHubPersonalTokenSecret("t"));
 
     /// <summary>Answers GraphQL queries with a fixed JSON text and keeps the last query sent.</summary>

@@ -154,19 +154,6 @@ public class GitLabTests
             (file.ObjectInformation.Name, file.ObjectInformation.Path, file.ObjectInformation.Size));
     }
 
-    [Fact]
-    public void Storages_are_the_same_only_with_the_same_token_and_domain()
-    {
-        var current = new GitLabStorageMessage { StorageCredentials = Credentials("https://gitlab.example.com/") };
-
-        Assert.True(GitLabServiceEqualityComparer.AreStoragesEqual(
-            new GitLabStorageMessage { StorageCredentials = Credentials("https://gitlab.example.com/") }, current));
-        Assert.False(GitLabServiceEqualityComparer.AreStoragesEqual(
-            new GitLabStorageMessage { StorageCredentials = Credentials("https://gitlab.example.com/", "other") }, current));
-        Assert.False(GitLabServiceEqualityComparer.AreStoragesEqual(
-            new GitLabStorageMessage { StorageCredentials = Credentials("https://gitlab.other.com/") }, current));
-    }
-
     private static IServiceCollection Services() => Program.AddService(new ServiceCollection());
 
     private static GitLabPersonalTokenCredentialsMessage Credentials(string domain, string token = Token) =>

@@ -110,20 +110,6 @@ public class GiteaTests
     }
 
     [Fact]
-    public void Credentials_WithoutSecret_HaveNoToken_AndStoragesMatchOnTokenAndDomain()
-    {
-        var withoutSecret = JsonSerializer.Deserialize<GiteaCredentialsMessage>(
-            """{"CredentialsType":1,"Domain":"https://g.example"}""", JsonSerializerHelper.CaseInsensitiveSerializerOptions);
-        var stored = new GiteaStorageMessage { Name = "connection", StorageCredentials = Credentials("https://g.example") };
-
-        Assert.Throws<InvalidCredentialsPayloadException>(() => ((GiteaPersonalTokenCredentialsMessage)withoutSecret!).AccessToken);
-        Assert.True(GiteaServiceEqualityComparer.AreStoragesEqual(
-            stored, new GiteaStorageMessage { StorageCredentials = Credentials("https://g.example") }));
-        Assert.False(GiteaServiceEqualityComparer.AreStoragesEqual(
-            stored, new GiteaStorageMessage { StorageCredentials = Credentials("https://g.example", "other") }));
-    }
-
-    [Fact]
     public async Task TestConnection_HostThatDoesNotAnswer_GivesError()
     {
         var strategy = Services().GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.Gitea);

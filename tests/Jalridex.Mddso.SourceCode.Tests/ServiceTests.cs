@@ -221,7 +221,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
             ProtocolType.Svn => new SvnStorageMessage { Name = name, StorageType = storageType, StorageCredentials = credentials },
             ProtocolType.Bitbucket => new BitbucketStorageMessage { Name = name, StorageType = storageType, StorageCredentials = credentials },
             ProtocolType.AzureDevOps => new AzureDevOpsStorageMessage { Name = name, StorageType = storageType, StorageCredentials = credentials },
-            _ => new GiteaStorageMessage { Name = name, StorageType = storageType, StorageCredentials = (GiteaCredentialsMessage)credentials! }
+            _ => new GiteaStorageMessage { Name = name, StorageType = storageType, StorageCredentials = credentials }
         };
     }
 

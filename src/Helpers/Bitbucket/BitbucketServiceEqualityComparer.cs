@@ -20,10 +20,9 @@ internal static class BitbucketServiceEqualityComparer
         if (storage is BitbucketStorageMessage storageToCompare)
         {
             // The credentials are round-tripped through JSON so the incoming credentials object is
-            // rebuilt as a BitbucketCredentialsMessage with case-insensitive property matching; they
-            // are written as that base type so the CredentialsType discriminator is written too.
+            // rebuilt as a BitbucketCredentialsMessage with case-insensitive property matching.
             var storageToCompareCredentials = JsonSerializer.Deserialize<BitbucketCredentialsMessage>(
-                JsonSerializer.Serialize(storageToCompare.StorageCredentials as BitbucketCredentialsMessage),
+                JsonSerializer.Serialize(storageToCompare.StorageCredentials),
                 JsonSerializerHelper.CaseInsensitiveSerializerOptions);
 
             // If deserialization yields null, the storages are treated as unequal.

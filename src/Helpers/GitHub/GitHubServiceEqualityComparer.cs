@@ -18,9 +18,9 @@ internal static class GitHubServiceEqualityComparer
         if (storage is GitHubStorageMessage diffStorageMessage)
         {
             // The round trip through JSON rebuilds the credentials as GitHubCredentialsMessage
-            // using case-insensitive property names. They are written as GitHubCredentialsMessage
-            // so that its CredentialsType discriminator picks the derived type on the way back.
-            GitHubCredentialsMessage? diffStorageCredentialsMessage = JsonSerializer.Deserialize<GitHubCredentialsMessage>(JsonSerializer.Serialize(diffStorageMessage.StorageCredentials as GitHubCredentialsMessage),
+            // using case-insensitive property names. Which derived type comes back depends on how
+            // that type is set up for deserialization.
+            GitHubCredentialsMessage? diffStorageCredentialsMessage = JsonSerializer.Deserialize<GitHubCredentialsMessage>(JsonSerializer.Serialize(diffStorageMessage.StorageCredentials),
                 JsonSerializerHelper.CaseInsensitiveSerializerOptions);
             // Credentials of a different type, or no current credentials at all, count as changed.
             if (diffStorageCredentialsMessage is not null && diffStorageCredentialsMessage.CredentialsType == currentStorage.StorageCredentials?.CredentialsType)

@@ -10,9 +10,8 @@ internal static class GitLabServiceEqualityComparer
         if (storage is GitLabStorageMessage gitLabStorage)
         {
             // Round-trips through JSON with case-insensitive options so the stored credentials
-            // become the concrete credentials type, letting the type checks below apply. They are
-            // written as GitLab credentials, so the JSON carries the CredentialsType discriminator.
-            var currentStorageCredentials = JsonSerializer.Deserialize<GitLabCredentialsMessage>(JsonSerializer.Serialize(gitLabStorage.StorageCredentials as GitLabCredentialsMessage), global::Mddso.Common.Helpers.JsonSerializerHelper.CaseInsensitiveSerializerOptions);
+            // become the concrete credentials type, letting the type checks below apply.
+            var currentStorageCredentials = JsonSerializer.Deserialize<GitLabCredentialsMessage>(JsonSerializer.Serialize(gitLabStorage.StorageCredentials), global::Mddso.Common.Helpers.JsonSerializerHelper.CaseInsensitiveSerializerOptions);
             if (currentStorageCredentials != null && currentStorageCredentials.CredentialsType == currentStorage.StorageCredentials?.CredentialsType)
             {
                 // Only personal-token credentials are compared; any other matching type falls
