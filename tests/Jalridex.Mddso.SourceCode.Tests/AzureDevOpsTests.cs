@@ -1,5 +1,3 @@
-using System.Net;
-using TcpListener = System.Net.Sockets.TcpListener;
 using System.Text;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
@@ -8,7 +6,6 @@ using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
 using jalridex.mdss.eventbus.common;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
-using Mddso.Common.Exceptions;
 using Mddso.Common.Helpers;
 using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
 using Mddso.Common.Models;
@@ -53,7 +50,7 @@ public class AzureDevOpsTests
     [Fact]
     public async Task EnumerateReferences_SearchesAndPagesBranches()
     {
-        await using var host = new VendorLoopbackHost((request, response) =>
+        await using var host = new LoopbackHost((request, response) =>
         {
             if (request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(":pat")))
             {
@@ -87,7 +84,7 @@ public class AzureDevOpsTests
     [Fact]
     public async Task EnumerateStorageContent_PagedListingKeepsOnlySearchMatches()
     {
-        await using var host = new VendorLoopbackHost((request, _) =>
+        await using var host = new LoopbackHost((request, _) =>
             $$"""{"value":[{{RepositoryJson("api-one", null)}},{{RepositoryJson("web", null)}},{{RepositoryJson("api-two", null)}}]}""");
         Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", host.Url);
         var strategy = Services().GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.AzureDevOps);
@@ -110,7 +107,7 @@ public class AzureDevOpsTests
     [Fact]
     public async Task TestConnection_HostThatDoesNotAnswer_GivesError()
     {
-        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", VendorLoopbackHost.DeadUrl());
+        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", LoopbackHost.DeadUrl());
         var strategy = Services().GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.AzureDevOps);
 
         var response = await strategy.TestConnection(
@@ -130,63 +127,4 @@ public class AzureDevOpsTests
             ["remoteUrl"] = "https://example/git/" + name,
             ["size"] = 1
         }.ToJsonString();
-}
-
-/// <summary>
-/// A loopback HTTP host answering each request with the body the test gives.
-/// </summary>
-internal sealed class VendorLoopbackHost : IAsyncDisposable
-{
-    private readonly HttpListener _listener = new();
-    private readonly Task _loop;
-
-    public VendorLoopbackHost(Func<HttpListenerRequest, HttpListenerResponse, string> answer)
-    {
-        Url = $"http://127.0.0.1:{FreePort()}";
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _loop = Task.Run(async () =>
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                var body = Encoding.UTF8.GetBytes(answer(context.Request, context.Response));
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-    }
-
-    public string Url { get; }
-
-    /// <summary>
-    /// An address on which nothing listens.
-    /// </summary>
-    public static string DeadUrl() => $"http://127.0.0.1:{FreePort()}";
-
-    public async ValueTask DisposeAsync()
-    {
-        _listener.Stop();
-        await _loop;
-        _listener.Close();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket.Cloud;
@@ -52,7 +50,7 @@ public class BitbucketTests
     [Fact]
     public async Task Data_Center_repositories_are_paged_from_the_cursor_offset()
     {
-        using var server = new Loopback(request => request.Url!.AbsolutePath switch
+        await using var server = new LoopbackHost((request, response) => Json(response, request.Url!.AbsolutePath switch
         {
             "/rest/api/latest/repos" => DataCenterPage(Enumerable.Range(0, 36).Select(i => new
             {
@@ -60,7 +58,7 @@ public class BitbucketTests
             }), request),
             var path when path.EndsWith("/default-branch") => new { displayId = "main" },
             _ => null
-        });
+        }));
         var strategy = new BitbucketEnumerateStorageContentStrategy(ClientFactory, new RepositoryHelper(null!), NullLoggerFactory.Instance);
         var credentials = new BitbucketDataCenterCredentialsMessage(server.Url, new BitbucketDataCenterSecret("pat"));
 
@@ -83,7 +81,7 @@ public class BitbucketTests
     public async Task Data_Center_references_are_searched_paged_and_counted()
     {
         string[] branches = ["main", "feature-a", "feature-b", "feature-c", "fix-1"];
-        using var server = new Loopback(request => request.Url!.AbsolutePath switch
+        await using var server = new LoopbackHost((request, response) => Json(response, request.Url!.AbsolutePath switch
         {
             "/rest/api/latest/projects/P/repos/r/branches" => DataCenterPage(branches
                 .Where(b => b.Contains(request.QueryString["filterText"] ?? ""))
@@ -91,7 +89,7 @@ public class BitbucketTests
             "/rest/api/latest/projects/P/repos/r" => new { slug = "r", name = "r", project = new { id = 1, key = "P", name = "Project", type = "NORMAL" } },
             "/rest/api/latest/projects/P/repos/r/default-branch" => new { displayId = "main" },
             _ => null
-        });
+        }));
         var strategy = new BitbucketEnumerateReferencesStrategy(ClientFactory, NullLogger<BitbucketEnumerateReferencesStrategy>.Instance);
         var credentials = new BitbucketDataCenterCredentialsMessage(server.Url, new BitbucketDataCenterSecret("pat"));
 
@@ -145,44 +143,11 @@ public class BitbucketTests
     }
 
     /// <summary>
-    /// A loopback HTTP server answering each request with the JSON of the route's object, or 404.
+    /// The JSON of the route's object, or 404.
     /// </summary>
-    private sealed class Loopback : IDisposable
+    private static string Json(HttpListenerResponse response, object? body)
     {
-        private readonly HttpListener _listener = new();
-
-        public Loopback(Func<HttpListenerRequest, object?> route)
-        {
-            var port = FreePort();
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    var body = route(context.Request);
-                    context.Response.StatusCode = body is null ? 404 : 200;
-                    var bytes = Encoding.UTF8.GetBytes(body is null ? "{}" : JsonSerializer.Serialize(body));
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public void Dispose() => _listener.Close();
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
+        response.StatusCode = body is null ? 404 : 200;
+        return body is null ? "{}" : JsonSerializer.Serialize(body);
     }
 }

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using jalridex.mdss.eventbus.common;
@@ -53,11 +51,11 @@ public class GitHubTests
     [Fact]
     public async Task Storage_content_drops_shown_repositories_and_follows_the_cursor_to_fill_the_page()
     {
-        using var graphQl = new LoopbackHost((request, body) =>
+        await using var graphQl = new LoopbackHost((request, _) =>
         {
             Assert.Equal("bearer t", request.Headers["Authorization"]);
-            var query = JsonDocument.Parse(body).RootElement.GetProperty("query").GetString()!;
-            return (200, query.Contains("after:\"p1\"") ? Page(false, "p2", 3) : Page(true, "p1", 1, 2));
+            var query = JsonDocument.Parse(request.InputStream).RootElement.GetProperty("query").GetString()!;
+            return query.Contains("after:\"p1\"") ? Page(false, "p2", 3) : Page(true, "p1", 1, 2);
         });
         var strategy = Services.GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.GitHub);
         var storage = new StorageMessage { Id = "s", Name = "conn" };
@@ -109,16 +107,20 @@ public class GitHubTests
     public async Task App_credentials_sign_their_app_id_and_test_with_the_installation_token()
     {
         using var rsa = RSA.Create(2048);
-        using var host = new LoopbackHost((request, _) => (request.HttpMethod, request.Url!.PathAndQuery, request.Headers["Authorization"]) switch
+        await using var host = new LoopbackHost((request, response) =>
         {
-            ("POST", "/api/v3/app/installations/42/access_tokens", { } jwt) when JwtIssuer(jwt) == "7" =>
-                (201, """{"token":"ghs_1","expires_at":"2030-01-01T00:00:00Z"}"""),
-            ("GET", "/api/v3/installation/repositories?per_page=1&page=1", "Token ghs_1") =>
-                (200, """{"total_count":1,"repositories":[{"id":5,"name":"r"}]}"""),
-            _ => (404, """{"message":"Not Found"}""")
+            (response.StatusCode, var json) = (request.HttpMethod, request.Url!.PathAndQuery, request.Headers["Authorization"]) switch
+            {
+                ("POST", "/api/v3/app/installations/42/access_tokens", { } jwt) when JwtIssuer(jwt) == "7" =>
+                    (201, """{"token":"ghs_1","expires_at":"2030-01-01T00:00:00Z"}"""),
+                ("GET", "/api/v3/installation/repositories?per_page=1&page=1", "Token ghs_1") =>
+                    (200, """{"total_count":1,"repositories":[{"id":5,"name":"r"}]}"""),
+                _ => (404, """{"message":"Not Found"}""")
+            };
+            return json;
         });
         var strategy = Services.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitHub);
-        var credentials = new GitHubAppCredentialsMessage(host.Url.TrimEnd('/'), new GitHubAppSecret("7", "42", rsa.ExportRSAPrivateKeyPem()));
+        var credentials = new GitHubAppCredentialsMessage(host.Url, new GitHubAppSecret("7", "42", rsa.ExportRSAPrivateKeyPem()));
 
         var response = await strategy.TestConnection(new TestConnectionCommandRequest { Credentials = credentials }, CancellationToken.None);
 
@@ -138,7 +140,7 @@ public class GitHubTests
         var strategy = Services.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitHub);
 
         var response = await strategy.TestConnection(
-            new TestConnectionCommandRequest { Credentials = PersonalToken($"http://127.0.0.1:{LoopbackHost.FreePort()}") }, CancellationToken.None);
+            new TestConnectionCommandRequest { Credentials = PersonalToken(LoopbackHost.DeadUrl()) }, CancellationToken.None);
 
         Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
     }
@@ -157,54 +159,5 @@ public class GitHubTests
             Query = JsonDocument.Parse(query).RootElement.GetProperty("query").GetString()!;
             return Task.FromResult(answer);
         }
-    }
-
-    /// <summary>An HTTP listener on a free loopback port that answers each request with the handler's status and JSON.</summary>
-    private sealed class LoopbackHost : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public LoopbackHost(Func<HttpListenerRequest, string, (int Status, string Json)> handler)
-        {
-            Url = $"http://127.0.0.1:{FreePort()}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                    (int Status, string Json) answer;
-                    try
-                    {
-                        answer = handler(context.Request, body);
-                    }
-                    catch (Exception exception)
-                    {
-                        answer = (500, JsonSerializer.Serialize(new { message = exception.Message }));
-                    }
-
-                    context.Response.StatusCode = answer.Status;
-                    context.Response.ContentType = "application/json";
-                    var bytes = Encoding.UTF8.GetBytes(answer.Json);
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

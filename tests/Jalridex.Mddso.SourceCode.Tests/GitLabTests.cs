@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using jalridex.mdss.eventbus.common;
-using Jalridex.Mddso.SourceCode.Helpers.GitLab;
 using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.GitLab;
 using Jalridex.Mddso.SourceCode.Services.Discovery;
@@ -31,7 +30,7 @@ public class GitLabTests
     {
         var branches = new[] { "main", "develop", "release-1", "release-2", "hotfix-REL" };
         var pagedRequests = new List<string>();
-        using var host = LoopbackHost.Start(async context =>
+        await using var host = new LoopbackHost(async context =>
         {
             var path = context.Request.Url!.AbsolutePath;
             if (context.Request.Headers["Authorization"] != "Bearer " + Token)
@@ -63,7 +62,7 @@ public class GitLabTests
         });
         using var provider = Services().BuildServiceProvider();
         var strategy = provider.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.GitLab);
-        var credentials = Credentials(host.Url.TrimEnd('/'));
+        var credentials = Credentials(host.Url);
 
         var all = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", null), credentials, CancellationToken.None);
         var paged = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", new Pagination(2, 1)), credentials, CancellationToken.None);
@@ -86,7 +85,7 @@ public class GitLabTests
         var response = await strategy.TestConnection(new TestConnectionCommandRequest
         {
             Service = "gitlab",
-            Credentials = Credentials($"http://127.0.0.1:{LoopbackHost.FreePort()}/")
+            Credentials = Credentials(LoopbackHost.DeadUrl())
         }, CancellationToken.None);
 
         Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
@@ -126,7 +125,7 @@ public class GitLabTests
             await writer.WriteAsync("hello");
         }
 
-        using var host = LoopbackHost.Start(context =>
+        await using var host = new LoopbackHost(context =>
             context.Request.RawUrl == "/api/v4/projects/grp%2Fproj/repository/archive.zip?sha=main"
             && context.Request.Headers["Authorization"] == "Bearer " + Token
                 ? Answer(context, 200, zip.ToArray())
@@ -238,41 +237,5 @@ public class GitLabTests
 
         public Task<DetailedScanResultResponse> GetDetailedScanResult(string tenantId, string? repoNativeId, string? recordRevisionId,
             string? containerName, bool onlyFindings) => throw new NotSupportedException();
-    }
-
-    /// <summary>
-    /// An HTTP listener on a free loopback port that answers each request with the given handler.
-    /// </summary>
-    private sealed class LoopbackHost : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        private LoopbackHost(Func<HttpListenerContext, Task> handle)
-        {
-            Url = $"http://127.0.0.1:{FreePort()}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    await handle(context);
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public static LoopbackHost Start(Func<HttpListenerContext, Task> handle) => new(handle);
-
-        public static int FreePort()
-        {
-            using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }

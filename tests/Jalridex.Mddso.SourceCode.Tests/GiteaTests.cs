@@ -1,11 +1,9 @@
-using System.Text.Json;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
 using jalridex.mdss.eventbus.common;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
-using Mddso.Common.Exceptions;
 using Mddso.Common.Helpers;
 using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
 using Mddso.Common.Models;
@@ -42,7 +40,7 @@ public class GiteaTests
     [Fact]
     public async Task EnumerateReferences_SearchesAndPagesBranches()
     {
-        await using var host = new VendorLoopbackHost((request, response) =>
+        await using var host = new LoopbackHost((request, response) =>
         {
             if (request.Headers["Authorization"] != "token t")
             {
@@ -76,7 +74,7 @@ public class GiteaTests
     public async Task EnumerateStorageContent_PageAtAnOffsetStartsThere()
     {
         var all = Enumerable.Range(0, 6).Select(i => $$"""{"id":{{i}},"name":"r{{i}}","full_name":"o/r{{i}}"}""").ToList();
-        await using var host = new VendorLoopbackHost((request, response) =>
+        await using var host = new LoopbackHost((request, response) =>
         {
             if (request.Url!.AbsolutePath == "/api/v1/user")
             {
@@ -115,7 +113,7 @@ public class GiteaTests
         var strategy = Services().GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.Gitea);
 
         var response = await strategy.TestConnection(
-            new TestConnectionCommandRequest { Service = "service", Credentials = Credentials(VendorLoopbackHost.DeadUrl()) },
+            new TestConnectionCommandRequest { Service = "service", Credentials = Credentials(LoopbackHost.DeadUrl()) },
             CancellationToken.None);
 
         Assert.Equal(RpcResponse.ResultType.Error, response.Result);

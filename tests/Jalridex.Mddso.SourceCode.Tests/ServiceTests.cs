@@ -51,7 +51,7 @@ public sealed class ServiceHostFixture : IAsyncLifetime
 
     public IServiceCollection Registrations { get; private set; } = new ServiceCollection();
     public IServiceProvider Services => _host!.Services;
-    public HttpClient Platform { get; } = new() { BaseAddress = new Uri(VendorLoopbackHost.DeadUrl()) };
+    public HttpClient Platform { get; } = new() { BaseAddress = new Uri(LoopbackHost.DeadUrl()) };
 
     public async Task InitializeAsync()
     {

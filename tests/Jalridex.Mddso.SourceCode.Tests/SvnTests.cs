@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using jalridex.mdss.eventbus.common;
 using Jalridex.Mddso.SourceCode.Clients.Svn;
 using Jalridex.Mddso.SourceCode.Handlers.Svn;
@@ -86,7 +85,7 @@ public class SvnTests
     public async Task Test_connection_and_references_run_against_a_real_subversion_server()
     {
         var scripts = FindScripts();
-        var port = FreePort();
+        var port = LoopbackHost.FreePort();
         var work = Path.Combine(Path.GetTempPath(), "svn-test-" + Guid.NewGuid().ToString("N"));
         var source = Path.Combine(work, "source");
         Directory.CreateDirectory(Path.Combine(source, "docs"));
@@ -132,13 +131,6 @@ public class SvnTests
                 Pagination = pagination
             }
         };
-
-    private static int FreePort()
-    {
-        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     private static string FindScripts()
     {
