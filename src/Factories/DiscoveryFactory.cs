@@ -20,11 +20,11 @@ internal sealed class DiscoveryFactory : IDiscoveryFactory
     private readonly DiscoveryStrategy _gitLabDiscoveryStrategy;
     private readonly DiscoveryStrategy _svnDiscoveryStrategy;
     private readonly DiscoveryStrategy _bitbucketDiscoveryStrategy;
-    /// <summary>
-    /// Never assigned, so it keeps the enum default value, Regular.
-    /// </summary>
     private readonly DiscoveryStrategy _gitHubDiscoveryStrategy;
     private readonly DiscoveryStrategy _azureDevOpsDiscoveryStrategy;
+    /// <summary>
+    /// _gitHubDiscoveryStrategy is never assigned, so it keeps the enum default value.
+    /// </summary>
     private readonly DiscoveryStrategy _giteaDevOpsDiscoveryStrategy;
 
     public DiscoveryFactory(IServiceProvider serviceProvider)

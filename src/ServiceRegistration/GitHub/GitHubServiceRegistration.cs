@@ -10,8 +10,7 @@ namespace Jalridex.Mddso.SourceCode.ServiceRegistration.GitHub;
 
 /// <summary>
 /// Registers the GitHub helpers and factories as transient, so every resolve creates a new
-/// instance. The test-connection strategy and the three enumerate strategies are keyed under
-/// ProtocolType.GitHub.
+/// instance. The three enumerate strategies are then passed under ProtocolType.GitHub.
 /// </summary>
 public static class GitHubServiceRegistration
 {

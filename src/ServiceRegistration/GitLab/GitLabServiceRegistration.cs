@@ -9,9 +9,8 @@ using Jalridex.Mddso.SourceCode.Helpers.GitLab;
 namespace Jalridex.Mddso.SourceCode.ServiceRegistration.GitLab;
 
 /// <summary>
-/// Registers the GitLab client factory and pagination helper as transient, and the test-connection
-/// strategy under ProtocolType.GitLab. It then binds the three GitLab enumeration strategies to
-/// ProtocolType.GitLab in the shared discovery services.
+/// Registers the GitLab client factory and pagination helper as transient. It then binds the three
+/// GitLab enumeration strategies to ProtocolType.GitLab in the shared discovery services.
 /// </summary>
 public static class GitLabServiceRegistration
 {

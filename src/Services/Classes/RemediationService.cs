@@ -22,8 +22,8 @@ namespace Jalridex.Mddso.SourceCode.Services.Classes
         {
             // A token cancelled before startup throws here, so no subscriptions are made at all.
             cancellationToken.ThrowIfCancellationRequested();
-            // One subscription per protocol the soft-delete pipeline handles, all sharing the same
-            // handler; a protocol left out of this list never has its delete requests handled.
+            // One subscription per protocol, all sharing the same handler; a protocol left out of
+            // this list never has its delete requests handled.
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(
                 RequestDeleteFilesRemediationEventHandler, ProtocolType.AzureDevOps, cancellationToken);
             await eventBusService.SubscribeToRequestDeleteFilesRemediationEvent(

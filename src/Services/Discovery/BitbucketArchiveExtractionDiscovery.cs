@@ -85,8 +85,6 @@ public class BitbucketArchiveExtractionDiscovery : IDiscovery
             DiscoveryData = discoveryData
         }, cancellationToken) ?? throw new DiscoveryException("DiscoverArchiveResponse is null!");
 
-        // A failed download or extraction ends the discovery with an error rather than an empty
-        // success.
         if (response.Result != DiscoverArchiveCommandResponse.ResultType.Success)
         {
             _logger.LogError("Archive discovery failed for ScanId: {ScanId}. Result: {Result}", discoveryData.ScanMessage.Id, response.Result);

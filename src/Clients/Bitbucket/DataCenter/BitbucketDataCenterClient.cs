@@ -244,7 +244,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
         ownerFilter += "/";
       }
 
-      // Required for pages fetch; Data Center's start is a 0-based offset
+      // Required for pages fetch
       int startPage = 0;
       var baseUrl = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/branches";
 

@@ -233,7 +233,6 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
                     {
                         Path = new BitbucketRepositoryContentPathChildren.PathDetails()
                         {
-                            // At the root the browsed path is empty, so no leading '/' is added there.
                             ToStringFormat = string.IsNullOrEmpty(response.Path.ToStringFormat) ? child.Path.ToStringFormat : response.Path.ToStringFormat + "/" + child.Path.ToStringFormat,
                             Parent = child.Path.Parent,
                             Name = child.Path.Name,
