@@ -62,7 +62,7 @@ public class GitLabTests
         });
         using var provider = Services().BuildServiceProvider();
         var strategy = provider.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.GitLab);
-        var credentials = Credentials(host.Url);
+        var credentials = Credentials(host.Url + "/");
 
         var all = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", null), credentials, CancellationToken.None);
         var paged = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", new Pagination(2, 1)), credentials, CancellationToken.None);
@@ -85,7 +85,7 @@ public class GitLabTests
         var response = await strategy.TestConnection(new TestConnectionCommandRequest
         {
             Service = "gitlab",
-            Credentials = Credentials(LoopbackHost.DeadUrl())
+            Credentials = Credentials(LoopbackHost.DeadUrl() + "/")
         }, CancellationToken.None);
 
         Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
@@ -103,7 +103,7 @@ public class GitLabTests
             RepositoryReference = "feature/x"
         };
 
-        var finished = await discovery.StartDiscovery(DiscoveryData(scan, "https://gitlab.example.com",
+        var finished = await discovery.StartDiscovery(DiscoveryData(scan, "https://gitlab.example.com/",
             new DiscoveryInformation { DiscoveryMode = DiscoveryMode.Storage, StorageProtocolType = ProtocolType.GitLab }), scan);
 
         Assert.Equal(DiscoveryRequestFinishedState.Overriden, finished.State);
@@ -112,7 +112,7 @@ public class GitLabTests
         Assert.Equal("https://gitlab.example.com/api/v4/projects/7/repository/archive.tar.gz?sha=feature%2Fx",
             published.DownloadObjectInformation.DownloadEndpoint.AbsoluteUri);
         Assert.Equal("Bearer " + Token, published.DownloadObjectInformation.Headers["Authorization"]);
-        Assert.Equal("7_feature_x.tar.gz", published.ObjectInformation.Name);
+        Assert.Equal("7_feature/x.tar.gz", published.ObjectInformation.Name);
     }
 
     [Fact]
@@ -140,7 +140,7 @@ public class GitLabTests
             Path = "/"
         });
 
-        var finished = await discovery.StartDiscovery(DiscoveryData(scan, host.Url, new DirectoryDiscoveryInformation
+        var finished = await discovery.StartDiscovery(DiscoveryData(scan, host.Url + "/", new DirectoryDiscoveryInformation
         {
             DiscoveryMode = DiscoveryMode.Directory,
             StorageProtocolType = ProtocolType.GitLab,

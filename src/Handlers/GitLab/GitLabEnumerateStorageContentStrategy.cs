@@ -208,13 +208,13 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
     /// <summary>
     /// A search containing '/' is taken as a group path: its projects and subgroups are listed, and
     /// the free-text search is left empty. Otherwise the search is applied to the projects the
-    /// token's user belongs to. The domain may end with '/' or not.
+    /// token's user belongs to. The domain is expected to end with '/'.
     /// </summary>
     private static string BuildProjectsBaseUrl(string domain, string? search)
     {
         return IsGroupPath(search)
-            ? $"{domain.TrimEnd('/')}/api/v4/groups/{Uri.EscapeDataString(search!.Trim('/'))}/projects?include_subgroups=true&search="
-            : $"{domain.TrimEnd('/')}/api/v4/projects?membership=true&search={Uri.EscapeDataString(search ?? string.Empty)}";
+            ? $"{domain}api/v4/groups/{Uri.EscapeDataString(search!.Trim('/'))}/projects?include_subgroups=true&search="
+            : $"{domain}api/v4/projects?membership=true&search={Uri.EscapeDataString(search ?? string.Empty)}";
     }
 
     /// <summary>

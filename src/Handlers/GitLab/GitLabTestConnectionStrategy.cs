@@ -79,7 +79,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitLab
             var gitLabDomain = string.IsNullOrEmpty(credentials.Domain) ? "https://gitlab.com/" : credentials.Domain;
             // membership=true limits the list to projects the token's user belongs to; the empty
             // search filters nothing.
-            var getProjectsUrl = $"{gitLabDomain.TrimEnd('/')}/api/v4/projects?membership=true&search=";
+            var getProjectsUrl = $"{gitLabDomain}api/v4/projects?membership=true&search=";
 
             try
             {

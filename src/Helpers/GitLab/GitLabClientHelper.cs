@@ -9,7 +9,7 @@ namespace Jalridex.Mddso.SourceCode.Helpers.GitLab;
 public static class GitLabClientHelper
 {
     /// <summary>
-    /// A trailing slash, if any, is trimmed before the API path is appended.
+    /// The trailing slash is required, because paths are appended straight after the base URL.
     /// </summary>
     private const string GitLabBaseUrl = "https://gitlab.com/";
 
@@ -30,7 +30,7 @@ public static class GitLabClientHelper
             // because the slash becomes %2F.
             var escapedProjectId = Uri.EscapeDataString(projectId);
             var escapedReference = Uri.EscapeDataString(reference);
-            return $"{baseUrl.TrimEnd('/')}/api/v4/projects/{escapedProjectId}/repository/archive{archiveType.GetExtension()}?sha={escapedReference}";
+            return $"{baseUrl}api/v4/projects/{escapedProjectId}/repository/archive{archiveType.GetExtension()}?sha={escapedReference}";
         }
     
         throw new GitLabClientException("Base URL, project ID, and reference must not be null or empty.");

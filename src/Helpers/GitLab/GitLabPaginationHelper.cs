@@ -109,8 +109,8 @@ public sealed class GitLabPaginationHelper : IGitLabPaginationHelper
         string? search, Pagination pagination, CancellationToken cancellationToken)
     {
         // The repository id is inserted without escaping, so it must already be numeric or
-        // URL-encoded. The domain may end with "/" or not.
-        var requestUri = $"{domain.TrimEnd('/')}/api/v4/projects/{repositoryId}/repository/branches?page={pagination.Page}&per_page={pagination.PageSize}";
+        // URL-encoded. The domain must end with "/".
+        var requestUri = $"{domain}api/v4/projects/{repositoryId}/repository/branches?page={pagination.Page}&per_page={pagination.PageSize}";
 
         if (!string.IsNullOrWhiteSpace(search))
         {
