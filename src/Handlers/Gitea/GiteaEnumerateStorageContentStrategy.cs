@@ -187,8 +187,8 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
             while (numberOfRequestedItems > 0 && !isLastPage)
             {
                 // Each request is sized to the items still missing, starting from the current
-                // offset. Gitea answers at most 50 items a page unless configured otherwise.
-                var pageBasedPagination = PaginationHelper.ConvertOffsetToPageBasedPagination(currentOffset, numberOfRequestedItems, maximumTakeLimit: 50);
+                // offset.
+                var pageBasedPagination = PaginationHelper.ConvertOffsetToPageBasedPagination(currentOffset, numberOfRequestedItems);
                 var giteaPage = await _giteaPaginationHelper.GetReposPage(giteaClient, pageBasedPagination, search, cancellationToken);
 
                 // A failed page discards everything gathered so far, including the prioritized
