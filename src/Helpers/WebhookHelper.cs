@@ -185,10 +185,12 @@ public static class WebhookHelper
             return JsonSerializer.Deserialize<GitHubWebhookPushEvent>(payload);
         }
 
-        // Only created branches match: GitHub's create payload has ref_type "branch" (it has no
-        // created flag); a created tag falls through to the exception.
+        // Only created branches match; a ref_type other than "branch" or a false created flag
+        // falls through to the exception. A non-boolean created value makes GetBoolean throw.
         if (root.TryGetProperty(GitHubJsonProperties.RefType, out var refType) &&
-            refType.GetString() == "branch")
+            refType.GetString() == "branch" &&
+            root.TryGetProperty(GitHubJsonProperties.Created, out var created) &&
+            created.GetBoolean())
         {
             Logger.LogDebug("Detected GitHub webhook type: create_branch");
             return JsonSerializer.Deserialize<GitHubWebhookBranchCreatedEvent>(payload);

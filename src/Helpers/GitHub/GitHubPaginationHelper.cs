@@ -198,7 +198,7 @@ public sealed class GitHubPaginationHelper : IGitHubPaginationHelper
             if (!repo.WasShown)
             {
                 // Ids that do not parse as integers are skipped without being marked as shown.
-                if (long.TryParse(repo.RepositoryId, out long repoId))
+                if (int.TryParse(repo.RepositoryId, out int repoId))
                 {
                     try
                     {
