@@ -153,7 +153,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
         {
             return _client.ClientType switch
             {
-                BitbucketClientType.Cloud => $"{Constants.BitbucketConstants.BitbucketCloudUrl.TrimEnd('/')}/{identity.GetRepositoryOwnerFilter()}/{identity.GetRepositorySlug()}.git",
+                BitbucketClientType.Cloud => $"{Constants.BitbucketConstants.BitbucketCloudUrl}{identity.GetRepositoryOwnerFilter()}/{identity.GetRepositorySlug()}.git",
                 BitbucketClientType.DataCenter => $"{_httpClient.BaseAddress}scm/{identity.GetRepositoryOwnerFilter().Split('/').Last()}/{identity.GetRepositorySlug()}.git",
                 _ => throw new NotSupportedException($"Unsupported Bitbucket client type: {_client.ClientType}")
             };
@@ -178,7 +178,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
             switch (credentials)
             {
                 case BitbucketCloudCredentialsMessage cloudCredentials:
-                    httpClient.BaseAddress = new Uri(Constants.BitbucketConstants.BitbucketCloudApiUrl.TrimEnd('/') + "/");
+                    httpClient.BaseAddress = new Uri(Constants.BitbucketConstants.BitbucketCloudApiUrl);
                     // Cloud uses HTTP Basic auth with base64 of "email:apiToken". ASCII encoding
                     // turns any non-ASCII character into '?'.
                     string base64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(cloudCredentials.Email + ":" + cloudCredentials.ApiToken));

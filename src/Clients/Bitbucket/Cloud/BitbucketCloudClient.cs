@@ -122,7 +122,7 @@ public sealed class BitbucketCloudClient : IBitbucketCloudClient
         if (string.IsNullOrWhiteSpace(reference))
             throw new BitbucketClientException("No reference provided for download link !");
 
-        return $"{BitbucketConstants.BitbucketCloudUrl.TrimEnd('/')}/{ownerFilter}/{repositorySlug}/get/{Uri.EscapeDataString(reference)}{archiveType.GetExtension()}";
+        return $"{BitbucketConstants.BitbucketCloudUrl}{ownerFilter}/{repositorySlug}/get/{Uri.EscapeDataString(reference)}{archiveType.GetExtension()}";
     }
 
     /// <summary>
