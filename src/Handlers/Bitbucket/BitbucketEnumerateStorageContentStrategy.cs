@@ -5,6 +5,7 @@ using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Extensions;
 using Mddso.Common.Helpers;
+using Mddso.Common.Logging;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
