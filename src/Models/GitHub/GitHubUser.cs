@@ -1,13 +1,8 @@
-using System.Text.Json.Serialization;
-
 namespace Jalridex.Mddso.SourceCode.Models.GitHub;
 
 /// <summary>
-/// The user of a pull request as GitHub's JSON gives it. Octokit's User does not fit: its
-/// setters are not public, so System.Text.Json leaves it empty.
+/// The user of a pull request; none of its fields is read.
 /// </summary>
 public class GitHubUser
 {
-    [JsonPropertyName("login")]
-    public required string Login { get; init; }
 }

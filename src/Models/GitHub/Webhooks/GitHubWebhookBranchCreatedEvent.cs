@@ -12,8 +12,5 @@ public sealed record GitHubWebhookBranchCreatedEvent : GitHubWebhookEvent
     [JsonPropertyName("ref")]
     public required string Ref { get; init; }
 
-    [JsonPropertyName("ref_type")]
-    public string? RefType { get; init; }
-
     public override string TargetRef => Ref;
 }

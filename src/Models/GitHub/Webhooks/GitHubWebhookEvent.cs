@@ -33,7 +33,4 @@ public sealed record GitHubWebhookRepository
 
     [JsonPropertyName("name")]
     public required string Name { get; init; }
-
-    [JsonPropertyName("full_name")]
-    public string? FullName { get; init; }
 }

@@ -6,9 +6,6 @@ public sealed record GitHubWebhookPullRequestEvent : GitHubWebhookEvent
 {
     public override string EventType => "pull_request";
 
-    [JsonPropertyName("action")]
-    public string? Action { get; init; }
-
     [JsonPropertyName("pull_request")]
     public required GitHubPullRequestDto PullRequest { get; init; }
 

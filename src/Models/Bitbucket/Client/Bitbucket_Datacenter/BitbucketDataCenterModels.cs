@@ -27,7 +27,6 @@ public sealed record BitbucketDataCenterRepository
     public string Slug { get; init; } = string.Empty;
     public string Name { get; init; } = string.Empty;
     public string? Description { get; init; }
-    public string StatusMessage { get; init; } = string.Empty;
     public bool Public { get; init; }
     public BitbucketDataCenterProject Project { get; init; } = new();
 }
