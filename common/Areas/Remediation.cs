@@ -141,12 +141,10 @@ namespace jalridex.mdss.database.common
     public record GetStorageByIdRequest(string? StorageId);
 
     /// <summary>
-    /// A storage as the storage database answers it.
+    /// A storage as the storage database answers it; the service reads only its account.
     /// </summary>
     public class NewStorage
     {
-        public string Id { get; init; } = string.Empty;
-        public string Name { get; init; } = string.Empty;
         public string AccountId { get; init; } = string.Empty;
     }
 }
@@ -175,7 +173,6 @@ namespace jalridex.mdcs.common
     public class FilesInArchive
     {
         public string? DataId { get; init; }
-        public string? Data { get; init; }
 
         /// <summary>
         /// The entry's path inside the archive.

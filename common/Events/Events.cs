@@ -19,7 +19,6 @@ namespace Mddso.Common.Events
 
     public class ScanTypeMessage
     {
-        public string? Name { get; init; }
     }
 
     public class GenerateDownloadObjectInformationRpcEvent

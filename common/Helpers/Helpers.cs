@@ -83,7 +83,7 @@ namespace Mddso.Common.Helpers
         /// <summary>
         /// The host's page holding the item at offset, with how many items of it to skip and take.
         /// </summary>
-        public static PageBasedPagination ConvertOffsetToPageBasedPagination(int offset, int limit, int maximumTakeLimit = 100)
+        public static PageBasedPagination ConvertOffsetToPageBasedPagination(int offset, int limit, int maximumTakeLimit)
         {
             var take = Math.Clamp(limit, 1, maximumTakeLimit);
             var pageSize = take;
@@ -227,7 +227,7 @@ namespace Mddso.Common.Helpers
 
             return credentials is null
                 ? null
-                : CreateDiscoveryStorageMessage(new GenericStorage { Id = storageMessage.Id, Name = storageMessage.Name }, protocolType, credentials);
+                : CreateDiscoveryStorageMessage(new GenericStorage { Name = storageMessage.Name }, protocolType, credentials);
         }
 
         protected abstract DiscoveryStorageMessage CreateDiscoveryStorageMessage(GenericStorage storage, ProtocolType protocolType, CredentialsMessage credentials);

@@ -37,9 +37,6 @@ namespace jalridex.mdss.core.infrastructure
 
     public class AccountDto
     {
-        public string Id { get; init; } = string.Empty;
-        public string? Name { get; init; }
-
         /// <summary>
         /// The account's credentials as JSON.
         /// </summary>

@@ -224,7 +224,6 @@ namespace Mddso.Common.Services.Interfaces.ServiceSpecific
 
     public class GenericStorage
     {
-        public string Id { get; init; } = string.Empty;
         public string Name { get; init; } = string.Empty;
     }
 
@@ -251,7 +250,6 @@ namespace Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies
 
     public interface IFileTransferStrategy
     {
-        int ExtraBufferSize { get; }
         Task<FileTransferResult> GetFileTransfer(mddso.common.grpc.FileDownloadRequest request, int chunkSize, CancellationToken cancellationToken);
     }
 

@@ -27,7 +27,6 @@ internal sealed partial class PlatformData
 internal sealed class PlatformAccount
 {
     public string Id { get; init; } = string.Empty;
-    public string? Name { get; init; }
     public JsonNode? Credentials { get; init; }
 }
 
@@ -82,7 +81,7 @@ internal sealed partial class PlatformDataStore : IEventBusTenantProvider, IRead
         var account = Data.Accounts.FirstOrDefault(a => a.Id == id);
         return Task.FromResult(account is null
             ? null
-            : new AccountDto { Id = account.Id, Name = account.Name, Credentials = account.Credentials?.ToJsonString() });
+            : new AccountDto { Credentials = account.Credentials?.ToJsonString() });
     }
 
     public Task<List<PrioritizedRepositories>> GetScannedRepositories(string storageId, bool includeShown, CancellationToken cancellationToken) =>

@@ -126,7 +126,7 @@ internal sealed partial class PlatformEventBus
             : new StorageDbQueryRpcResponse
             {
                 Result = RpcResponse.ResultType.Success,
-                Content = JsonSerializer.SerializeToNode(new NewStorage { Id = storage.Id, Name = storage.Name, AccountId = storage.AccountId ?? string.Empty })!.AsObject()
+                Content = JsonSerializer.SerializeToNode(new NewStorage { AccountId = storage.AccountId ?? string.Empty })!.AsObject()
             };
     }
 }

@@ -440,7 +440,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
             });
 
         Task<AccountDto?> IReadCachedProvider<AccountDto>.GetById(string id, CancellationToken cancellationToken) =>
-            Task.FromResult<AccountDto?>(new AccountDto { Id = id, Credentials = """{"CredentialsType":1,"Domain":"https://gitlab.local","Secret":{"AccessToken":"t"}}""" });
+            Task.FromResult<AccountDto?>(new AccountDto { Credentials = """{"CredentialsType":1,"Domain":"https://gitlab.local","Secret":{"AccessToken":"t"}}""" });
 
         public Task<List<File>> GetFilesByScanId(string scanId, CancellationToken cancellationToken) => Task.FromResult(files);
 
