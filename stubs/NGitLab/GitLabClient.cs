@@ -92,6 +92,7 @@ internal sealed class MergeRequestClient(GitLabApi api, ProjectId projectId) : I
 internal sealed class GitLabApi
 {
     private const int PageSize = 100;
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromMinutes(5);
     private readonly string _apiUrl;
     private readonly string _token;
     private readonly RequestOptions _options;
@@ -104,31 +105,23 @@ internal sealed class GitLabApi
         _options = options;
     }
 
-    public T Get<T>(string path) =>
-        WithRetry(() =>
-        {
-            using var response = Send("GET", _apiUrl + path, null);
-            return Read<T>(response);
-        });
+    public T Get<T>(string path)
+    {
+        using var response = Send("GET", _apiUrl + path, null);
+        return Read<T>(response);
+    }
 
     public async Task<T> GetAsync<T>(string path, CancellationToken cancellationToken)
     {
-        for (var retriesLeft = _options.RetryCount; ; retriesLeft--)
+        var request = CreateRequest("GET", _apiUrl + path);
+        try
         {
-            var request = CreateRequest("GET", _apiUrl + path);
-            try
-            {
-                using var response = await _options.GetResponseAsync(request, cancellationToken).ConfigureAwait(false);
-                return Read<T>(response);
-            }
-            catch (WebException ex) when (ex.Response is HttpWebResponse)
-            {
-                var error = ToGitLabException("GET", request.RequestUri, ex);
-                if (retriesLeft <= 0 || !_options.ShouldRetry(error, retriesLeft))
-                    throw error;
-            }
-
-            await Task.Delay(RetryDelay(retriesLeft), cancellationToken).ConfigureAwait(false);
+            using var response = await _options.GetResponseAsync(request, cancellationToken).ConfigureAwait(false);
+            return Read<T>(response);
+        }
+        catch (WebException ex) when (ex.Response is HttpWebResponse)
+        {
+            throw ToGitLabException("GET", request.RequestUri, ex);
         }
     }
 
@@ -138,44 +131,25 @@ internal sealed class GitLabApi
         string? url = $"{_apiUrl}{path}{(path.Contains('?') ? '&' : '?')}per_page={PageSize}";
         while (url != null)
         {
-            var pageUrl = url;
-            var (items, next) = WithRetry(() =>
+            List<T> items;
+            string? next;
+            using (var response = Send("GET", url, null))
             {
-                using var response = Send("GET", pageUrl, null);
-                return (Read<List<T>>(response), NextPageUrl(response.Headers["Link"]));
-            });
+                items = Read<List<T>>(response);
+                next = NextPageUrl(response.Headers["Link"]);
+            }
+
             foreach (var item in items)
                 yield return item;
             url = next;
         }
     }
 
-    public T Post<T>(string path, object body) =>
-        WithRetry(() =>
-        {
-            using var response = Send("POST", _apiUrl + path, JsonSerializer.SerializeToUtf8Bytes(body, body.GetType()));
-            return Read<T>(response);
-        });
-
-    private T WithRetry<T>(Func<T> call)
+    public T Post<T>(string path, object body)
     {
-        for (var retriesLeft = _options.RetryCount; ; retriesLeft--)
-        {
-            try
-            {
-                return call();
-            }
-            catch (GitLabException ex) when (retriesLeft > 0 && _options.ShouldRetry(ex, retriesLeft))
-            {
-                Thread.Sleep(RetryDelay(retriesLeft));
-            }
-        }
+        using var response = Send("POST", _apiUrl + path, JsonSerializer.SerializeToUtf8Bytes(body, body.GetType()));
+        return Read<T>(response);
     }
-
-    private TimeSpan RetryDelay(int retriesLeft) =>
-        _options.IsIncremental
-            ? _options.RetryInterval * (_options.RetryCount - retriesLeft + 1)
-            : _options.RetryInterval;
 
     private HttpWebResponse Send(string method, string url, byte[]? body)
     {
@@ -207,7 +181,7 @@ internal sealed class GitLabApi
         request.Accept = "application/json";
         request.Headers[HttpRequestHeader.Authorization] = "Bearer " + _token;
         request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-        request.Timeout = (int)_options.HttpClientTimeout.TotalMilliseconds;
+        request.Timeout = (int)RequestTimeout.TotalMilliseconds;
         return request;
     }
 
@@ -224,12 +198,7 @@ internal sealed class GitLabApi
         string body;
         using (var reader = new StreamReader(response.GetResponseStream()))
             body = reader.ReadToEnd();
-        return new GitLabException($"GitLab server returned an error ({response.StatusCode}): {body}. Request: {method} {uri}", ex)
-        {
-            StatusCode = response.StatusCode,
-            MethodType = method,
-            ErrorMessage = body,
-        };
+        return new GitLabException($"GitLab server returned an error ({response.StatusCode}): {body}. Request: {method} {uri}", ex);
     }
 
     /// <summary>Reads the rel="next" target of a Link header: &lt;url&gt;; rel="next", &lt;url&gt;; rel="last".</summary>

@@ -26,8 +26,6 @@ public readonly struct ProjectId
 
     /// <summary>The id as it goes into a URL path segment.</summary>
     public string ValueAsUriParameter() => _path != null ? Uri.EscapeDataString(_path) : _id.ToString();
-
-    public override string ToString() => _path ?? _id.ToString();
 }
 
 public enum VisibilityLevel

@@ -4,30 +4,14 @@ using System.Net;
 
 namespace NGitLab;
 
-/// <summary>How requests to the GitLab server are retried and sent; each HTTP call goes through it.</summary>
+/// <summary>How requests to the GitLab server are sent; each HTTP call goes through it. src/ asks for no
+/// retries (retryCount 0), so this replacement makes none.</summary>
 public class RequestOptions
 {
-    public RequestOptions(int retryCount, TimeSpan retryInterval, bool isIncremental = true)
+    public RequestOptions(int retryCount, TimeSpan retryInterval, bool isIncremental)
     {
-        RetryCount = retryCount;
-        RetryInterval = retryInterval;
-        IsIncremental = isIncremental;
-    }
-
-    public int RetryCount { get; set; }
-
-    public TimeSpan RetryInterval { get; set; }
-
-    public bool IsIncremental { get; set; }
-
-    public TimeSpan HttpClientTimeout { get; set; } = TimeSpan.FromMinutes(5);
-
-    /// <summary>Retries safe requests that failed with a server error or a timeout.</summary>
-    public virtual bool ShouldRetry(Exception ex, int retryNumber)
-    {
-        return ex is GitLabException { MethodType: "GET" or "HEAD" or "OPTIONS" } gitLabException
-               && (gitLabException.StatusCode >= HttpStatusCode.InternalServerError
-                   || gitLabException.StatusCode == HttpStatusCode.RequestTimeout);
+        if (retryCount != 0)
+            throw new NotSupportedException("This replacement of NGitLab makes no retries.");
     }
 
     public virtual WebResponse GetResponse(HttpWebRequest request)
@@ -51,10 +35,6 @@ public class RequestOptions
 
 public class GitLabException : Exception
 {
-    public GitLabException()
-    {
-    }
-
     public GitLabException(string message)
         : base(message)
     {
@@ -64,10 +44,4 @@ public class GitLabException : Exception
         : base(message, innerException)
     {
     }
-
-    public HttpStatusCode StatusCode { get; set; }
-
-    public string? MethodType { get; set; }
-
-    public string? ErrorMessage { get; set; }
 }
