@@ -9,8 +9,6 @@ namespace Octokit.GraphQL;
 
 public interface IConnection
 {
-    Uri Uri { get; }
-
     /// <summary>Posts a request payload ({"query":...,"variables":...}) and returns the answer's body.</summary>
     Task<string> Run(string query, CancellationToken cancellationToken = default);
 }
@@ -22,23 +20,22 @@ public class Connection : IConnection
 
     private readonly ProductHeaderValue _productInformation;
     private readonly string _token;
+    private readonly Uri _uri;
 
     public Connection(ProductHeaderValue productInformation, string token)
     {
         _productInformation = productInformation ?? throw new ArgumentNullException(nameof(productInformation));
         _token = token ?? throw new ArgumentNullException(nameof(token));
         var url = Environment.GetEnvironmentVariable("GITHUB_GRAPHQL_URL");
-        Uri = new Uri(string.IsNullOrWhiteSpace(url) ? DefaultGraphQLUrl : url);
+        _uri = new Uri(string.IsNullOrWhiteSpace(url) ? DefaultGraphQLUrl : url);
     }
-
-    public Uri Uri { get; }
 
     public async Task<string> Run(string query, CancellationToken cancellationToken = default)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, Uri);
+        using var request = new HttpRequestMessage(HttpMethod.Post, _uri);
         request.Content = new StringContent(query, Encoding.UTF8, "application/json");
         request.Headers.Authorization = new AuthenticationHeaderValue("bearer", _token);
-        request.Headers.UserAgent.Add(new ProductInfoHeaderValue(_productInformation.Name, _productInformation.Version));
+        request.Headers.UserAgent.Add(new ProductInfoHeaderValue(_productInformation.Name, null));
         request.Headers.UserAgent.Add(new ProductInfoHeaderValue("Octokit.GraphQL", null));
 
         using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -51,21 +48,11 @@ public class Connection : IConnection
 public class ProductHeaderValue
 {
     public ProductHeaderValue(string name)
-        : this(name, null)
-    {
-    }
-
-    public ProductHeaderValue(string name, string? version)
     {
         Name = name;
-        Version = version;
     }
 
     public string Name { get; }
-
-    public string? Version { get; }
-
-    public override string ToString() => Version == null ? Name : $"{Name}/{Version}";
 }
 
 public static class ConnectionExtensions
@@ -73,9 +60,8 @@ public static class ConnectionExtensions
     public static Task<T> Run<T>(
         this IConnection connection,
         ICompiledQuery<T> query,
-        Dictionary<string, object>? variables = null,
         CancellationToken cancellationToken = default)
     {
-        return query.Execute(connection, variables, cancellationToken);
+        return query.Execute(connection, cancellationToken);
     }
 }

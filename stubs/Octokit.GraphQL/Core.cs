@@ -5,7 +5,6 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Octokit.GraphQL.Core
 {
@@ -86,25 +85,15 @@ namespace Octokit.GraphQL.Core
 
 namespace Octokit.GraphQL
 {
-    using Octokit.GraphQL.Core;
-    using Octokit.GraphQL.Core.Deserializers;
-
-    public interface ICompiledQuery
-    {
-    }
-
-    public interface ICompiledQuery<TResult> : ICompiledQuery
+    public interface ICompiledQuery<TResult>
     {
         /// <summary>Sends the query over the connection and maps the answer's data to the result.</summary>
-        Task<TResult> Execute(IConnection connection, IDictionary<string, object>? variables, CancellationToken cancellationToken);
+        Task<TResult> Execute(IConnection connection, CancellationToken cancellationToken);
     }
 
     /// <summary>The GraphQL text of a query and the mapping of its "data" object to the result.</summary>
     public sealed class CompiledQuery<TResult> : ICompiledQuery<TResult>
     {
-        private static readonly JsonSerializerOptions PayloadOptions =
-            new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
-
         private readonly string _queryText;
         private readonly Func<JsonElement, TResult> _map;
 
@@ -114,39 +103,24 @@ namespace Octokit.GraphQL
             _map = map;
         }
 
-        public async Task<TResult> Execute(IConnection connection, IDictionary<string, object>? variables, CancellationToken cancellationToken)
+        public async Task<TResult> Execute(IConnection connection, CancellationToken cancellationToken)
         {
-            var payload = JsonSerializer.Serialize(new { query = _queryText, variables }, PayloadOptions);
+            var payload = JsonSerializer.Serialize(new { query = _queryText });
             var answer = await connection.Run(payload, cancellationToken).ConfigureAwait(false);
 
             using var document = JsonDocument.Parse(answer);
             var root = document.RootElement;
             if (root.TryGetProperty("errors", out var errors) && errors.ValueKind == JsonValueKind.Array && errors.GetArrayLength() > 0)
             {
-                throw new ResponseDeserializerException(string.Join(
+                throw new InvalidOperationException(string.Join(
                     Environment.NewLine,
                     errors.EnumerateArray().Select(e => e.TryGetProperty("message", out var m) ? m.GetString() : e.GetRawText())));
             }
 
             if (!root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object)
-                throw new ResponseDeserializerException("The GraphQL answer has no data.");
+                throw new InvalidOperationException("The GraphQL answer has no data.");
 
             return _map(data);
-        }
-
-        /// <summary>The GraphQL query text that is sent.</summary>
-        public override string ToString() => _queryText;
-    }
-}
-
-namespace Octokit.GraphQL.Core.Deserializers
-{
-    /// <summary>Thrown when GitHub answers a query with errors.</summary>
-    public class ResponseDeserializerException : Exception
-    {
-        public ResponseDeserializerException(string message)
-            : base(message)
-        {
         }
     }
 }

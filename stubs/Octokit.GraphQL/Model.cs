@@ -1,6 +1,6 @@
 // Replacement of Octokit.GraphQL (GitHub's GraphQL client), which no package registry serves here. It
 // covers only the part of GitHub's schema a repository listing of the viewer reads: the root query,
-// User.repositories with its arguments, the connection with its page info and nodes, and the
+// User.repositories with the arguments src/ passes, the connection with its page info and nodes, and the
 // repository fields (name, ids, privacy, owner, default branch, licence, dates). Scalar properties
 // are only ever named inside query expressions; they are never read at run time.
 #nullable disable
@@ -36,19 +36,9 @@ namespace Octokit.GraphQL.Model
         public RepositoryConnection Repositories(
             Arg<int>? first = null,
             Arg<string>? after = null,
-            Arg<int>? last = null,
-            Arg<string>? before = null,
             Arg<IEnumerable<RepositoryAffiliation?>>? affiliations = null,
-            Arg<bool>? hasIssuesEnabled = null,
-            Arg<bool>? isArchived = null,
-            Arg<bool>? isFork = null,
-            Arg<bool>? isLocked = null,
-            Arg<RepositoryOrder>? orderBy = null,
-            Arg<IEnumerable<RepositoryAffiliation?>>? ownerAffiliations = null,
-            Arg<RepositoryPrivacy>? privacy = null,
-            Arg<RepositoryVisibility>? visibility = null) =>
-            new(CallField(nameof(Repositories), first, after, last, before, affiliations, hasIssuesEnabled, isArchived,
-                isFork, isLocked, orderBy, ownerAffiliations, privacy, visibility));
+            Arg<IEnumerable<RepositoryAffiliation?>>? ownerAffiliations = null) =>
+            new(CallField(nameof(Repositories), first, after, affiliations, ownerAffiliations));
     }
 
     public class RepositoryConnection : QueryableValue<RepositoryConnection>
@@ -148,41 +138,5 @@ namespace Octokit.GraphQL.Model
         Owner,
         Collaborator,
         OrganizationMember,
-    }
-
-    public enum RepositoryPrivacy
-    {
-        Public,
-        Private,
-    }
-
-    public enum RepositoryVisibility
-    {
-        Private,
-        Public,
-        Internal,
-    }
-
-    public enum RepositoryOrderField
-    {
-        CreatedAt,
-        UpdatedAt,
-        PushedAt,
-        Name,
-        Stargazers,
-    }
-
-    public enum OrderDirection
-    {
-        Asc,
-        Desc,
-    }
-
-    /// <summary>Ordering options for repository connections.</summary>
-    public class RepositoryOrder
-    {
-        public RepositoryOrderField Field { get; set; }
-
-        public OrderDirection Direction { get; set; }
     }
 }

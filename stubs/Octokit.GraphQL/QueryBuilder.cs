@@ -1,6 +1,6 @@
 // Replacement of Octokit.GraphQL (GitHub's GraphQL client), which no package registry serves here. It
 // covers only the members src/ calls and the LINQ-style builder a repository listing needs: Select on a
-// value or a list, Single/SingleOrDefault, ToList and Compile. Compile walks the recorded expression once:
+// value or a list, ToList and Compile. Compile walks the recorded expression once:
 // each member of a schema type becomes a field of the selection set (camelCase name, arguments from the
 // field method's parameters) and is replaced by a read of that field from the JSON answer, so the same
 // walk yields the query text and the mapping of the answer to the result.
@@ -28,14 +28,6 @@ namespace Octokit.GraphQL
                 Expression.Quote(selector)));
         }
 
-        /// <summary>Only inside a query expression: the selected value, which must be there.</summary>
-        public static TValue Single<TValue>(this IQueryableValue<TValue> source) =>
-            throw new NotSupportedException("Single() is only valid inside a query expression.");
-
-        /// <summary>Only inside a query expression: the selected value, or default when GitHub answers null.</summary>
-        public static TValue SingleOrDefault<TValue>(this IQueryableValue<TValue> source) =>
-            throw new NotSupportedException("SingleOrDefault() is only valid inside a query expression.");
-
         public static ICompiledQuery<T> Compile<T>(this IQueryableValue<T> expression) =>
             QueryBuilder.Build<T>(expression.Expression);
     }
@@ -56,9 +48,6 @@ namespace Octokit.GraphQL
         /// <summary>Only inside a query expression: the selected items as a list.</summary>
         public static List<TValue> ToList<TValue>(this IQueryableList<TValue> source) =>
             throw new NotSupportedException("ToList() is only valid inside a query expression.");
-
-        public static ICompiledQuery<IEnumerable<T>> Compile<T>(this IQueryableList<T> expression) =>
-            QueryBuilder.Build<IEnumerable<T>>(expression.Expression);
     }
 }
 
@@ -69,13 +58,8 @@ namespace Octokit.GraphQL.Core.Builders
         public static ICompiledQuery<T> Build<T>(Expression expression)
         {
             var data = Expression.Parameter(typeof(JsonElement), "data");
-            var root = new SelectionField("query", null, "query");
-            var body = new Translator(data, root).Visit(expression);
-            if (body is ProjectionExpression projection)
-                body = projection.Value;
-            if (body is QueryableExpression)
-                throw new NotSupportedException("A query must end in Select(...): schema objects cannot be returned as they are.");
-
+            var root = new SelectionField("query", null);
+            var body = ((ProjectionExpression)new Translator(data, root).Visit(expression)).Value;
             var map = Expression.Lambda<Func<JsonElement, T>>(ConvertTo(body, typeof(T)), data).Compile();
             var text = new StringBuilder();
             root.Write(text);
@@ -86,8 +70,8 @@ namespace Octokit.GraphQL.Core.Builders
             expression.Type == type ? expression : Expression.Convert(expression, type);
     }
 
-    /// <summary>A field of the selection set, with the alias under which its value is read.</summary>
-    internal sealed class SelectionField(string name, string? arguments, string alias)
+    /// <summary>A field of the selection set; a field reached twice is selected once.</summary>
+    internal sealed class SelectionField(string name, string? arguments)
     {
         private readonly List<SelectionField> _children = [];
 
@@ -95,25 +79,19 @@ namespace Octokit.GraphQL.Core.Builders
 
         public string? Arguments { get; } = arguments;
 
-        public string Alias { get; } = alias;
-
         public SelectionField Select(string name, string? arguments)
         {
             var field = _children.FirstOrDefault(c => c.Name == name && c.Arguments == arguments);
             if (field != null)
                 return field;
 
-            // The same field with other arguments is read under an alias.
-            var alias = _children.Any(c => c.Alias == name) ? $"{name}{_children.Count}" : name;
-            field = new SelectionField(name, arguments, alias);
+            field = new SelectionField(name, arguments);
             _children.Add(field);
             return field;
         }
 
         public void Write(StringBuilder text)
         {
-            if (Alias != Name)
-                text.Append(Alias).Append(':');
             text.Append(Name);
             if (Arguments != null)
                 text.Append('(').Append(Arguments).Append(')');
@@ -187,11 +165,8 @@ namespace Octokit.GraphQL.Core.Builders
                 {
                     case nameof(QueryableValueExtensions.Select):
                         return TranslateSelect(node);
-                    case nameof(QueryableValueExtensions.Single):
-                    case nameof(QueryableValueExtensions.SingleOrDefault):
-                        return ProjectedValue(node.Arguments[0], method.Name);
                     case nameof(QueryableListExtensions.ToList):
-                        var items = ProjectedValue(node.Arguments[0], method.Name);
+                        var items = ((ProjectionExpression)Visit(node.Arguments[0])).Value;
                         return Expression.Call(
                             typeof(Enumerable).GetMethod(nameof(Enumerable.ToList))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]),
                             items);
@@ -211,8 +186,7 @@ namespace Octokit.GraphQL.Core.Builders
 
         private Expression TranslateSelect(MethodCallExpression node)
         {
-            var source = Visit(node.Arguments[0]) as QueryableExpression
-                         ?? throw new NotSupportedException("Select is only supported on schema objects and lists.");
+            var source = (QueryableExpression)Visit(node.Arguments[0]);
             var selector = (LambdaExpression)StripQuotes(node.Arguments[1]);
 
             var item = Expression.Parameter(typeof(JsonElement), selector.Parameters[0].Name);
@@ -220,8 +194,6 @@ namespace Octokit.GraphQL.Core.Builders
             var body = Visit(selector.Body);
             if (body is ProjectionExpression projection)
                 body = projection.Value;
-            if (body is QueryableExpression)
-                throw new NotSupportedException("A selector must read scalar fields: schema objects cannot be returned as they are.");
 
             var resultType = selector.ReturnType;
             var map = Expression.Lambda(
@@ -233,15 +205,10 @@ namespace Octokit.GraphQL.Core.Builders
             return new ProjectionExpression(node.Type, value);
         }
 
-        private Expression ProjectedValue(Expression source, string methodName) =>
-            Visit(source) is ProjectionExpression projection
-                ? projection.Value
-                : throw new NotSupportedException($"{methodName}() is only supported after Select(...).");
-
         private static Expression SelectField(QueryableExpression parent, string memberName, string? arguments, Type type)
         {
             var field = parent.Selection.Select(char.ToLowerInvariant(memberName[0]) + memberName[1..], arguments);
-            var json = Expression.Call(typeof(JsonReader).GetMethod(nameof(JsonReader.Child))!, parent.Json, Expression.Constant(field.Alias));
+            var json = Expression.Call(typeof(JsonReader).GetMethod(nameof(JsonReader.Child))!, parent.Json, Expression.Constant(field.Name));
 
             if (typeof(IQueryableValue).IsAssignableFrom(type))
                 return new QueryableExpression(type, json, field, false);
@@ -250,38 +217,28 @@ namespace Octokit.GraphQL.Core.Builders
             return Expression.Call(typeof(JsonReader).GetMethod(nameof(JsonReader.Value))!.MakeGenericMethod(type), json);
         }
 
-        /// <summary>"name: value" for each argument given; the arguments are evaluated now.</summary>
+        /// <summary>"name: value" for each argument given (CallField passes them as constants).</summary>
         private static string? FormatArguments(MethodInfo method, IReadOnlyList<Expression> arguments)
         {
             var parameters = method.GetParameters();
             var formatted = new List<string>();
             for (var i = 0; i < arguments.Count; i++)
             {
-                var argument = arguments[i] is ConstantExpression constant
-                    ? constant.Value
-                    : Expression.Lambda<Func<object?>>(Expression.Convert(arguments[i], typeof(object))).Compile()();
-                if (argument is IArg arg)
+                if (((ConstantExpression)arguments[i]).Value is IArg arg)
                     formatted.Add($"{parameters[i].Name}:{FormatValue(arg.Value)}");
-                else if (argument != null)
-                    formatted.Add($"{parameters[i].Name}:{FormatValue(argument)}");
             }
 
             return formatted.Count == 0 ? null : string.Join(",", formatted);
         }
 
+        /// <summary>The argument values src/ passes: a number, a string and a list of enum members.</summary>
         private static string FormatValue(object? value) => value switch
         {
-            null => "null",
             string text => JsonSerializer.Serialize(text),
-            bool flag => flag ? "true" : "false",
             Enum member => EnumValue(member.ToString()),
-            DateTimeOffset or DateTime => JsonSerializer.Serialize(value),
-            IFormattable number when value.GetType().IsPrimitive || value is decimal => number.ToString(null, CultureInfo.InvariantCulture),
+            int number => number.ToString(CultureInfo.InvariantCulture),
             IEnumerable items => "[" + string.Join(",", items.Cast<object?>().Select(FormatValue)) + "]",
-            _ => "{" + string.Join(",", value.GetType().GetProperties()
-                     .Select(p => (Name: p.Name, Value: p.GetValue(value)))
-                     .Where(p => p.Value != null)
-                     .Select(p => $"{char.ToLowerInvariant(p.Name[0])}{p.Name[1..]}:{FormatValue(p.Value)}")) + "}",
+            _ => throw new NotSupportedException($"No GraphQL form for argument value {value}."),
         };
 
         /// <summary>OrganizationMember -> ORGANIZATION_MEMBER.</summary>
@@ -314,9 +271,6 @@ namespace Octokit.GraphQL.Core.Builders
             if (element.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
                 return default!;
 
-            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (type.IsEnum)
-                return (T)Enum.Parse(type, element.GetString()!.Replace("_", ""), ignoreCase: true);
             return element.Deserialize<T>()!;
         }
 

@@ -152,8 +152,6 @@ public class GitHubTests
     {
         public string Query { get; private set; } = string.Empty;
 
-        public Uri Uri { get; } = new("http://127.0.0.1/graphql");
-
         public Task<string> Run(string query, CancellationToken cancellationToken = default)
         {
             Query = JsonDocument.Parse(query).RootElement.GetProperty("query").GetString()!;
