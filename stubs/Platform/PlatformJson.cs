@@ -1,6 +1,5 @@
 // Stand-in for the product's platform (its event bus, its database and the services that send
 // this one work), which cannot be had here. Not part of the product.
-using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -22,8 +21,6 @@ internal static class PlatformJson
         Converters = { new JsonStringEnumConverter() }
     };
 
-    private static readonly ConcurrentDictionary<ProtocolType, Type> StorageMessageTypes = new();
-
     public static JsonSerializerOptions For(ProtocolType? protocolType, ICredentialsDeserializer? credentialsDeserializer) =>
         new(Options) { Converters = { new CredentialsConverter(protocolType, credentialsDeserializer) } };
 
@@ -36,7 +33,7 @@ internal static class PlatformJson
     /// as the service's equality comparers expect it); StorageMessage itself when there is none.
     /// </summary>
     public static Type StorageMessageType(ProtocolType protocolType) =>
-        StorageMessageTypes.GetOrAdd(protocolType, protocol => AppDomain.CurrentDomain.GetAssemblies()
+        AppDomain.CurrentDomain.GetAssemblies()
             .Where(assembly => !assembly.IsDynamic)
             .SelectMany(assembly =>
             {
@@ -50,8 +47,8 @@ internal static class PlatformJson
                 }
             })
             .FirstOrDefault(type => type is { IsAbstract: false } && typeof(StorageMessage).IsAssignableFrom(type)
-                                    && type.Name.Equals(protocol + nameof(StorageMessage), StringComparison.OrdinalIgnoreCase))
-            ?? typeof(StorageMessage));
+                                    && type.Name.Equals(protocolType + nameof(StorageMessage), StringComparison.OrdinalIgnoreCase))
+        ?? typeof(StorageMessage);
 
     private sealed class CredentialsConverter(ProtocolType? protocolType, ICredentialsDeserializer? credentialsDeserializer)
         : JsonConverter<CredentialsMessage>
@@ -74,7 +71,10 @@ internal static class PlatformJson
                 : throw new JsonException($"The credentials do not fit protocol {protocol}.");
         }
 
+        /// <summary>
+        /// These options only read bodies; the platform writes with Options.
+        /// </summary>
         public override void Write(Utf8JsonWriter writer, CredentialsMessage value, JsonSerializerOptions options) =>
-            JsonSerializer.Serialize(writer, value, value.GetType(), options);
+            throw new NotSupportedException();
     }
 }

@@ -101,9 +101,7 @@ internal sealed class PlatformListener(
 
         if (kind.Equals("workspaces", StringComparison.OrdinalIgnoreCase))
         {
-            var resources = delegates.GetStorageResources(provider, CredentialsNode(body), protocolType, ct)
-                            ?? throw NotRegistered("IStorageResourcesHandler");
-            return Json(await resources);
+            return Json(await delegates.GetStorageResources(provider, CredentialsNode(body), protocolType, ct));
         }
 
         var deserializer = Require<ICredentialsDeserializer>(provider);

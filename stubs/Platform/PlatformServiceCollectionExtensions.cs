@@ -25,10 +25,10 @@ public static class PlatformServiceCollectionExtensions
     /// </summary>
     /// <param name="getStorageType">The service's StorageType for a protocol (GET /capabilities).</param>
     /// <param name="getStorageResources">The service's workspace listing for credentials JSON and a
-    /// protocol; null when the service has no handler for it (the route then answers 404).</param>
+    /// protocol (POST /strategy/workspaces).</param>
     public static IServiceCollection AddPlatform(this IServiceCollection services,
         Func<ProtocolType, StorageType> getStorageType,
-        Func<IServiceProvider, JsonNode, ProtocolType, CancellationToken, Task<EnumerateStorageResourcesResponse>?> getStorageResources)
+        Func<IServiceProvider, JsonNode, ProtocolType, CancellationToken, Task<EnumerateStorageResourcesResponse>> getStorageResources)
     {
         services.AddSingleton(new PlatformServiceDelegates(getStorageType, getStorageResources));
         services.AddSingleton<PlatformSettings>();
@@ -63,7 +63,7 @@ public static class PlatformServiceCollectionExtensions
 
 internal sealed record PlatformServiceDelegates(
     Func<ProtocolType, StorageType> GetStorageType,
-    Func<IServiceProvider, JsonNode, ProtocolType, CancellationToken, Task<EnumerateStorageResourcesResponse>?> GetStorageResources);
+    Func<IServiceProvider, JsonNode, ProtocolType, CancellationToken, Task<EnumerateStorageResourcesResponse>> GetStorageResources);
 
 /// <summary>
 /// PLATFORM_URL (loopback only), PLATFORM_DATA (a JSON file) and PLATFORM_OUTBOX (a folder).
