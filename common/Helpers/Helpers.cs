@@ -83,7 +83,7 @@ namespace Mddso.Common.Helpers
         /// <summary>
         /// The host's page holding the item at offset, with how many items of it to skip and take.
         /// </summary>
-        public static PageBasedPagination ConvertOffsetToPageBasedPagination(int offset, int limit, int maximumTakeLimit)
+        public static PageBasedPagination ConvertOffsetToPageBasedPagination(int offset, int limit, int maximumTakeLimit = 100)
         {
             var take = Math.Clamp(limit, 1, maximumTakeLimit);
             var pageSize = take;
