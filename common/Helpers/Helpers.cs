@@ -35,7 +35,7 @@ namespace Mddso.Common.Helpers
         public static string GenerateRepositoryId(string connectionName, string nativeId) =>
             Convert.ToBase64String(Encoding.UTF8.GetBytes(connectionName + Separator + nativeId));
 
-        public static string? GetRepoNativeId(string? repositoryId)
+        public static string? GetRepoNativeId(this string? repositoryId)
         {
             if (string.IsNullOrEmpty(repositoryId))
             {
@@ -77,8 +77,8 @@ namespace Mddso.Common.Helpers
             };
         }
 
-        public static int ConvertCursorToOffset(object? cursor) =>
-            int.TryParse(cursor?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset) && offset > 0 ? offset : 0;
+        public static int ConvertCursorToOffset(string? cursor) =>
+            int.TryParse(cursor, NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset) && offset > 0 ? offset : 0;
 
         /// <summary>
         /// The host's page holding the item at offset, with how many items of it to skip and take.
@@ -115,12 +115,12 @@ namespace Mddso.Common.Helpers
 
     public static class ReferenceSearchHelper
     {
-        public static (List<string> Page, int Total) SearchAndPaginate(IEnumerable<string> references, string? search, Pagination? pagination)
+        public static (List<string> Page, uint Total) SearchAndPaginate(IEnumerable<string> references, string? search, Pagination? pagination)
         {
             var found = references
                 .Where(reference => string.IsNullOrEmpty(search) || reference.Contains(search, StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            return (PaginationHelper.ApplyPageBasedPagination(found, pagination), found.Count);
+            return (PaginationHelper.ApplyPageBasedPagination(found, pagination), (uint)found.Count);
         }
     }
 
@@ -259,15 +259,15 @@ namespace Mddso.Common.Helpers.SourceCode
         /// <summary>
         /// The host's default reference when it exists, else main or master, else the first.
         /// </summary>
-        public static string Resolve(string? defaultReference, IEnumerable<string> references)
+        public static string Resolve(string? repoDefaultReference, IEnumerable<string> references)
         {
             var all = references.ToList();
-            if (!string.IsNullOrEmpty(defaultReference) && (all.Count == 0 || all.Contains(defaultReference)))
+            if (!string.IsNullOrEmpty(repoDefaultReference) && (all.Count == 0 || all.Contains(repoDefaultReference)))
             {
-                return defaultReference;
+                return repoDefaultReference;
             }
 
-            return all.FirstOrDefault(reference => reference is "main" or "master") ?? all.FirstOrDefault() ?? defaultReference ?? string.Empty;
+            return all.FirstOrDefault(reference => reference is "main" or "master") ?? all.FirstOrDefault() ?? repoDefaultReference ?? string.Empty;
         }
     }
 

@@ -65,13 +65,13 @@ namespace Mddso.Common.Models.Pagination
         {
         }
 
-        public Pagination(int pageSize, int page)
+        public Pagination(ushort pageSize, int page)
         {
             PageSize = pageSize;
             Page = page;
         }
 
-        public int? PageSize { get; set; }
+        public ushort? PageSize { get; set; }
         public int? Page { get; set; }
         public string? Cursor { get; set; }
 
@@ -98,8 +98,8 @@ namespace Mddso.Common.Models.Pagination
     {
         public Pagination? Pagination { get; init; }
         public List<PrioritizedRepositories> PrioritizedRepositories { get; init; } = [];
-        public object? Cursor { get; init; }
-        public int NumberOfRequestedItems { get; init; }
+        public string? Cursor { get; init; }
+        public ushort NumberOfRequestedItems { get; init; }
         public string ConnectionName { get; init; } = string.Empty;
     }
 

@@ -61,7 +61,7 @@ namespace Mddso.Common.RpcResponses
     public class EnumerateRepositoryReferenceResponse : RpcResponse
     {
         public IEnumerable<string> References { get; init; } = [];
-        public int TotalReferences { get; init; }
+        public uint TotalReferences { get; init; }
         public string? DefaultReference { get; init; }
     }
 

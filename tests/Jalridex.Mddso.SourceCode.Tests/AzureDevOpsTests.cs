@@ -77,7 +77,7 @@ public class AzureDevOpsTests
 
         Assert.Equal(RpcResponse.ResultType.Success, response.Result);
         Assert.Equal(["feature/two"], response.References);
-        Assert.Equal(2, response.TotalReferences);
+        Assert.Equal(2u, response.TotalReferences);
         Assert.Equal("main", response.DefaultReference);
     }
 

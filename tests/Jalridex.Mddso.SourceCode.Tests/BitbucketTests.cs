@@ -102,7 +102,7 @@ public class BitbucketTests
         var page = await References("feature", new Pagination(2, 2));
         var none = await References("release", null);
 
-        Assert.Equal((RpcResponse.ResultType.Success, "feature-c", 3), (page.Result, string.Join(",", page.References), page.TotalReferences));
+        Assert.Equal((RpcResponse.ResultType.Success, "feature-c", 3u), (page.Result, string.Join(",", page.References), page.TotalReferences));
         Assert.Equal((RpcResponse.ResultType.Success, 0), (none.Result, none.References.Count()));
     }
 

@@ -69,10 +69,10 @@ public class GitLabTests
 
         Assert.Equal(RpcResponse.ResultType.Success, all.Result);
         Assert.Equal(["release-1", "release-2", "hotfix-REL"], all.References);
-        Assert.Equal((3, "develop"), (all.TotalReferences, all.DefaultReference));
+        Assert.Equal((3u, "develop"), (all.TotalReferences, all.DefaultReference));
         Assert.Equal(RpcResponse.ResultType.Success, paged.Result);
         Assert.Equal(["release-1", "release-2"], paged.References);
-        Assert.Equal(3, paged.TotalReferences);
+        Assert.Equal(3u, paged.TotalReferences);
         Assert.Equal("?page=1&per_page=2&search=REL", Assert.Single(pagedRequests));
     }
 

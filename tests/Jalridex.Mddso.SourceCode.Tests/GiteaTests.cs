@@ -66,7 +66,7 @@ public class GiteaTests
 
         Assert.Equal(RpcResponse.ResultType.Success, response.Result);
         Assert.Equal(["feature-a"], response.References);
-        Assert.Equal(2, response.TotalReferences);
+        Assert.Equal(2u, response.TotalReferences);
         Assert.Equal("develop", response.DefaultReference);
     }
 

@@ -78,7 +78,7 @@ public class SvnTests
         Assert.Equal("projA/", client.RequestedPath);
         Assert.Equal(RpcResponse.ResultType.Success, response.Result);
         Assert.Equal(new[] { "release-2" }, response.References);
-        Assert.Equal(2, response.TotalReferences);
+        Assert.Equal(2u, response.TotalReferences);
     }
 
     [Fact]

@@ -120,7 +120,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Bitbucket
             string providerDefaultBranch,
             string? search)
         {
-            var totalReferences = totalBranches.Count;
+            var totalReferences = (uint)totalBranches.Count;
             var defaultReference = SourceCodeDefaultReferenceHelper.Resolve(providerDefaultBranch, totalBranches.Select(b => b.Name));
 
             // Zero matches with a search term is an empty Success result; zero branches with no

@@ -90,7 +90,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 // it is returned even when it is not in the current page or does not match the
                 // search.
                 var defaultReference = SourceCodeDefaultReferenceHelper.Resolve(
-                    defaultReference: repository.DefaultBranch,
+                    repoDefaultReference: repository.DefaultBranch,
                     references: branches.Select(b => b.Name));
 
                 // A whitespace-only search is treated as no search.
@@ -134,7 +134,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                     Result = RpcResponse.ResultType.Success,
                     DefaultReference = defaultReference,
                     References = referencesPaginated,
-                    TotalReferences = branchesTotal
+                    TotalReferences = (uint)branchesTotal
                 };
             }
             catch (GitHubHandlerException)

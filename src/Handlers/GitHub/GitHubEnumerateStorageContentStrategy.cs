@@ -118,7 +118,7 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
 
             // A missing page size becomes 0, so no platform page is fetched and the response is
             // built from the validated scanned repositories alone.
-            var numberOfItemsRequested = (ushort)pagination.PageSize.GetValueOrDefault();
+            var numberOfItemsRequested = pagination.PageSize.GetValueOrDefault();
             // Prioritized repositories apply only to unfiltered listing; a search drops them so
             // results come purely from the platform query. Without a search, repositories supplied
             // by the event take precedence over those looked up as already scanned for this owner.
@@ -210,7 +210,7 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
         string? search = null,
         CancellationToken cancellationToken = default)
     {
-        var numberOfItemsRequested = (ushort)paginationProps.NumberOfRequestedItems;
+        var numberOfItemsRequested = paginationProps.NumberOfRequestedItems;
         var prioritizedRepositories = paginationProps.PrioritizedRepositories;
         var pagination = paginationProps.Pagination;
         var cursor = paginationProps.Cursor;
@@ -297,7 +297,7 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
         {
             Result = jalridex.mdss.eventbus.common.RpcResponse.ResultType.Success,
             Repositories = gitHubRepositories,
-            Pagination = PaginationHelper.CreateNextPagination(pagination, ObjectHashHelper.ComputeObjectHash(prioritizedRepositories), cursor?.ToString(), isLastPage),
+            Pagination = PaginationHelper.CreateNextPagination(pagination, ObjectHashHelper.ComputeObjectHash(prioritizedRepositories), cursor, isLastPage),
             PrioritizedRepositories = prioritizedRepositories
         }));
         return responseSuccess;

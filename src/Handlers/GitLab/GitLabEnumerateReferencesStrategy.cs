@@ -172,7 +172,7 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
         {
             Result = RpcResponse.ResultType.Success,
             References = [.. references],
-            TotalReferences = (int)total,
+            TotalReferences = total,
             DefaultReference = defaultReference,
             ResponseMessage = isSearching && total == 0
                 ? "No references match your search criteria. Please try different search terms."

@@ -117,7 +117,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 var gitLabClient = gitLabClientFactory.CreateGitLabClient(gitLabCredentials);
                 // A missing PageSize becomes 0, which makes the prioritized step the only source
                 // of items.
-                var requestedItems = (ushort)pagination.PageSize.GetValueOrDefault();
+                var requestedItems = pagination.PageSize.GetValueOrDefault();
                 // Prioritized repositories apply only to plain listing. A search returns strict
                 // results, so nothing is put first. Repositories sent with the event take
                 // precedence over the stored scan history.
@@ -230,7 +230,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
         var numberOfRequestedItems = gitLabPaginationProps.NumberOfRequestedItems;
         var prioritizedRepositories = gitLabPaginationProps.PrioritizedRepositories;
         var pagination = gitLabPaginationProps.Pagination;
-        var cursor = (string?)gitLabPaginationProps.Cursor;
+        var cursor = gitLabPaginationProps.Cursor;
         var baseUrl = gitLabPaginationProps.BaseUrl;
         var connectionName = gitLabPaginationProps.ConnectionName;
         var noMoreRepositories = false;

@@ -109,7 +109,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                 // is loaded for the connection only on the first page.
                 var currentPrioritizedRepositories = search != null ? new List<PrioritizedRepositories> { } : (enumerateStorageContentEvent.PrioritizedRepositories ?? (await _repositoryHelper.GetScannedRepositories(connectionId, cancellationToken)));
 
-                var validatedRepositories = await _giteaPaginationHelper.GetValidatedScannedRepositories(giteaClient, connectionName, currentPrioritizedRepositories, (ushort)numberOfRequestedItems, cancellationToken);
+                var validatedRepositories = await _giteaPaginationHelper.GetValidatedScannedRepositories(giteaClient, connectionName, currentPrioritizedRepositories, numberOfRequestedItems, cancellationToken);
 
                 var repos = validatedRepositories.Repositories;
                 // The list returned by validation replaces the incoming one. This updated list is

@@ -190,7 +190,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 var validatedRepositoriesResult = await _svnPaginationHelper.GetValidatedScannedRepositories(
                                                       prioritizedRepositories,
-                                                      (ushort)numberOfRequestedItems,
+                                                      numberOfRequestedItems,
                                                       svnCredentials,
                                                       connectionName,
                                                       cancellationToken);
@@ -269,7 +269,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
         {
             // NumberOfRequestedItems is already reduced by the scanned repositories placed in this
             // page.
-            ushort remainingItems = (ushort)paginationProps.NumberOfRequestedItems;
+            ushort remainingItems = paginationProps.NumberOfRequestedItems;
             var currentPagination = paginationProps.Pagination;
 
             var currentStartIndex = PaginationHelper.ConvertCursorToOffset(paginationProps.Cursor);
@@ -291,7 +291,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
             // list.
             while (remainingItems > 0 && !isEnd)
             {
-                List<RepositoriesToValidate<SvnRepository>> unfetchedRepositories = allRepositories.Skip(currentStartIndex).Take(remainingItems).Select(repository => new RepositoriesToValidate<SvnRepository>{Repository = repository, Id = MetadataHelper.GetRepoNativeId(repository.Id)}).ToList();
+                List<RepositoriesToValidate<SvnRepository>> unfetchedRepositories = allRepositories.Skip(currentStartIndex).Take(remainingItems).Select(repository => new RepositoriesToValidate<SvnRepository>{Repository = repository, Id = repository.Id.GetRepoNativeId()}).ToList();
 
                 var result = RepositoryHelper.GetValidatedRepositories(allPrioritizedRepos, unfetchedRepositories);
 
