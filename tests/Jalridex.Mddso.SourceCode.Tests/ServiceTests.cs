@@ -45,7 +45,7 @@ namespace Jalridex.Mddso.SourceCode.Tests;
 /// The whole service as Program joins it: a host started from Program's registrations, reached
 /// through the platform stand-in's routes on a free loopback port.
 /// </summary>
-public sealed class ServiceHostFixture : IAsyncLifetime
+public class ServiceHostFixture : IAsyncLifetime
 {
     private IHost? _host;
 
@@ -53,7 +53,12 @@ public sealed class ServiceHostFixture : IAsyncLifetime
     public IServiceProvider Services => _host!.Services;
     public HttpClient Platform { get; } = new() { BaseAddress = new Uri(LoopbackHost.DeadUrl()) };
 
-    public async Task InitializeAsync()
+    /// <summary>
+    /// The folder of the events the service published (events.jsonl) and of the bundles it sent.
+    /// </summary>
+    public string Outbox { get; } = Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N"));
+
+    public virtual async Task InitializeAsync()
     {
         var builder = Host.CreateApplicationBuilder();
         Program.AddService(builder.Services);
@@ -61,7 +66,7 @@ public sealed class ServiceHostFixture : IAsyncLifetime
         _host = builder.Build();
         // The platform stand-in reads its settings when the host starts.
         Environment.SetEnvironmentVariable("PLATFORM_URL", Platform.BaseAddress!.ToString());
-        Environment.SetEnvironmentVariable("PLATFORM_OUTBOX", Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("PLATFORM_OUTBOX", Outbox);
         try
         {
             await _host.StartAsync();
@@ -73,7 +78,7 @@ public sealed class ServiceHostFixture : IAsyncLifetime
         }
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         await _host!.StopAsync();
         _host.Dispose();
@@ -308,13 +313,13 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
         {
             var source = Path.Combine(root, "source.git");
             var target = Path.Combine(root, "target.git");
-            Git(root, "init", "--quiet", "--bare", "-b", "main", source);
-            Git(root, "init", "--quiet", "--bare", "-b", "main", target);
-            Git(root, "clone", "--quiet", source, "work");
+            VcsFixture.Git(root, "init", "--quiet", "--bare", "-b", "main", source);
+            VcsFixture.Git(root, "init", "--quiet", "--bare", "-b", "main", target);
+            VcsFixture.Git(root, "clone", "--quiet", source, "work");
             await System.IO.File.WriteAllTextAsync(Path.Combine(root, "work", "a.txt"), "a");
-            Git(Path.Combine(root, "work"), "add", ".");
-            Git(Path.Combine(root, "work"), "-c", "user.name=t", "-c", "user.email=t@t", "commit", "--quiet", "-m", "one");
-            Git(Path.Combine(root, "work"), "push", "--quiet", "origin", "main");
+            VcsFixture.Git(Path.Combine(root, "work"), "add", ".");
+            VcsFixture.Git(Path.Combine(root, "work"), "-c", "user.name=t", "-c", "user.email=t@t", "commit", "--quiet", "-m", "one");
+            VcsFixture.Git(Path.Combine(root, "work"), "push", "--quiet", "origin", "main");
             var git = service.Services.GetRequiredService<IGitCliClient>();
             var progress = Channel.CreateUnbounded<string>();
 
@@ -324,7 +329,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
 
             // The progress channel is completed, so its reader ends.
             Assert.False(progress.Writer.TryWrite(""));
-            Assert.Equal(Git(source, "rev-parse", "main"), Git(target, "rev-parse", "copy"));
+            Assert.Equal(VcsFixture.Git(source, "rev-parse", "main"), VcsFixture.Git(target, "rev-parse", "copy"));
             Assert.False(System.IO.File.Exists(bundle.BundlePath));
         }
         finally
@@ -339,21 +344,6 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
         Assert.Equal(new GitCloneProgress(1258291, 2796202), GitProgressParser.TryParse("Receiving objects:  45% (450/1000), 1.20 MiB | 2.00 MiB/s"));
         Assert.Equal(new GitCloneProgress(3575644, 3575644), GitProgressParser.TryParse("Receiving objects: 100% (1234/1234), 3.41 MiB | 5.10 MiB/s, done."));
         Assert.Null(GitProgressParser.TryParse("Receiving objects: 100% (6/6), done."));
-    }
-
-    private static string Git(string directory, params string[] arguments)
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardOutput = true };
-        foreach (var argument in arguments)
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        using var process = System.Diagnostics.Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd().Trim();
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-        return output;
     }
 
     private static T WithEnvironment<T>(string? variable, string? value, Func<T> action)

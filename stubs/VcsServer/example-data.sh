@@ -1,0 +1,102 @@
+#!/bin/bash
+# Example data of the host stand-in (stubs/VcsServer), not part of the product.
+#
+# usage: example-data.sh FOLDER
+#   FOLDER becomes a VCS_DATA folder: repos/{owner}/{name}.git (bare repositories with branches
+#   main and develop and files in nested folders), users.json (users with passwords and tokens, and
+#   a GitHub App whose private key is github-app.pem), svn-source/ (files for stubs/svn/start.sh)
+#   and platform-data.json (PLATFORM_DATA: one storage per host protocol, pointing at VCS_URL,
+#   default http://127.0.0.1:5090, and SVN's at SVN_URL, default http://127.0.0.1:5091/).
+set -euo pipefail
+
+if [ $# -ne 1 ]; then
+    echo "usage: $0 FOLDER" >&2
+    exit 2
+fi
+
+vcs_url=${VCS_URL:-http://127.0.0.1:5090}
+svn_url=${SVN_URL:-http://127.0.0.1:5091/}
+mkdir -p "$1"
+data=$(cd "$1" && pwd)
+work=$(mktemp -d)
+trap 'rm -rf "$work"' EXIT
+
+export GIT_AUTHOR_NAME=Alice GIT_AUTHOR_EMAIL=alice@example.com GIT_COMMITTER_NAME=Alice GIT_COMMITTER_EMAIL=alice@example.com
+export GIT_AUTHOR_DATE=2026-01-01T00:00:00Z GIT_COMMITTER_DATE=2026-01-01T00:00:00Z
+
+# files FOLDER NAME: the files of a repository named NAME.
+files() {
+    mkdir -p "$1/src/lib" "$1/docs/guide"
+    printf '# %s\n\nAn example repository.\n' "$2" > "$1/README.md"
+    printf 'import { add } from "./lib/util.js";\nconsole.log("%s", add(1, 2));\n' "$2" > "$1/src/app.js"
+    printf 'export function add(a, b) {\n    return a + b;\n}\n' > "$1/src/lib/util.js"
+    printf 'How to use %s.\n' "$2" > "$1/docs/guide/intro.md"
+}
+
+for repository in alice/one alice/two team/three; do
+    bare="$data/repos/$repository.git"
+    git init --quiet --bare -b main "$bare"
+    git clone --quiet "$bare" "$work/$repository" 2>/dev/null
+    files "$work/$repository" "$repository"
+    git -C "$work/$repository" add .
+    git -C "$work/$repository" commit --quiet -m "Add $repository"
+    git -C "$work/$repository" checkout --quiet -b develop
+    printf 'export const feature = "%s";\n' "$repository" > "$work/$repository/src/lib/feature.js"
+    git -C "$work/$repository" add .
+    GIT_AUTHOR_DATE=2026-01-02T00:00:00Z GIT_COMMITTER_DATE=2026-01-02T00:00:00Z git -C "$work/$repository" commit --quiet -m "Add a feature"
+    git -C "$work/$repository" push --quiet origin main develop
+done
+
+files "$data/svn-source" svn
+
+openssl genrsa -out "$data/github-app.pem" 2048 2>/dev/null
+# A PEM file as one JSON string.
+pem() { awk '{ printf "%s\\n", $0 }' "$@"; }
+public_key=$(openssl rsa -in "$data/github-app.pem" -pubout 2>/dev/null | pem)
+private_key=$(pem "$data/github-app.pem")
+
+cat > "$data/users.json" <<JSON
+[
+  { "login": "alice", "password": "alice-password", "email": "alice@example.com", "tokens": ["token-alice"] },
+  { "login": "bob", "password": "bob-password", "email": "bob@example.com", "tokens": ["token-bob"] },
+  { "login": "example-app[bot]", "tokens": [], "app": { "appId": "7", "installationId": "42", "publicKey": "$public_key" } }
+]
+JSON
+
+cat > "$data/platform-data.json" <<JSON
+{
+  "_comment": "Example data of the platform stand-in (PLATFORM_DATA), made by stubs/VcsServer/example-data.sh.",
+  "tenantId": "tenant-1",
+  "accounts": [
+    { "id": "account-github", "credentials": { "CredentialsType": 0, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-github-app", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url",
+      "Secret": { "AppId": "7", "GitHubAppInstallationId": "42", "PrivateKey": "$private_key" } } },
+    { "id": "account-gitlab", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-bitbucket-cloud", "credentials": { "CredentialsType": 4, "Email": "alice@example.com", "Secret": { "ApiToken": "token-alice" } } },
+    { "id": "account-bitbucket-dc", "credentials": { "CredentialsType": 5, "Domain": "$vcs_url/", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-azure-devops", "credentials": { "CredentialsType": 1, "Organization": "example", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-gitea", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-svn", "credentials": { "CredentialsType": 0, "Domain": "$svn_url", "Username": "svnuser", "Secret": { "Password": "svnpass" } } }
+  ],
+  "storages": [
+    { "id": "storage-github", "name": "github-alice", "protocolType": "GitHub", "accountId": "account-github" },
+    { "id": "storage-github-app", "name": "github-app", "protocolType": "GitHub", "accountId": "account-github-app" },
+    { "id": "storage-gitlab", "name": "gitlab-alice", "protocolType": "GitLab", "accountId": "account-gitlab" },
+    { "id": "storage-bitbucket-cloud", "name": "bitbucket-cloud-alice", "protocolType": "Bitbucket", "accountId": "account-bitbucket-cloud" },
+    { "id": "storage-bitbucket-dc", "name": "bitbucket-dc-alice", "protocolType": "Bitbucket", "accountId": "account-bitbucket-dc" },
+    { "id": "storage-azure-devops", "name": "azure-devops-example", "protocolType": "AzureDevOps", "accountId": "account-azure-devops" },
+    { "id": "storage-gitea", "name": "gitea-alice", "protocolType": "Gitea", "accountId": "account-gitea" },
+    { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
+  ],
+  "scannedRepositories": [],
+  "workflows": [
+    { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
+    { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
+  ],
+  "scans": [],
+  "detailedScanResults": []
+}
+JSON
+
+echo "VCS_DATA=$data"
+echo "PLATFORM_DATA=$data/platform-data.json"
