@@ -3,6 +3,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace Vcs;
 
@@ -24,6 +25,11 @@ public sealed record VcsBranch(string Name, string Commit, DateTimeOffset Date);
 /// An entry of a tree: Type is "blob" or "tree"; Size is 0 for a tree.
 /// </summary>
 public sealed record VcsEntry(string Path, string Type, string Sha, long Size);
+
+/// <summary>
+/// A pull (merge) request from one branch to another, numbered from 1 in its repository.
+/// </summary>
+public sealed record VcsPullRequest(int Number, string Title, string Source, string Target, string Author);
 
 public sealed record VcsCommit(string Sha, string AuthorName, string AuthorEmail, DateTimeOffset Date, string Message, IReadOnlyList<string> Parents);
 
@@ -206,6 +212,32 @@ public sealed class RepositoryStore(string root)
         finally
         {
             System.IO.File.Delete(index);
+            _writeLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// The pull requests of a repository, kept beside it in pull-requests.json.
+    /// </summary>
+    public IReadOnlyList<VcsPullRequest> PullRequests(VcsRepository repository)
+    {
+        var path = Path.Combine(repository.GitDirectory, "pull-requests.json");
+        return System.IO.File.Exists(path) ? JsonSerializer.Deserialize<List<VcsPullRequest>>(System.IO.File.ReadAllText(path))! : [];
+    }
+
+    public async Task<VcsPullRequest> OpenPullRequest(VcsRepository repository, string title, string source, string target, string author)
+    {
+        await _writeLock.WaitAsync();
+        try
+        {
+            var pullRequests = PullRequests(repository).ToList();
+            var pullRequest = new VcsPullRequest(pullRequests.Count + 1, title, source, target, author);
+            pullRequests.Add(pullRequest);
+            await System.IO.File.WriteAllTextAsync(Path.Combine(repository.GitDirectory, "pull-requests.json"), JsonSerializer.Serialize(pullRequests));
+            return pullRequest;
+        }
+        finally
+        {
             _writeLock.Release();
         }
     }
