@@ -306,7 +306,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
     }
 
     [Fact]
-    public async Task A_bundle_of_a_reference_pushes_to_another_repository()
+    public async Task A_bundle_of_a_reference_pushes_to_another_repository_and_a_bad_url_or_reference_fails()
     {
         var root = Directory.CreateTempSubdirectory("bundle-test").FullName;
         try
@@ -331,11 +331,35 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
             Assert.False(progress.Writer.TryWrite(""));
             Assert.Equal(VcsFixture.Git(source, "rev-parse", "main"), VcsFixture.Git(target, "rev-parse", "copy"));
             Assert.False(System.IO.File.Exists(bundle.BundlePath));
+
+            // A bad URL or an unknown reference fails the clone, and still completes the channel.
+            foreach (var (url, reference) in new[] { ("file://" + Path.Combine(root, "missing.git"), "main"), ("file://" + source, "unknown") })
+            {
+                var failed = Channel.CreateUnbounded<string>();
+                await Assert.ThrowsAsync<InvalidOperationException>(() => git.CreateBundle(url, reference, depth: null, failed.Writer, CancellationToken.None));
+                Assert.False(failed.Writer.TryWrite(""));
+            }
         }
         finally
         {
             Directory.Delete(root, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task A_bundle_of_a_protocol_without_an_integration_client_is_not_supported()
+    {
+        var strategy = service.Services.GetRequiredService<global::Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies.IFileTransferStrategy>();
+        var request = new mddso.common.grpc.FileDownloadRequest
+        {
+            RepositoryBundleDownloadRequest = new mddso.common.grpc.RepositoryBundleDownloadRequest
+            {
+                ProtocolType = (int)ProtocolType.Gitea, Reference = "main", RepositoryId = MetadataHelper.GenerateRepositoryId("storage", "1"),
+                Credentials = """{"CredentialsType":1,"Domain":"https://gitea.local","Secret":{"AccessToken":"t"}}"""
+            }
+        };
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => strategy.GetFileTransfer(request, 1024, CancellationToken.None));
     }
 
     [Fact]
