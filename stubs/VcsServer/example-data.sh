@@ -88,7 +88,10 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "storage-gitea", "name": "gitea-alice", "protocolType": "Gitea", "accountId": "account-gitea" },
     { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
   ],
-  "scannedRepositories": [],
+  "scannedRepositories": [
+    { "storageId": "storage-azure-devops", "repositoryName": "alice/two",
+      "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" }
+  ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }

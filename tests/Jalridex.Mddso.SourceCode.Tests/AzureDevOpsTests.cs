@@ -1,130 +1,188 @@
-using System.Text;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
+using Jalridex.Mddso.SourceCode.Factories.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
-using jalridex.mdss.eventbus.common;
-using Mddso.Common.Events;
-using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
-using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
-using Mddso.Common.Models;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
 using Mddso.Common.Services.Interfaces.ServiceSpecific;
-using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
-public class AzureDevOpsTests
+/// <summary>
+/// The Azure DevOps jobs through the platform routes against the VcsServer's organization
+/// "example", whose projects are the owners alice and team.
+/// </summary>
+public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 {
-    private const string RepositoryGuid = "2f3c6a1e-0000-4000-8000-000000000001";
+    private const string Storage = "storage-azure-devops";
 
-    private static readonly AzureDevOpsCredentialsMessage Credentials =
-        new(CredentialsType.PersonalToken, "org", new AzureDevOpsSecret("pat"));
+    [Theory]
+    [InlineData("token-alice", "Success")]
+    [InlineData("token-unknown", "Error")]
+    public async Task TestConnection_succeeds_with_a_good_token_only(string token, string result)
+    {
+        var response = await Post("strategy/test-connection/AzureDevOps", new { service = "azure-devops", credentials = Credentials(token) });
 
-    private static ServiceProvider Services() =>
-        Program.AddService(new ServiceCollection())
-            .BuildServiceProvider();
+        Assert.Equal(result, (string?)response["result"]);
+    }
 
     [Fact]
-    public void UrlBuilder_BuildsRestAddressesWithoutCarryingStateBetweenCalls()
+    public async Task Workspaces_are_the_projects()
     {
-        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", null);
-        var builder = new AzureDevOpsUrlBuilder("org");
-        const string repositories = "https://dev.azure.com/org/_apis/git/repositories";
+        var response = await Post("strategy/workspaces/AzureDevOps", new { storageId = Storage });
 
-        Assert.Equal("https://dev.azure.com/org/_apis/projects?api-version=7.1", builder.BuildProjectsUrl());
-        Assert.Equal("https://dev.azure.com/org/My%20Project/_apis/git/repositories?api-version=7.1",
-            builder.WithProjectName("My Project").BuildRepositoriesUrl());
+        Assert.Equal(["alice", "team"], response["resources"]!.AsArray().Select(resource => (string?)resource));
+    }
+
+    [Theory]
+    [InlineData(null, new[] { "one", "two", "three" })]
+    [InlineData("T", new[] { "two", "three" })]
+    public async Task Repositories_unpaged_are_the_organization_s_or_the_search_matches(string? search, string[] names)
+    {
+        var content = await Content(new { search });
+
+        Assert.Equal(names, Names(content));
+        Assert.Null(content["Pagination"]);
+    }
+
+    [Fact]
+    public async Task Repositories_paged_walk_the_project_from_the_cursor_and_keep_search_matches()
+    {
+        var first = await Content(new { pagination = new { pageSize = 1, contentFilter = "alice" }, prioritizedRepositories = Array.Empty<object>() });
+        var next = await Content(new { pagination = first["Pagination"], prioritizedRepositories = first["PrioritizedRepositories"] });
+        var searched = await Content(new { search = "tw", pagination = new { pageSize = 5, contentFilter = "alice" }, prioritizedRepositories = Array.Empty<object>() });
+
+        Assert.Equal(["one"], Names(first));
+        Assert.Equal("1", (string?)first["Pagination"]!["Cursor"]);
+        Assert.Equal(["two"], Names(next));
+        Assert.Null(next["Pagination"]);
+        Assert.Equal(["two"], Names(searched));
+    }
+
+    [Fact]
+    public async Task Repositories_paged_show_the_storage_s_scanned_repository_first()
+    {
+        var first = await Content(new { pagination = new { pageSize = 1, contentFilter = "alice" } });
+        var next = await Content(new { pagination = first["Pagination"], prioritizedRepositories = first["PrioritizedRepositories"] });
+
+        Assert.Equal(["two"], Names(first));
+        Assert.True((bool)first["PrioritizedRepositories"]![0]!["WasShown"]!);
+        Assert.Equal(["one"], Names(next));
+    }
+
+    [Theory]
+    [InlineData(null, 0, new[] { "develop", "main" }, 2u)]
+    [InlineData("dev", 0, new[] { "develop" }, 1u)]
+    [InlineData(null, 2, new[] { "main" }, 2u)]
+    public async Task References_are_the_branches_searched_and_paged_with_the_default(string? search, int page, string[] references, uint total)
+    {
+        var response = await Post("strategy/references/AzureDevOps", new
+        {
+            storageId = Storage,
+            @event = new { repositoryId = RepositoryId("alice", "one"), search, pagination = page == 0 ? null : new { pageSize = 1, page } }
+        });
+
+        Assert.Equal("Success", (string?)response["result"]);
+        Assert.Equal(references, response["references"]!.AsArray().Select(reference => (string?)reference));
+        Assert.Equal((total, "main"), ((uint)response["totalReferences"]!, (string?)response["defaultReference"]));
+    }
+
+    [Fact]
+    public async Task Discovery_finds_one_object_per_file_of_the_branch_zip()
+    {
+        var response = await Post("discovery/AzureDevOps", new
+        {
+            storageId = Storage,
+            scan = new { id = "scan-discovery", repositoryId = RepositoryId("alice", "one"), repositoryReference = "develop" }
+        });
+
+        Assert.Equal("Success", (string?)response["state"]);
+        Assert.Equal(["README.md", "docs/guide/intro.md", "src/app.js", "src/lib/feature.js", "src/lib/util.js"],
+            response["discoveredObjects"]!.AsArray().Select(found => (string)found!["objectInformation"]!["path"]!).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task PaginationHelper_shows_prioritized_repositories_of_the_project_only_and_keeps_the_others_queued()
+    {
+        var helper = vcs.Services.GetRequiredService<IAzureDevOpsPaginationHelper>();
+        var client = vcs.Services.GetRequiredService<IAzureDevOpsClientFactory>()
+            .CreateClient(new AzureDevOpsCredentialsMessage(CredentialsType.PersonalToken, "example", new AzureDevOpsSecret("token-alice")));
+        List<PrioritizedRepositories> prioritized =
+        [
+            Prioritized("team", "three"), new() { RepositoryId = Guid.NewGuid().ToString() }, Prioritized("alice", "two"), Prioritized("alice", "one")
+        ];
+
+        var result = await helper.GetValidatedScannedRepositories(client, "connection", "alice", prioritized, 3, CancellationToken.None);
+
+        Assert.Equal(["two"], result.Repositories.Select(repository => repository.Name));
+        Assert.Equal([false, false, true, false], prioritized.Select(repository => repository.WasShown));
+    }
+
+    [Theory]
+    [InlineData("strategy/test-connection/AzureDevOps", """{"storageId":"storage-azure-devops"}""", "Could not retrieve Service name")]
+    [InlineData("strategy/workspaces/AzureDevOps", """{"credentials":{"CredentialsType":1,"Organization":"example","Secret":{"AccessToken":"token-unknown"}}}""",
+        """result":"Failure","responseMessage":"Unexpected error occurred when enumerating Azure DevOps projects""")]
+    [InlineData("strategy/content/AzureDevOps", """{"storageId":"storage-azure-devops","event":{"pagination":{"pageSize":1,"contentFilter":"nobody"}}}""",
+        """result":"Error","responseMessage":"Unexpected error occurred when enumerating Azure DevOps repositories""")]
+    [InlineData("strategy/references/AzureDevOps", """{"storageId":"storage-azure-devops","event":{"repositoryId":"{unknown}"}}""",
+        """result":"Error","responseMessage":"Unexpected error occurred when enumerating Azure DevOps branches""")]
+    [InlineData("discovery/AzureDevOps", """{"storageId":"storage-azure-devops","scan":{"id":"s","repositoryId":"{unknown}","repositoryReference":"main"}}""",
+        "Archive discovery failed with result: Error")]
+    public async Task Strategies_report_what_the_host_refuses(string route, string body, string answer)
+    {
+        var unknown = MetadataHelper.GenerateRepositoryId("azure-devops-examplealice", Guid.NewGuid().ToString());
+        var response = await vcs.Platform.PostAsync(route, new StringContent(body.Replace("{unknown}", unknown), System.Text.Encoding.UTF8, "application/json"));
+
+        Assert.Contains(answer, await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public void UrlBuilder_escapes_names_and_carries_no_state_between_calls()
+    {
+        var builder = new AzureDevOpsUrlBuilder("org");
+        var repositories = $"{vcs.VcsUrl}/org/_apis/git/repositories";
+
+        Assert.Equal($"{vcs.VcsUrl}/org/My%20Project/_apis/git/repositories?api-version=7.1", builder.WithProjectName("My Project").BuildRepositoriesUrl());
         Assert.Equal($"{repositories}?api-version=7.1", builder.BuildRepositoriesUrl());
-        Assert.Equal($"{repositories}/r1/refs?filter=heads/&api-version=7.1", builder.WithRepository("r1").BuildBranchesUrl());
-        Assert.Equal($"{repositories}/r1/pushes?api-version=7.1", builder.WithRepository("r1").BuildPushUrl());
         Assert.Equal(
             $"{repositories}/r1/items?path=/&versionDescriptor.version=feature%2Fx&versionDescriptor.versionType=branch&$format=zip&download=true&api-version=7.1",
             builder.WithRepository("r1").WithBranch("feature/x").BuildRepositoryDownloadLink(ArchiveType.Zip));
         Assert.Equal("r1_main.zip", AzureDevOpsClientHelper.GenerateFilename("r1", "main", ArchiveType.Zip));
-    }
-
-    [Fact]
-    public async Task EnumerateReferences_SearchesAndPagesBranches()
-    {
-        await using var host = new LoopbackHost((request, response) =>
+        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", null);
+        try
         {
-            if (request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(":pat")))
-            {
-                response.StatusCode = 401;
-                return "";
-            }
-
-            return request.RawUrl!.StartsWith($"/org/_apis/git/repositories/{RepositoryGuid}/refs?filter=heads/")
-                ? """{"value":[{"name":"refs/heads/main","objectId":"a"},{"name":"refs/heads/feature/one","objectId":"b"},{"name":"refs/heads/feature/two","objectId":"c"},{"name":"refs/heads/fix","objectId":"d"}]}"""
-                : RepositoryJson("repo", "refs/heads/main");
-        });
-        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", host.Url);
-        var strategy = Services().GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.AzureDevOps);
-
-        var response = await strategy.EnumerateReferences(new EnumerateRepositositoryReferencesQueryRequest
+            Assert.Equal("https://dev.azure.com/org/_apis/projects?api-version=7.1", new AzureDevOpsUrlBuilder("org").BuildProjectsUrl());
+        }
+        finally
         {
-            EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent
-            {
-                RepositoryId = MetadataHelper.GenerateRepositoryId("connectionproject", RepositoryGuid),
-                Search = "feature",
-                Pagination = new Pagination(pageSize: 1, page: 2)
-            }
-        }, Credentials, CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-        Assert.Equal(["feature/two"], response.References);
-        Assert.Equal(2u, response.TotalReferences);
-        Assert.Equal("main", response.DefaultReference);
+            Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", vcs.VcsUrl);
+        }
     }
 
-    [Fact]
-    public async Task EnumerateStorageContent_PagedListingKeepsOnlySearchMatches()
+    private static object Credentials(string token) => new { CredentialsType = 1, Organization = "example", Secret = new { AccessToken = token } };
+
+    private string RepositoryId(string project, string name) =>
+        MetadataHelper.GenerateRepositoryId("azure-devops-example" + project, vcs.Store.Find(project, name)!.Guid.ToString());
+
+    private PrioritizedRepositories Prioritized(string project, string name) => new() { RepositoryId = vcs.Store.Find(project, name)!.Guid.ToString() };
+
+    private async Task<JsonObject> Post(string route, object body)
     {
-        await using var host = new LoopbackHost((request, _) =>
-            $$"""{"value":[{{RepositoryJson("api-one", null)}},{{RepositoryJson("web", null)}},{{RepositoryJson("api-two", null)}}]}""");
-        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", host.Url);
-        var strategy = Services().GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.AzureDevOps);
-
-        var response = await strategy.EnumerateStorageContent(
-            new StorageMessage { Id = "s1", Name = "connection" },
-            new EnumerateStorageContentEvent
-            {
-                Search = "api",
-                Pagination = new Pagination { PageSize = 10, ContentFilter = "project" },
-                PrioritizedRepositories = []
-            },
-            Credentials);
-
-        Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-        var names = response.Content!["Repositories"]!.AsArray().Select(repository => (string?)repository!["Name"]);
-        Assert.Equal(["api-one", "api-two"], names);
+        var response = await vcs.Platform.PostAsJsonAsync(route, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
-    [Fact]
-    public async Task TestConnection_HostThatDoesNotAnswer_GivesError()
+    private async Task<JsonObject> Content(object @event)
     {
-        Environment.SetEnvironmentVariable("AZURE_DEVOPS_URL", LoopbackHost.DeadUrl());
-        var strategy = Services().GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.AzureDevOps);
-
-        var response = await strategy.TestConnection(
-            new TestConnectionCommandRequest { Service = "service", Credentials = Credentials }, CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Error, response.Result);
+        var response = await Post("strategy/content/AzureDevOps", new { storageId = Storage, @event });
+        Assert.Equal("Success", (string?)response["result"]);
+        return response["content"]!.AsObject();
     }
 
-    private static string RepositoryJson(string name, string? defaultBranch) =>
-        new JsonObject
-        {
-            ["id"] = name == "repo" ? RepositoryGuid : Guid.NewGuid().ToString(),
-            ["name"] = name,
-            ["url"] = "https://example/" + name,
-            ["project"] = new JsonObject { ["id"] = "p1", ["name"] = "project" },
-            ["defaultBranch"] = defaultBranch,
-            ["remoteUrl"] = "https://example/git/" + name,
-            ["size"] = 1
-        }.ToJsonString();
+    private static IEnumerable<string?> Names(JsonObject content) => content["Repositories"]!.AsArray().Select(repository => (string?)repository!["Name"]);
 }
