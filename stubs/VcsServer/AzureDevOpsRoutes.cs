@@ -21,6 +21,7 @@ public static class AzureDevOpsRoutes
             store.Find(id) is { } repository ? Results.Json(await Repository(request, organization, store, repository)) : Results.NotFound());
         organization.MapGet("/_apis/git/repositories/{id:guid}/refs", Refs);
         organization.MapGet("/_apis/git/repositories/{id:guid}/items", Items);
+        organization.MapPost("/_apis/git/repositories/{id:guid}/pushes", Push);
         return app;
     }
 
@@ -106,5 +107,55 @@ public static class AzureDevOpsRoutes
         var branch = request.Query["versionDescriptor.version"].ToString() is { Length: > 0 } version ? version : await store.DefaultBranch(repository);
         var archive = await store.Archive(repository, "refs/heads/" + branch, "zip", "");
         return archive is null ? Results.NotFound() : Results.File(archive, "application/zip", $"{repository.Name}.zip");
+    }
+
+    private sealed record PushBody(List<RefUpdate> RefUpdates, List<PushCommit> Commits);
+
+    private sealed record RefUpdate(string Name, string OldObjectId);
+
+    private sealed record PushCommit(string Comment, List<Change> Changes);
+
+    private sealed record Change(string ChangeType, ItemPath Item);
+
+    private sealed record ItemPath(string Path);
+
+    /// <summary>
+    /// A push of commits with delete changes onto one branch whose head is OldObjectId.
+    /// </summary>
+    private static async Task<IResult> Push(HttpContext context, Guid id, PushBody push, RepositoryStore store)
+    {
+        if (store.Find(id) is not { } repository)
+        {
+            return Results.NotFound();
+        }
+
+        if (push.RefUpdates is not [{ Name: var name, OldObjectId: var oldObjectId }] || !name.StartsWith("refs/heads/", StringComparison.Ordinal)
+            || push.Commits.SelectMany(commit => commit.Changes).Any(change => change.ChangeType != "delete"))
+        {
+            return Results.BadRequest(new { message = "Only one branch update with delete changes is served." });
+        }
+
+        var branch = name["refs/heads/".Length..];
+        if (await store.ResolveCommit(repository, name) != oldObjectId)
+        {
+            return Results.Conflict(new { message = $"The ref {name} is not at {oldObjectId}." });
+        }
+
+        foreach (var change in push.Commits.SelectMany(commit => commit.Changes))
+        {
+            if (await store.File(repository, name, change.Item.Path) is null)
+            {
+                return Results.NotFound(new { message = $"The item {change.Item.Path} could not be found." });
+            }
+        }
+
+        var user = context.VcsUser();
+        foreach (var commit in push.Commits)
+        {
+            await store.Commit(repository, branch, commit.Comment, user.Login, user.Email ?? user.Login,
+                commit.Changes.ToDictionary(change => change.Item.Path, _ => (byte[]?)null));
+        }
+
+        return Results.StatusCode(StatusCodes.Status201Created);
     }
 }

@@ -96,7 +96,11 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
+  "scans": [
+    { "id": "scan-azure-devops", "files": [
+      { "id": "azure-devops-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] }
+  ],
   "detailedScanResults": []
 }
 JSON

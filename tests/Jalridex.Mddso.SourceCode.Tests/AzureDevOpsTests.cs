@@ -1,9 +1,12 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Factories.AzureDevOps;
+using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
+using Mddso.Common.Data.Entities;
 using Mddso.Common.Helpers;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
@@ -105,6 +108,39 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             response["discoveredObjects"]!.AsArray().Select(found => (string)found!["objectInformation"]!["path"]!).Order(StringComparer.Ordinal));
     }
 
+    [Theory]
+    [InlineData("workflow-off", "develop", false)]
+    [InlineData("workflow-soft-delete-blocked", "develop", true)]
+    [InlineData("workflow-soft-delete-blocked", "no-such-branch", false)]
+    public async Task SoftDelete_removes_the_blocked_file_of_the_scanned_branch_and_audits_it(string workflow, string branch, bool deletes)
+    {
+        var repository = vcs.Store.Find("team", "three")!;
+        var head = await vcs.Store.ResolveCommit(repository, "develop");
+        var audits = await Audits();
+
+        var response = await vcs.Bus("RequestDeleteFilesRemediation", "AzureDevOps", new
+        {
+            scan = new
+            {
+                id = "scan-azure-devops", storageId = Storage,
+                scanExtProps = new { workflowId = workflow, protocolType = "AzureDevOps", repositoryId = RepositoryId("team", "three"), repositoryReference = branch }
+            }
+        });
+
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.NotNull(await vcs.Store.File(repository, "develop", "src/lib/util.js"));
+        if (!deletes)
+        {
+            Assert.Equal((head, audits), (await vcs.Store.ResolveCommit(repository, "develop"), await Audits()));
+            return;
+        }
+
+        var workflowBlocked = new Workflow { FileRemediations = new() { SourceCode = new() { Blocked = new() { SoftDelete = true } } } };
+        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
+        Assert.Equal(SoftDeleteHelper.GetSoftDeleteRemediation(workflowBlocked)!.CommitMessage, (await vcs.Store.LastCommit(repository, "develop"))!.Message);
+        Assert.Equal(audits + 1, await Audits());
+    }
+
     [Fact]
     public async Task PaginationHelper_shows_prioritized_repositories_of_the_project_only_and_keeps_the_others_queued()
     {
@@ -185,4 +221,7 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     }
 
     private static IEnumerable<string?> Names(JsonObject content) => content["Repositories"]!.AsArray().Select(repository => (string?)repository!["Name"]);
+
+    private async Task<int> Audits() =>
+        (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Count(entry => (string?)entry!["event"] == "AuditLog");
 }
