@@ -88,12 +88,19 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "storage-gitea", "name": "gitea-alice", "protocolType": "Gitea", "accountId": "account-gitea" },
     { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
   ],
-  "scannedRepositories": [],
+  "scannedRepositories": [
+    { "storageId": "storage-azure-devops", "repositoryName": "alice/two",
+      "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" }
+  ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
+  "scans": [
+    { "id": "scan-azure-devops", "files": [
+      { "id": "azure-devops-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] }
+  ],
   "detailedScanResults": []
 }
 JSON
