@@ -88,7 +88,9 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "storage-gitea", "name": "gitea-alice", "protocolType": "Gitea", "accountId": "account-gitea" },
     { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
   ],
-  "scannedRepositories": [],
+  "scannedRepositories": [
+    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three", "wasShown": false }
+  ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }

@@ -1,27 +1,142 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
+using Jalridex.Mddso.SourceCode.Factories.Gitea;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
-using jalridex.mdss.eventbus.common;
-using Mddso.Common.Events;
-using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
-using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
-using Mddso.Common.Models;
-using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
-using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
-public class GiteaTests
+/// <summary>
+/// The Gitea jobs through the platform stand-in's routes, against the VcsServer's example data
+/// (storage-gitea: alice's token; alice/one, alice/two, team/three; team/three scanned before).
+/// </summary>
+public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 {
-    private static ServiceProvider Services() =>
-        Program.AddService(new ServiceCollection())
-            .BuildServiceProvider();
+    private async Task<JsonObject> Post(string route, object body)
+    {
+        var response = await vcs.Platform.PostAsJsonAsync(route, body);
+        return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
+    }
 
-    private static GiteaPersonalTokenCredentialsMessage Credentials(string domain, string token = "t") =>
-        new(domain, new GiteaPersonalTokenSecret(token));
+    // The credentials' type discriminator is read by its exact name, so the JSON is written as is.
+    private JsonNode Credentials(string token) =>
+        JsonNode.Parse($$$"""{"CredentialsType":1,"Domain":"{{{vcs.VcsUrl}}}","Secret":{"AccessToken":"{{{token}}}"}}""")!;
+
+    private static string RepositoryId(string fullName) => MetadataHelper.GenerateRepositoryId("gitea-alice", fullName);
+
+    private static string[] Names(JsonObject response) =>
+        response["content"]!["Repositories"]!.AsArray().Select(r => (string)r!["FullName"]!).ToArray();
+
+    [Theory]
+    [InlineData("token-alice", "Success", null)]
+    [InlineData("token-unknown", "Error", "Given Gitea credentials are not valid or expired!")]
+    public async Task TestConnection_ChecksTheToken(string token, string result, string? message)
+    {
+        var response = await Post("strategy/test-connection/Gitea", new
+        {
+            service = "gitea",
+            credentials = Credentials(token)
+        });
+
+        Assert.Equal(result, (string?)response["result"]);
+        Assert.Equal(message, (string?)response["responseMessage"]);
+    }
+
+    [Fact]
+    public async Task Workspaces_AreNotSupported()
+    {
+        var response = await Post("strategy/workspaces/Gitea", new { storageId = "storage-gitea" });
+
+        Assert.Equal("Failure", (string?)response["result"]);
+        Assert.Equal("Gitea does not support workspaces", (string?)response["responseMessage"]);
+        Assert.Empty(response["resources"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task EnumerateStorageContent_ListsSearchesAndPagesScannedRepositoriesFirst()
+    {
+        var all = await Post("strategy/content/Gitea", new { storageId = "storage-gitea", @event = new { } });
+        Assert.Equal(["alice/one", "alice/two", "team/three"], Names(all));
+
+        var search = await Post("strategy/content/Gitea", new { storageId = "storage-gitea", @event = new { search = "T" } });
+        Assert.Equal(["alice/two", "team/three"], Names(search));
+
+        // The first page starts with the storage's scanned repository; the next one goes on at
+        // the cursor and leaves it out.
+        var first = await Post("strategy/content/Gitea", new { storageId = "storage-gitea", @event = new { pagination = new { pageSize = 2 } } });
+        Assert.Equal(["team/three", "alice/one"], Names(first));
+        var next = await Post("strategy/content/Gitea", new
+        {
+            storageId = "storage-gitea",
+            @event = new { pagination = first["content"]!["Pagination"]!.DeepClone(), prioritizedRepositories = first["content"]!["PrioritizedRepositories"]!.DeepClone() }
+        });
+        Assert.Equal(["alice/two"], Names(next));
+        Assert.Null(next["content"]!["Pagination"]);
+    }
+
+    [Theory]
+    [InlineData(null, 0, new[] { "develop", "main" }, 2)]
+    [InlineData("DEV", 0, new[] { "develop" }, 1)]
+    [InlineData(null, 2, new[] { "main" }, 2)]
+    public async Task EnumerateReferences_SearchesAndPagesBranches(string? search, int page, string[] references, int total)
+    {
+        var response = await Post("strategy/references/Gitea", new
+        {
+            storageId = "storage-gitea",
+            @event = new { repositoryId = RepositoryId("team/three"), search, pagination = page == 0 ? null : new { pageSize = 1, page } }
+        });
+
+        Assert.Equal("Success", (string?)response["result"]);
+        Assert.Equal(references, response["references"]!.AsArray().Select(r => (string)r!).ToArray());
+        Assert.Equal(total, (int)response["totalReferences"]!);
+        Assert.Equal("main", (string?)response["defaultReference"]);
+    }
+
+    [Fact]
+    public async Task Discovery_UnpacksTheBranchArchiveIntoOneObjectPerFile()
+    {
+        var response = await Post("discovery/Gitea", new
+        {
+            storageId = "storage-gitea",
+            scan = new { id = "scan-discovery", repositoryId = RepositoryId("alice/one"), repositoryReference = "develop" }
+        });
+
+        Assert.Equal("Success", (string?)response["state"]);
+        Assert.Equal(
+            ["one/README.md", "one/docs/guide/intro.md", "one/src/app.js", "one/src/lib/feature.js", "one/src/lib/util.js"],
+            response["discoveredObjects"]!.AsArray().Select(o => (string)o!["objectInformation"]!["path"]!).Order(StringComparer.Ordinal));
+    }
+
+    [Theory]
+    [InlineData("strategy/references/Gitea", "Error")]
+    [InlineData("strategy/content/Gitea", "Error")]
+    [InlineData("discovery/Gitea", "Archive discovery failed with result: Error")]
+    public async Task A_repository_branch_or_token_the_host_does_not_know_gives_the_strategy_error(string route, string expected)
+    {
+        var response = await Post(route, new
+        {
+            storageId = "storage-gitea",
+            credentials = route.Contains("content") ? Credentials("token-unknown") : null,
+            @event = new { repositoryId = RepositoryId("alice/missing") },
+            scan = new { id = "scan-error", repositoryId = RepositoryId("alice/one"), repositoryReference = "missing" }
+        });
+
+        Assert.Equal(expected, (string?)(response["result"] ?? response["error"]));
+    }
+
+    [Theory]
+    [InlineData(2, false)]
+    [InlineData(3, true)]
+    public async Task PaginationHelper_IsLastPageOnlyWhenNoRepositoryIsLeftAtTheCursor(int cursor, bool isLastPage)
+    {
+        var client = vcs.Services.GetRequiredService<IGiteaClientFactory>().CreateClient(new GiteaPersonalTokenCredentialsMessage(vcs.VcsUrl, new GiteaPersonalTokenSecret("token-alice")));
+
+        Assert.Equal(isLastPage, await vcs.Services.GetRequiredService<IGiteaPaginationHelper>().IsLastPage(client, cursor, CancellationToken.None));
+    }
 
     [Fact]
     public void UrlBuilder_BuildsApiAddresses()
@@ -35,88 +150,5 @@ public class GiteaTests
         Assert.Equal("https://gitea.example.com/api/v1/repos/o/r/archive/main.zip", builder.BuildRepositoryDownloadLink("o/r", "main", ArchiveType.Zip));
         Assert.Throws<InvalidOperationException>(() => builder.BuildRepositoryDownloadLink("o/r", " ", ArchiveType.Zip));
         Assert.Equal("o_r_main.zip", GiteaClientHelper.GenerateFilename("o/r", "main", ArchiveType.Zip));
-    }
-
-    [Fact]
-    public async Task EnumerateReferences_SearchesAndPagesBranches()
-    {
-        await using var host = new LoopbackHost((request, response) =>
-        {
-            if (request.Headers["Authorization"] != "token t")
-            {
-                response.StatusCode = 401;
-                return "";
-            }
-
-            return request.RawUrl == "/api/v1/repos/o/r/branches"
-                ? """[{"name":"main"},{"name":"develop"},{"name":"feature-a"},{"name":"feature-b"}]"""
-                : """{"id":1,"name":"r","full_name":"o/r","default_branch":"develop"}""";
-        });
-        var strategy = Services().GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.Gitea);
-
-        var response = await strategy.EnumerateReferences(new EnumerateRepositositoryReferencesQueryRequest
-        {
-            EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent
-            {
-                RepositoryId = MetadataHelper.GenerateRepositoryId("connection", "o/r"),
-                Search = "FEATURE",
-                Pagination = new Pagination(pageSize: 1, page: 1)
-            }
-        }, Credentials(host.Url), CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-        Assert.Equal(["feature-a"], response.References);
-        Assert.Equal(2u, response.TotalReferences);
-        Assert.Equal("develop", response.DefaultReference);
-    }
-
-    [Fact]
-    public async Task EnumerateStorageContent_PageAtAnOffsetStartsThere()
-    {
-        var all = Enumerable.Range(0, 6).Select(i => $$"""{"id":{{i}},"name":"r{{i}}","full_name":"o/r{{i}}"}""").ToList();
-        await using var host = new LoopbackHost((request, response) =>
-        {
-            if (request.Url!.AbsolutePath == "/api/v1/user")
-            {
-                return """{"id":1,"login":"u"}""";
-            }
-
-            var page = int.Parse(request.QueryString["page"]!);
-            var limit = int.Parse(request.QueryString["limit"]!);
-            if (page * limit < all.Count)
-            {
-                response.AddHeader("Link", $"<{request.Url}>; rel=\"next\"");
-            }
-
-            return $$"""{"ok":true,"data":[{{string.Join(",", all.Skip((page - 1) * limit).Take(limit))}}]}""";
-        });
-        var strategy = Services().GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.Gitea);
-
-        var response = await strategy.EnumerateStorageContent(
-            new StorageMessage { Id = "s1", Name = "connection" },
-            new EnumerateStorageContentEvent
-            {
-                Pagination = new Pagination { PageSize = 3, Cursor = "1" },
-                PrioritizedRepositories = []
-            },
-            Credentials(host.Url));
-
-        Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-        var names = response.Content!["Repositories"]!.AsArray().Select(repository => (string?)repository!["Name"]);
-        Assert.Equal(["r1", "r2", "r3"], names);
-        Assert.Equal("4", (string?)response.Content["Pagination"]!["Cursor"]);
-    }
-
-    [Fact]
-    public async Task TestConnection_HostThatDoesNotAnswer_GivesError()
-    {
-        var strategy = Services().GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.Gitea);
-
-        var response = await strategy.TestConnection(
-            new TestConnectionCommandRequest { Service = "service", Credentials = Credentials(LoopbackHost.DeadUrl()) },
-            CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Error, response.Result);
-        Assert.Equal("Given Gitea credentials are not valid or expired!", response.ResponseMessage);
     }
 }

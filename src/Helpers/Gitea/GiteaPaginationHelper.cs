@@ -108,9 +108,10 @@ public sealed class GiteaPaginationHelper : IGiteaPaginationHelper
 
     public async Task<bool> IsLastPage(IGiteaClient client, int cursor, CancellationToken cancellationToken)
     {
-        // The cursor is an offset and is turned into a page-based request here.
+        // The cursor is an offset and is turned into a page-based request here; no repository
+        // at it means nothing is left.
         var pagination = PaginationHelper.ConvertOffsetToPageBasedPagination(cursor, 1, 100);
         var giteaPage = await client.GetRepositoriesPage(pagination, null, cancellationToken);
-        return giteaPage.IsLastPage;
+        return giteaPage.Repositories is not { Count: > 0 };
     }
 }
