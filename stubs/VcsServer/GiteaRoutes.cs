@@ -1,6 +1,7 @@
 // Stand-in for Gitea (/api/v1/) (part of stubs/VcsServer), not part of the product: the calls the
 // service makes, answered from the repository store.
 using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
 
 namespace Vcs;
 
@@ -55,8 +56,38 @@ public static class GiteaRoutes
             return bytes is null ? Results.NotFound() : Results.File(bytes, format == "zip" ? "application/zip" : "application/gzip");
         });
 
+        // A file's metadata (Gitea 1.24+) at a reference.
+        repos.MapGet("/contents-ext/{**path}", async (RepositoryStore store, string owner, string repo, string path, string @ref) =>
+        {
+            var repository = store.Find(owner, repo);
+            var blob = repository is null ? null : await Blob(store, repository, @ref, path);
+            return blob is null ? Results.NotFound() : Results.Json(new { file_contents = new { sha = blob.Sha } });
+        });
+
+        // Deletes a file in one commit by the token's user; the sha must be the file's current blob.
+        repos.MapDelete("/contents/{**path}", async (HttpContext context, RepositoryStore store, string owner, string repo, string path, [FromBody] DeleteFile body) =>
+        {
+            var repository = store.Find(owner, repo);
+            var blob = repository is null ? null : await Blob(store, repository, "refs/heads/" + body.Branch, path);
+            if (blob is null)
+            {
+                return Results.NotFound();
+            }
+
+            if (blob.Sha != body.Sha)
+            {
+                return Results.UnprocessableEntity(new { message = $"sha does not match [given: {body.Sha}, expected: {blob.Sha}]" });
+            }
+
+            var user = context.VcsUser();
+            var commit = await store.Commit(repository!, body.Branch, body.Message, user.Login,
+                user.Email ?? $"{user.Login}@noreply.localhost", new Dictionary<string, byte[]?> { [path] = null });
+            return Results.Json(new { commit = new { sha = commit } });
+        });
         return app;
     }
+
+    private sealed record DeleteFile(string Sha, string Branch, string Message);
 
     private static async Task<object> Repository(RepositoryStore store, VcsRepository repository)
     {
@@ -71,6 +102,14 @@ public static class GiteaRoutes
             updated_at = branches.Count == 0 ? (DateTimeOffset?)null : branches.Max(b => b.Date),
             empty = branches.Count == 0
         };
+    }
+
+    private static async Task<VcsEntry?> Blob(RepositoryStore store, VcsRepository repository, string reference, string path)
+    {
+        path = path.Trim('/');
+        var folder = path.Contains('/') ? path[..path.LastIndexOf('/')] : "";
+        var entries = await store.Tree(repository, reference, folder, recursive: false);
+        return entries?.FirstOrDefault(e => e.Type == "blob" && e.Path == path);
     }
 
     /// <summary>

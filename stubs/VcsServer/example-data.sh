@@ -95,7 +95,11 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
+  "scans": [
+    { "id": "scan-gitea", "files": [
+      { "id": "gitea-blocked", "name": "feature.js", "path": "three/src/lib/feature.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"Infected\\"}}" } },
+      { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] }
+  ],
   "detailedScanResults": []
 }
 JSON

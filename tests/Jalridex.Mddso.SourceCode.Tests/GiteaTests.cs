@@ -2,8 +2,10 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
 using Jalridex.Mddso.SourceCode.Factories.Gitea;
+using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
+using Mddso.Common.Data.Entities;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -109,6 +111,46 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal(
             ["one/README.md", "one/docs/guide/intro.md", "one/src/app.js", "one/src/lib/feature.js", "one/src/lib/util.js"],
             response["discoveredObjects"]!.AsArray().Select(o => (string)o!["objectInformation"]!["path"]!).Order(StringComparer.Ordinal));
+    }
+
+    [Theory]
+    [InlineData("workflow-off", false)]
+    [InlineData("workflow-soft-delete-blocked", true)]
+    public async Task SoftDelete_RemovesTheBlockedFileOnlyWhenTheWorkflowSaysSo(string workflow, bool deletes)
+    {
+        var repository = vcs.Store.Find("team", "three")!;
+        var before = (await vcs.Store.LastCommit(repository, "develop"))!;
+        var audits = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Count;
+
+        var response = await vcs.Bus("RequestDeleteFilesRemediation", "Gitea", new
+        {
+            scan = new
+            {
+                id = "scan-gitea",
+                storageId = "storage-gitea",
+                scanExtProps = new { workflowId = workflow, protocolType = "Gitea", repositoryReference = "develop", repositoryId = RepositoryId("team/three") }
+            }
+        });
+
+        response.EnsureSuccessStatusCode();
+        var after = (await vcs.Store.LastCommit(repository, "develop"))!;
+        var outbox = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!;
+        Assert.NotNull(await vcs.Store.File(repository, "develop", "README.md"));
+        if (!deletes)
+        {
+            Assert.Equal(before.Sha, after.Sha);
+            Assert.Equal(audits, outbox.Count);
+            return;
+        }
+
+        var remediation = SoftDeleteHelper.GetSoftDeleteRemediation(new Workflow
+        {
+            FileRemediations = new WorkflowFileRemediations { SourceCode = new SourceCodeFileRemediations { Blocked = new FileRemediationActions { SoftDelete = true } } }
+        })!;
+        Assert.Equal(remediation.CommitMessage, after.Message);
+        Assert.Equal([before.Sha], after.Parents);
+        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
+        Assert.Equal("feature.js was soft deleted", (string?)outbox[^1]!["body"]!["message"]);
     }
 
     [Theory]
