@@ -90,7 +90,8 @@ cat > "$data/platform-data.json" <<JSON
   ],
   "scannedRepositories": [
     { "storageId": "storage-azure-devops", "repositoryName": "alice/two",
-      "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" }
+      "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" },
+    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three", "wasShown": false }
   ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
@@ -99,7 +100,10 @@ cat > "$data/platform-data.json" <<JSON
   "scans": [
     { "id": "scan-azure-devops", "files": [
       { "id": "azure-devops-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] }
+      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] },
+    { "id": "scan-gitea", "files": [
+      { "id": "gitea-blocked", "name": "feature.js", "path": "three/src/lib/feature.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"Infected\\"}}" } },
+      { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] }
   ],
   "detailedScanResults": []
 }
