@@ -1,23 +1,207 @@
-using System.Security.Cryptography;
+using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using jalridex.mdss.eventbus.common;
 using Jalridex.Mddso.SourceCode.Helpers.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
+using Jalridex.Mddso.SourceCode.Models.GitLab;
+using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
+using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
 using Mddso.Common.Models;
-using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 using Octokit.GraphQL;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
-public class GitHubTests
+/// <summary>
+/// Every GitHub job from the platform stand-in's routes against the VcsServer's GitHub routes, with
+/// the example data's storages storage-github (alice's token) and storage-github-app (a GitHub App).
+/// </summary>
+public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 {
-    private static readonly ServiceProvider Services = Program.AddService(new ServiceCollection())
-        .BuildServiceProvider();
+    [Theory]
+    [InlineData("storage-github", null, "Success")]
+    [InlineData("storage-github-app", null, "Success")]
+    [InlineData(null, "token-unknown", "Failure")]
+    public async Task Test_connection_succeeds_for_a_token_and_an_app_and_fails_for_an_unknown_token(string? storageId, string? token, string result)
+    {
+        var response = await Post("strategy/test-connection/GitHub", storageId is null ? new { credentials = Token(token!) } : new { storageId });
+
+        Assert.Equal(result, (string?)response["result"]);
+    }
+
+    [Fact]
+    public async Task Workspaces_are_none()
+    {
+        var response = await Post("strategy/workspaces/GitHub", new { storageId = "storage-github" });
+
+        Assert.Equal(("Success", 0), ((string?)response["result"], response["resources"]!.AsArray().Count));
+    }
+
+    [Theory]
+    [InlineData("storage-github", "github-alice")]
+    [InlineData("storage-github-app", "github-app")]
+    public async Task Storage_content_without_pagination_lists_every_repository_of_users_and_organizations(string storageId, string storageName)
+    {
+        var content = await Content(storageId, new { });
+
+        Assert.Equal(["alice/one", "alice/two", "team/three"], Names(content));
+        Assert.Equal([null, null, "team"], content["Repositories"]!.AsArray().Select(r => (string?)r!["Organization"]));
+        Assert.Equal(MetadataHelper.GenerateRepositoryId(storageName, vcs.Store.Find("team", "three")!.Id.ToString()),
+            (string?)content["Repositories"]![2]!["Id"]);
+        Assert.Null(content["Pagination"]);
+    }
+
+    [Fact]
+    public async Task Storage_content_pages_follow_the_cursor_to_the_last_page()
+    {
+        var first = await Content("storage-github", new { pagination = new { pageSize = 2 } });
+        var next = await Content("storage-github", new { pagination = first["Pagination"] });
+
+        Assert.Equal(["alice/one", "alice/two"], Names(first));
+        Assert.Equal(["team/three"], Names(next));
+        Assert.Null(next["Pagination"]);
+    }
+
+    [Fact]
+    public async Task Storage_content_search_fills_the_page_with_matching_names_only()
+    {
+        var first = await Content("storage-github", new { search = "T", pagination = new { pageSize = 1 } });
+        var next = await Content("storage-github", new { search = "T", pagination = first["Pagination"] });
+        var none = await Content("storage-github", new { search = "zzz", pagination = new { pageSize = 1 } });
+
+        Assert.Equal(["alice/two"], Names(first));
+        Assert.Equal(["team/three"], Names(next));
+        Assert.Null(next["Pagination"]);
+        Assert.Empty(Names(none));
+    }
+
+    [Fact]
+    public async Task Prioritized_repositories_come_first_are_not_listed_again_and_a_page_of_all_of_them_is_the_last()
+    {
+        var three = vcs.Store.Find("team", "three")!.Id.ToString();
+        object[] prioritized = [new { repositoryId = three, wasShown = false }];
+
+        var first = await Content("storage-github", new { pagination = new { pageSize = 2 }, prioritizedRepositories = prioritized });
+        var next = await Content("storage-github", new { pagination = first["Pagination"], prioritizedRepositories = first["PrioritizedRepositories"] });
+        var onlyPrioritized = await Content("storage-github", new { pagination = new { pageSize = 1 }, prioritizedRepositories = prioritized });
+        var all = await Content("storage-github", new
+        {
+            pagination = new { pageSize = 3 },
+            prioritizedRepositories = vcs.Store.Repositories().Select(r => new { repositoryId = r.Id.ToString(), wasShown = false })
+        });
+
+        Assert.Equal(["team/three", "alice/one"], Names(first));
+        Assert.Equal(["alice/two"], Names(next));
+        Assert.Null(next["Pagination"]);
+        Assert.Equal(["team/three"], Names(onlyPrioritized));
+        Assert.NotNull(onlyPrioritized["Pagination"]);
+        Assert.Equal(3, Names(all).Count);
+        Assert.Null(all["Pagination"]);
+    }
+
+    public static TheoryData<string?, int?, int?, string[], uint> BranchCases => new()
+    {
+        { null, null, null, ["develop", "main"], 2 },
+        { "DEV", null, null, ["develop"], 1 },
+        { "zzz", null, null, [], 0 },
+        { null, 1, 2, ["main"], 2 },
+    };
+
+    [Theory]
+    [MemberData(nameof(BranchCases))]
+    public async Task References_are_the_branches_searched_and_paged_with_the_default_branch(string? search, int? pageSize, int? page,
+        string[] references, uint total)
+    {
+        var response = await Post("strategy/references/GitHub", new
+        {
+            storageId = "storage-github",
+            @event = new { repositoryId = RepositoryId("team", "three"), search, pagination = pageSize is null ? null : new { pageSize, page } }
+        });
+
+        Assert.Equal("Success", (string?)response["result"]);
+        Assert.Equal(references, response["references"]!.AsArray().Select(r => (string)r!));
+        Assert.Equal((total, "main"), ((uint)response["totalReferences"]!, (string?)response["defaultReference"]));
+    }
+
+    [Fact]
+    public async Task Discovery_finds_each_file_of_the_branch_with_a_download_of_its_bytes()
+    {
+        var repository = vcs.Store.Find("team", "three")!;
+        var discovery = await Discover("develop");
+        var files = (await vcs.Store.Tree(repository, "develop"))!.Where(e => e.Type == "blob").ToList();
+
+        Assert.Equal("Success", (string?)discovery["state"]);
+        var objects = discovery["discoveredObjects"]!.AsArray();
+        Assert.Equal(files.Select(f => (f.Path, f.Sha)), objects.Select(o => ((string)o!["objectInformation"]!["path"]!, (string)o["objectInformation"]!["hash"]!)));
+        using var http = new HttpClient();
+        foreach (var o in objects)
+        {
+            var bytes = await http.GetByteArrayAsync((string)o!["downloadObjectInformation"]!["downloadEndpoint"]!);
+            Assert.Equal(await vcs.Store.File(repository, "develop", (string)o["objectInformation"]!["path"]!), bytes);
+        }
+    }
+
+    [Theory]
+    [InlineData("no-such-branch", "Success")] // the host's 404 is taken for an empty repository: nothing found
+    [InlineData("", "Failed")]
+    public async Task Discovery_of_a_reference_the_repository_lacks_finds_nothing(string reference, string state)
+    {
+        var discovery = await Discover(reference);
+
+        Assert.Equal(state, (string?)discovery["state"]);
+        Assert.Empty(discovery["discoveredObjects"]?.AsArray() ?? []);
+    }
+
+    [Fact]
+    public async Task Retry_over_the_bus_gives_new_download_information_that_fetches_the_file()
+    {
+        var repository = vcs.Store.Find("alice", "one")!;
+        var response = await vcs.Bus("RequestDownloadObjectInformation", "GitHub", new
+        {
+            protocolType = "GitHub",
+            storageMessage = new { id = "storage-github-app", name = "github-app", accountId = "account-github-app", storageType = new { protocolType = "GitHub" } },
+            objectStorageMetadata = JsonSerializer.Serialize(new { Path = "src/lib/util.js", RepositoryId = repository.Id, StorageProtocolType = 100 }),
+            objectPath = "src/lib/util.js",
+            objectSize = 1
+        });
+        var information = (await response.Content.ReadFromJsonAsync<JsonNode>())!;
+
+        Assert.Equal("Success", (string?)information["result"]);
+        var download = information["downloadObjectInformation"]!;
+        using var request = new HttpRequestMessage(HttpMethod.Get, (string)download["downloadEndpoint"]!);
+        request.Headers.Add("Authorization", (string)download["headers"]!["Authorization"]!);
+        using var http = new HttpClient();
+        var bytes = await (await http.SendAsync(request)).Content.ReadAsByteArrayAsync();
+        Assert.Equal(await vcs.Store.File(repository, "main", "src/lib/util.js"), bytes);
+        Assert.Equal(bytes.Length, (int)download["length"]!);
+    }
+
+    [Fact]
+    public async Task Strategies_fail_on_other_credentials_and_answer_errors_of_the_host()
+    {
+        var other = new GitLabPersonalTokenCredentialsMessage("http://127.0.0.1:1", new GitLabPersonalTokenSecret("t"));
+        var services = vcs.Services;
+        var references = services.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.GitHub);
+        var content = services.GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.GitHub);
+        var testConnection = services.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitHub);
+        var unknownRepository = new EnumerateRepositositoryReferencesQueryRequest
+        {
+            EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent { RepositoryId = MetadataHelper.GenerateRepositoryId("s", "1") }
+        };
+        var storage = new StorageMessage { Id = "s", Name = "s" };
+
+        Assert.Equal(RpcResponse.ResultType.Failure, (await references.EnumerateReferences(unknownRepository, other, CancellationToken.None)).Result);
+        Assert.Equal(RpcResponse.ResultType.Failure, (await content.EnumerateStorageContent(storage, new EnumerateStorageContentEvent(), other)).Result);
+        Assert.Equal(RpcResponse.ResultType.Failure, (await testConnection.TestConnection(new TestConnectionCommandRequest { Credentials = other }, CancellationToken.None)).Result);
+        var tokenCredentials = new GitHubPersonalTokenCredentialsMessage(vcs.VcsUrl, new GitHubPersonalTokenSecret("token-alice"));
+        var unknownToken = new GitHubPersonalTokenCredentialsMessage(vcs.VcsUrl, new GitHubPersonalTokenSecret("token-unknown"));
+        Assert.Equal(RpcResponse.ResultType.Error, (await references.EnumerateReferences(unknownRepository, tokenCredentials, CancellationToken.None)).Result);
+        Assert.Equal(RpcResponse.ResultType.Error, (await content.EnumerateStorageContent(storage, new EnumerateStorageContentEvent(), unknownToken)).Result);
+    }
 
     [Fact]
     public async Task Repositories_query_asks_for_every_affiliation_and_maps_the_answer()
@@ -48,104 +232,28 @@ public class GitHubTests
         Assert.DoesNotContain("after:", connection.Query);
     }
 
-    [Fact]
-    public async Task Storage_content_drops_shown_repositories_and_follows_the_cursor_to_fill_the_page()
+    private JsonNode Token(string token) => new JsonObject { ["CredentialsType"] = 0, ["Domain"] = vcs.VcsUrl, ["Secret"] = new JsonObject { ["AccessToken"] = token } };
+
+    private string RepositoryId(string owner, string name) => MetadataHelper.GenerateRepositoryId("github-alice", vcs.Store.Find(owner, name)!.Id.ToString());
+
+    private async Task<JsonNode> Post(string route, object body)
     {
-        await using var graphQl = new LoopbackHost((request, _) =>
-        {
-            Assert.Equal("bearer t", request.Headers["Authorization"]);
-            var query = JsonDocument.Parse(request.InputStream).RootElement.GetProperty("query").GetString()!;
-            return query.Contains("after:\"p1\"") ? Page(false, "p2", 3) : Page(true, "p1", 1, 2);
-        });
-        var strategy = Services.GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.GitHub);
-        var storage = new StorageMessage { Id = "s", Name = "conn" };
-        var enumerate = new EnumerateStorageContentEvent
-        {
-            Pagination = new Pagination { PageSize = 2 },
-            PrioritizedRepositories = [new PrioritizedRepositories { RepositoryId = "1", WasShown = true }]
-        };
-
-        var wrongCredentials = await strategy.EnumerateStorageContent(storage, enumerate, credentials: null);
-        Environment.SetEnvironmentVariable("GITHUB_GRAPHQL_URL", graphQl.Url);
-        try
-        {
-            var response = await strategy.EnumerateStorageContent(storage, enumerate, PersonalToken("http://127.0.0.1:1"));
-
-            Assert.Equal(RpcResponse.ResultType.Failure, wrongCredentials.Result);
-            Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-            var content = response.Content!;
-            Assert.Equal(["2", "3"], content["Repositories"]!.AsArray().Select(r => MetadataHelper.GetRepoNativeId((string?)r!["Id"])));
-            Assert.Null(content["Pagination"]);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GITHUB_GRAPHQL_URL", null);
-        }
-
-        static string Page(bool hasNextPage, string endCursor, params int[] ids) => new JsonObject
-        {
-            ["data"] = new JsonObject
-            {
-                ["viewer"] = new JsonObject
-                {
-                    ["repositories"] = new JsonObject
-                    {
-                        ["pageInfo"] = new JsonObject { ["hasNextPage"] = hasNextPage, ["endCursor"] = endCursor },
-                        ["totalCount"] = 3,
-                        ["nodes"] = new JsonArray(ids.Select(id => (JsonNode)new JsonObject
-                        {
-                            ["databaseId"] = id, ["name"] = $"r{id}", ["nameWithOwner"] = $"o/r{id}", ["owner"] = new JsonObject { ["login"] = "o" },
-                            ["createdAt"] = "2020-01-01T00:00:00Z", ["updatedAt"] = "2020-01-01T00:00:00Z"
-                        }).ToArray())
-                    }
-                }
-            }
-        }.ToJsonString();
+        var response = await vcs.Platform.PostAsJsonAsync(route, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonNode>())!;
     }
 
-    [Fact]
-    public async Task App_credentials_sign_their_app_id_and_test_with_the_installation_token()
+    private async Task<JsonNode> Content(string storageId, object enumerate)
     {
-        using var rsa = RSA.Create(2048);
-        await using var host = new LoopbackHost((request, response) =>
-        {
-            (response.StatusCode, var json) = (request.HttpMethod, request.Url!.PathAndQuery, request.Headers["Authorization"]) switch
-            {
-                ("POST", "/api/v3/app/installations/42/access_tokens", { } jwt) when JwtIssuer(jwt) == "7" =>
-                    (201, """{"token":"ghs_1","expires_at":"2030-01-01T00:00:00Z"}"""),
-                ("GET", "/api/v3/installation/repositories?per_page=1&page=1", "Token ghs_1") =>
-                    (200, """{"total_count":1,"repositories":[{"id":5,"name":"r"}]}"""),
-                _ => (404, """{"message":"Not Found"}""")
-            };
-            return json;
-        });
-        var strategy = Services.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitHub);
-        var credentials = new GitHubAppCredentialsMessage(host.Url, new GitHubAppSecret("7", "42", rsa.ExportRSAPrivateKeyPem()));
-
-        var response = await strategy.TestConnection(new TestConnectionCommandRequest { Credentials = credentials }, CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-
-        static string? JwtIssuer(string authorization)
-        {
-            var payload = authorization["Bearer ".Length..].Split('.')[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            return JsonDocument.Parse(Convert.FromBase64String(payload)).RootElement.GetProperty("iss").GetString();
-        }
+        var response = await Post("strategy/content/GitHub", new { storageId, @event = enumerate });
+        Assert.Equal("Success", (string?)response["result"]);
+        return response["content"]!;
     }
 
-    [Fact]
-    public async Task Test_connection_fails_when_the_host_does_not_answer()
-    {
-        var strategy = Services.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitHub);
+    private static List<string> Names(JsonNode content) => content["Repositories"]!.AsArray().Select(r => (string)r!["FullName"]!).ToList();
 
-        var response = await strategy.TestConnection(
-            new TestConnectionCommandRequest { Credentials = PersonalToken(LoopbackHost.DeadUrl()) }, CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
-    }
-
-    private static GitHubPersonalTokenCredentialsMessage PersonalToken(string domain) => new(domain, new GitHubPersonalTokenSecret("t"));
+    private Task<JsonNode> Discover(string reference) =>
+        Post("discovery/GitHub", new { storageId = "storage-github", scan = new { id = "scan", repositoryId = RepositoryId("team", "three"), repositoryReference = reference } });
 
     /// <summary>Answers GraphQL queries with a fixed JSON text and keeps the last query sent.</summary>
     private sealed class AnsweringConnection(string answer) : IConnection
