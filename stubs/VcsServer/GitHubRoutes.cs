@@ -40,6 +40,8 @@ public static partial class GitHubRoutes
                 .Select(b => (object)new { name = b.Name, commit = new { sha = b.Commit }, @protected = false }).ToList())));
         api.MapGet("/repositories/{id:int}/contents/{**path}", (HttpContext context, int id, string? path, RepositoryStore store) =>
             Answer(store.Find(id), r => Contents(context.Request, store, r, path ?? "")));
+        api.MapDelete("/repositories/{id:int}/contents/{**path}", (HttpContext context, int id, string path, RepositoryStore store) =>
+            Answer(store.Find(id), r => DeleteFile(context, store, r, path)));
         api.MapGet("/repos/{owner}/{name}/contents/{**path}", (HttpContext context, string owner, string name, string? path, RepositoryStore store) =>
             Answer(store.Find(owner, name), r => Contents(context.Request, store, r, path ?? "")));
         return app;
@@ -110,6 +112,32 @@ public static partial class GitHubRoutes
         return entry.Type == "tree"
             ? (await store.Tree(repository, commit, path, recursive: false))!.Select(Item).ToList()
             : Item(entry);
+    }
+
+    /// <summary>
+    /// Deletes a file from a branch ("branch", else the default one) in a commit with "message" by
+    /// the user, when "sha" is the file's blob there. Octokit sends the JSON body as form data.
+    /// </summary>
+    private static async Task<object> DeleteFile(HttpContext context, RepositoryStore store, VcsRepository repository, string path)
+    {
+        var body = (await JsonDocument.ParseAsync(context.Request.Body)).RootElement;
+        var branch = body.TryGetProperty("branch", out var value) ? value.GetString()! : (await store.DefaultBranch(repository))!;
+        var entry = (await store.Tree(repository, "refs/heads/" + branch, Path.GetDirectoryName(path) ?? "", recursive: false))
+            ?.FirstOrDefault(e => e.Path == path && e.Type == "blob");
+        if (entry is null)
+        {
+            return NotFound();
+        }
+
+        if (entry.Sha != body.GetProperty("sha").GetString())
+        {
+            return Results.Json(new { message = $"{path} does not match {body.GetProperty("sha").GetString()}" }, statusCode: 409);
+        }
+
+        var user = context.VcsUser();
+        var message = body.GetProperty("message").GetString()!;
+        var commit = await store.Commit(repository, branch, message, user.Login, user.Email ?? $"{user.Login}@users.noreply", new Dictionary<string, byte[]?> { [path] = null });
+        return new { content = (object?)null, commit = new { sha = commit, message } };
     }
 
     /// <summary>

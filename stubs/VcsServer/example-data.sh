@@ -93,7 +93,11 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
+  "scans": [
+    { "id": "scan-github", "files": [
+      { "id": "github-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"Infected\\"}}" } },
+      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] }
+  ],
   "detailedScanResults": []
 }
 JSON

@@ -2,9 +2,11 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using jalridex.mdss.eventbus.common;
+using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitLab;
+using Mddso.Common.Data.Entities;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
@@ -178,6 +180,42 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var bytes = await (await http.SendAsync(request)).Content.ReadAsByteArrayAsync();
         Assert.Equal(await vcs.Store.File(repository, "main", "src/lib/util.js"), bytes);
         Assert.Equal(bytes.Length, (int)download["length"]!);
+    }
+
+    [Theory]
+    [InlineData("workflow-soft-delete-blocked", true)]
+    [InlineData("workflow-off", false)]
+    public async Task Soft_delete_removes_the_blocked_file_in_a_commit_and_keeps_the_allowed_one(string workflowId, bool deletes)
+    {
+        var repository = vcs.Store.Find("alice", "two")!;
+        var before = (await vcs.Store.LastCommit(repository, "develop"))!;
+        var events = Path.Combine(vcs.Outbox, "events.jsonl");
+        var audited = System.IO.File.Exists(events) ? System.IO.File.ReadAllLines(events).Length : 0;
+
+        var response = await vcs.Bus("RequestDeleteFilesRemediation", "GitHub", new
+        {
+            scan = new
+            {
+                id = "scan-github",
+                storageId = "storage-github",
+                scanExtProps = new { workflowId, protocolType = "GitHub", repositoryId = RepositoryId("alice", "two"), repositoryReference = "develop" }
+            }
+        });
+
+        Assert.True(response.IsSuccessStatusCode);
+        var after = (await vcs.Store.LastCommit(repository, "develop"))!;
+        Assert.NotNull(await vcs.Store.File(repository, "develop", "src/app.js"));
+        if (!deletes)
+        {
+            Assert.Equal((before.Sha, audited), (after.Sha, System.IO.File.Exists(events) ? System.IO.File.ReadAllLines(events).Length : 0));
+            return;
+        }
+
+        var workflow = new Workflow { FileRemediations = new WorkflowFileRemediations { SourceCode = new SourceCodeFileRemediations { Blocked = new FileRemediationActions { SoftDelete = true } } } };
+        Assert.Equal((SoftDeleteHelper.GetSoftDeleteRemediation(workflow)!.CommitMessage, before.Sha), (after.Message, after.Parents.Single()));
+        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
+        Assert.Equal(audited + 1, System.IO.File.ReadAllLines(events).Length);
+        Assert.Contains("feature.js was soft deleted", System.IO.File.ReadAllLines(events).Last());
     }
 
     [Fact]
