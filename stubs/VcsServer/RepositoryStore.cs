@@ -195,7 +195,7 @@ public sealed class RepositoryStore(string root)
             {
                 if (content is null)
                 {
-                    // Mode 0 removes the path; --force-remove would need a work tree.
+                    // Mode 0 removes the path; --force-remove would want a work tree.
                     await Checked(repository, environment, Encoding.UTF8.GetBytes($"0 {new string('0', 40)}\t{path.Trim('/')}\n"), "update-index", "--index-info");
                 }
                 else
