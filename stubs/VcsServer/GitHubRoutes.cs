@@ -26,6 +26,12 @@ public static partial class GitHubRoutes
         var api = app.MapGroup("/api/v3").RequireVcsUser();
         api.MapGet("/user/repos", async (HttpContext context, RepositoryStore store, VcsUsers users) =>
             Page(context, await Task.WhenAll(store.Repositories().Select(r => Repository(context.Request, store, users, r)))));
+        api.MapGet("/user/orgs", (HttpContext context, RepositoryStore store, VcsUsers users) =>
+            Page(context, store.Owners().Where(o => IsOrganization(users, o)).Select(o => (object)new { login = o }).ToList()));
+        api.MapGet("/orgs/{org}/repos", async (HttpContext context, string org, RepositoryStore store, VcsUsers users) =>
+            IsOrganization(users, org) && store.Owners().Contains(org)
+                ? Results.Json(Page(context, await Task.WhenAll(store.Repositories(org).Select(r => Repository(context.Request, store, users, r)))))
+                : NotFound());
         api.MapGet("/installation/repositories", async (HttpContext context, RepositoryStore store, VcsUsers users) =>
         {
             var repositories = await Task.WhenAll(store.Repositories().Select(r => Repository(context.Request, store, users, r)));
@@ -42,6 +48,12 @@ public static partial class GitHubRoutes
             Answer(store.Find(id), r => Contents(context.Request, store, r, path ?? "")));
         api.MapDelete("/repositories/{id:int}/contents/{**path}", (HttpContext context, int id, string path, RepositoryStore store) =>
             Answer(store.Find(id), r => DeleteFile(context, store, r, path)));
+        api.MapGet("/repos/{owner}/{name}", (HttpContext context, string owner, string name, RepositoryStore store, VcsUsers users) =>
+            Answer(store.Find(owner, name), r => Repository(context.Request, store, users, r)));
+        api.MapGet("/repos/{owner}/{name}/pulls", (HttpContext context, string owner, string name, RepositoryStore store) =>
+            Answer(store.Find(owner, name), r => Task.FromResult<object>(Page(context, store.PullRequests(r).Select(PullRequest).ToList()))));
+        api.MapPost("/repos/{owner}/{name}/pulls", (HttpContext context, string owner, string name, RepositoryStore store) =>
+            Answer(store.Find(owner, name), r => OpenPullRequest(context, store, r)));
         api.MapGet("/repos/{owner}/{name}/contents/{**path}", (HttpContext context, string owner, string name, string? path, RepositoryStore store) =>
             Answer(store.Find(owner, name), r => Contents(context.Request, store, r, path ?? "")));
         return app;
@@ -112,6 +124,33 @@ public static partial class GitHubRoutes
         return entry.Type == "tree"
             ? (await store.Tree(repository, commit, path, recursive: false))!.Select(Item).ToList()
             : Item(entry);
+    }
+
+    private static object PullRequest(VcsPullRequest pull) => new
+    {
+        number = pull.Number,
+        title = pull.Title,
+        state = "open",
+        head = new { @ref = pull.Source },
+        @base = new { @ref = pull.Target },
+        user = new { login = pull.Author }
+    };
+
+    /// <summary>
+    /// Opens a pull request from "head" to "base" (Octokit sends the JSON body as form data); both
+    /// must be branches of the repository.
+    /// </summary>
+    private static async Task<object> OpenPullRequest(HttpContext context, RepositoryStore store, VcsRepository repository)
+    {
+        var body = (await JsonDocument.ParseAsync(context.Request.Body)).RootElement;
+        var (head, target) = (body.GetProperty("head").GetString()!, body.GetProperty("base").GetString()!);
+        if (await store.ResolveCommit(repository, "refs/heads/" + head) is null || await store.ResolveCommit(repository, "refs/heads/" + target) is null)
+        {
+            return Results.Json(new { message = "Validation Failed" }, statusCode: 422);
+        }
+
+        var pull = await store.OpenPullRequest(repository, body.GetProperty("title").GetString()!, head, target, context.VcsUser().Login);
+        return Results.Json(PullRequest(pull), statusCode: 201);
     }
 
     /// <summary>

@@ -36,8 +36,8 @@ public sealed class VcsUsers
     }
 
     /// <summary>
-    /// The user of an Authorization header: Basic with a login or e-mail and its password, or any
-    /// name and a token; Bearer or token with a token. Null for anything else.
+    /// The user of an Authorization header: Basic with a login or e-mail and its password, any
+    /// name and a token, or a token and no password; Bearer or token with a token. Null for anything else.
     /// </summary>
     public VcsUser? Authenticate(HttpRequest request)
     {
@@ -69,8 +69,9 @@ public sealed class VcsUsers
                 }
 
                 var (name, secret) = (pair[..colon], pair[(colon + 1)..]);
+                // GitHub also takes a token as the name with no password.
                 return All.FirstOrDefault(u => (u.Login == name || u.Email == name) && u.Password is not null && u.Password == secret)
-                       ?? FindByToken(secret);
+                       ?? FindByToken(secret) ?? (secret.Length == 0 ? FindByToken(name) : null);
             case "bearer":
             case "token":
                 return FindByToken(value);

@@ -218,6 +218,71 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Contains("feature.js was soft deleted", System.IO.File.ReadAllLines(events).Last());
     }
 
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, 2)]
+    public async Task Send_bundles_the_reference_with_its_last_commit_or_its_whole_history(bool wholeHistory, int commits)
+    {
+        var transmissionId = Guid.NewGuid().ToString("N");
+
+        var info = await Send("develop", transmissionId, wholeHistory);
+
+        var bundle = Path.Combine(vcs.Outbox, (string)info["fileName"]!);
+        var size = new System.IO.FileInfo(bundle).Length;
+        Assert.Equal((size, (size + 299) / 300, "one", "develop"),
+            (long.Parse((string)info["fileSize"]!), long.Parse((string)info["chunkCount"]!),
+                (string?)info["repositoryBundleAdditionalInfo"]!["repositoryName"], (string?)info["repositoryBundleAdditionalInfo"]!["reference"]));
+        var check = Directory.CreateTempSubdirectory("bundle-check").FullName;
+        try
+        {
+            VcsFixture.Git(check, "init", "--quiet", "--bare");
+            VcsFixture.Git(check, "bundle", "verify", "--quiet", bundle);
+            Assert.Equal($"{await vcs.Store.ResolveCommit(vcs.Store.Find("alice", "one")!, "develop")} refs/heads/develop", VcsFixture.Git(check, "bundle", "unbundle", bundle));
+            Assert.Equal(commits, VcsFixture.Git(check, "cat-file", "--batch-all-objects", "--batch-check=%(objecttype)").Split('\n').Count(t => t == "commit"));
+        }
+        finally
+        {
+            Directory.Delete(check, recursive: true);
+        }
+
+        Assert.Contains(System.IO.File.ReadAllLines(Path.Combine(vcs.Outbox, "events.jsonl")),
+            line => line.Contains("CrossDomainLogOngoing") && line.Contains(transmissionId));
+    }
+
+    /// <summary>
+    /// A bundle of the last commit alone is refused by the host's git ("shallow update not
+    /// allowed"), as git does by default, so the imports send the whole history.
+    /// </summary>
+    [Fact]
+    public async Task Import_pushes_the_reference_to_the_repository_found_by_name()
+    {
+        var (one, two) = (vcs.Store.Find("alice", "one")!, vcs.Store.Find("alice", "two")!);
+        var branch = "release-" + Guid.NewGuid().ToString("N")[..8];
+        VcsFixture.Git(one.GitDirectory, "branch", branch, "develop");
+        var info = await Send(branch, "import", wholeHistory: true);
+
+        await Import("two", branch, "OriginalBranch", (string)info["fileName"]!);
+
+        Assert.Equal(await vcs.Store.ResolveCommit(one, branch), await vcs.Store.ResolveCommit(two, branch));
+    }
+
+    [Fact]
+    public async Task Import_as_a_branch_pushes_a_new_branch_and_opens_a_pull_request_to_the_reference()
+    {
+        var one = vcs.Store.Find("alice", "one")!;
+        var info = await Send("develop", "import", wholeHistory: true);
+
+        await Import("one", "develop", "Branch", (string)info["fileName"]!);
+
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "token token-alice");
+        var pull = (await http.GetFromJsonAsync<JsonArray>($"{vcs.VcsUrl}/api/v3/repos/alice/one/pulls"))!.Single()!;
+        Assert.Equal(("develop", "Cross-domain transfer: develop"), ((string?)pull["base"]!["ref"], (string?)pull["title"]));
+        var head = (string)pull["head"]!["ref"]!;
+        Assert.StartsWith("develop-", head);
+        Assert.Equal(await vcs.Store.ResolveCommit(one, "develop"), await vcs.Store.ResolveCommit(one, head));
+    }
+
     [Fact]
     public async Task Strategies_fail_on_other_credentials_and_answer_errors_of_the_host()
     {
@@ -286,6 +351,34 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var response = await Post("strategy/content/GitHub", new { storageId, @event = enumerate });
         Assert.Equal("Success", (string?)response["result"]);
         return response["content"]!;
+    }
+
+    private async Task<JsonNode> Send(string reference, string transmissionId, bool wholeHistory)
+    {
+        Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", wholeHistory ? "true" : null);
+        try
+        {
+            return await Post("transfer/file", new
+            {
+                protocolType = "GitHub", repositoryId = RepositoryId("alice", "one"), reference, transmissionId, credentials = Token("token-alice"), chunkSize = 300
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", null);
+        }
+    }
+
+    private async Task Import(string repositoryName, string reference, string pushBehaviour, string bundlePath)
+    {
+        var response = await vcs.Platform.PostAsJsonAsync("transfer/import", new
+        {
+            @event = new { protocolType = "GitHub", repositoryName, reference, transmissionId = "import" },
+            highsideConfig = new { storageId = "storage-github" },
+            globalConfig = new { pushBehaviour },
+            bundlePath
+        });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
     }
 
     private static List<string> Names(JsonNode content) => content["Repositories"]!.AsArray().Select(r => (string)r!["FullName"]!).ToList();
