@@ -103,7 +103,10 @@ cat > "$data/platform-data.json" <<JSON
       { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] },
     { "id": "scan-gitea", "files": [
       { "id": "gitea-blocked", "name": "feature.js", "path": "three/src/lib/feature.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"Infected\\"}}" } },
-      { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] }
+      { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] },
+    { "id": "scan-github", "files": [
+      { "id": "github-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] }
   ],
   "detailedScanResults": []
 }
