@@ -71,7 +71,7 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "account-github", "credentials": { "CredentialsType": 0, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-github-app", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url",
       "Secret": { "AppId": "7", "GitHubAppInstallationId": "42", "PrivateKey": "$private_key" } } },
-    { "id": "account-gitlab", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-gitlab", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url/", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-bitbucket-cloud", "credentials": { "CredentialsType": 4, "Email": "alice@example.com", "Secret": { "ApiToken": "token-alice" } } },
     { "id": "account-bitbucket-dc", "credentials": { "CredentialsType": 5, "Domain": "$vcs_url/", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-azure-devops", "credentials": { "CredentialsType": 1, "Organization": "example", "Secret": { "AccessToken": "token-alice" } } },
@@ -88,7 +88,9 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "storage-gitea", "name": "gitea-alice", "protocolType": "Gitea", "accountId": "account-gitea" },
     { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
   ],
-  "scannedRepositories": [],
+  "scannedRepositories": [
+    { "storageId": "storage-gitlab", "repositoryId": "$(h=$(printf %s alice/one | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "repositoryName": "alice/one", "wasShown": false }
+  ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }

@@ -1,241 +1,219 @@
+using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using jalridex.mdss.eventbus.common;
-using Jalridex.Mddso.SourceCode.Models;
-using Jalridex.Mddso.SourceCode.Models.GitLab;
-using Jalridex.Mddso.SourceCode.Services.Discovery;
-using Mddso.Common.Data.Projections;
-using Mddso.Common.Events;
-using Mddso.Common.Events.Discovery;
+using System.Text.Json.Nodes;
+using Jalridex.Mddso.SourceCode.Helpers.GitLab;
 using Mddso.Common.Helpers;
-using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
-using Mddso.Common.Models;
-using Mddso.Common.Models.Pagination;
-using Mddso.Common.RpcResponses;
-using Mddso.Common.Services.Interfaces;
-using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
+using Vcs;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
-public class GitLabTests
+/// <summary>
+/// GitLab's jobs from the platform's routes against the VcsServer's /api/v4 (storage-gitlab: alice's token).
+/// </summary>
+public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 {
-    private const string Token = "glpat-test";
+    private static string NativeId(string fullName) => RepositoryStore.StableId(fullName).ToString();
+
+    private static string RepositoryId(string nativeId) => MetadataHelper.GenerateRepositoryId("gitlab-alice", nativeId);
+
+    [Theory]
+    [InlineData("token-alice", true, "gitlab", "Success")]
+    [InlineData("token-unknown", true, "gitlab", "Failure")]
+    [InlineData("token-alice", false, "gitlab", "Failure")]
+    [InlineData("token-alice", true, null, "Failure")]
+    public async Task Test_connection_answers_for_the_token_and_host(string token, bool live, string? service, string result)
+    {
+        var body = await Post("strategy/test-connection/GitLab", new { service, credentials = Credentials(token, live ? vcs.VcsUrl : LoopbackHost.DeadUrl()) });
+
+        Assert.Equal(result, (string?)body["result"]);
+    }
 
     [Fact]
-    public async Task References_are_searched_in_memory_without_paging_and_by_gitlab_with_paging()
+    public async Task Workspaces_are_not_supported()
     {
-        var branches = new[] { "main", "develop", "release-1", "release-2", "hotfix-REL" };
-        var pagedRequests = new List<string>();
+        var body = await Post("strategy/workspaces/GitLab", new { storageId = "storage-gitlab" });
+
+        Assert.Equal(("Error", "GitLab does not support workspaces"), ((string?)body["result"], (string?)body["responseMessage"]));
+    }
+
+    [Theory]
+    [InlineData(null, "Success", "team/three alice/one alice/two")]
+    [InlineData("TW", "Success", "alice/two")]
+    [InlineData("team/", "Success", "team/three")]
+    [InlineData("alice/", "Failure", null)]
+    public async Task Repositories_are_listed_by_id_searched_by_name_or_group(string? search, string result, string? names)
+    {
+        var body = await Post("strategy/content/GitLab", new { storageId = "storage-gitlab", @event = new { search } });
+
+        Assert.Equal(result, (string?)body["result"]);
+        Assert.Equal(names, Names(body));
+    }
+
+    [Fact]
+    public async Task Repositories_are_paged_after_the_prioritized_ones_and_each_shown_once()
+    {
+        // The data file's scanned repository of storage-gitlab, alice/one, comes first.
+        var first = await Post("strategy/content/GitLab", new { storageId = "storage-gitlab", @event = new { pagination = new { page = 1, pageSize = 2 } } });
+        var content = first["content"]!;
+        Assert.Equal("alice/one team/three", Names(first));
+        Assert.Equal(NativeId("team/three"), (string?)content["Pagination"]!["Cursor"]);
+
+        var second = await Post("strategy/content/GitLab", new
+        {
+            storageId = "storage-gitlab",
+            @event = new { pagination = content["Pagination"], prioritizedRepositories = content["PrioritizedRepositories"] }
+        });
+
+        Assert.Equal("alice/two", Names(second));
+        Assert.Null(second["content"]!["Pagination"]);
+    }
+
+    [Theory]
+    [InlineData(null, null, null, "Success", "develop main", 2u)]
+    [InlineData("MAI", null, null, "Success", "main", 1u)]
+    [InlineData(null, 2, 1, "Success", "main", 2u)]
+    [InlineData("e", 1, 1, "Success", "develop", 1u)]
+    [InlineData(null, null, null, "Error", "", 0u, "team/nothing")]
+    public async Task Branches_are_listed_searched_and_paged_with_the_default(string? search, int? page, int? pageSize, string result,
+        string? names, uint total, string repository = "alice/one")
+    {
+        var body = await Post("strategy/references/GitLab", new
+        {
+            storageId = "storage-gitlab",
+            @event = new
+            {
+                repositoryId = RepositoryId(NativeId(repository)), search,
+                pagination = page is null ? null : new { page, pageSize }
+            }
+        });
+
+        Assert.Equal(result, (string?)body["result"]);
+        Assert.Equal(names, Join(body["references"], r => (string)r!));
+        Assert.Equal(total, (uint)body["totalReferences"]!);
+        Assert.Equal(result == "Success" ? "main" : null, (string?)body["defaultReference"]);
+    }
+
+    [Fact]
+    public async Task Full_repository_download_publishes_the_archive_of_the_branch()
+    {
+        var finished = await Discover("FullRepositoryDownload", new
+        {
+            storageId = "storage-gitlab",
+            scan = new { id = "scan-archive", repositoryId = RepositoryId(NativeId("alice/one")), repositoryReference = "develop" }
+        });
+
+        Assert.Equal("Overriden", (string?)finished["state"]);
+        var outbox = await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox");
+        var published = outbox!.Last(e => (string?)e!["body"]!["scanId"] == "scan-archive")!["body"]!;
+        Assert.Equal($"{NativeId("alice/one")}_develop.tar.gz", (string?)published["objectInformation"]!["name"]);
+        var download = published["downloadObjectInformation"]!;
+        using var request = new HttpRequestMessage(HttpMethod.Get, (string?)download["downloadEndpoint"]);
+        foreach (var (name, value) in download["headers"]!.AsObject())
+        {
+            request.Headers.TryAddWithoutValidation(name, (string?)value);
+        }
+
+        using var response = await new HttpClient().SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var entries = new List<string>();
+        await using var tar = new TarReader(new GZipStream(await response.Content.ReadAsStreamAsync(), CompressionMode.Decompress));
+        while (await tar.GetNextEntryAsync() is { } entry)
+        {
+            entries.Add(entry.Name);
+        }
+
+        var commit = VcsFixture.Git(Path.Combine(vcs.Data, "repos", "alice", "one.git"), "rev-parse", "develop");
+        Assert.Contains($"one-develop-{commit}/src/lib/feature.js", entries);
+    }
+
+    [Theory]
+    [InlineData("Storage", "alice/one", "1579578227_develop.zip")]
+    [InlineData("Directory", "alice/one", "alice_one_develop.zip")]
+    public async Task Archive_extraction_discovers_each_file_of_the_scanned_branch(string mode, string repository, string fileName)
+    {
+        // Directory mode names the project by its path, and its branch is the scan's, not the details'.
+        var finished = await Discover("ArchiveExtraction", new
+        {
+            storageId = "storage-gitlab",
+            discoveryMode = mode,
+            directoryDetails = mode == "Directory" ? new { RepositoryId = RepositoryId(repository), Branch = "main", Path = "/" } : null,
+            scan = new { id = "scan-files", repositoryId = RepositoryId(NativeId(repository)), repositoryReference = "develop" }
+        });
+
+        Assert.Equal("Success", (string?)finished["state"]);
+        var objects = finished["discoveredObjects"]!.AsArray();
+        var commit = VcsFixture.Git(Path.Combine(vcs.Data, "repos", "alice", "one.git"), "rev-parse", "develop");
+        Assert.Equal(["README.md", "docs/guide/intro.md", "src/app.js", "src/lib/feature.js", "src/lib/util.js"],
+            objects.Select(o => ((string)o!["objectInformation"]!["path"]!).Replace($"one-develop-{commit}/", "")).Order(StringComparer.Ordinal));
+        Assert.All(objects, o => Assert.Equal(fileName, (string?)o!["downloadObjectInformation"]!["fileName"]));
+    }
+
+    [Theory]
+    [InlineData("Storage", null, "main", "Expected a repository ID to be provided")]
+    [InlineData("Directory", "alice/one", "", "Internal error: reference (branch/tag) is null!")]
+    [InlineData("Directory", "", "main", "Internal error: gitLabDirectoryDetails is null!")]
+    public async Task Discovery_refuses_a_scan_without_repository_or_reference(string mode, string? repository, string reference, string error)
+    {
+        var response = await vcs.Platform.PostAsJsonAsync("discovery/GitLab", new
+        {
+            storageId = "storage-gitlab",
+            discoveryMode = mode,
+            directoryDetails = mode == "Directory" ? new { RepositoryId = repository == "" ? "" : RepositoryId(repository!), Branch = "main", Path = "/" } : null,
+            scan = new { id = "scan-refused", repositoryId = repository is null ? null : RepositoryId(NativeId("alice/one")), repositoryReference = reference }
+        });
+
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.StartsWith(error, (string?)(await response.Content.ReadFromJsonAsync<JsonObject>())!["error"]);
+    }
+
+    [Fact]
+    public async Task All_projects_are_read_in_keyset_pages_each_once()
+    {
+        var ids = Enumerable.Range(1, 250).ToList();
         await using var host = new LoopbackHost(async context =>
         {
-            var path = context.Request.Url!.AbsolutePath;
-            if (context.Request.Headers["Authorization"] != "Bearer " + Token)
-            {
-                await Answer(context, 401, "{}");
-            }
-            else if (path == "/api/v4/projects/42")
-            {
-                await Answer(context, 200, """{"id":42,"name":"proj","default_branch":"develop"}""");
-            }
-            else if (path == "/api/v4/projects/42/repository/branches" && context.Request.QueryString["page"] is { } page)
-            {
-                // GitLab's own search and paging; no x-total header, as for large results.
-                pagedRequests.Add(context.Request.Url.Query);
-                var size = int.Parse(context.Request.QueryString["per_page"]!);
-                var search = context.Request.QueryString["search"] ?? "";
-                await Answer(context, 200, BranchesJson(branches
-                    .Where(name => name.Contains(search, StringComparison.OrdinalIgnoreCase))
-                    .Skip((int.Parse(page) - 1) * size).Take(size)));
-            }
-            else if (path == "/api/v4/projects/42/repository/branches")
-            {
-                await Answer(context, 200, BranchesJson(branches));
-            }
-            else
-            {
-                await Answer(context, 404, "{}");
-            }
+            var query = context.Request.QueryString;
+            var after = int.TryParse(query["id_after"], out var cursor) ? cursor : 0;
+            var body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(ids.Where(i => i > after).Take(int.Parse(query["per_page"]!)).Select(i => new { id = i })));
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         });
-        using var provider = Services().BuildServiceProvider();
-        var strategy = provider.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.GitLab);
-        var credentials = Credentials(host.Url + "/");
+        var helper = vcs.Services.GetRequiredService<IGitLabPaginationHelper>();
 
-        var all = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", null), credentials, CancellationToken.None);
-        var paged = await strategy.EnumerateReferences(ReferencesRequest("42", "REL", new Pagination(2, 1)), credentials, CancellationToken.None);
+        var projects = await helper.GetAllProjects(host.Url + "/api/v4/projects?membership=true&search=", "token-alice", CancellationToken.None);
 
-        Assert.Equal(RpcResponse.ResultType.Success, all.Result);
-        Assert.Equal(["release-1", "release-2", "hotfix-REL"], all.References);
-        Assert.Equal((3u, "develop"), (all.TotalReferences, all.DefaultReference));
-        Assert.Equal(RpcResponse.ResultType.Success, paged.Result);
-        Assert.Equal(["release-1", "release-2"], paged.References);
-        Assert.Equal(3u, paged.TotalReferences);
-        Assert.Equal("?page=1&per_page=2&search=REL", Assert.Single(pagedRequests));
+        Assert.Equal(ids, projects!.Select(p => (int)p.Id));
     }
 
-    [Fact]
-    public async Task Test_connection_fails_for_a_host_that_does_not_answer()
+    private static JsonNode Credentials(string token, string url) =>
+        JsonNode.Parse($$$"""{"CredentialsType":1,"Domain":"{{{url}}}/","Secret":{"AccessToken":"{{{token}}}"}}""")!;
+
+    private static string? Names(JsonObject body) => Join(body["content"]?["Repositories"], r => (string)r!["Name"]!);
+
+    private static string? Join(JsonNode? array, Func<JsonNode?, string> select) => array is null ? null : string.Join(' ', array.AsArray().Select(select));
+
+    private async Task<JsonObject> Post(string route, object body)
     {
-        using var provider = Services().BuildServiceProvider();
-        var strategy = provider.GetRequiredKeyedService<ITestConnectionStrategy>(ProtocolType.GitLab);
-
-        var response = await strategy.TestConnection(new TestConnectionCommandRequest
-        {
-            Service = "gitlab",
-            Credentials = Credentials(LoopbackHost.DeadUrl() + "/")
-        }, CancellationToken.None);
-
-        Assert.Equal(RpcResponse.ResultType.Failure, response.Result);
+        var response = await vcs.Platform.PostAsJsonAsync(route, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
-    [Fact]
-    public async Task Archive_discovery_publishes_the_tar_gz_link_of_the_scanned_project_and_reference()
+    private async Task<JsonObject> Discover(string strategy, object body)
     {
-        var bus = new RecordingEventBus();
-        var discovery = new GitLabRepositoryArchiveDiscovery(NullLogger<GitLabRepositoryArchiveDiscovery>.Instance, bus, new Tenant());
-        var scan = new ScanCompositeProjectionSql
+        Environment.SetEnvironmentVariable("GITLAB_DISCOVERY_STRATEGY", strategy);
+        try
         {
-            Id = "scan-1",
-            RepositoryId = MetadataHelper.GenerateRepositoryId("gitlab-connection", "7"),
-            RepositoryReference = "feature/x"
-        };
-
-        var finished = await discovery.StartDiscovery(DiscoveryData(scan, "https://gitlab.example.com/",
-            new DiscoveryInformation { DiscoveryMode = DiscoveryMode.Storage, StorageProtocolType = ProtocolType.GitLab }), scan);
-
-        Assert.Equal(DiscoveryRequestFinishedState.Overriden, finished.State);
-        var published = Assert.Single(bus.Published);
-        Assert.Equal(("tenant-1", "scan-1"), (published.TenantId, published.ScanId));
-        Assert.Equal("https://gitlab.example.com/api/v4/projects/7/repository/archive.tar.gz?sha=feature%2Fx",
-            published.DownloadObjectInformation.DownloadEndpoint.AbsoluteUri);
-        Assert.Equal("Bearer " + Token, published.DownloadObjectInformation.Headers["Authorization"]);
-        Assert.Equal("7_feature/x.tar.gz", published.ObjectInformation.Name);
-    }
-
-    [Fact]
-    public async Task Archive_extraction_in_directory_mode_discovers_the_files_of_the_zip_at_the_scan_reference()
-    {
-        var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
-        await using (var writer = new StreamWriter(archive.CreateEntry("proj-main-abc/src/readme.md").Open()))
-        {
-            await writer.WriteAsync("hello");
+            return await Post("discovery/GitLab", body);
         }
-
-        await using var host = new LoopbackHost(context =>
-            context.Request.RawUrl == "/api/v4/projects/grp%2Fproj/repository/archive.zip?sha=main"
-            && context.Request.Headers["Authorization"] == "Bearer " + Token
-                ? Answer(context, 200, zip.ToArray())
-                : Answer(context, 404, "{}"u8.ToArray()));
-        using var provider = Services().BuildServiceProvider();
-        var discovery = provider.GetRequiredService<GitLabRepositoryArchiveExtractionDiscovery>();
-        var scan = new ScanCompositeProjectionSql { Id = "scan-2", RepositoryReference = "main" };
-        var details = JsonSerializer.Serialize(new
+        finally
         {
-            RepositoryId = MetadataHelper.GenerateRepositoryId("gitlab-connection", "grp/proj"),
-            Branch = "ignored",
-            Path = "/"
-        });
-
-        var finished = await discovery.StartDiscovery(DiscoveryData(scan, host.Url + "/", new DirectoryDiscoveryInformation
-        {
-            DiscoveryMode = DiscoveryMode.Directory,
-            StorageProtocolType = ProtocolType.GitLab,
-            DirectoryDetails = details
-        }), scan);
-
-        Assert.Equal(DiscoveryRequestFinishedState.Success, finished.State);
-        var file = Assert.Single(finished.DiscoveredObjects);
-        Assert.Equal(("readme.md", "proj-main-abc/src/readme.md", 5L),
-            (file.ObjectInformation.Name, file.ObjectInformation.Path, file.ObjectInformation.Size));
-    }
-
-    private static IServiceCollection Services() => Program.AddService(new ServiceCollection());
-
-    private static GitLabPersonalTokenCredentialsMessage Credentials(string domain, string token = Token) =>
-        new(domain, new GitLabPersonalTokenSecret(token));
-
-    private static EnumerateRepositositoryReferencesQueryRequest ReferencesRequest(string nativeId, string? search, Pagination? pagination) =>
-        new()
-        {
-            EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent
-            {
-                RepositoryId = MetadataHelper.GenerateRepositoryId("gitlab-connection", nativeId),
-                Search = search,
-                Pagination = pagination
-            }
-        };
-
-    private static DiscoveryData DiscoveryData(ScanCompositeProjectionSql scan, string domain, DiscoveryInformation information) =>
-        new()
-        {
-            ScanMessage = new ScanMessage { Id = scan.Id },
-            StorageMessage = new SourceCodeDiscoveryStorageMessage<GitLabCredentialsMessage>
-            {
-                Name = "gitlab-connection",
-                Source = string.Empty,
-                Credentials = Credentials(domain)
-            },
-            StorageSpecificDiscoveryData = scan.RepositoryId is null ? null : GitLabDiscoveryData.FromRequestDiscoveryStartEvent(scan),
-            DiscoveryInformation = information
-        };
-
-    private static string BranchesJson(IEnumerable<string> names) =>
-        JsonSerializer.Serialize(names.Select(name => new Dictionary<string, object>
-        {
-            ["name"] = name, ["commit"] = new { id = "0123abcd" }, ["protected"] = false, ["default"] = name == "develop"
-        }));
-
-    private static Task Answer(HttpListenerContext context, int status, string json) =>
-        Answer(context, status, Encoding.UTF8.GetBytes(json));
-
-    private static async Task Answer(HttpListenerContext context, int status, byte[] body)
-    {
-        context.Response.StatusCode = status;
-        context.Response.ContentLength64 = body.Length;
-        await context.Response.OutputStream.WriteAsync(body);
-        context.Response.Close();
-    }
-
-    private sealed class Tenant : IEventBusTenantProvider
-    {
-        public string TenantId => "tenant-1";
-
-        public string GetTenantId() => TenantId;
-    }
-
-    private sealed class RecordingEventBus : IStorageEventBusService
-    {
-        public List<ObjectDiscoveryFinishedEvent> Published { get; } = [];
-
-        public Task PublishObjectDiscoveryFinishedEvent(ObjectDiscoveryFinishedEvent objectDiscoveryFinishedEvent, CancellationToken cancellationToken)
-        {
-            Published.Add(objectDiscoveryFinishedEvent);
-            return Task.CompletedTask;
+            Environment.SetEnvironmentVariable("GITLAB_DISCOVERY_STRATEGY", null);
         }
-
-        public Task SubscribeToRequestDownloadObjectInformationRpcEvent(
-            Func<GenerateDownloadObjectInformationRpcEvent, CancellationToken, Task<GenerateObjectDownloadInformationRpcResponse>> handler,
-            ProtocolType protocolType, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task SubscribeToRequestDeleteFilesRemediationEvent(
-            Func<RequestDeleteFilesRemediationEvent, CancellationToken, Task> handler,
-            ProtocolType protocolType, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task SubscribeToExtractScanMetadataRequestEvent(
-            Func<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.ExtractScanMetadataResponse>> handler,
-            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task SubscribeToGetWebhookEventTypesRequestEvent(
-            Func<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesRequest, CancellationToken, Task<global::Mddso.Common.Events.WebHooks.GetWebhookEventTypesResponse>> handler,
-            global::Mddso.Common.Events.WebHooks.VendorType vendorType, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<TResponse> PublishRpc<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-        public Task<DetailedScanResultResponse> GetDetailedScanResult(string tenantId, string? repoNativeId, string? recordRevisionId,
-            string? containerName, bool onlyFindings) => throw new NotSupportedException();
     }
 }
