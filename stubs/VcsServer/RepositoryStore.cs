@@ -195,7 +195,8 @@ public sealed class RepositoryStore(string root)
             {
                 if (content is null)
                 {
-                    await Checked(repository, environment, null, "update-index", "--force-remove", "--", path.Trim('/'));
+                    // Mode 0 removes the path; --force-remove would want a work tree.
+                    await Checked(repository, environment, Encoding.UTF8.GetBytes($"0 {new string('0', 40)}\t{path.Trim('/')}\n"), "update-index", "--index-info");
                 }
                 else
                 {

@@ -95,8 +95,20 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
-  "detailedScanResults": []
+  "scans": [
+    { "id": "scan-gitlab", "files": [
+      { "id": "gitlab-f1", "name": "util.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "gitlab-f2", "name": "README.md", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/README.md", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } },
+      { "id": "gitlab-f3", "name": "app.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/app.js" } ] },
+    { "id": "scan-gitlab-archive", "files": [
+      { "id": "gitlab-f4", "name": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))_develop.tar.gz", "path": "/", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" },
+        "productRecordMetadata": { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop" } } ] }
+  ],
+  "detailedScanResults": [
+    { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop", "filesInArchive": [
+      { "dataId": "gitlab-d1", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/src/lib/feature.js", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "gitlab-d2", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/docs/guide/intro.md" } ] }
+  ]
 }
 JSON
 

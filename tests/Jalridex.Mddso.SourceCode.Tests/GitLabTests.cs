@@ -171,6 +171,46 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.StartsWith(error, (string?)(await response.Content.ReadFromJsonAsync<JsonObject>())!["error"]);
     }
 
+    [Theory]
+    [InlineData("ArchiveExtraction", "scan-gitlab", "main", "src/lib/util.js", "util.js")]
+    [InlineData("FullRepositoryDownload", "scan-gitlab-archive", "develop", "src/lib/feature.js", "two-develop-{0}/src/lib/feature.js")]
+    public async Task Soft_delete_removes_the_blocked_files_when_the_workflow_says_so(string strategy, string scan, string branch, string blocked, string audited)
+    {
+        // The data file's scans of alice/two: a blocked, an allowed and an unscanned file, or an
+        // archive with a blocked and a clean entry.
+        var repository = vcs.Store.Find("alice", "two")!;
+        var commit = await vcs.Store.ResolveCommit(repository, branch);
+        var files = (await vcs.Store.Tree(repository, branch))!.Where(e => e.Type == "blob").Select(e => e.Path).ToList();
+        var audits = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Count;
+        Environment.SetEnvironmentVariable("GITLAB_DISCOVERY_STRATEGY", strategy);
+        try
+        {
+            foreach (var workflow in new[] { "workflow-off", "workflow-soft-delete-blocked" })
+            {
+                var response = await vcs.Bus("RequestDeleteFilesRemediation", "GitLab", new
+                {
+                    scan = new
+                    {
+                        id = scan, storageId = "storage-gitlab",
+                        scanExtProps = new { workflowId = workflow, protocolType = "gitlab", repositoryId = RepositoryId(NativeId("alice/two")), repositoryReference = branch }
+                    }
+                });
+                Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+                Assert.True(workflow != "workflow-off" || commit == await vcs.Store.ResolveCommit(repository, branch));
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GITLAB_DISCOVERY_STRATEGY", null);
+        }
+
+        Assert.Equal(files.Where(f => f != blocked), (await vcs.Store.Tree(repository, branch))!.Where(e => e.Type == "blob").Select(e => e.Path));
+        var last = (await vcs.Store.LastCommit(repository, branch))!;
+        Assert.Equal(("MetaDefender Software Supply Chain - SoftDeleteRemediation", "alice", commit), (last.Message, last.AuthorName, last.Parents.Single()));
+        var outbox = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Skip(audits).ToList();
+        Assert.Equal([string.Format(audited, commit) + " was soft deleted"], outbox.Select(e => (string?)e!["body"]!["message"]));
+    }
+
     [Fact]
     public async Task All_projects_are_read_in_keyset_pages_each_once()
     {

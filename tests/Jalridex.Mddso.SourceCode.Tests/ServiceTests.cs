@@ -269,24 +269,6 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
     }
 
     [Fact]
-    public async Task Soft_delete_removes_the_files_the_workflow_names_and_audits_each()
-    {
-        var remediation = new RecordedRemediation(
-            [
-                ScannedFile("f1", "proj-main-0123/bad.js", "Infected"),
-                ScannedFile("f2", "proj-main-0123/good.js", ""),
-                new File { Id = "f3", Name = "unscanned.js", Path = "proj-main-0123/unscanned.js" }
-            ]);
-
-        // The database keeps the protocol's name in lower case; GitLab's default discovery
-        // (ArchiveExtraction) scans the files one by one.
-        await WithEnvironmentAsync("GITLAB_DISCOVERY_STRATEGY", null, () => remediation.Run("gitlab"));
-
-        Assert.Equal(["proj-main-0123/bad.js"], remediation.Deleted);
-        Assert.Equal(["bad.js was soft deleted"], remediation.Audited);
-    }
-
-    [Fact]
     public async Task Soft_delete_of_an_archive_skips_the_entries_the_repository_reports_clean()
     {
         var remediation = new RecordedRemediation([ScannedFile("archive", "repository.tar.gz", "Infected")])
