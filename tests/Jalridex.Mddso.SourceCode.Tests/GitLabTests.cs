@@ -45,7 +45,7 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     [InlineData(null, "Success", "team/three alice/one alice/two")]
     [InlineData("TW", "Success", "alice/two")]
     [InlineData("team/", "Success", "team/three")]
-    [InlineData("alice/", "Failure", null)]
+    [InlineData("alice/", "Failure", null)] // alice's namespace is a user's, no group
     public async Task Repositories_are_listed_by_id_searched_by_name_or_group(string? search, string result, string? names)
     {
         var body = await Post("strategy/content/GitLab", new { storageId = "storage-gitlab", @event = new { search } });
@@ -127,7 +127,7 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             entries.Add(entry.Name);
         }
 
-        var commit = VcsFixture.Git(Path.Combine(vcs.Data, "repos", "alice", "one.git"), "rev-parse", "develop");
+        var commit = Commit("alice/one", "develop");
         Assert.Contains($"one-develop-{commit}/src/lib/feature.js", entries);
     }
 
@@ -147,7 +147,7 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
         Assert.Equal("Success", (string?)finished["state"]);
         var objects = finished["discoveredObjects"]!.AsArray();
-        var commit = VcsFixture.Git(Path.Combine(vcs.Data, "repos", "alice", "one.git"), "rev-parse", "develop");
+        var commit = Commit("alice/one", "develop");
         Assert.Equal(["README.md", "docs/guide/intro.md", "src/app.js", "src/lib/feature.js", "src/lib/util.js"],
             objects.Select(o => ((string)o!["objectInformation"]!["path"]!).Replace($"one-develop-{commit}/", "")).Order(StringComparer.Ordinal));
         Assert.All(objects, o => Assert.Equal(fileName, (string?)o!["downloadObjectInformation"]!["fileName"]));
@@ -211,6 +211,78 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal([string.Format(audited, commit) + " was soft deleted"], outbox.Select(e => (string?)e!["body"]!["message"]));
     }
 
+    [Theory]
+    [InlineData("false", 1)]
+    [InlineData("true", 2)]
+    public async Task A_project_is_sent_as_a_bundle_of_its_last_commit_or_whole_history(string history, int commits)
+    {
+        var info = await Send("develop", history, "transfer-" + history);
+
+        var bundle = Path.Combine(vcs.Outbox, (string)info["fileName"]!);
+        var size = new FileInfo(bundle).Length;
+        Assert.Equal((size, (size + 255) / 256, "alice/one"),
+            (long.Parse((string)info["fileSize"]!), long.Parse((string)info["chunkCount"]!), (string?)info["repositoryBundleAdditionalInfo"]!["repositoryName"]));
+        var work = Directory.CreateTempSubdirectory("gitlab-bundle").FullName;
+        try
+        {
+            VcsFixture.Git(work, "init", "--quiet");
+            VcsFixture.Git(work, "bundle", "verify", "--quiet", bundle);
+            Assert.Equal($"{Commit("alice/one", "develop")} refs/heads/develop", VcsFixture.Git(work, "bundle", "list-heads", bundle));
+            VcsFixture.Git(work, "bundle", "unbundle", bundle);
+            Assert.Equal(commits, VcsFixture.Git(work, "cat-file", "--batch-all-objects", "--batch-check=%(objecttype)").Split('\n').Count(t => t == "commit"));
+        }
+        finally
+        {
+            Directory.Delete(work, recursive: true);
+        }
+
+        var outbox = await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox");
+        Assert.Contains(outbox!, e => (string?)e!["event"] == "CrossDomainLogOngoing" && (string?)e["body"]!["transmissionId"] == "transfer-" + history);
+    }
+
+    [Theory]
+    [InlineData("OriginalBranch", "imported")]
+    [InlineData("Branch", "three")]
+    public async Task A_bundle_is_pushed_to_the_project_found_by_name(string behaviour, string target)
+    {
+        // The bundle holds the whole history: git refuses a commit without its parents ("shallow
+        // update not allowed") into a repository that lacks them.
+        var folder = Path.Combine(vcs.Data, "repos", "team", target + ".git");
+        var created = !Directory.Exists(folder) && VcsFixture.Git(vcs.Data, "init", "--quiet", "--bare", "-b", "main", folder) is not null;
+        try
+        {
+            var bundle = (string)(await Send("develop", "true", null))["fileName"]!;
+
+            var response = await vcs.Platform.PostAsJsonAsync("transfer/import", new
+            {
+                @event = new { protocolType = "GitLab", repositoryName = "team/" + target, reference = "develop", transmissionId = "import" },
+                highsideConfig = new { storageId = "storage-gitlab" },
+                globalConfig = new { pushBehaviour = behaviour },
+                bundlePath = bundle
+            });
+
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+            var branch = "develop";
+            if (behaviour == "Branch")
+            {
+                using var client = new HttpClient { DefaultRequestHeaders = { { "PRIVATE-TOKEN", "token-alice" } } };
+                var mergeRequest = (await client.GetFromJsonAsync<JsonArray>($"{vcs.VcsUrl}/api/v4/projects/team%2F{target}/merge_requests"))!.Last()!;
+                branch = (string)mergeRequest["source_branch"]!;
+                Assert.Equal(("develop", "Cross-domain transfer: develop"), ((string?)mergeRequest["target_branch"], (string?)mergeRequest["title"]));
+                Assert.StartsWith("develop-", branch);
+            }
+
+            Assert.Equal(Commit("alice/one", "develop"), Commit("team/" + target, branch));
+        }
+        finally
+        {
+            if (created)
+            {
+                Directory.Delete(folder, recursive: true);
+            }
+        }
+    }
+
     [Fact]
     public async Task All_projects_are_read_in_keyset_pages_each_once()
     {
@@ -228,6 +300,25 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var projects = await helper.GetAllProjects(host.Url + "/api/v4/projects?membership=true&search=", "token-alice", CancellationToken.None);
 
         Assert.Equal(ids, projects!.Select(p => (int)p.Id));
+    }
+
+    private string Commit(string repository, string branch) =>
+        VcsFixture.Git(Path.Combine(vcs.Data, "repos", repository + ".git"), "rev-parse", "refs/heads/" + branch);
+
+    private async Task<JsonObject> Send(string reference, string history, string? transmissionId)
+    {
+        Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", history);
+        try
+        {
+            return await Post("transfer/file", new
+            {
+                protocolType = "GitLab", repositoryId = RepositoryId(NativeId("alice/one")), reference, transmissionId, storageId = "storage-gitlab", chunkSize = 256
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", null);
+        }
     }
 
     private static JsonNode Credentials(string token, string url) =>
