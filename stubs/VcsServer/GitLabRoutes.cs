@@ -76,7 +76,6 @@ public static class GitLabRoutes
         {
             id = repository.Id,
             name = repository.Name,
-            path = repository.Name,
             name_with_namespace = $"{repository.Owner} / {repository.Name}",
             path_with_namespace = repository.FullName,
             default_branch = await store.DefaultBranch(repository),
@@ -104,14 +103,14 @@ public static class GitLabRoutes
         return Results.Json(Page(context, branches, null).Select(b => new
         {
             name = b.Name,
-            commit = new { id = b.Commit, committed_date = b.Date.UtcDateTime },
+            commit = new { id = b.Commit },
             @protected = false,
             @default = b.Name == defaultBranch
         }));
     }
 
     /// <summary>
-    /// The archive of a reference (sha, else the default branch), its entries under
+    /// The archive of a reference (sha), its entries under
     /// "{project}-{reference}-{commit}/" as GitLab names them.
     /// </summary>
     private static async Task<IResult> Archive(HttpContext context, RepositoryStore store, string id, string format)
@@ -126,7 +125,7 @@ public static class GitLabRoutes
             return Message(StatusCodes.Status400BadRequest, "Format is not supported");
         }
 
-        var reference = context.Request.Query["sha"].FirstOrDefault() ?? await store.DefaultBranch(repository) ?? "HEAD";
+        var reference = context.Request.Query["sha"].ToString();
         var commit = await store.ResolveCommit(repository, reference);
         if (commit is null)
         {
@@ -197,7 +196,7 @@ public static class GitLabRoutes
 
     /// <summary>
     /// One page as GitLab pages: keyset (pagination=keyset, id_after) or offset (page, per_page,
-    /// with the x-total headers), 20 per page unless per_page says otherwise (100 at most), and a
+    /// with the x-total header), 20 per page unless per_page says otherwise (100 at most), and a
     /// Link header to the next page.
     /// </summary>
     private static List<T> Page<T>(HttpContext context, IReadOnlyList<T> items, Func<T, int>? id)
@@ -220,14 +219,8 @@ public static class GitLabRoutes
         {
             var number = Math.Max(int.TryParse(query["page"], out var n) ? n : 1, 1);
             page = items.Skip((number - 1) * perPage).Take(perPage).ToList();
-            var pages = (items.Count + perPage - 1) / perPage;
-            var headers = context.Response.Headers;
-            headers["x-total"] = items.Count.ToString();
-            headers["x-total-pages"] = pages.ToString();
-            headers["x-page"] = number.ToString();
-            headers["x-per-page"] = perPage.ToString();
-            headers["x-next-page"] = number < pages ? (number + 1).ToString() : "";
-            if (number < pages)
+            context.Response.Headers["x-total"] = items.Count.ToString();
+            if (number * perPage < items.Count)
             {
                 next = Link(context, "page", number + 1);
             }
