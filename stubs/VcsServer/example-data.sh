@@ -71,7 +71,7 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "account-github", "credentials": { "CredentialsType": 0, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-github-app", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url",
       "Secret": { "AppId": "7", "GitHubAppInstallationId": "42", "PrivateKey": "$private_key" } } },
-    { "id": "account-gitlab", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url", "Secret": { "AccessToken": "token-alice" } } },
+    { "id": "account-gitlab", "credentials": { "CredentialsType": 1, "Domain": "$vcs_url/", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-bitbucket-cloud", "credentials": { "CredentialsType": 4, "Email": "alice@example.com", "Secret": { "ApiToken": "token-alice" } } },
     { "id": "account-bitbucket-dc", "credentials": { "CredentialsType": 5, "Domain": "$vcs_url/", "Secret": { "AccessToken": "token-alice" } } },
     { "id": "account-azure-devops", "credentials": { "CredentialsType": 1, "Organization": "example", "Secret": { "AccessToken": "token-alice" } } },
@@ -91,7 +91,8 @@ cat > "$data/platform-data.json" <<JSON
   "scannedRepositories": [
     { "storageId": "storage-azure-devops", "repositoryName": "alice/two",
       "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" },
-    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three", "wasShown": false }
+    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three", "wasShown": false },
+    { "storageId": "storage-gitlab", "repositoryId": "$(h=$(printf %s alice/one | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "repositoryName": "alice/one", "wasShown": false }
   ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
@@ -106,9 +107,20 @@ cat > "$data/platform-data.json" <<JSON
       { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] },
     { "id": "scan-github", "files": [
       { "id": "github-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] }
+      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+    { "id": "scan-gitlab", "files": [
+      { "id": "gitlab-f1", "name": "util.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "gitlab-f2", "name": "README.md", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/README.md", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } },
+      { "id": "gitlab-f3", "name": "app.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/app.js" } ] },
+    { "id": "scan-gitlab-archive", "files": [
+      { "id": "gitlab-f4", "name": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))_develop.tar.gz", "path": "/", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" },
+        "productRecordMetadata": { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop" } } ] }
   ],
-  "detailedScanResults": []
+  "detailedScanResults": [
+    { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop", "filesInArchive": [
+      { "dataId": "gitlab-d1", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/src/lib/feature.js", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "gitlab-d2", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/docs/guide/intro.md" } ] }
+  ]
 }
 JSON
 
