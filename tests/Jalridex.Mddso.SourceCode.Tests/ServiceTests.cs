@@ -288,6 +288,22 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
     }
 
     [Fact]
+    public async Task Soft_delete_deletes_nothing_without_files_or_credentials_for_the_protocol_and_refuses_an_unknown_protocol()
+    {
+        var blocked = ScannedFile("f1", "proj-main-0123/bad.js", "Infected");
+        var withoutFiles = new RecordedRemediation([]);
+        var withoutCredentials = new RecordedRemediation([blocked]);
+
+        await withoutFiles.Run("gitlab");
+        await withoutCredentials.Run("Svn");
+        await Assert.ThrowsAsync<ArgumentException>(() => new RecordedRemediation([blocked]).Run("Perforce"));
+
+        // A scan without files stops before the storage and its account are looked up.
+        Assert.False(withoutFiles.AccountRead);
+        Assert.Empty(withoutCredentials.Deleted);
+    }
+
+    [Fact]
     public async Task A_bundle_of_a_reference_pushes_to_another_repository_and_a_bad_url_or_reference_fails()
     {
         var root = Directory.CreateTempSubdirectory("bundle-test").FullName;
@@ -404,7 +420,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
         public List<FilesInArchive> ArchiveEntries { get; init; } = [];
         public List<string> CleanDataIds { get; init; } = [];
         public List<string> Deleted { get; } = [];
-        public List<string> Audited { get; } = [];
+        public bool AccountRead { get; private set; }
 
         public async Task Run(string protocol)
         {
@@ -435,8 +451,11 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
                 FileRemediations = new WorkflowFileRemediations { SourceCode = new SourceCodeFileRemediations { Blocked = new FileRemediationActions { SoftDelete = true } } }
             });
 
-        Task<AccountDto?> IReadCachedProvider<AccountDto>.GetById(string id, CancellationToken cancellationToken) =>
-            Task.FromResult<AccountDto?>(new AccountDto { Credentials = """{"CredentialsType":1,"Domain":"https://gitlab.local","Secret":{"AccessToken":"t"}}""" });
+        Task<AccountDto?> IReadCachedProvider<AccountDto>.GetById(string id, CancellationToken cancellationToken)
+        {
+            AccountRead = true;
+            return Task.FromResult<AccountDto?>(new AccountDto { Credentials = """{"CredentialsType":1,"Domain":"https://gitlab.local","Secret":{"AccessToken":"t"}}""" });
+        }
 
         public Task<List<File>> GetFilesByScanId(string scanId, CancellationToken cancellationToken) => Task.FromResult(files);
 
@@ -444,11 +463,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
             IEnumerable<string>? blockedReasons, bool virusFound, bool onlyFindings) =>
             Task.FromResult(new DataIdsResult { DataIds = CleanDataIds });
 
-        public Task Log(LogLevel logLevel, LogType logType, string? userName, string message, CancellationToken cancellationToken)
-        {
-            Audited.Add(message);
-            return Task.CompletedTask;
-        }
+        public Task Log(LogLevel logLevel, LogType logType, string? userName, string message, CancellationToken cancellationToken) => Task.CompletedTask;
 
         public Task<RpcResponse> Handle(DeleteFileCommandRequest request, CancellationToken cancellationToken = default)
         {
