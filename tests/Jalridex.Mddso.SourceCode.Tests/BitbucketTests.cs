@@ -1,32 +1,196 @@
+using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket.Cloud;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter;
+using Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils;
 using Jalridex.Mddso.SourceCode.Exceptions.Bitbucket;
 using Jalridex.Mddso.SourceCode.Factories.Bitbucket;
-using Jalridex.Mddso.SourceCode.Handlers.Bitbucket;
 using Jalridex.Mddso.SourceCode.Handlers.Bitbucket.RegularDiscovery;
+using Jalridex.Mddso.SourceCode.Helpers;
 using Jalridex.Mddso.SourceCode.Helpers.Bitbucket;
+using Jalridex.Mddso.SourceCode.Models;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket;
+using Jalridex.Mddso.SourceCode.Models.Bitbucket.Client.Bitbucket_Datacenter;
+using jalridex.mdcs.common;
 using jalridex.mdss.eventbus.common;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Extensions;
 using Mddso.Common.Helpers;
 using Mddso.Common.Mediator.Integrations.Discovery.EnumerateReferences;
+using Mddso.Common.Models;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.RpcResponses;
 using Mddso.Common.Services.Interfaces;
+using Mddso.Common.Services.Interfaces.ServiceSpecific;
+using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
-public class BitbucketTests
+/// <summary>
+/// Bitbucket Cloud (storage-bitbucket-cloud: workspaces alice and team) and Data Center
+/// (storage-bitbucket-dc: projects ALICE and TEAM) through the platform's routes against the
+/// VcsServer's example data.
+/// </summary>
+public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 {
+    private const string Cloud = "storage-bitbucket-cloud", DataCenter = "storage-bitbucket-dc";
+
     private static readonly IBitbucketClientFactory ClientFactory =
         new BitbucketClientFactory(new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
+
+    [Theory]
+    [InlineData(Cloud, "alice,team")]
+    [InlineData(DataCenter, "ALICE,TEAM")]
+    public async Task Workspaces_are_the_Cloud_workspaces_or_the_Data_Center_project_keys(string storage, string workspaces)
+    {
+        var response = await Post("strategy/workspaces/Bitbucket", new { storageId = storage });
+
+        Assert.Equal(("Success", workspaces), ((string?)response["result"], Join(response["resources"], r => r)));
+    }
+
+    [Theory]
+    [InlineData(Cloud, "alice/one,alice/two,team/three", "team/three")]
+    [InlineData(DataCenter, "ALICE/one,ALICE/two,TEAM/three", "projects/TEAM/three")]
+    public async Task Repositories_are_listed_whole_by_pages_by_search_and_prioritized_first(string storage, string all, string prioritizedId)
+    {
+        var names = all.Split(',');
+
+        async Task<(string Names, string? Cursor)> List(object @event)
+        {
+            var response = await Post("strategy/content/Bitbucket", new { storageId = storage, @event });
+            Assert.Equal("Success", (string?)response["result"]);
+            return (Join(response["content"]!["Repositories"], r => r!["Name"]), (string?)response["content"]!["Pagination"]?["Cursor"]);
+        }
+
+        Assert.Equal((all, null), await List(new { }));
+        Assert.Equal(($"{names[0]},{names[1]}", "2"), await List(new { pagination = new { pageSize = 2 } }));
+        Assert.Equal((names[2], null), await List(new { pagination = new { pageSize = 2, cursor = "2" } }));
+        Assert.Equal((names[1], null), await List(new { search = "TW" }));
+        // The prioritized repository comes first and is not listed again; the cursor counts the host's items only.
+        var prioritized = new[] { new { repositoryId = prioritizedId, repositoryName = names[2] } };
+        Assert.Equal(($"{names[2]},{names[0]}", "1"), await List(new { pagination = new { pageSize = 2 }, prioritizedRepositories = prioritized }));
+    }
+
+    [Theory]
+    [InlineData(Cloud, "alice/one")]
+    [InlineData(DataCenter, "projects/ALICE/one")]
+    public async Task Branches_are_listed_searched_and_paged_with_the_default_reference(string storage, string id)
+    {
+        async Task<string> References(string? search, object? pagination)
+        {
+            var response = await Post("strategy/references/Bitbucket",
+                new { storageId = storage, @event = new { repositoryId = id.EncodeToBase64(), search, pagination } });
+            return $"{response["result"]} {Join(response["references"], r => r)} {response["totalReferences"]} {response["defaultReference"]}";
+        }
+
+        Assert.Equal("Success develop,main 2 main", await References(null, null));
+        Assert.Equal("Success develop 1 develop", await References("DEV", null));
+        Assert.Equal("Success main 2 main", await References(null, new { pageSize = 1, page = 2 }));
+    }
+
+    [Theory]
+    [InlineData(Cloud, "alice/one", "ArchiveExtraction")]
+    [InlineData(DataCenter, "projects/ALICE/one", "ArchiveExtraction")]
+    [InlineData(Cloud, "alice/one", "FullRepositoryDownload")]
+    [InlineData(DataCenter, "projects/ALICE/one", "FullRepositoryDownload")]
+    public async Task Discovery_gives_the_branch_archive_or_each_file_in_it(string storage, string id, string strategy)
+    {
+        var repository = vcs.Store.Find("alice", "one")!;
+        var commit = (await vcs.Store.ResolveCommit(repository, "develop"))!;
+        // Cloud's archives put the entries in a folder named after the repository and commit.
+        var prefix = storage == Cloud ? $"alice-one-{commit[..12]}/" : "";
+        var files = (await vcs.Store.Tree(repository, "develop"))!.Where(e => e.Type == "blob").Select(e => prefix + e.Path).Order().ToList();
+        var scanId = Guid.NewGuid().ToString();
+
+        Environment.SetEnvironmentVariable("BITBUCKET_DISCOVERY_STRATEGY", strategy);
+        JsonObject finished;
+        try
+        {
+            finished = await Post("discovery/Bitbucket", new { storageId = storage, scan = new { id = scanId, repositoryId = id.EncodeToBase64(), repositoryReference = "develop" } });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BITBUCKET_DISCOVERY_STRATEGY", null);
+        }
+
+        Assert.Equal("Success", (string?)finished["state"]);
+        if (strategy == "ArchiveExtraction")
+        {
+            Assert.Equal(files, finished["discoveredObjects"]!.AsArray().Select(o => (string)o!["objectInformation"]!["path"]!).Order());
+            return;
+        }
+
+        var published = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Single(e => (string?)e!["body"]!["scanId"] == scanId)!["body"]!;
+        var download = published["downloadObjectInformation"]!.Deserialize<DownloadObjectInformation>(new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } })!;
+        using var archive = await vcs.Services.GetRequiredService<IObjectDownloader>().DownloadObjectAsync(download, CancellationToken.None);
+        using var zip = new ZipArchive(await archive.Response.Content.ReadAsStreamAsync());
+        Assert.Equal(files, zip.Entries.Where(e => e.Name != "").Select(e => e.FullName).Order());
+    }
+
+    [Theory]
+    [InlineData(Cloud, "account-bitbucket-cloud", "alice/one", "{0}/2.0/repositories/alice/one/src/{1}/src/app.js")]
+    [InlineData(DataCenter, "account-bitbucket-dc", "projects/ALICE/one", "{0}/rest/api/latest/projects/ALICE/repos/one/raw/src/app.js?at=refs/heads/main")]
+    public async Task Retried_download_information_waits_then_names_the_stored_link_with_the_storage_authorization(string storage, string account, string id, string link)
+    {
+        var repository = vcs.Store.Find("alice", "one")!;
+        var commit = (await vcs.Store.ResolveCommit(repository, "main"))!;
+        var metadata = new BitbucketSdkObjectStorageMetadata { Path = "src/app.js", CommitHash = commit, LinkSelf = string.Format(link, vcs.VcsUrl, commit), RepositoryId = id.EncodeToBase64() };
+        var request = new
+        {
+            protocolType = "Bitbucket", storageMessage = new { id = storage, accountId = account },
+            objectStorageMetadata = JsonSerializer.Serialize(metadata), objectPath = "src/app.js", objectSize = 74
+        };
+
+        // The handler first waits its fixed time (15 minutes): the bus gives no answer meanwhile.
+        using (var wait = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => vcs.Platform.PostAsJsonAsync("bus/RequestDownloadObjectInformation/Bitbucket", request, wait.Token));
+        }
+
+        // What it then answers: the stored link with the storage's authorization, which fetches the file.
+        var credentials = (BitbucketCredentialsMessage)(await vcs.Services.GetRequiredService<IDiscoveryHelper>()
+            .GetStorageMessage(new StorageMessage { Id = storage, AccountId = account }, ProtocolType.Bitbucket, CancellationToken.None) as SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage>)!.Credentials;
+        var client = vcs.Services.GetRequiredService<IBitbucketClientFactory>().CreateBitbucketClient(credentials, "MDSecureSupplyChain");
+        var information = vcs.Services.GetRequiredService<IRetrieverHandlerHelper>().GetBibucketRestDownloadInformation(client.GetScheme(), client.GetCredential(), metadata.LinkSelf, 74);
+        using var file = await vcs.Services.GetRequiredService<IObjectDownloader>().DownloadObjectAsync(information, CancellationToken.None);
+        Assert.Equal(await vcs.Store.File(repository, "main", "src/app.js"), await file.Response.Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
+    public async Task Strategies_answer_Error_for_other_credentials_and_Failure_for_what_the_host_refuses()
+    {
+        Assert.True(vcs.Services.GetRequiredService<ICredentialsDeserializer>().TryDeserializeCredentials(
+            """{"CredentialsType":1,"Domain":"http://127.0.0.1","Secret":{"AccessToken":"t"}}""", ProtocolType.GitLab, out var gitLab));
+        var refused = new BitbucketDataCenterCredentialsMessage(vcs.VcsUrl, new BitbucketDataCenterSecret("token-unknown"));
+        var known = new BitbucketDataCenterCredentialsMessage(vcs.VcsUrl, new BitbucketDataCenterSecret("token-alice"));
+        var workspaces = vcs.Services.GetRequiredKeyedService<IEnumerateWorkspaceStrategy>(ProtocolType.Bitbucket);
+        var references = vcs.Services.GetRequiredKeyedService<IEnumerateReferencesStrategy>(ProtocolType.Bitbucket);
+        var content = vcs.Services.GetRequiredKeyedService<IEnumerateStorageContentStrategy>(ProtocolType.Bitbucket);
+
+        Task<EnumerateRepositoryReferenceResponse> References(string id, CredentialsMessage credentials) => references.EnumerateReferences(new EnumerateRepositositoryReferencesQueryRequest
+        {
+            EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent { RepositoryId = id.EncodeToBase64() }
+        }, credentials, CancellationToken.None);
+
+        Assert.Equal(RpcResponse.ResultType.Error, (await workspaces.EnumerateWorkspaces(gitLab!)).Result);
+        Assert.Equal(RpcResponse.ResultType.Error, (await References("projects/ALICE/one", gitLab!)).Result);
+        Assert.Equal(RpcResponse.ResultType.Error, (await content.EnumerateStorageContent(new StorageMessage(), new EnumerateStorageContentEvent())).Result);
+
+        var unauthorized = await workspaces.EnumerateWorkspaces(refused);
+        var unknown = await References("projects/ALICE/none", known);
+        var badId = await References("alice/one", known);
+        Assert.Equal((RpcResponse.ResultType.Failure, true), (unauthorized.Result, unauthorized.ResponseMessage!.Contains("Unauthorized")));
+        Assert.Equal((RpcResponse.ResultType.Failure, true), (unknown.Result, unknown.ResponseMessage!.Contains("NotFound")));
+        Assert.Equal((RpcResponse.ResultType.Failure, true), (badId.Result, badId.ResponseMessage!.Contains("Invalid Data Center repository ID format")));
+    }
 
     [Fact]
     public void Credentials_choose_the_Cloud_or_Data_Center_client_and_its_authorization()
@@ -48,62 +212,69 @@ public class BitbucketTests
     }
 
     [Fact]
-    public async Task Data_Center_repositories_are_paged_from_the_cursor_offset()
+    public void Ids_name_the_workspace_project_or_user_and_identities_read_them_back()
     {
-        await using var server = new LoopbackHost((request, response) => Json(response, request.Url!.AbsolutePath switch
-        {
-            "/rest/api/latest/repos" => DataCenterPage(Enumerable.Range(0, 36).Select(i => new
-            {
-                slug = $"r{i:00}", name = $"r{i:00}", @public = false, project = new { id = 1, key = "P", name = "Project", type = "NORMAL" }
-            }), request),
-            var path when path.EndsWith("/default-branch") => new { displayId = "main" },
-            _ => null
-        }));
-        var strategy = new BitbucketEnumerateStorageContentStrategy(ClientFactory, new RepositoryHelper(null!), NullLoggerFactory.Instance);
-        var credentials = new BitbucketDataCenterCredentialsMessage(server.Url, new BitbucketDataCenterSecret("pat"));
+        var cloud = ClientFactory.CreateBitbucketClient(new BitbucketCloudCredentialsMessage("a@b.c", new BitbucketCloudSecret("t")), "MDSecureSupplyChain");
+        var dataCenter = DataCenterClient();
+        BitbucketDataCenterRepository Repository(string type, string? owner) =>
+            new() { Slug = "repo", Project = new BitbucketDataCenterProject { Key = "KEY", Type = type, Owner = owner is null ? null : new BitbucketDataCenterOwner { Slug = owner } } };
 
-        async Task<(string Names, string? Cursor)> Page(string? cursor)
+        foreach (var (repository, expected) in new[] { (Repository("NORMAL", null), "projects/KEY/repo"), (Repository("PERSONAL", "jo.doe"), "users/jo.doe/repo") })
         {
-            var response = await strategy.EnumerateStorageContent(new StorageMessage { Id = "s" },
-                new EnumerateStorageContentEvent { Pagination = new Pagination { PageSize = 10, Cursor = cursor }, PrioritizedRepositories = [] }, credentials);
-            Assert.Equal(RpcResponse.ResultType.Success, response.Result);
-            return (string.Join(",", response.Content!["Repositories"]!.AsArray().Select(r => (string)r!["Name"]!)), (string?)response.Content["Pagination"]?["Cursor"]);
+            var id = DataCenterHelper.GenerateRepositoryId(repository);
+            var identity = dataCenter.GetIdentity(DataCenterHelper.EncodeId(id));
+            Assert.Equal((expected.EncodeToBase64(), DataCenterHelper.BuildOwnerFilter(id), "repo"),
+                (DataCenterHelper.EncodeId(id), identity.GetRepositoryOwnerFilter(), identity.GetRepositorySlug()));
         }
 
-        static string Names(int first, int count) => string.Join(",", Enumerable.Range(first, count).Select(i => $"P/r{i:00}"));
-
-        Assert.Equal((Names(0, 10), "10"), await Page(null));
-        Assert.Equal((Names(25, 10), "35"), await Page("25"));
-        Assert.Equal((Names(35, 1), (string?)null), await Page("35"));
+        Assert.Equal("team/three", cloud.GetIdentity("team/three".EncodeToBase64()).GetRepositoryId());
+        Assert.Throws<ArgumentException>(() => cloud.GetIdentity("team/three/x", decoded: true));
+        Assert.Throws<ArgumentException>(() => dataCenter.GetIdentity("groups/KEY/repo", decoded: true));
+        Assert.Throws<ArgumentException>(() => dataCenter.GetIdentity("projects/KEY/repo/x", decoded: true));
     }
 
     [Fact]
-    public async Task Data_Center_references_are_searched_paged_and_counted()
+    public async Task A_page_window_keeps_the_host_cursor_only_when_it_takes_the_rest_of_the_page()
     {
-        string[] branches = ["main", "feature-a", "feature-b", "feature-c", "fix-1"];
-        await using var server = new LoopbackHost((request, response) => Json(response, request.Url!.AbsolutePath switch
+        var helper = new BitbucketPaginationHelper(DataCenterClient(), NullLoggerFactory.Instance);
+        var cloudHelper = new BitbucketPaginationHelper(
+            ClientFactory.CreateBitbucketClient(new BitbucketCloudCredentialsMessage("a@b.c", new BitbucketCloudSecret("t")), "MDSecureSupplyChain"), NullLoggerFactory.Instance);
+
+        async Task<string> Window(int skip, int take)
         {
-            "/rest/api/latest/projects/P/repos/r/branches" => DataCenterPage(branches
-                .Where(b => b.Contains(request.QueryString["filterText"] ?? ""))
-                .Select(b => new { displayId = b, latestCommit = "c0ffee" }), request),
-            "/rest/api/latest/projects/P/repos/r" => new { slug = "r", name = "r", project = new { id = 1, key = "P", name = "Project", type = "NORMAL" } },
-            "/rest/api/latest/projects/P/repos/r/default-branch" => new { displayId = "main" },
-            _ => null
-        }));
-        var strategy = new BitbucketEnumerateReferencesStrategy(ClientFactory, NullLogger<BitbucketEnumerateReferencesStrategy>.Instance);
-        var credentials = new BitbucketDataCenterCredentialsMessage(server.Url, new BitbucketDataCenterSecret("pat"));
+            var page = (await helper.GetBitbucketClientPage(new PageBasedPagination { Page = 1, PageSize = 3, SkipInsidePage = skip, Take = take }))!;
+            return $"{string.Join(",", page.Repositories!.Select(r => r.Name))} {page.IsLastPage} {page.NextCursor}";
+        }
 
-        Task<EnumerateRepositoryReferenceResponse> References(string? search, Pagination? pagination) =>
-            strategy.EnumerateReferences(new EnumerateRepositositoryReferencesQueryRequest
-            {
-                EnumerateRepositoryReferencesEvent = new EnumerateRepositoryReferencesEvent { RepositoryId = "projects/P/r".EncodeToBase64(), Search = search, Pagination = pagination }
-            }, credentials, CancellationToken.None);
+        // The hosts' largest pages: 100 items on Cloud, 1000 on Data Center.
+        Assert.Equal((100, 500), (cloudHelper.GetPageBasedPagination(0, 500).Take, helper.GetPageBasedPagination(0, 500).Take));
+        Assert.Equal("ALICE/one,ALICE/two False ", await Window(0, 2));
+        Assert.Equal("ALICE/two,TEAM/three True 0", await Window(1, 2));
+        Assert.Equal((false, true), (await helper.IsLastPage(2, null, CancellationToken.None), await helper.IsLastPage(3, null, CancellationToken.None)));
+    }
 
-        var page = await References("feature", new Pagination(2, 2));
-        var none = await References("release", null);
+    [Fact]
+    public async Task The_retry_policy_retries_throttling_and_request_errors_but_not_an_unreachable_host_or_other_statuses()
+    {
+        // A retry is noted before its wait (30 seconds): the call is left to finish alone.
+        foreach (var first in new Func<Task<HttpResponseMessage>>[]
+                 {
+                     () => Task.FromResult(new HttpResponseMessage(HttpStatusCode.TooManyRequests)),
+                     () => throw new HttpRequestException("connection reset")
+                 })
+        {
+            var retried = BitbucketClientHelper.BuildRetryPolicy();
+            var calls = 0;
+            _ = retried.Policy.ExecuteAsync(() => ++calls == 1 ? first() : Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)));
+            Assert.Contains("Retry attempt 1", Assert.Single(retried.ErrorMessages));
+        }
 
-        Assert.Equal((RpcResponse.ResultType.Success, "feature-c", 3u), (page.Result, string.Join(",", page.References), page.TotalReferences));
-        Assert.Equal((RpcResponse.ResultType.Success, 0), (none.Result, none.References.Count()));
+        var refused = BitbucketClientHelper.BuildRetryPolicy();
+        await Assert.ThrowsAsync<HttpRequestException>(() => refused.Policy.ExecuteAsync(() =>
+            throw new HttpRequestException("refused", new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionRefused))));
+        var failed = BitbucketClientHelper.BuildRetryPolicy();
+        Assert.Equal(HttpStatusCode.InternalServerError, (await failed.Policy.ExecuteAsync(() => Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError)))).StatusCode);
+        Assert.Empty(refused.ErrorMessages.Concat(failed.ErrorMessages));
     }
 
     [Fact]
@@ -130,24 +301,15 @@ public class BitbucketTests
         Assert.True(BitbucketServiceEqualityComparer.AreStoragesEqual(Cloud(), Cloud()));
     }
 
-    /// <summary>
-    /// One Data Center page of the values, cut by the request's limit and start.
-    /// </summary>
-    private static object DataCenterPage<T>(IEnumerable<T> values, HttpListenerRequest request)
+    private IBitbucketClient DataCenterClient() =>
+        ClientFactory.CreateBitbucketClient(new BitbucketDataCenterCredentialsMessage(vcs.VcsUrl, new BitbucketDataCenterSecret("token-alice")), "MDSecureSupplyChain");
+
+    private async Task<JsonObject> Post(string route, object body)
     {
-        var all = values.ToList();
-        var limit = int.Parse(request.QueryString["limit"]!);
-        var start = int.Parse(request.QueryString["start"]!);
-        var isLastPage = start + limit >= all.Count;
-        return new { values = all.Skip(start).Take(limit), isLastPage, nextPageStart = isLastPage ? (int?)null : start + limit };
+        var response = await vcs.Platform.PostAsJsonAsync(route, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
-    /// <summary>
-    /// The JSON of the route's object, or 404.
-    /// </summary>
-    private static string Json(HttpListenerResponse response, object? body)
-    {
-        response.StatusCode = body is null ? 404 : 200;
-        return body is null ? "{}" : JsonSerializer.Serialize(body);
-    }
+    private static string Join(JsonNode? array, Func<JsonNode?, JsonNode?> value) => string.Join(",", array!.AsArray().Select(item => (string?)value(item)));
 }
