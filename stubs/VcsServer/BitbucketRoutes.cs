@@ -1,5 +1,6 @@
 // Stand-in for Bitbucket Data Center (/rest/api/latest/) and Cloud (/2.0/) (part of stubs/VcsServer), not part of the product: the calls the
 // service makes, answered from the repository store.
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Vcs;
@@ -39,6 +40,30 @@ public static class BitbucketRoutes
             store.Find(key, slug) is { } found && await store.File(found, at ?? "HEAD", path) is { } content
                 ? Results.File(content, "application/octet-stream")
                 : NotFound());
+        repository.MapGet("/commits", async (string key, string slug, string? path, string? until, HttpRequest request, RepositoryStore store) =>
+            store.Find(key, slug) is { } found
+                ? DataCenterPage(request, (await Log(found, until ?? "HEAD", path)).Select(id => new { id }).ToList())
+                : NotFound());
+        // Writes the form's content to the file; sourceCommitId must be the file's last commit.
+        repository.MapPut("/browse/{**path}", async (string key, string slug, string path, HttpContext context, RepositoryStore store) =>
+        {
+            var form = await context.Request.ReadFormAsync();
+            if (store.Find(key, slug) is not { } found || await store.LastCommit(found, "refs/heads/" + form["branch"], path) is not { } last)
+            {
+                return NotFound();
+            }
+
+            if (last.Sha != form["sourceCommitId"])
+            {
+                return Results.Conflict(new { errors = new[] { new { message = "The file has been changed since the source commit." } } });
+            }
+
+            var user = context.VcsUser();
+            var commit = await store.Commit(found, form["branch"]!, form["message"]!, user.Login, user.Email ?? "",
+                new Dictionary<string, byte[]?> { [path] = Encoding.UTF8.GetBytes(form["content"].ToString()) });
+            return Results.Json(new { id = commit });
+        });
+
         var cloud = app.MapGroup("/2.0").RequireVcsUser();
         cloud.MapGet("/user/workspaces", (HttpRequest request, RepositoryStore store) =>
             CloudPage(request, store.Owners().Select(owner => new { workspace = new { slug = owner, name = owner } }).ToList()));
@@ -60,6 +85,23 @@ public static class BitbucketRoutes
             store.Find(workspace, slug) is { } found && await store.File(found, commit, path) is { } content
                 ? Results.File(content, "application/octet-stream")
                 : NotFound());
+        cloud.MapGet("/repositories/{workspace}/{slug}/commits", async (string workspace, string slug, string? path, string? include, HttpRequest request, RepositoryStore store) =>
+            store.Find(workspace, slug) is { } found
+                ? CloudPage(request, (await Log(found, include ?? "HEAD", path)).Select(hash => new { hash }).ToList())
+                : NotFound());
+        // A commit on the branch: a form field other than message, author, parents, files and
+        // branch is a file with its content.
+        cloud.MapPost("/repositories/{workspace}/{slug}/src", async (string workspace, string slug, HttpContext context, RepositoryStore store) =>
+        {
+            string[] meta = ["message", "author", "parents", "files", "branch"];
+            var form = await context.Request.ReadFormAsync();
+            var files = form.Where(f => !meta.Contains(f.Key)).ToDictionary(f => f.Key, f => (byte[]?)Encoding.UTF8.GetBytes(f.Value.ToString()));
+            var user = context.VcsUser();
+            return store.Find(workspace, slug) is { } found && await store.Commit(found, form["branch"]!, form["message"]!, user.Login, user.Email ?? "", files) is not null
+                ? Results.Created()
+                : NotFound();
+        });
+
         // The Cloud site (BITBUCKET_CLOUD_URL) serves a reference's archive, its entries under
         // "{workspace}-{slug}-{short commit}/".
         app.MapGet("/{workspace}/{slug}/get/{file}", async (string workspace, string slug, string file, RepositoryStore store) =>
@@ -72,6 +114,15 @@ public static class BitbucketRoutes
                 : NotFound();
         }).RequireVcsUser();
         return app;
+    }
+
+    /// <summary>
+    /// The commits of a reference, newest first, that changed the path when one is given.
+    /// </summary>
+    private static async Task<string[]> Log(VcsRepository repository, string reference, string? path)
+    {
+        var (_, output, _) = await RepositoryStore.Git(repository.GitDirectory, path is null ? ["log", "--format=%H", reference, "--"] : ["log", "--format=%H", reference, "--", path]);
+        return Encoding.UTF8.GetString(output).Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
 
     private static IResult NotFound() => Results.NotFound(new { errors = new[] { new { message = "Resource not found" } } });

@@ -93,8 +93,28 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
     { "id": "workflow-off", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": false } } } }
   ],
-  "scans": [],
-  "detailedScanResults": []
+  "scans": [
+    { "id": "scan-bitbucket-cloud", "files": [
+      { "id": "bitbucket-cloud-app", "name": "app.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/app.js",
+        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "bitbucket-cloud-util", "name": "util.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/lib/util.js",
+        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+    { "id": "scan-bitbucket-dc", "files": [
+      { "id": "bitbucket-dc-app", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "bitbucket-dc-util", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+    { "id": "scan-bitbucket-cloud-archive", "files": [ { "id": "bitbucket-cloud-archive", "name": "team_three_main.zip", "path": "/",
+        "productRecordMetadata": { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main" } } ] },
+    { "id": "scan-bitbucket-dc-archive", "files": [ { "id": "bitbucket-dc-archive", "name": "projects_TEAM_three_develop.zip", "path": "/",
+        "productRecordMetadata": { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop" } } ] }
+  ],
+  "detailedScanResults": [
+    { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main", "filesInArchive": [
+      { "dataId": "bitbucket-cloud-archive-readme", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/README.md", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "bitbucket-cloud-archive-app", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/src/app.js", "processInfo": { "blockedReason": "" } } ] },
+    { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop", "filesInArchive": [
+      { "dataId": "bitbucket-dc-archive-readme", "displayName": "README.md", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "bitbucket-dc-archive-feature", "displayName": "src/lib/feature.js", "processInfo": { "blockedReason": "" } } ] }
+  ]
 }
 JSON
 

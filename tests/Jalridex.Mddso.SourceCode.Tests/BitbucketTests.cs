@@ -31,6 +31,7 @@ using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Mddso.Common.Services.Interfaces.ServiceSpecific.Strategies;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Vcs;
 
 namespace Jalridex.Mddso.SourceCode.Tests;
 
@@ -162,6 +163,48 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var information = vcs.Services.GetRequiredService<IRetrieverHandlerHelper>().GetBibucketRestDownloadInformation(client.GetScheme(), client.GetCredential(), metadata.LinkSelf, 74);
         using var file = await vcs.Services.GetRequiredService<IObjectDownloader>().DownloadObjectAsync(information, CancellationToken.None);
         Assert.Equal(await vcs.Store.File(repository, "main", "src/app.js"), await file.Response.Content.ReadAsByteArrayAsync());
+    }
+
+    [Theory]
+    [InlineData(Cloud, "scan-bitbucket-cloud", "alice/one", "alice/one", "main", "ArchiveExtraction", "src/app.js", "src/lib/util.js")]
+    [InlineData(DataCenter, "scan-bitbucket-dc", "projects/ALICE/two", "alice/two", "main", "ArchiveExtraction", "src/app.js", "src/lib/util.js")]
+    [InlineData(Cloud, "scan-bitbucket-cloud-archive", "team/three", "team/three", "main", "FullRepositoryDownload", "README.md", "src/app.js")]
+    [InlineData(DataCenter, "scan-bitbucket-dc-archive", "projects/TEAM/three", "team/three", "develop", "FullRepositoryDownload", "README.md", "src/lib/feature.js")]
+    public async Task Soft_delete_empties_the_blocked_file_in_one_commit_when_the_workflow_asks(string storage, string scan, string id, string fullName,
+        string branch, string strategy, string blocked, string clean)
+    {
+        var repository = vcs.Store.Find(fullName.Split('/')[0], fullName.Split('/')[1])!;
+        var before = (await vcs.Store.LastCommit(repository, branch))!.Sha;
+
+        async Task<List<string?>> Delete(string workflow)
+        {
+            Environment.SetEnvironmentVariable("BITBUCKET_DISCOVERY_STRATEGY", strategy);
+            try
+            {
+                var response = await vcs.Bus("RequestDeleteFilesRemediation", "Bitbucket", new
+                {
+                    scan = new { id = scan, storageId = storage, scanExtProps = new { workflowId = workflow, protocolType = "bitbucket", repositoryReference = branch, repositoryId = id.EncodeToBase64() } }
+                });
+                Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BITBUCKET_DISCOVERY_STRATEGY", null);
+            }
+
+            return (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Where(e => (string?)e!["event"] == "AuditLog").Select(e => (string?)e!["body"]!["message"]).ToList();
+        }
+
+        var audits = await Delete("workflow-off");
+        Assert.Equal(before, (await vcs.Store.LastCommit(repository, branch))!.Sha);
+
+        Assert.EndsWith($"{Path.GetFileName(blocked)} was soft deleted", Assert.Single((await Delete("workflow-soft-delete-blocked")).Skip(audits.Count)));
+        var commit = (await vcs.Store.LastCommit(repository, branch))!;
+        var (_, changed, _) = await RepositoryStore.Git(repository.GitDirectory, ["diff-tree", "--no-commit-id", "--name-only", "-r", commit.Sha]);
+        Assert.Equal(("MetaDefender Software Supply Chain - SoftDeleteRemediation", before, blocked),
+            (commit.Message, commit.Parents.Single(), System.Text.Encoding.UTF8.GetString(changed).Trim()));
+        Assert.Empty((await vcs.Store.File(repository, branch, blocked))!);
+        Assert.Equal(await vcs.Store.File(repository, before, clean), await vcs.Store.File(repository, branch, clean));
     }
 
     [Fact]

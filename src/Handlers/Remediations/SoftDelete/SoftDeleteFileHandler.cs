@@ -184,7 +184,7 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
         {
             remediationPath = SoftDeleteOperator.AdjustPathForBitbucketCloud(repositoryIdentity, remediationPath);
         }
-        // The latest commit is used as sourceCommitId on both Server and Cloud.
+        // The latest commit is used as sourceCommitId on Server; on Cloud it confirms that the file exists.
         var newFileSha = await SoftDeleteOperator.GetAndVerifyBitbucketLatestCommit(repositoryIdentity.GetRepositoryOwnerFilter(), repositoryIdentity.GetRepositorySlug(), remediationPath, request.Branch, bitburcketClient, cancellationToken);
         MultipartFormDataContent bitbucketFormData;
         if (!isCloudClient)
@@ -207,7 +207,6 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
             // On Cloud, the form field name is the file path itself, and its empty value writes
             // empty content to that file.
             multipartBitbucketFormData.Add(new StringContent(string.Empty), remediationPath);
-            multipartBitbucketFormData.Add(new StringContent(newFileSha), "sourceCommitId");
             bitbucketFormData = multipartBitbucketFormData;
         }
 
