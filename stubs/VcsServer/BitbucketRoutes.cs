@@ -1,13 +1,15 @@
 // Stand-in for Bitbucket Data Center (/rest/api/latest/) and Cloud (/2.0/) (part of stubs/VcsServer), not part of the product: the calls the
 // service makes, answered from the repository store.
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace Vcs;
 
 /// <summary>
 /// Every owner is a Data Center project (its key is the owner's name in capitals) and a Cloud
-/// workspace (its slug is the owner's name); a repository's slug is its name.
+/// workspace (its slug is the owner's name); a repository's slug is its name. Data Center's
+/// repositories are public: they are cloned without a user, as the service clones them.
 /// </summary>
 public static class BitbucketRoutes
 {
@@ -63,6 +65,27 @@ public static class BitbucketRoutes
                 new Dictionary<string, byte[]?> { [path] = Encoding.UTF8.GetBytes(form["content"].ToString()) });
             return Results.Json(new { id = commit });
         });
+        repository.MapGet("/pull-requests", (string key, string slug, HttpRequest request, RepositoryStore store) =>
+            store.Find(key, slug) is { } found
+                ? DataCenterPage(request, store.PullRequests(found).Select(DataCenterPullRequest).ToList())
+                : NotFound());
+        repository.MapPost("/pull-requests", async (string key, string slug, JsonObject body, HttpContext context, RepositoryStore store) =>
+        {
+            string Branch(string side) => ((string?)body[side]?["id"] ?? "").Replace("refs/heads/", "");
+            return store.Find(key, slug) is { } found
+                ? await OpenPullRequest(store, found, (string?)body["title"], Branch("fromRef"), Branch("toRef"), context.VcsUser(), DataCenterPullRequest)
+                : NotFound();
+        });
+
+        // Clones and pushes of Data Center (/scm/{key}/{slug}.git) and of the Cloud site
+        // ({workspace}/{slug}.git), through the VcsServer's git endpoint.
+        app.Map("/scm/{key}/{slug}.git/{**path}", (string key, string slug, string? path, HttpContext context, RepositoryStore store, VcsUsers users) =>
+        {
+            context.Items[GitHttpBackend.PublicRead] = true;
+            return GitHttpBackend.Serve(context, $"{Owner(store, key)}/{slug}.git/{path}", store, users);
+        });
+        app.Map("/{workspace}/{slug}.git/{**path}", (string workspace, string slug, string? path, HttpContext context, RepositoryStore store, VcsUsers users) =>
+            GitHttpBackend.Serve(context, $"{Owner(store, workspace)}/{slug}.git/{path}", store, users));
 
         var cloud = app.MapGroup("/2.0").RequireVcsUser();
         cloud.MapGet("/user/workspaces", (HttpRequest request, RepositoryStore store) =>
@@ -101,6 +124,13 @@ public static class BitbucketRoutes
                 ? Results.Created()
                 : NotFound();
         });
+        cloud.MapGet("/repositories/{workspace}/{slug}/pullrequests", (string workspace, string slug, HttpRequest request, RepositoryStore store) =>
+            store.Find(workspace, slug) is { } found ? CloudPage(request, store.PullRequests(found).Select(CloudPullRequest).ToList()) : NotFound());
+        cloud.MapPost("/repositories/{workspace}/{slug}/pullrequests", async (string workspace, string slug, JsonObject body, HttpContext context, RepositoryStore store) =>
+            store.Find(workspace, slug) is { } found
+                ? await OpenPullRequest(store, found, (string?)body["title"], (string?)body["source"]?["branch"]?["name"] ?? "",
+                    (string?)body["destination"]?["branch"]?["name"] ?? "", context.VcsUser(), CloudPullRequest)
+                : NotFound());
 
         // The Cloud site (BITBUCKET_CLOUD_URL) serves a reference's archive, its entries under
         // "{workspace}-{slug}-{short commit}/".
@@ -116,6 +146,9 @@ public static class BitbucketRoutes
         return app;
     }
 
+    private static string Owner(RepositoryStore store, string name) =>
+        store.Owners().FirstOrDefault(o => o.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name;
+
     /// <summary>
     /// The commits of a reference, newest first, that changed the path when one is given.
     /// </summary>
@@ -125,11 +158,35 @@ public static class BitbucketRoutes
         return Encoding.UTF8.GetString(output).Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
 
+    private static async Task<IResult> OpenPullRequest(RepositoryStore store, VcsRepository repository, string? title, string source, string target, VcsUser user,
+        Func<VcsPullRequest, object> answer)
+    {
+        if (await store.ResolveCommit(repository, "refs/heads/" + source) is null || await store.ResolveCommit(repository, "refs/heads/" + target) is null)
+        {
+            return Results.BadRequest(new { errors = new[] { new { message = "The source or the target branch does not exist." } } });
+        }
+
+        return Results.Json(answer(await store.OpenPullRequest(repository, title ?? "", source, target, user.Login)), statusCode: StatusCodes.Status201Created);
+    }
+
+    private static object DataCenterPullRequest(VcsPullRequest pullRequest) => new
+    {
+        id = pullRequest.Number, title = pullRequest.Title, state = "OPEN",
+        fromRef = new { id = "refs/heads/" + pullRequest.Source }, toRef = new { id = "refs/heads/" + pullRequest.Target }
+    };
+
+    private static object CloudPullRequest(VcsPullRequest pullRequest) => new
+    {
+        id = pullRequest.Number, title = pullRequest.Title, state = "OPEN",
+        source = new { branch = new { name = pullRequest.Source } }, destination = new { branch = new { name = pullRequest.Target } }
+    };
+
     private static IResult NotFound() => Results.NotFound(new { errors = new[] { new { message = "Resource not found" } } });
 
     private static object Project(string owner) => new { key = owner.ToUpperInvariant(), id = RepositoryStore.StableId(owner), name = owner, type = "NORMAL" };
 
-    private static object DataCenterRepository(VcsRepository repository) => new { slug = repository.Name, name = repository.Name, project = Project(repository.Owner) };
+    private static object DataCenterRepository(VcsRepository repository) =>
+        new { slug = repository.Name, name = repository.Name, @public = true, project = Project(repository.Owner) };
 
     private static async Task<object> CloudRepository(RepositoryStore store, VcsRepository repository) => new
     {

@@ -8,13 +8,19 @@ namespace Vcs;
 public static class GitHttpBackend
 {
     /// <summary>
+    /// An HttpContext item a route sets for a host's public repositories: a clone needs no user.
+    /// </summary>
+    public const string PublicRead = "vcs-public-read";
+
+    /// <summary>
     /// Runs git http-backend as a CGI program for a user of users.json; a request without one
     /// answers 401 with a Basic challenge, which git answers with the URL's credentials.
     /// </summary>
     public static async Task Serve(HttpContext context, string? path, RepositoryStore store, VcsUsers users)
     {
         var user = users.Authenticate(context.Request);
-        if (user is null)
+        var publicRead = context.Items.ContainsKey(PublicRead) && context.Request.Query["service"] != "git-receive-pack" && path?.EndsWith("git-receive-pack") != true;
+        if (user is null && !publicRead)
         {
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             context.Response.Headers.WWWAuthenticate = "Basic realm=\"git\"";
@@ -33,7 +39,7 @@ public static class GitHttpBackend
                 ["REQUEST_METHOD"] = request.Method,
                 ["QUERY_STRING"] = request.QueryString.Value?.TrimStart('?') ?? string.Empty,
                 ["CONTENT_TYPE"] = request.ContentType ?? string.Empty,
-                ["REMOTE_USER"] = user.Login,
+                ["REMOTE_USER"] = user?.Login ?? "anonymous",
                 ["REMOTE_ADDR"] = context.Connection.RemoteIpAddress?.ToString() ?? "127.0.0.1",
                 ["GIT_PROTOCOL"] = request.Headers["Git-Protocol"].ToString(),
                 ["HTTP_CONTENT_ENCODING"] = request.Headers.ContentEncoding.ToString()

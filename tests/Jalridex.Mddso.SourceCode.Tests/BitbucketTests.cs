@@ -207,6 +207,70 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal(await vcs.Store.File(repository, before, clean), await vcs.Store.File(repository, branch, clean));
     }
 
+    [Theory]
+    [InlineData(Cloud, "bitbucket-cloud-alice", "alice/one", false)]
+    [InlineData(DataCenter, "bitbucket-dc-alice", "projects/ALICE/one", false)]
+    [InlineData(Cloud, "bitbucket-cloud-alice", "alice/one", true)]
+    [InlineData(DataCenter, "bitbucket-dc-alice", "projects/ALICE/one", true)]
+    public async Task Send_bundles_the_reference_with_its_last_commit_or_its_whole_history(string storage, string storageName, string id, bool wholeHistory)
+    {
+        var repository = vcs.Store.Find("alice", "one")!;
+        var transmissionId = Guid.NewGuid().ToString();
+
+        var info = await Send(storage, storageName, id, wholeHistory, transmissionId);
+
+        var bundle = Path.Combine(vcs.Outbox, (string)info["fileName"]!);
+        var size = new System.IO.FileInfo(bundle).Length;
+        Assert.Equal((size, (size + 511) / 512, "alice/one"),
+            (long.Parse((string)info["fileSize"]!), long.Parse((string)info["chunkCount"]!), (string?)info["repositoryBundleAdditionalInfo"]!["repositoryName"]));
+        var work = Directory.CreateTempSubdirectory("bundle").FullName;
+        try
+        {
+            VcsFixture.Git(work, "init", "--quiet", "--bare");
+            Assert.Contains($"{await vcs.Store.ResolveCommit(repository, "develop")} refs/heads/develop", VcsFixture.Git(work, "bundle", "verify", bundle));
+            VcsFixture.Git(work, "bundle", "unbundle", bundle);
+            Assert.Equal(wholeHistory ? 2 : 1, VcsFixture.Git(work, "cat-file", "--batch-all-objects", "--batch-check=%(objecttype)").Split('\n').Count(t => t == "commit"));
+        }
+        finally
+        {
+            Directory.Delete(work, recursive: true);
+        }
+
+        Assert.Contains((await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!,
+            e => (string?)e!["event"] == "CrossDomainLogOngoing" && (string?)e["body"]!["transmissionId"] == transmissionId);
+    }
+
+    [Theory]
+    [InlineData(Cloud, "bitbucket-cloud-alice", "alice/two", "two")]
+    [InlineData(DataCenter, "bitbucket-dc-alice", "projects/ALICE/two", "projects/ALICE/two")]
+    public async Task Import_pushes_the_reference_or_a_new_branch_with_a_pull_request_to_it(string storage, string storageName, string id, string name)
+    {
+        // Git refuses a bundle of the last commit alone (shallow update), so the whole history is sent.
+        var repository = vcs.Store.Find("alice", "two")!;
+        var develop = await vcs.Store.ResolveCommit(repository, "develop");
+        var bundle = (string)(await Send(storage, storageName, id, wholeHistory: true, "import"))["fileName"]!;
+
+        async Task Import(string pushBehaviour)
+        {
+            var response = await vcs.Platform.PostAsJsonAsync("transfer/import", new
+            {
+                @event = new { protocolType = "Bitbucket", repositoryName = name, reference = "develop", transmissionId = "import" },
+                highsideConfig = new { storageId = storage }, globalConfig = new { pushBehaviour }, bundlePath = bundle
+            });
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        }
+
+        await RepositoryStore.Git(repository.GitDirectory, ["update-ref", "refs/heads/develop", "refs/heads/main"]);
+        await Import("OriginalBranch");
+        Assert.Equal(develop, await vcs.Store.ResolveCommit(repository, "develop"));
+
+        var branches = (await vcs.Store.Branches(repository)).Select(b => b.Name).ToList();
+        await Import("Branch");
+        var pushed = Assert.Single(await vcs.Store.Branches(repository), b => !branches.Contains(b.Name));
+        Assert.Equal((true, develop), (pushed.Name.StartsWith("develop-"), pushed.Commit));
+        Assert.Equal((pushed.Name, "develop", "Cross-domain transfer: develop"), vcs.Store.PullRequests(repository).Select(p => (p.Source, p.Target, p.Title)).Last());
+    }
+
     [Fact]
     public async Task Strategies_answer_Error_for_other_credentials_and_Failure_for_what_the_host_refuses()
     {
@@ -346,6 +410,26 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
     private IBitbucketClient DataCenterClient() =>
         ClientFactory.CreateBitbucketClient(new BitbucketDataCenterCredentialsMessage(vcs.VcsUrl, new BitbucketDataCenterSecret("token-alice")), "MDSecureSupplyChain");
+
+    /// <summary>
+    /// POST /transfer/file for develop of the repository, whose platform id combines the storage's name and the host's id.
+    /// </summary>
+    private async Task<JsonObject> Send(string storage, string storageName, string id, bool wholeHistory, string transmissionId)
+    {
+        Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", wholeHistory ? "true" : null);
+        try
+        {
+            return await Post("transfer/file", new
+            {
+                protocolType = "Bitbucket", repositoryId = MetadataHelper.GenerateRepositoryId(storageName, id.EncodeToBase64()), reference = "develop",
+                transmissionId, storageId = storage, chunkSize = 512
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", null);
+        }
+    }
 
     private async Task<JsonObject> Post(string route, object body)
     {
