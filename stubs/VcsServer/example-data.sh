@@ -114,12 +114,30 @@ cat > "$data/platform-data.json" <<JSON
       { "id": "gitlab-f3", "name": "app.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/app.js" } ] },
     { "id": "scan-gitlab-archive", "files": [
       { "id": "gitlab-f4", "name": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))_develop.tar.gz", "path": "/", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" },
-        "productRecordMetadata": { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop" } } ] }
+        "productRecordMetadata": { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop" } } ] },
+    { "id": "scan-bitbucket-cloud", "files": [
+      { "id": "bitbucket-cloud-app", "name": "app.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/app.js",
+        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "bitbucket-cloud-util", "name": "util.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/lib/util.js",
+        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+    { "id": "scan-bitbucket-dc", "files": [
+      { "id": "bitbucket-dc-app", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
+      { "id": "bitbucket-dc-util", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+    { "id": "scan-bitbucket-cloud-archive", "files": [ { "id": "bitbucket-cloud-archive", "name": "team_three_main.zip", "path": "/",
+        "productRecordMetadata": { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main" } } ] },
+    { "id": "scan-bitbucket-dc-archive", "files": [ { "id": "bitbucket-dc-archive", "name": "projects_TEAM_three_develop.zip", "path": "/",
+        "productRecordMetadata": { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop" } } ] }
   ],
   "detailedScanResults": [
     { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop", "filesInArchive": [
       { "dataId": "gitlab-d1", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/src/lib/feature.js", "processInfo": { "blockedReason": "Infected" } },
-      { "dataId": "gitlab-d2", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/docs/guide/intro.md" } ] }
+      { "dataId": "gitlab-d2", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/docs/guide/intro.md" } ] },
+    { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main", "filesInArchive": [
+      { "dataId": "bitbucket-cloud-archive-readme", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/README.md", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "bitbucket-cloud-archive-app", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/src/app.js", "processInfo": { "blockedReason": "" } } ] },
+    { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop", "filesInArchive": [
+      { "dataId": "bitbucket-dc-archive-readme", "displayName": "README.md", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "bitbucket-dc-archive-feature", "displayName": "src/lib/feature.js", "processInfo": { "blockedReason": "" } } ] }
   ]
 }
 JSON
