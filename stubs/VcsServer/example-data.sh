@@ -63,6 +63,15 @@ cat > "$data/users.json" <<JSON
 ]
 JSON
 
+# The VcsServer's ids of a repository (RepositoryStore.StableId and StableGuid), and its commits.
+hash() { printf %s "$1" | sha256sum; }
+id() { local h; h=$(hash "$1"); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )); }
+guid() { local h; h=$(hash "$1"); echo "${h:6:2}${h:4:2}${h:2:2}${h:0:2}-${h:10:2}${h:8:2}-${h:14:2}${h:12:2}-${h:16:4}-${h:20:12}"; }
+commit() { git --git-dir="$data/repos/$1.git" rev-parse ${3:+--short=$3} "$2"; }
+# A scan's result of a blocked file and of an allowed one.
+blocked='{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}'
+allowed='{\"ProcessInfo\":{\"BlockedReason\":\"\"}}'
+
 cat > "$data/platform-data.json" <<JSON
 {
   "_comment": "Example data of the platform stand-in (PLATFORM_DATA), made by stubs/VcsServer/example-data.sh.",
@@ -89,10 +98,9 @@ cat > "$data/platform-data.json" <<JSON
     { "id": "storage-svn", "name": "svn-trunk", "protocolType": "Svn", "accountId": "account-svn" }
   ],
   "scannedRepositories": [
-    { "storageId": "storage-azure-devops", "repositoryName": "alice/two",
-      "repositoryId": "$(printf %s alice/two | sha256sum | sed -E 's/^(..)(..)(..)(..)(..)(..)(..)(..)(.{16}).*/\4\3\2\1-\6\5-\8\7-\9/; s/(-.{4})(.{12})$/\1-\2/')" },
-    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three", "wasShown": false },
-    { "storageId": "storage-gitlab", "repositoryId": "$(h=$(printf %s alice/one | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "repositoryName": "alice/one", "wasShown": false }
+    { "storageId": "storage-azure-devops", "repositoryId": "$(guid alice/two)", "repositoryName": "alice/two" },
+    { "storageId": "storage-gitea", "repositoryId": "team/three", "repositoryName": "team/three" },
+    { "storageId": "storage-gitlab", "repositoryId": "$(id alice/one)", "repositoryName": "alice/one" }
   ],
   "workflows": [
     { "id": "workflow-soft-delete-blocked", "fileRemediations": { "sourceCode": { "allowed": { "softDelete": false }, "blocked": { "softDelete": true } } } },
@@ -100,41 +108,39 @@ cat > "$data/platform-data.json" <<JSON
   ],
   "scans": [
     { "id": "scan-azure-devops", "files": [
-      { "id": "azure-devops-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{}}" } } ] },
+      { "id": "azure-devops-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "azure-devops-allowed", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "$allowed" } } ] },
     { "id": "scan-gitea", "files": [
-      { "id": "gitea-blocked", "name": "feature.js", "path": "three/src/lib/feature.js", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"Infected\\"}}" } },
-      { "id": "gitea-allowed", "name": "README.md", "path": "three/README.md", "scanResult": { "coreScanResult": "{\\"ProcessInfo\\":{\\"BlockedReason\\":\\"\\"}}" } } ] },
+      { "id": "gitea-blocked", "name": "util.js", "path": "two/src/lib/util.js", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "gitea-allowed", "name": "README.md", "path": "two/README.md", "scanResult": { "coreScanResult": "$allowed" } } ] },
     { "id": "scan-github", "files": [
-      { "id": "github-blocked", "name": "feature.js", "path": "src/lib/feature.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+      { "id": "github-blocked", "name": "intro.md", "path": "docs/guide/intro.md", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "github-allowed", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "$allowed" } } ] },
     { "id": "scan-gitlab", "files": [
-      { "id": "gitlab-f1", "name": "util.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "gitlab-f2", "name": "README.md", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/README.md", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } },
-      { "id": "gitlab-f3", "name": "app.js", "path": "two-main-$(git -C "$data/repos/alice/two.git" rev-parse main)/src/app.js" } ] },
+      { "id": "gitlab-f1", "name": "util.js", "path": "two-main-$(commit alice/two main)/src/lib/util.js", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "gitlab-f2", "name": "README.md", "path": "two-main-$(commit alice/two main)/README.md", "scanResult": { "coreScanResult": "$allowed" } },
+      { "id": "gitlab-f3", "name": "app.js", "path": "two-main-$(commit alice/two main)/src/app.js" } ] },
     { "id": "scan-gitlab-archive", "files": [
-      { "id": "gitlab-f4", "name": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))_develop.tar.gz", "path": "/", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" },
-        "productRecordMetadata": { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop" } } ] },
+      { "id": "gitlab-f4", "name": "$(id alice/two)_develop.tar.gz", "path": "/", "scanResult": { "coreScanResult": "$blocked" },
+        "productRecordMetadata": { "repoNativeId": "$(id alice/two)", "recordRevisionId": "develop" } } ] },
     { "id": "scan-bitbucket-cloud", "files": [
-      { "id": "bitbucket-cloud-app", "name": "app.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/app.js",
-        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "bitbucket-cloud-util", "name": "util.js", "path": "alice-one-$(git --git-dir="$data/repos/alice/one.git" rev-parse --short=12 main)/src/lib/util.js",
-        "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+      { "id": "bitbucket-cloud-app", "name": "app.js", "path": "alice-one-$(commit alice/one main 12)/src/app.js", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "bitbucket-cloud-util", "name": "util.js", "path": "alice-one-$(commit alice/one main 12)/src/lib/util.js", "scanResult": { "coreScanResult": "$allowed" } } ] },
     { "id": "scan-bitbucket-dc", "files": [
-      { "id": "bitbucket-dc-app", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"Infected\"}}" } },
-      { "id": "bitbucket-dc-util", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "{\"ProcessInfo\":{\"BlockedReason\":\"\"}}" } } ] },
+      { "id": "bitbucket-dc-app", "name": "app.js", "path": "src/app.js", "scanResult": { "coreScanResult": "$blocked" } },
+      { "id": "bitbucket-dc-util", "name": "util.js", "path": "src/lib/util.js", "scanResult": { "coreScanResult": "$allowed" } } ] },
     { "id": "scan-bitbucket-cloud-archive", "files": [ { "id": "bitbucket-cloud-archive", "name": "team_three_main.zip", "path": "/",
         "productRecordMetadata": { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main" } } ] },
     { "id": "scan-bitbucket-dc-archive", "files": [ { "id": "bitbucket-dc-archive", "name": "projects_TEAM_three_develop.zip", "path": "/",
         "productRecordMetadata": { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop" } } ] }
   ],
   "detailedScanResults": [
-    { "repoNativeId": "$(h=$(printf %s alice/two | sha256sum); echo $(( 0x${h:6:2}${h:4:2}${h:2:2}${h:0:2} & 0x7FFFFFFF )))", "recordRevisionId": "develop", "filesInArchive": [
-      { "dataId": "gitlab-d1", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/src/lib/feature.js", "processInfo": { "blockedReason": "Infected" } },
-      { "dataId": "gitlab-d2", "displayName": "two-develop-$(git -C "$data/repos/alice/two.git" rev-parse develop)/docs/guide/intro.md" } ] },
+    { "repoNativeId": "$(id alice/two)", "recordRevisionId": "develop", "filesInArchive": [
+      { "dataId": "gitlab-d1", "displayName": "two-develop-$(commit alice/two develop)/src/lib/feature.js", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "gitlab-d2", "displayName": "two-develop-$(commit alice/two develop)/src/app.js" } ] },
     { "repoNativeId": "$(printf team/three | base64)", "recordRevisionId": "main", "filesInArchive": [
-      { "dataId": "bitbucket-cloud-archive-readme", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/README.md", "processInfo": { "blockedReason": "Infected" } },
-      { "dataId": "bitbucket-cloud-archive-app", "displayName": "team-three-$(git --git-dir="$data/repos/team/three.git" rev-parse --short=12 main)/src/app.js", "processInfo": { "blockedReason": "" } } ] },
+      { "dataId": "bitbucket-cloud-archive-readme", "displayName": "team-three-$(commit team/three main 12)/README.md", "processInfo": { "blockedReason": "Infected" } },
+      { "dataId": "bitbucket-cloud-archive-app", "displayName": "team-three-$(commit team/three main 12)/src/app.js", "processInfo": { "blockedReason": "" } } ] },
     { "repoNativeId": "$(printf projects/TEAM/three | base64)", "recordRevisionId": "develop", "filesInArchive": [
       { "dataId": "bitbucket-dc-archive-readme", "displayName": "README.md", "processInfo": { "blockedReason": "Infected" } },
       { "dataId": "bitbucket-dc-archive-feature", "displayName": "src/lib/feature.js", "processInfo": { "blockedReason": "" } } ] }

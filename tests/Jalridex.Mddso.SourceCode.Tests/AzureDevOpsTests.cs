@@ -3,10 +3,8 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Factories.AzureDevOps;
-using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
-using Mddso.Common.Data.Entities;
 using Mddso.Common.Helpers;
 using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
@@ -135,9 +133,8 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             return;
         }
 
-        var workflowBlocked = new Workflow { FileRemediations = new() { SourceCode = new() { Blocked = new() { SoftDelete = true } } } };
         Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
-        Assert.Equal(SoftDeleteHelper.GetSoftDeleteRemediation(workflowBlocked)!.CommitMessage, (await vcs.Store.LastCommit(repository, "develop"))!.Message);
+        Assert.Equal(VcsFixture.SoftDeleteCommitMessage, (await vcs.Store.LastCommit(repository, "develop"))!.Message);
         Assert.Equal(audits + 1, await Audits());
     }
 

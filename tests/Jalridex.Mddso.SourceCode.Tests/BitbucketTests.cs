@@ -201,7 +201,7 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.EndsWith($"{Path.GetFileName(blocked)} was soft deleted", Assert.Single((await Delete("workflow-soft-delete-blocked")).Skip(audits.Count)));
         var commit = (await vcs.Store.LastCommit(repository, branch))!;
         var (_, changed, _) = await RepositoryStore.Git(repository.GitDirectory, ["diff-tree", "--no-commit-id", "--name-only", "-r", commit.Sha]);
-        Assert.Equal(("MetaDefender Software Supply Chain - SoftDeleteRemediation", before, blocked),
+        Assert.Equal((VcsFixture.SoftDeleteCommitMessage, before, blocked),
             (commit.Message, commit.Parents.Single(), System.Text.Encoding.UTF8.GetString(changed).Trim()));
         Assert.Empty((await vcs.Store.File(repository, branch, blocked))!);
         Assert.Equal(await vcs.Store.File(repository, before, clean), await vcs.Store.File(repository, branch, clean));

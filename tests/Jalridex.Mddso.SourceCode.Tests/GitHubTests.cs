@@ -2,11 +2,9 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using jalridex.mdss.eventbus.common;
-using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitHub;
 using Jalridex.Mddso.SourceCode.Models.GitLab;
-using Mddso.Common.Data.Entities;
 using Mddso.Common.Events;
 using Mddso.Common.Events.Discovery;
 using Mddso.Common.Helpers;
@@ -211,11 +209,10 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             return;
         }
 
-        var workflow = new Workflow { FileRemediations = new WorkflowFileRemediations { SourceCode = new SourceCodeFileRemediations { Blocked = new FileRemediationActions { SoftDelete = true } } } };
-        Assert.Equal((SoftDeleteHelper.GetSoftDeleteRemediation(workflow)!.CommitMessage, before.Sha), (after.Message, after.Parents.Single()));
-        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
+        Assert.Equal((VcsFixture.SoftDeleteCommitMessage, before.Sha), (after.Message, after.Parents.Single()));
+        Assert.Null(await vcs.Store.File(repository, "develop", "docs/guide/intro.md"));
         Assert.Equal(audited + 1, System.IO.File.ReadAllLines(events).Length);
-        Assert.Contains("feature.js was soft deleted", System.IO.File.ReadAllLines(events).Last());
+        Assert.Contains("intro.md was soft deleted", System.IO.File.ReadAllLines(events).Last());
     }
 
     [Theory]

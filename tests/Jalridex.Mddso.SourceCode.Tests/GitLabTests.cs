@@ -206,7 +206,7 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
         Assert.Equal(files.Where(f => f != blocked), (await vcs.Store.Tree(repository, branch))!.Where(e => e.Type == "blob").Select(e => e.Path));
         var last = (await vcs.Store.LastCommit(repository, branch))!;
-        Assert.Equal(("MetaDefender Software Supply Chain - SoftDeleteRemediation", "alice", commit), (last.Message, last.AuthorName, last.Parents.Single()));
+        Assert.Equal((VcsFixture.SoftDeleteCommitMessage, "alice", commit), (last.Message, last.AuthorName, last.Parents.Single()));
         var outbox = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Skip(audits).ToList();
         Assert.Equal([string.Format(audited, commit) + " was soft deleted"], outbox.Select(e => (string?)e!["body"]!["message"]));
     }

@@ -2,10 +2,8 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
 using Jalridex.Mddso.SourceCode.Factories.Gitea;
-using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
-using Mddso.Common.Data.Entities;
 using Mddso.Common.Helpers;
 using Mddso.Common.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -118,7 +116,7 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     [InlineData("workflow-soft-delete-blocked", true)]
     public async Task SoftDelete_RemovesTheBlockedFileOnlyWhenTheWorkflowSaysSo(string workflow, bool deletes)
     {
-        var repository = vcs.Store.Find("team", "three")!;
+        var repository = vcs.Store.Find("alice", "two")!;
         var before = (await vcs.Store.LastCommit(repository, "develop"))!;
         var audits = (await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox"))!.Count;
 
@@ -128,7 +126,7 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             {
                 id = "scan-gitea",
                 storageId = "storage-gitea",
-                scanExtProps = new { workflowId = workflow, protocolType = "Gitea", repositoryReference = "develop", repositoryId = RepositoryId("team/three") }
+                scanExtProps = new { workflowId = workflow, protocolType = "Gitea", repositoryReference = "develop", repositoryId = RepositoryId("alice/two") }
             }
         });
 
@@ -143,14 +141,10 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             return;
         }
 
-        var remediation = SoftDeleteHelper.GetSoftDeleteRemediation(new Workflow
-        {
-            FileRemediations = new WorkflowFileRemediations { SourceCode = new SourceCodeFileRemediations { Blocked = new FileRemediationActions { SoftDelete = true } } }
-        })!;
-        Assert.Equal(remediation.CommitMessage, after.Message);
+        Assert.Equal(VcsFixture.SoftDeleteCommitMessage, after.Message);
         Assert.Equal([before.Sha], after.Parents);
-        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/feature.js"));
-        Assert.Equal("feature.js was soft deleted", (string?)outbox[^1]!["body"]!["message"]);
+        Assert.Null(await vcs.Store.File(repository, "develop", "src/lib/util.js"));
+        Assert.Equal("util.js was soft deleted", (string?)outbox[^1]!["body"]!["message"]);
     }
 
     [Theory]

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
+using Mddso.Common.Data.Entities;
 using Microsoft.AspNetCore.Builder;
 using Vcs;
 
@@ -60,6 +62,12 @@ public sealed class VcsFixture : ServiceHostFixture
         await _vcs!.DisposeAsync();
         Directory.Delete(Data, recursive: true);
     }
+
+    /// <summary>
+    /// The message of the commits that soft delete makes.
+    /// </summary>
+    public static string SoftDeleteCommitMessage => SoftDeleteHelper.GetSoftDeleteRemediation(
+        new Workflow { FileRemediations = new() { SourceCode = new() { Blocked = new() { SoftDelete = true } } } })!.CommitMessage;
 
     /// <summary>
     /// Runs git in a folder; asserts that it succeeds and gives its trimmed output.
