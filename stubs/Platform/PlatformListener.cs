@@ -255,9 +255,10 @@ internal sealed class PlatformListener(
     }
 
     /// <summary>
-    /// A storage of the data file as the platform hands it to the service.
+    /// A storage of the data file as the platform hands it to the service, with its own
+    /// credentials, else its account's.
     /// </summary>
-    private static StorageMessage StorageMessage(PlatformStorage storage, ICredentialsDeserializer deserializer)
+    private StorageMessage StorageMessage(PlatformStorage storage, ICredentialsDeserializer deserializer)
     {
         var json = new JsonObject
         {
@@ -265,7 +266,7 @@ internal sealed class PlatformListener(
             ["name"] = storage.Name,
             ["accountId"] = storage.AccountId,
             ["storageType"] = new JsonObject { ["protocolType"] = storage.ProtocolType.ToString() },
-            ["storageCredentials"] = storage.Credentials?.DeepClone()
+            ["storageCredentials"] = data.FindCredentials(storage.Id)?.DeepClone()
         };
         return (StorageMessage)json.Deserialize(PlatformJson.StorageMessageType(storage.ProtocolType),
             PlatformJson.For(storage.ProtocolType, deserializer))!;
