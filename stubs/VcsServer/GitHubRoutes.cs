@@ -104,7 +104,7 @@ public static partial class GitHubRoutes
 
         var entry = path.Length == 0
             ? new VcsEntry("", "tree", commit, 0)
-            : (await store.Tree(repository, commit, Path.GetDirectoryName(path) ?? "", recursive: false))!.FirstOrDefault(e => e.Path == path);
+            : await store.Entry(repository, commit, path);
         if (entry is null)
         {
             return NotFound();
@@ -161,9 +161,8 @@ public static partial class GitHubRoutes
     {
         var body = (await JsonDocument.ParseAsync(context.Request.Body)).RootElement;
         var branch = body.TryGetProperty("branch", out var value) ? value.GetString()! : (await store.DefaultBranch(repository))!;
-        var entry = (await store.Tree(repository, "refs/heads/" + branch, Path.GetDirectoryName(path) ?? "", recursive: false))
-            ?.FirstOrDefault(e => e.Path == path && e.Type == "blob");
-        if (entry is null)
+        var entry = await store.Entry(repository, "refs/heads/" + branch, path);
+        if (entry is not { Type: "blob" })
         {
             return NotFound();
         }

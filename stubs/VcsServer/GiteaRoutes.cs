@@ -104,13 +104,8 @@ public static class GiteaRoutes
         };
     }
 
-    private static async Task<VcsEntry?> Blob(RepositoryStore store, VcsRepository repository, string reference, string path)
-    {
-        path = path.Trim('/');
-        var folder = path.Contains('/') ? path[..path.LastIndexOf('/')] : "";
-        var entries = await store.Tree(repository, reference, folder, recursive: false);
-        return entries?.FirstOrDefault(e => e.Type == "blob" && e.Path == path);
-    }
+    private static async Task<VcsEntry?> Blob(RepositoryStore store, VcsRepository repository, string reference, string path) =>
+        await store.Entry(repository, reference, path) is { Type: "blob" } blob ? blob : null;
 
     /// <summary>
     /// The page of the page and limit query parameters, with a Link header to the next page when

@@ -124,6 +124,16 @@ public sealed class RepositoryStore(string root)
     }
 
     /// <summary>
+    /// The entry (file or folder) at a path of a reference; null when there is none.
+    /// </summary>
+    public async Task<VcsEntry?> Entry(VcsRepository repository, string reference, string path)
+    {
+        path = path.Trim('/');
+        var folder = path.Contains('/') ? path[..path.LastIndexOf('/')] : "";
+        return (await Tree(repository, reference, folder, recursive: false))?.FirstOrDefault(e => e.Path == path);
+    }
+
+    /// <summary>
     /// A file's bytes at a reference; null when there is no such file.
     /// </summary>
     public async Task<byte[]?> File(VcsRepository repository, string reference, string path)
