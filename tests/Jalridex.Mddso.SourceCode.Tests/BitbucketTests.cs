@@ -245,10 +245,11 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     [InlineData(DataCenter, "bitbucket-dc-alice", "projects/ALICE/two", "projects/ALICE/two")]
     public async Task Import_pushes_the_reference_or_a_new_branch_with_a_pull_request_to_it(string storage, string storageName, string id, string name)
     {
-        // Git refuses a bundle of the last commit alone (shallow update), so the whole history is sent.
+        // The bundle holds develop's last commit; develop is set back to that commit's parent, as on a
+        // target that received the earlier transfer, and the OriginalBranch import moves it on again.
         var repository = vcs.Store.Find("alice", "two")!;
         var develop = await vcs.Store.ResolveCommit(repository, "develop");
-        var bundle = (string)(await Send(storage, storageName, id, wholeHistory: true, "import"))["fileName"]!;
+        var bundle = (string)(await Send(storage, storageName, id, wholeHistory: false, "import"))["fileName"]!;
 
         async Task Import(string pushBehaviour)
         {
@@ -261,14 +262,14 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         }
 
         await RepositoryStore.Git(repository.GitDirectory, ["update-ref", "refs/heads/develop", "refs/heads/main"]);
-        await Import("OriginalBranch");
-        Assert.Equal(develop, await vcs.Store.ResolveCommit(repository, "develop"));
-
         var branches = (await vcs.Store.Branches(repository)).Select(b => b.Name).ToList();
         await Import("Branch");
         var pushed = Assert.Single(await vcs.Store.Branches(repository), b => !branches.Contains(b.Name));
         Assert.Equal((true, develop), (pushed.Name.StartsWith("develop-"), pushed.Commit));
         Assert.Equal((pushed.Name, "develop", "Cross-domain transfer: develop"), vcs.Store.PullRequests(repository).Select(p => (p.Source, p.Target, p.Title)).Last());
+
+        await Import("OriginalBranch");
+        Assert.Equal(develop, await vcs.Store.ResolveCommit(repository, "develop"));
     }
 
     [Fact]

@@ -247,37 +247,30 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     }
 
     /// <summary>
-    /// A bundle of the last commit alone is refused by the host's git ("shallow update not
-    /// allowed"), as git does by default, so the imports send the whole history.
+    /// The bundle holds the last commit of a new branch, which is then set back to the commit's
+    /// parent, as on a target that received the earlier transfer and not this commit.
     /// </summary>
     [Fact]
-    public async Task Import_pushes_the_reference_to_the_repository_found_by_name()
-    {
-        var (one, two) = (vcs.Store.Find("alice", "one")!, vcs.Store.Find("alice", "two")!);
-        var branch = "release-" + Guid.NewGuid().ToString("N")[..8];
-        VcsFixture.Git(one.GitDirectory, "branch", branch, "develop");
-        var info = await Send(branch, "import", wholeHistory: true);
-
-        await Import("two", branch, "OriginalBranch", (string)info["fileName"]!);
-
-        Assert.Equal(await vcs.Store.ResolveCommit(one, branch), await vcs.Store.ResolveCommit(two, branch));
-    }
-
-    [Fact]
-    public async Task Import_as_a_branch_pushes_a_new_branch_and_opens_a_pull_request_to_the_reference()
+    public async Task Import_of_the_last_commit_pushes_a_new_branch_with_a_pull_request_or_moves_the_reference()
     {
         var one = vcs.Store.Find("alice", "one")!;
-        var info = await Send("develop", "import", wholeHistory: true);
+        var (branch, commit) = VcsFixture.BranchWithNewCommit(one.GitDirectory);
+        var info = await Send(branch, "import", wholeHistory: false);
+        VcsFixture.Git(one.GitDirectory, "branch", "--force", branch, "develop");
 
-        await Import("one", "develop", "Branch", (string)info["fileName"]!);
+        await Import("one", branch, "Branch", (string)info["fileName"]!);
 
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Add("Authorization", "token token-alice");
         var pull = (await http.GetFromJsonAsync<JsonArray>($"{vcs.VcsUrl}/api/v3/repos/alice/one/pulls"))!.Single()!;
-        Assert.Equal(("develop", "Cross-domain transfer: develop"), ((string?)pull["base"]!["ref"], (string?)pull["title"]));
+        Assert.Equal((branch, "Cross-domain transfer: " + branch), ((string?)pull["base"]!["ref"], (string?)pull["title"]));
         var head = (string)pull["head"]!["ref"]!;
-        Assert.StartsWith("develop-", head);
-        Assert.Equal(await vcs.Store.ResolveCommit(one, "develop"), await vcs.Store.ResolveCommit(one, head));
+        Assert.StartsWith(branch + "-", head);
+        Assert.Equal(commit, await vcs.Store.ResolveCommit(one, head));
+
+        await Import("one", branch, "OriginalBranch", (string)info["fileName"]!);
+
+        Assert.Equal(commit, await vcs.Store.ResolveCommit(one, branch));
     }
 
     [Fact]

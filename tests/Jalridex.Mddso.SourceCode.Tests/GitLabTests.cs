@@ -216,7 +216,7 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     [InlineData("true", 2)]
     public async Task A_project_is_sent_as_a_bundle_of_its_last_commit_or_whole_history(string history, int commits)
     {
-        var info = await Send("develop", history, "transfer-" + history);
+        var info = await Send("alice/one", "develop", history, "transfer-" + history);
 
         var bundle = Path.Combine(vcs.Outbox, (string)info["fileName"]!);
         var size = new FileInfo(bundle).Length;
@@ -241,38 +241,44 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     }
 
     [Theory]
-    [InlineData("OriginalBranch", "imported")]
-    [InlineData("Branch", "three")]
+    [InlineData("OriginalBranch", "team/imported")]
+    [InlineData("Branch", "team/three")]
     public async Task A_bundle_is_pushed_to_the_project_found_by_name(string behaviour, string target)
     {
-        // The bundle holds the whole history: git refuses a commit without its parents ("shallow
-        // update not allowed") into a repository that lacks them.
-        var folder = Path.Combine(vcs.Data, "repos", "team", target + ".git");
+        // A new empty project gets the whole history. The last commit goes to a project whose
+        // branch is set back to the commit's parent, as on a target that received the earlier
+        // transfer and not this commit.
+        var folder = Path.Combine(vcs.Data, "repos", target + ".git");
         var created = !Directory.Exists(folder) && VcsFixture.Git(vcs.Data, "init", "--quiet", "--bare", "-b", "main", folder) is not null;
+        var (reference, commit) = VcsFixture.BranchWithNewCommit(Path.Combine(vcs.Data, "repos", "team", "three.git"));
         try
         {
-            var bundle = (string)(await Send("develop", "true", null))["fileName"]!;
+            var bundle = (string)(await Send("team/three", reference, created ? "true" : "false", null))["fileName"]!;
+            if (!created)
+            {
+                VcsFixture.Git(folder, "branch", "--force", reference, "develop");
+            }
 
             var response = await vcs.Platform.PostAsJsonAsync("transfer/import", new
             {
-                @event = new { protocolType = "GitLab", repositoryName = "team/" + target, reference = "develop", transmissionId = "import" },
+                @event = new { protocolType = "GitLab", repositoryName = target, reference, transmissionId = "import" },
                 highsideConfig = new { storageId = "storage-gitlab" },
                 globalConfig = new { pushBehaviour = behaviour },
                 bundlePath = bundle
             });
 
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-            var branch = "develop";
+            var branch = reference;
             if (behaviour == "Branch")
             {
                 using var client = new HttpClient { DefaultRequestHeaders = { { "PRIVATE-TOKEN", "token-alice" } } };
-                var mergeRequest = (await client.GetFromJsonAsync<JsonArray>($"{vcs.VcsUrl}/api/v4/projects/team%2F{target}/merge_requests"))!.Last()!;
+                var mergeRequest = (await client.GetFromJsonAsync<JsonArray>($"{vcs.VcsUrl}/api/v4/projects/{Uri.EscapeDataString(target)}/merge_requests"))!.Last()!;
                 branch = (string)mergeRequest["source_branch"]!;
-                Assert.Equal(("develop", "Cross-domain transfer: develop"), ((string?)mergeRequest["target_branch"], (string?)mergeRequest["title"]));
-                Assert.StartsWith("develop-", branch);
+                Assert.Equal((reference, "Cross-domain transfer: " + reference), ((string?)mergeRequest["target_branch"], (string?)mergeRequest["title"]));
+                Assert.StartsWith(reference + "-", branch);
             }
 
-            Assert.Equal(Commit("alice/one", "develop"), Commit("team/" + target, branch));
+            Assert.Equal(commit, Commit(target, branch));
         }
         finally
         {
@@ -305,14 +311,14 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     private string Commit(string repository, string branch) =>
         VcsFixture.Git(Path.Combine(vcs.Data, "repos", repository + ".git"), "rev-parse", "refs/heads/" + branch);
 
-    private async Task<JsonObject> Send(string reference, string history, string? transmissionId)
+    private async Task<JsonObject> Send(string repository, string reference, string history, string? transmissionId)
     {
         Environment.SetEnvironmentVariable("CROSS_DOMAIN_COPY_ENTIRE_GIT_COMMIT_HISTORY", history);
         try
         {
             return await Post("transfer/file", new
             {
-                protocolType = "GitLab", repositoryId = RepositoryId(NativeId("alice/one")), reference, transmissionId, storageId = "storage-gitlab", chunkSize = 256
+                protocolType = "GitLab", repositoryId = RepositoryId(NativeId(repository)), reference, transmissionId, storageId = "storage-gitlab", chunkSize = 256
             });
         }
         finally

@@ -79,6 +79,17 @@ public sealed class VcsFixture : ServiceHostFixture
         return output;
     }
 
+    /// <summary>
+    /// A new branch of a bare repository at a new commit on develop, for a bundle of its last commit.
+    /// </summary>
+    public static (string Branch, string Commit) BranchWithNewCommit(string gitDirectory)
+    {
+        var branch = "release-" + Guid.NewGuid().ToString("N")[..8];
+        var commit = Git(gitDirectory, "-c", "user.name=t", "-c", "user.email=t@t", "commit-tree", "-p", "develop", "-m", branch, "develop^{tree}");
+        Git(gitDirectory, "branch", branch, commit);
+        return (branch, commit);
+    }
+
     public static (int Code, string Output) Run(string program, string directory, Dictionary<string, string> environment, params string[] arguments)
     {
         var start = new ProcessStartInfo(program) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };

@@ -75,8 +75,9 @@ public sealed class GitCliClient : IGitCliClient
     /// The bundle is unpacked into a temporary bare repository and pushed from there. The token goes
     /// in http.extraHeader as "Authorization: Bearer token"; only the git command's name is ever
     /// logged or put in an error message. A bundle cut at a depth keeps its commit ids without their
-    /// parents, so git refuses it unless the remote accepts shallow updates, and cannot prove a
-    /// fast-forward of an existing branch.
+    /// parents; the remote's commit of the reference, fetched first, brings them where the remote
+    /// holds them, so the push is an ordinary fast-forward or new branch. A remote that lacks them
+    /// refuses the push unless it accepts shallow updates.
     /// </summary>
     public async Task PushBundle(
         string bundlePath,
@@ -104,18 +105,28 @@ public sealed class GitCliClient : IGitCliClient
                                .FirstOrDefault()
                            ?? throw new InvalidOperationException($"The bundle does not contain reference {sourceReference}.");
 
-            await MarkShallowCommits(workDirectory, cancellationToken);
-
-            List<string> pushArguments = [];
+            List<string> remoteArguments = ["-C", workDirectory];
             if (!string.IsNullOrEmpty(bearerToken))
             {
-                pushArguments.AddRange(["-c", $"http.extraHeader=Authorization: Bearer {bearerToken}"]);
+                remoteArguments.AddRange(["-c", $"http.extraHeader=Authorization: Bearer {bearerToken}"]);
             }
 
+            try
+            {
+                await _processRunner.Run([.. remoteArguments, "fetch", "--quiet", "--no-tags", "--", remoteUrl, sourceReference],
+                    cancellationToken: cancellationToken);
+            }
+            catch (InvalidOperationException)
+            {
+                // An empty remote, or one without the reference: the push is tried with the bundle alone.
+                _logger.LogInformation("Reference {Reference} was not fetched from the push target.", sourceReference);
+            }
+
+            await MarkShallowCommits(workDirectory, cancellationToken);
+
             // "^{commit}" peels an annotated tag, since a branch can only point at a commit.
-            pushArguments.AddRange(["-C", workDirectory, "push", "--", remoteUrl,
-                $"{objectId}^{{commit}}:refs/heads/{targetBranch}"]);
-            await _processRunner.Run(pushArguments, cancellationToken: cancellationToken);
+            await _processRunner.Run([.. remoteArguments, "push", "--", remoteUrl, $"{objectId}^{{commit}}:refs/heads/{targetBranch}"],
+                cancellationToken: cancellationToken);
 
             _logger.LogInformation("Pushed bundle reference {Reference} to branch {Branch}.", sourceReference, targetBranch);
         }
