@@ -139,7 +139,7 @@ namespace Jalridex.Mddso.SourceCode.Integrations
             // Paths are relative with no leading slash, so they append to the base address.
             // BuildHttpClient guarantees that address ends in '/'.
             using var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-            var response = await _httpClient.PostAsync(url, content, cancellationToken);
+            using var response = await _httpClient.PostAsync(url, content, cancellationToken);
             // The response body is included in the exception so the server's reason is kept
             // alongside the status code.
             if (!response.IsSuccessStatusCode)

@@ -75,6 +75,7 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal(($"{names[0]},{names[1]}", "2"), await List(new { pagination = new { pageSize = 2 } }));
         Assert.Equal((names[2], null), await List(new { pagination = new { pageSize = 2, cursor = "2" } }));
         Assert.Equal((names[1], null), await List(new { search = "TW" }));
+        Assert.Equal(("", null), await List(new { search = "c#" }));
         // The prioritized repository comes first and is not listed again; the cursor counts the host's items only.
         var prioritized = new[] { new { repositoryId = prioritizedId, repositoryName = names[2] } };
         Assert.Equal(($"{names[2]},{names[0]}", "1"), await List(new { pagination = new { pageSize = 2 }, prioritizedRepositories = prioritized }));
@@ -134,6 +135,20 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         using var archive = await vcs.Services.GetRequiredService<IObjectDownloader>().DownloadObjectAsync(download, CancellationToken.None);
         using var zip = new ZipArchive(await archive.Response.Content.ReadAsStreamAsync());
         Assert.Equal(files, zip.Entries.Where(e => e.Name != "").Select(e => e.FullName).Order());
+    }
+
+    [Fact]
+    public async Task Archive_extraction_of_a_branch_named_with_a_slash_and_a_plus_gets_its_files_under_one_archive_name()
+    {
+        var repository = vcs.Store.Find("team", "three")!;
+        await RepositoryStore.Git(repository.GitDirectory, ["branch", "-f", "feature/a+b", "develop"]);
+        var files = (await vcs.Store.Tree(repository, "develop"))!.Where(e => e.Type == "blob").Select(e => e.Path).Order();
+
+        var discovered = (await Post("discovery/Bitbucket", new { storageId = DataCenter, scan = new { id = "scan-feature",
+            repositoryId = "projects/TEAM/three".EncodeToBase64(), repositoryReference = "feature/a+b" } }))["discoveredObjects"]!.AsArray();
+
+        Assert.Equal(files, discovered.Select(o => (string)o!["objectInformation"]!["path"]!).Order());
+        Assert.All(discovered, o => Assert.Equal("projects_TEAM_three_feature_a+b.zip", (string?)o!["downloadObjectInformation"]!["fileName"]));
     }
 
     [Theory]
@@ -315,6 +330,8 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
             dataCenter.GetRepositoryDownloadLink("projects/P", "r", "main", ArchiveType.Zip));
         Assert.Throws<BitbucketClientException>(() => ClientFactory.CreateBitbucketClient(
             new BitbucketDataCenterCredentialsMessage("ftp://127.0.0.1", new BitbucketDataCenterSecret("pat")), "MDSecureSupplyChain"));
+        Assert.Throws<BitbucketClientException>(() => ClientFactory.CreateBitbucketClient(
+            new BitbucketDataCenterCredentialsMessage("bitbucket.local", new BitbucketDataCenterSecret("pat")), "MDSecureSupplyChain"));
         Assert.Throws<BitbucketClientException>(() => ClientFactory.CreateBitbucketClient(
             new BitbucketCloudCredentialsMessage("a@b.c", new BitbucketCloudSecret("")), "MDSecureSupplyChain"));
     }

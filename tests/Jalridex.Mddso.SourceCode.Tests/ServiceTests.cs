@@ -167,6 +167,7 @@ public class ServiceTests(ServiceHostFixture service) : IClassFixture<ServiceHos
         // Bitbucket ids are the repository's own (base64), not combined with the storage name.
         { "Bitbucket", "bitbucket-cloud-push", "team_name/repo_name".EncodeToBase64(), "team_name/repo_name", "main", "alice" },
         { "Bitbucket", "bitbucket-dc-refs_changed", "projects/PROJ/repository".EncodeToBase64(), "PROJ/repository", "master", "alice" },
+        { "Bitbucket", "bitbucket-dc-pr_opened", "projects/PROJ/repository".EncodeToBase64(), "PROJ/repository", "a-branch", "alice" },
     };
 
     [Theory]

@@ -67,8 +67,6 @@ public sealed class BitbucketClientFactory(IHttpClientFactory httpClientFactory)
             throw new BitbucketClientException("Bitbucket DataCenter domain cannot be null or empty !");
         }
 
-        var httpClient = CreateBitbucketDataCenterHttpClient(storageCredentials.Domain, productHeaderValue, storageCredentials.AccessToken);
-
         var isUri = Uri.TryCreate(storageCredentials.Domain, UriKind.Absolute, out var uri);
         
         // Only absolute http or https URLs pass. Other schemes, such as ftp, are rejected. &&
@@ -77,6 +75,8 @@ public sealed class BitbucketClientFactory(IHttpClientFactory httpClientFactory)
         {
             throw new BitbucketClientException("Invalid domain url provided for Bitbucket DataCenter !");
         }
+
+        var httpClient = CreateBitbucketDataCenterHttpClient(storageCredentials.Domain, productHeaderValue, storageCredentials.AccessToken);
 
         return new BitbucketDataCenterClient(httpClient);
     }

@@ -22,10 +22,10 @@ public static class BitbucketClientHelper
 {
     public static string GenerateFilename(IBitbucketIdentity repoIdentity, string reference, global::Mddso.Common.Services.Interfaces.ArchiveType archiveType)
     {
-        // Slashes in the owner filter become underscores so the name stays one path segment; owner
-        // "team/proj", slug "api", reference "main" and a ".zip" extension give
-        // "team_proj_api_main.zip".
-        return $"{repoIdentity.GetRepositoryOwnerFilter().Replace('/', '_')}_{repoIdentity.GetRepositorySlug()}_{reference}{archiveType.GetExtension()}";
+        // Slashes in the owner filter and the reference become underscores so the name stays one
+        // path segment; owner "team/proj", slug "api", reference "feature/x" and a ".zip" extension
+        // give "team_proj_api_feature_x.zip".
+        return $"{repoIdentity.GetRepositoryOwnerFilter().Replace('/', '_')}_{repoIdentity.GetRepositorySlug()}_{reference.Replace('/', '_')}{archiveType.GetExtension()}";
     }
 
     public static string GenerateAuthorizationInformation(IBitbucketClient bitbucketClient)
@@ -49,7 +49,7 @@ public static class BitbucketClientHelper
                 DiscoveryMode.Directory => GetDirectoryDiscoveryInformation(discoveryData, scanComposite),
                 _ => throw new DiscoveryException($"Unexpected discovery information: {di.GetType()}"),
             },
-            _ => throw new DiscoveryException($"Unexpected discovery information: {discoveryData.DiscoveryInformation.GetType()}"),
+            _ => throw new DiscoveryException($"Unexpected discovery information: {discoveryData.DiscoveryInformation?.GetType()}"),
         };
     }
 
@@ -66,7 +66,7 @@ public static class BitbucketClientHelper
         // overwrite repository branch with a possible scan time configured reference
         return directoryDetails with
         {
-            Branch = scanComposite.RepositoryReference ?? "",
+            Branch = scanComposite.RepositoryReference ?? directoryDetails.Branch,
         };
     }
 
@@ -189,7 +189,7 @@ public static class BitbucketClientHelper
 
         // A 429 still present after the fifth retry comes back as a response, and the else branch
         // turns it into an exception.
-        var response = await retryPolicyResult.Policy.ExecuteAsync(async () => await bitbucketHttpClient.GetAsync(uri, cancellationToken));
+        using var response = await retryPolicyResult.Policy.ExecuteAsync(async () => await bitbucketHttpClient.GetAsync(uri, cancellationToken));
 
         if (response.IsSuccessStatusCode)
         {

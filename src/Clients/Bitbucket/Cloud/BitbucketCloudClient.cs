@@ -131,7 +131,7 @@ public sealed class BitbucketCloudClient : IBitbucketCloudClient
     public async Task UpdateFile(string ownerFilter, string repositorySlug, string path, string branch, MultipartFormDataContent contentData, CancellationToken cancellationToken = default)
     {
         var httpClient = HttpClientRetryHandler.BitbucketHttpClient;
-        var response = await httpClient.PostAsync($"{httpClient.BaseAddress}2.0/repositories/{ownerFilter}/{repositorySlug}/src", contentData, cancellationToken);
+        using var response = await httpClient.PostAsync($"{httpClient.BaseAddress}2.0/repositories/{ownerFilter}/{repositorySlug}/src", contentData, cancellationToken);
 
         if (response.StatusCode == HttpStatusCode.Forbidden)
             throw new BitbucketClientException($"Permission denied: Unable to update file '{path}' in branch '{branch}'. Please check your access rights.");

@@ -330,9 +330,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
       // explicit "at" value here; the default branch is not filled in.
       if (!string.IsNullOrWhiteSpace(reference))
       {
-        // The reference and format go into the query unescaped, so a branch name with '&' or '#'
-        // would change the query.
-        return $"{repoUrl}rest/api/latest/{ownerFilter}repos/{repositorySlug}/archive?at={reference}&format={format}";
+        // The reference is escaped, so a branch name with '&', '#' or '+' stays one query value.
+        return $"{repoUrl}rest/api/latest/{ownerFilter}repos/{repositorySlug}/archive?at={Uri.EscapeDataString(reference)}&format={format}";
       }
       else
       {
@@ -375,7 +374,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
       // methods that normalise it.
       var address = $"{httpClient.BaseAddress}rest/api/latest/{ownerFilter}/repos/{repositorySlug}/browse/{path}";
 
-      HttpResponseMessage response = await httpClient.PutAsync(address, contentData, cancellationToken);
+      using HttpResponseMessage response = await httpClient.PutAsync(address, contentData, cancellationToken);
 
       // 403 is checked first so a permission problem gets its own message; every other failure
       // status carries the status code and response body.
@@ -467,7 +466,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
       var fileName = content.Path.Name;
       // The ref is always prefixed with refs/heads/, so a tag or commit id as referenceName would
       // give a branch path that does not exist.
-      var atQueryParam = string.IsNullOrWhiteSpace(referenceName) ? "" : $"?at=refs/heads/{referenceName}";
+      var atQueryParam = string.IsNullOrWhiteSpace(referenceName) ? "" : $"?at=refs/heads/{Uri.EscapeDataString(referenceName)}";
 
       var baseUrl = HttpClientRetryHandler.BitbucketHttpClient.BaseAddress ?? throw new BitbucketClientException("Data center base address of the http client is empty !!!");
 
@@ -539,7 +538,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
 
         foreach (var file in directoryWalk)
         {
-          var downloadUrl = $"{HttpClientRetryHandler.BitbucketHttpClient.BaseAddress}rest/api/latest/{ownerFilter}/repos/{repositorySlug}/raw/{file}" + (string.IsNullOrWhiteSpace(referenceName) ? "" : $"?at=refs/heads/{referenceName}");
+          var downloadUrl = $"{HttpClientRetryHandler.BitbucketHttpClient.BaseAddress}rest/api/latest/{ownerFilter}/repos/{repositorySlug}/raw/{file}" + (string.IsNullOrWhiteSpace(referenceName) ? "" : $"?at=refs/heads/{Uri.EscapeDataString(referenceName)}");
           // Each file needs its own size request, so a repository of N files makes N + 1 calls in
           // sequence.
           var fileSize = await DataCenterOperator.GetFileSize(file, ownerFilter, repositorySlug, HttpClientRetryHandler, referenceName, cancellationToken);

@@ -51,10 +51,12 @@ public static class CloudOperator
         var pageSize = pagination?.PageSize ?? 100;
         string pagePart = pagination?.Page > 0 ? $"&page={pagination.Page}" : "";
 
-        var projectNameFilter = projectName == null ? "" : $"&q=project.name=\"{projectName}\"";
-        var slugFilter = string.IsNullOrWhiteSpace(search) ? "" : $"&q=slug~\"{search.ToLower()}\"";
+        // Both filters go into one q value, joined with AND and escaped as a whole.
+        var projectNameFilter = projectName == null ? "" : $"project.name=\"{projectName}\"";
+        var slugFilter = string.IsNullOrWhiteSpace(search) ? "" : $"slug~\"{search.ToLower()}\"";
+        var queryFilter = string.Join(" AND ", new[] { projectNameFilter, slugFilter }.Where(filter => filter != ""));
         
-        var url = $"2.0/repositories/{workspaceSlug}?pagelen={pageSize}{pagePart}{projectNameFilter}{slugFilter}";
+        var url = $"2.0/repositories/{workspaceSlug}?pagelen={pageSize}{pagePart}{(queryFilter == "" ? "" : "&q=" + Uri.EscapeDataString(queryFilter))}";
 
         while (!string.IsNullOrEmpty(url))
         {
@@ -119,9 +121,9 @@ public static class CloudOperator
         CancellationToken cancellationToken = default)
     {
         var httpClient = httpClientRetryHandler.BitbucketHttpClient;
-        var url = $"{httpClient.BaseAddress}2.0/repositories/{ownerFilter}/{repositorySlug}/commits?path={Uri.EscapeDataString(filePath)}&include={branch}";
+        var url = $"{httpClient.BaseAddress}2.0/repositories/{ownerFilter}/{repositorySlug}/commits?path={Uri.EscapeDataString(filePath)}&include={Uri.EscapeDataString(branch)}";
 
-       var response = await httpClient.GetAsync(url, cancellationToken);
+       using var response = await httpClient.GetAsync(url, cancellationToken);
 
        if (!response.IsSuccessStatusCode)
            throw new BitbucketClientException($"Failed to retrieve commits for file: {filePath} in branch {branch}");
@@ -166,7 +168,7 @@ public static class CloudOperator
         var contentList = new List<string>();
         // When a ref is given it already opens the query string, which is why the start parameter
         // below is joined with "&" instead of "?".
-        var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{reference}" : "";
+        var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{Uri.EscapeDataString(reference)}" : "";
         
         // A trailing slash is ensured so the owner prefix and "repos" don't run together in the
         // URL.
@@ -175,9 +177,9 @@ public static class CloudOperator
         
         var url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/files{refSubUrl}";
 
-        // Paging begins at start 1. A missing next start becomes 0, which the loop condition
-        // treats as "no more pages".
-        int start = 1;
+        // Paging begins at start 0, the first entry. A missing next start becomes 0, which the loop
+        // condition treats as "no more pages".
+        int start = 0;
 
         Models.Bitbucket.Client.Bitbucket_Datacenter.BitbucketDataCenterResponse<string> response;
 

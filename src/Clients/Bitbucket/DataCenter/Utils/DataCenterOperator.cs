@@ -147,7 +147,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
                 ownerFilter += "/";
             }
 
-            var branch_response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterBranch>>($"rest/api/latest/{ownerFilter}repos/{repositorySlug}/branches/?filterText={reference}&boostMatches", httpClientRetryHandler, cancellationToken);
+            var branch_response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterBranch>>($"rest/api/latest/{ownerFilter}repos/{repositorySlug}/branches/?filterText={Uri.EscapeDataString(reference)}&boostMatches", httpClientRetryHandler, cancellationToken);
 
             // The filter text can return partial matches, so only a branch whose DisplayId equals
             // reference exactly is accepted.
@@ -174,8 +174,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             // Unlike the other requests, this one goes through the raw client and its BaseAddress
             // directly, and ownerFilter is not normalized: a trailing slash on it yields a double
             // slash in the path.
-            var url = $"{client.BaseAddress}rest/api/latest/{ownerFilter}/repos/{repositorySlug}/commits?path={encodedPath}&until={branch}";
-            var responseMessage = await client.GetAsync(url, cancellationToken);
+            var url = $"{client.BaseAddress}rest/api/latest/{ownerFilter}/repos/{repositorySlug}/commits?path={encodedPath}&until={Uri.EscapeDataString(branch)}";
+            using var responseMessage = await client.GetAsync(url, cancellationToken);
 
             // Any non-success status is turned into a BitbucketClientException naming the file and
             // branch, so callers see one exception type for HTTP failures here.
@@ -207,7 +207,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             List<BitbucketRepositoryContentPathChildren> contentList = [];
             // Only branch names are supported as a reference; the value is always prefixed with
             // refs/heads/.
-            var refSubUrl = string.IsNullOrWhiteSpace(reference) ? "" : $"?at=refs/heads/{reference}";
+            var refSubUrl = string.IsNullOrWhiteSpace(reference) ? "" : $"?at=refs/heads/{Uri.EscapeDataString(reference)}";
             var pathSubUrl = string.IsNullOrWhiteSpace(path) ? "" : $"/{DataCenterHelper.EncodePath(path)}";
 
             if (!ownerFilter.EndsWith('/'))
@@ -272,7 +272,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
         {
             List<string> contentList = [];
 
-            var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{reference}" : "";
+            var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{Uri.EscapeDataString(reference)}" : "";
 
             if (!ownerFilter.EndsWith('/'))
             {
@@ -301,7 +301,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
         public static async Task<long> GetFileSize(string filePath, string ownerFilter, string repositorySlug, HttpClientRetryHandler httpClientRetryHandler, string? reference = null, CancellationToken cancellationToken = default)
         {
-            var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{reference}" : "";
+            var refSubUrl = !string.IsNullOrWhiteSpace(reference) ? $"?at=refs/heads/{Uri.EscapeDataString(reference)}" : "";
 
             if (!ownerFilter.EndsWith('/'))
             {

@@ -45,7 +45,7 @@ public sealed record BitbucketPullRequestOpenedWebhookEvent : BitbucketWebhookEv
     /// <summary>
     /// All repository values come from the source side of the pull request, not its target.
     /// </summary>
-    public override string RepositoryName => PullRequest.FromRef.Repository.Project.Name + "/" + PullRequest.FromRef.Repository.Name;
+    public override string RepositoryName => PullRequest.FromRef.Repository.Project.Key + "/" + PullRequest.FromRef.Repository.Name;
 
     public override string RepositoryReferenceName => PullRequest.FromRef.DisplayId;
 
