@@ -96,12 +96,13 @@ namespace Jalridex.Mddso.SourceCode.Helpers
         }
 
         /// <summary>
-        /// Slashes in the ID become underscores so the name holds no path separators; for example
-        /// ID "a/b", reference "main" and a ".zip" extension give "a_b_main.zip".
+        /// Slashes in the ID and the reference become underscores so the name holds no path
+        /// separators; for example ID "a/b", reference "feature/x" and a ".zip" extension give
+        /// "a_b_feature_x.zip".
         /// </summary>
         public static string GenerateFilename(GitlabDiscoveryData data, ArchiveType archiveType)
         {
-            return data.RepositoryId.Replace('/', '_') + "_" + data.Reference + archiveType.GetExtension();
+            return data.RepositoryId.Replace('/', '_') + "_" + data.Reference.Replace('/', '_') + archiveType.GetExtension();
         }
     }
 }

@@ -69,7 +69,9 @@ internal sealed class GitHubIntegrationClient : IIntegrationClient
     {
         // long.Parse throws FormatException when the id is not numeric.
         var repository = await _gitHubClient.Repository.Get(long.Parse(repositoryId));
-        return new RepositoryInfo(repository.Id.ToString(), repository.Name, repository.DefaultBranch, repository.CloneUrl);
+        // As by name, the clone address carries the access token, so a private repository clones.
+        return new RepositoryInfo(repository.Id.ToString(), repository.Name, repository.DefaultBranch,
+            RepositoryNameHelper.InjectUserInfo(repository.CloneUrl, RepositoryNameHelper.BuildAuthToken(_credentials)));
     }
 
     public async Task<RepositoryInfo> GetRepositoryByName(string repositoryName, CancellationToken cancellationToken = default)

@@ -40,7 +40,8 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
             Id:            project.Id.ToString(),
             Name:          project.PathWithNamespace,
             DefaultBranch: project.DefaultBranch,
-            HttpUrl:       project.HttpUrl);
+            HttpUrl:       RepositoryNameHelper.InjectUserInfo(
+                project.HttpUrl, RepositoryNameHelper.BuildAuthToken(_credentials)));
     }
 
     public async Task<RepositoryInfo> GetRepositoryByName(
@@ -56,8 +57,7 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
                 ?? throw new InvalidOperationException(
                        $"GitLab project not found: {repositoryName}");
 
-        // The clone address carries the access token as user info. GetRepositoryById returns
-        // project.HttpUrl without it.
+        // The clone address carries the access token as user info, as GetRepositoryById's does.
         var cloneUrl = RepositoryNameHelper.InjectUserInfo(
             p.HttpUrlToRepo, RepositoryNameHelper.BuildAuthToken(_credentials));
 
@@ -171,11 +171,11 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
                 ?? throw new InvalidOperationException(
                     $"Failed to deserialize GitLab projects response for: {repositoryName}");
 
-            // A suffix match, not equality: a short name like "project" matches "group/project",
-            // and "group/project" also matches "parent/group/project". The first hit in similarity
-            // order wins.
+            // A suffix match on whole path segments, not equality: a short name like "project"
+            // matches "group/project", and "group/project" also matches "parent/group/project",
+            // but not "othergroup/project". The first hit in similarity order wins.
             var match = projects.FirstOrDefault(p =>
-                            p.PathWithNamespace.EndsWith(repositoryName, StringComparison.OrdinalIgnoreCase));
+                            ("/" + p.PathWithNamespace).EndsWith("/" + repositoryName, StringComparison.OrdinalIgnoreCase));
 
             if (match is not null)
                 return match;

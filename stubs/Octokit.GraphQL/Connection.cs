@@ -1,7 +1,7 @@
 // Replacement of Octokit.GraphQL (GitHub's GraphQL client), which no package registry serves here. It
 // covers only the members src/ calls: the connection, which posts a compiled query to the GitHub GraphQL
-// endpoint, and ConnectionExtensions.Run, which maps the answer back. The endpoint is the setting
-// GITHUB_GRAPHQL_URL, by default https://api.github.com/graphql (the real library's fixed address).
+// endpoint, and ConnectionExtensions.Run, which maps the answer back. The endpoint is the one given, else the
+// setting GITHUB_GRAPHQL_URL, by default https://api.github.com/graphql (the real library's default address).
 using System.Net.Http.Headers;
 using System.Text;
 
@@ -28,6 +28,13 @@ public class Connection : IConnection
         _token = token ?? throw new ArgumentNullException(nameof(token));
         var url = Environment.GetEnvironmentVariable("GITHUB_GRAPHQL_URL");
         _uri = new Uri(string.IsNullOrWhiteSpace(url) ? DefaultGraphQLUrl : url);
+    }
+
+    /// <summary>A connection to another endpoint, such as an Enterprise server's /api/graphql.</summary>
+    public Connection(ProductHeaderValue productInformation, Uri uri, string token)
+        : this(productInformation, token)
+    {
+        _uri = uri ?? throw new ArgumentNullException(nameof(uri));
     }
 
     public async Task<string> Run(string query, CancellationToken cancellationToken = default)

@@ -26,9 +26,10 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     [InlineData("storage-github", null, "Success")]
     [InlineData("storage-github-app", null, "Success")]
     [InlineData(null, "token-unknown", "Failure")]
-    public async Task Test_connection_succeeds_for_a_token_and_an_app_and_fails_for_an_unknown_token(string? storageId, string? token, string result)
+    [InlineData(null, "token-alice", "Error", false)] // no host at the domain: no verdict on the token
+    public async Task Test_connection_succeeds_for_a_token_and_an_app_and_fails_for_an_unknown_token(string? storageId, string? token, string result, bool live = true)
     {
-        var response = await Post("strategy/test-connection/GitHub", storageId is null ? new { credentials = Token(token!) } : new { storageId });
+        var response = await Post("strategy/test-connection/GitHub", storageId is null ? new { credentials = Token(token!, live) } : new { storageId });
 
         Assert.Equal(result, (string?)response["result"]);
     }
@@ -53,6 +54,20 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal(MetadataHelper.GenerateRepositoryId(storageName, vcs.Store.Find("team", "three")!.Id.ToString()),
             (string?)content["Repositories"]![2]!["Id"]);
         Assert.Null(content["Pagination"]);
+    }
+
+    [Fact]
+    public async Task Storage_content_of_an_enterprise_domain_is_asked_of_its_graphql_endpoint_not_the_public_one()
+    {
+        Environment.SetEnvironmentVariable("GITHUB_GRAPHQL_URL", LoopbackHost.DeadUrl() + "/graphql");
+        try
+        {
+            Assert.Equal(["alice/one", "alice/two", "team/three"], Names(await Content("storage-github", new { })));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GITHUB_GRAPHQL_URL", vcs.VcsUrl + "/api/graphql");
+        }
     }
 
     [Fact]
@@ -88,6 +103,7 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var first = await Content("storage-github", new { pagination = new { pageSize = 2 }, prioritizedRepositories = prioritized });
         var next = await Content("storage-github", new { pagination = first["Pagination"], prioritizedRepositories = first["PrioritizedRepositories"] });
         var onlyPrioritized = await Content("storage-github", new { pagination = new { pageSize = 1 }, prioritizedRepositories = prioritized });
+        var withoutPageSize = await Content("storage-github", new { pagination = new { page = 1 }, prioritizedRepositories = prioritized });
         var all = await Content("storage-github", new
         {
             pagination = new { pageSize = 3 },
@@ -99,6 +115,7 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Null(next["Pagination"]);
         Assert.Equal(["team/three"], Names(onlyPrioritized));
         Assert.NotNull(onlyPrioritized["Pagination"]);
+        Assert.Equal(["team/three"], Names(withoutPageSize));
         Assert.Equal(3, Names(all).Count);
         Assert.Null(all["Pagination"]);
     }
@@ -325,7 +342,8 @@ public class GitHubTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.DoesNotContain("after:", connection.Query);
     }
 
-    private JsonNode Token(string token) => new JsonObject { ["CredentialsType"] = 0, ["Domain"] = vcs.VcsUrl, ["Secret"] = new JsonObject { ["AccessToken"] = token } };
+    private JsonNode Token(string token, bool live = true) =>
+        new JsonObject { ["CredentialsType"] = 0, ["Domain"] = live ? vcs.VcsUrl : LoopbackHost.DeadUrl(), ["Secret"] = new JsonObject { ["AccessToken"] = token } };
 
     private string RepositoryId(string owner, string name) => MetadataHelper.GenerateRepositoryId("github-alice", vcs.Store.Find(owner, name)!.Id.ToString());
 

@@ -71,6 +71,8 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
         Assert.Equal("alice/two", Names(second));
         Assert.Null(second["content"]!["Pagination"]);
+        // Without a page size the page holds the prioritized ones alone.
+        Assert.Equal("alice/one", Names(await Post("strategy/content/GitLab", new { storageId = "storage-gitlab", @event = new { pagination = new { page = 1 } } })));
     }
 
     [Theory]
@@ -129,6 +131,20 @@ public class GitLabTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
         var commit = Commit("alice/one", "develop");
         Assert.Contains($"one-develop-{commit}/src/lib/feature.js", entries);
+    }
+
+    [Fact]
+    public async Task Full_repository_download_names_the_archive_of_a_branch_with_a_slash_as_one_path_segment()
+    {
+        await Discover("FullRepositoryDownload", new
+        {
+            storageId = "storage-gitlab",
+            scan = new { id = "scan-slash", repositoryId = RepositoryId(NativeId("alice/one")), repositoryReference = "feature/x" }
+        });
+
+        var outbox = await vcs.Platform.GetFromJsonAsync<JsonArray>("outbox");
+        var published = outbox!.Last(e => (string?)e!["body"]!["scanId"] == "scan-slash")!["body"]!;
+        Assert.Equal($"{NativeId("alice/one")}_feature_x.tar.gz", (string?)published["objectInformation"]!["name"]);
     }
 
     [Theory]

@@ -51,7 +51,12 @@ public sealed class GitHubClientFactory : IGitHubClientFactory
                            _ => throw new ArgumentOutOfRangeException(nameof(storageCredentials))
                        };
         var productHeaderValue = new Octokit.GraphQL.ProductHeaderValue("MDSecureSupplyChain");
-        return new Octokit.GraphQL.Connection(productHeaderValue, token);
+        // As for the REST client, github.com keeps the public endpoint and any other domain is an
+        // Enterprise server, whose GraphQL endpoint is /api/graphql.
+        var domain = new Uri(storageCredentials.Domain);
+        return domain.Host is "github.com" or "api.github.com"
+            ? new Octokit.GraphQL.Connection(productHeaderValue, token)
+            : new Octokit.GraphQL.Connection(productHeaderValue, new Uri(domain, "/api/graphql"), token);
     }
 
     /// <summary>

@@ -42,8 +42,9 @@ public class CustomRequestOptions : RequestOptions
     }
 
     /// <summary>
-    /// Returns true unconditionally when the ignore setting is on; otherwise the chain is rebuilt
-    /// against system roots and any chain status entry fails the check.
+    /// Returns true unconditionally when the ignore setting is on; otherwise a host name mismatch
+    /// fails the check, the chain is rebuilt against system roots and any chain status entry fails
+    /// it too.
     /// </summary>
     private static bool ValidateCertificate(object sender, X509Certificate? cert, X509Chain? chain, SslPolicyErrors sslPolicyErrors)
     {
@@ -59,7 +60,7 @@ public class CustomRequestOptions : RequestOptions
         // Force the chain policy to trust only system CAs
         chain.ChainPolicy.TrustMode = X509ChainTrustMode.System;
 
-        // The sslPolicyErrors argument is not used; the result depends only on this rebuilt chain.
-        return chain.Build((X509Certificate2)cert) && chain.ChainStatus.Length == 0;
+        // The host name is checked by the handshake's sslPolicyErrors; the chain by this rebuilt one.
+        return !sslPolicyErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch) && chain.Build((X509Certificate2)cert) && chain.ChainStatus.Length == 0;
     }
 }

@@ -136,8 +136,8 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
             gitHubRepositories = validatedScannedRepositories.Repositories;
             prioritizedRepositories = validatedScannedRepositories.PrioritizedRepositories;
             // Scanned repositories already placed on this page count against the requested size;
-            // when they fill it, the platform is not paged at all.
-            numberOfItemsRequested -= (ushort)gitHubRepositories.Count;
+            // when they fill it, or no size was given, the platform is not paged at all.
+            numberOfItemsRequested -= (ushort)Math.Min(numberOfItemsRequested, gitHubRepositories.Count);
 
             // A page filled only from scanned repositories still needs a next pagination, so the
             // hash of the remaining prioritized list is carried forward and the same list is sent

@@ -89,10 +89,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub
                 // Valid credentials that can reach no repositories still count as a failed test.
                 return repositories is not null && repositories.Count > 0;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException and not HttpRequestException)
             {
                 // The unknown-type exception thrown above is caught here too, so it ends as false
-                // and not as an Error response.
+                // and not as an Error response. A cancellation or a network failure is no verdict
+                // on the credentials and goes on to the caller.
                 _logger.LogError(ex, "Given GitHub credentials for update the connection expired or are not valid!");
                 return false;
             }

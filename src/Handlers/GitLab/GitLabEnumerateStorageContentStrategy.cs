@@ -132,8 +132,9 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 prioritizedRepositories = validationResult.PrioritizedRepositories;
 
                 // Prioritized repositories count against the page size; whatever is left is filled
-                // from the regular listing.
-                requestedItems -= (ushort)repositories.Count;
+                // from the regular listing. Without a page size nothing is left, and the count
+                // stays 0 rather than wrapping around.
+                requestedItems -= (ushort)Math.Min(requestedItems, repositories.Count);
 
                 // The page was filled entirely by prioritized repositories. A single-item probe
                 // decides whether the next pagination is marked as final.

@@ -131,6 +131,7 @@ public sealed class GitHubPaginationHelper : IGitHubPaginationHelper
         };
         
         var octokitRepositories = octokitPage.Repositories;
+        var requestedPageSize = pageSize;
         do
         {
             // Each round asks only for the matches still missing, starting after the previous
@@ -147,9 +148,10 @@ public sealed class GitHubPaginationHelper : IGitHubPaginationHelper
                 // reach the caller.
                 octokitRepositories = octokitRepositories.Where(repo => repo.Name.Contains(searchQuery, StringComparison.OrdinalIgnoreCase)).ToList();
             }
-            // With no page size given this becomes null, and since null is never 0 the loop then
-            // ends only when the last page is reached or on cancellation.
-            pageSize = GetUpdatedPageSize(pageSize, octokitRepositories.Count);
+            // The matches gathered so far are counted against the requested page size. With no
+            // page size given this becomes null, and since null is never 0 the loop then ends only
+            // when the last page is reached or on cancellation.
+            pageSize = GetUpdatedPageSize(requestedPageSize, octokitRepositories.Count);
             cursor = octokitPage.EndCursor;
             if (!octokitPage.HasNextPage)
             {

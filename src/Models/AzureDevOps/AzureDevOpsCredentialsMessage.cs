@@ -26,4 +26,9 @@ public record AzureDevOpsCredentialsMessage(
   public string AccessToken =>
     this.Secret?.AccessToken
     ?? throw new InvalidCredentialsPayloadException(typeof(AzureDevOpsCredentialsMessage), nameof(AzureDevOpsCredentialsMessage.Secret));
+
+  /// <summary>
+  /// The token is masked, so a logged or interpolated message does not expose it.
+  /// </summary>
+  public override string ToString() => $"{nameof(AzureDevOpsCredentialsMessage)} {{ Organization = {this.Organization}, Secret = *** }}";
 }

@@ -29,6 +29,11 @@ public sealed record BitbucketCloudCredentialsMessage
 		=> Secret?.ApiToken
 			?? throw new InvalidCredentialsPayloadException(GetType(), nameof(Secret));
 
+	/// <summary>
+	/// The token is masked, so a logged or interpolated message does not expose it.
+	/// </summary>
+	public override string ToString() => $"{nameof(BitbucketCloudCredentialsMessage)} {{ Email = {Email}, Secret = *** }}";
+
 	public void Deconstruct(out string Email, out BitbucketCloudSecret Secret)
 	{
 		Email = this.Email;

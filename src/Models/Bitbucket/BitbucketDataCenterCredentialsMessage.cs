@@ -29,6 +29,11 @@ public sealed record BitbucketDataCenterCredentialsMessage
 		=> Secret?.AccessToken
 			?? throw new InvalidCredentialsPayloadException(GetType(), nameof(Secret));
 
+	/// <summary>
+	/// The token is masked, so a logged or interpolated message does not expose it.
+	/// </summary>
+	public override string ToString() => $"{nameof(BitbucketDataCenterCredentialsMessage)} {{ Domain = {Domain}, Secret = *** }}";
+
 	public void Deconstruct(out string Domain, out BitbucketDataCenterSecret Secret)
 	{
 		Domain = this.Domain;

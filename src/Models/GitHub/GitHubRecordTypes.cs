@@ -51,6 +51,11 @@ public sealed record GitHubPersonalTokenCredentialsMessage(
     public string AccessToken => Secret?.AccessToken
         ?? throw new InvalidCredentialsPayloadException(typeof(GitHubPersonalTokenCredentialsMessage),
             nameof(Secret));
+
+    /// <summary>
+    /// The token is masked, so a logged or interpolated message does not expose it.
+    /// </summary>
+    public override string ToString() => $"{nameof(GitHubPersonalTokenCredentialsMessage)} {{ Domain = {Domain}, Secret = *** }}";
 }
 
 [Serializable]
@@ -77,6 +82,11 @@ public sealed record GitHubAppCredentialsMessage(
     public string PrivateKey => Secret?.PrivateKey
         ?? throw new InvalidCredentialsPayloadException(typeof(GitHubAppCredentialsMessage),
             nameof(Secret));
+
+    /// <summary>
+    /// The secret is masked, so a logged or interpolated message does not expose the private key.
+    /// </summary>
+    public override string ToString() => $"{nameof(GitHubAppCredentialsMessage)} {{ Domain = {Domain}, Secret = *** }}";
 }
 #endregion
 

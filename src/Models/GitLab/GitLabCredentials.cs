@@ -158,11 +158,10 @@ public sealed record GitLabPersonalTokenCredentialsMessage
         }
 
         builder.Append("Secret = ");
-        builder.Append((object?)this.Secret);
+        // The token is masked, so a logged or interpolated message does not expose it.
+        builder.Append("***");
         builder.Append(", AccessToken = ");
-        // Reading AccessToken throws InvalidCredentialsPayloadException when Secret is null, so
-        // ToString throws in that case too.
-        builder.Append((object?)this.AccessToken);
+        builder.Append("***");
         return true;
     }
 

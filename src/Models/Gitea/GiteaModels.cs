@@ -116,4 +116,9 @@ public sealed record GiteaPersonalTokenCredentialsMessage(
     public string AccessToken =>
         Secret?.AccessToken
         ?? throw new InvalidCredentialsPayloadException(typeof(GiteaPersonalTokenCredentialsMessage), nameof(Secret));
+
+    /// <summary>
+    /// The token is masked, so a logged or interpolated message does not expose it.
+    /// </summary>
+    public override string ToString() => $"{nameof(GiteaPersonalTokenCredentialsMessage)} {{ Domain = {Domain}, Secret = *** }}";
 }

@@ -23,4 +23,9 @@ public record SvnBasicAuthCredentialsMessage(string Username, string Domain, Svn
     public string Password => Secret?.Password
                               ?? throw new InvalidCredentialsPayloadException(typeof(SvnBasicAuthCredentialsMessage),
                                   nameof(Secret));
+
+    /// <summary>
+    /// The password is masked, so a logged or interpolated message does not expose it.
+    /// </summary>
+    public override string ToString() => $"{nameof(SvnBasicAuthCredentialsMessage)} {{ Username = {Username}, Domain = {Domain}, Secret = *** }}";
 }

@@ -47,10 +47,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub.RegularDiscovery
 
             if (string.IsNullOrWhiteSpace(reference))
             {
-                // The repository name is fetched synchronously only for this log message, so a
-                // failing lookup here throws out of the handler instead of returning Failed.
+                // The repository name is fetched only for this log message; a failing lookup logs
+                // "N/A" as the name, so the handler still returns Failed.
                 _logger.LogError("Discovery failed for repository ID:{_repositoryId} Name:{_repositoryName} because there were no branches provided!",
-                    gitHubDirectoryDetails.RepositoryId, githubClient.Repository.Get(gitHubDirectoryDetails.RepositoryId).Result.Name);
+                    gitHubDirectoryDetails.RepositoryId, await githubClient.Repository.Get(gitHubDirectoryDetails.RepositoryId).ContinueWith(t => t.IsCompletedSuccessfully ? t.Result.Name : "N/A"));
                 return new DiscoveryRequestFinishedInformation(DiscoveryRequestFinishedState.Failed);
             };
             _logger.LogInformation(
@@ -73,12 +73,12 @@ namespace Jalridex.Mddso.SourceCode.Handlers.GitHub.RegularDiscovery
             }
             catch (NotFoundException ex)
             {
-                // The same blocking name lookup runs here, inside a catch, so an error from it
-                // leaves the handler unhandled.
+                // The same name lookup runs here; a repository that is gone or inaccessible logs
+                // "N/A" as the name instead of throwing out of the catch.
                 _logger.LogError(ex,
                     "Repository is empty or reference not found for ID:{_repositoryId} Name:{_repositoryName} using as reference {_referanceName}: {_reference}",
                     gitHubDirectoryDetails.RepositoryId,
-                    githubClient.Repository.Get(gitHubDirectoryDetails.RepositoryId).Result.Name,
+                    await githubClient.Repository.Get(gitHubDirectoryDetails.RepositoryId).ContinueWith(t => t.IsCompletedSuccessfully ? t.Result.Name : "N/A"),
                     gitHubDirectoryDetails.Branch.IsNullOrWhiteSpace() ? "N/A" : "Branch",
                     reference);
                 // An empty repository or a missing path is treated as a finished scan with nothing
