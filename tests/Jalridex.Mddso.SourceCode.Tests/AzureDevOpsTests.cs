@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
+using Jalridex.Mddso.SourceCode.Exceptions.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Factories.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Helpers.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
@@ -75,6 +76,21 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         Assert.Equal(["one"], Names(next));
     }
 
+    [Fact]
+    public async Task Repositories_paged_keep_the_cursor_on_a_page_of_scanned_repositories_only()
+    {
+        var first = await Content(new
+        {
+            pagination = new { pageSize = 1, contentFilter = "alice" }, prioritizedRepositories = new[] { Prioritized("team", "three"), Prioritized("alice", "two") }
+        });
+        var second = await Content(new { pagination = first["Pagination"], prioritizedRepositories = first["PrioritizedRepositories"] });
+        var third = await Content(new { pagination = second["Pagination"], prioritizedRepositories = second["PrioritizedRepositories"] });
+
+        Assert.Equal([["one"], ["two"]], new[] { Names(first), Names(second) });
+        Assert.Empty(Names(third));
+        Assert.Null(third["Pagination"]);
+    }
+
     [Theory]
     [InlineData(null, 0, new[] { "develop", "main" }, 2u)]
     [InlineData("dev", 0, new[] { "develop" }, 1u)]
@@ -139,20 +155,29 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
     }
 
     [Fact]
-    public async Task PaginationHelper_shows_prioritized_repositories_of_the_project_only_and_keeps_the_others_queued()
+    public async Task PaginationHelper_shows_prioritized_repositories_of_the_project_only_and_moves_on_past_the_others()
     {
         var helper = vcs.Services.GetRequiredService<IAzureDevOpsPaginationHelper>();
-        var client = vcs.Services.GetRequiredService<IAzureDevOpsClientFactory>()
-            .CreateClient(new AzureDevOpsCredentialsMessage(CredentialsType.PersonalToken, "example", new AzureDevOpsSecret("token-alice")));
+        var client = Client();
         List<PrioritizedRepositories> prioritized =
         [
             Prioritized("team", "three"), new() { RepositoryId = Guid.NewGuid().ToString() }, Prioritized("alice", "two"), Prioritized("alice", "one")
         ];
 
-        var result = await helper.GetValidatedScannedRepositories(client, "connection", "alice", prioritized, 3, CancellationToken.None);
+        var first = await helper.GetValidatedScannedRepositories(client, "connection", "alice", prioritized, 2, CancellationToken.None);
+        var next = await helper.GetValidatedScannedRepositories(client, "connection", "alice", prioritized, 2, CancellationToken.None);
 
-        Assert.Equal(["two"], result.Repositories.Select(repository => repository.Name));
-        Assert.Equal([false, false, true, false], prioritized.Select(repository => repository.WasShown));
+        Assert.Empty(first.Repositories);
+        Assert.Equal(["two", "one"], next.Repositories.Select(repository => repository.Name));
+        Assert.All(prioritized, repository => Assert.True(repository.WasShown));
+    }
+
+    [Fact]
+    public async Task Client_errors_carry_the_host_s_answer()
+    {
+        var error = await Assert.ThrowsAsync<AzureDevOpsClientException>(() => Client().GetRepository(Guid.NewGuid().ToString()));
+
+        Assert.Equal(HttpStatusCode.NotFound, Assert.IsType<HttpRequestException>(error.InnerException).StatusCode);
     }
 
     [Theory]
@@ -200,6 +225,9 @@ public class AzureDevOpsTests(VcsFixture vcs) : IClassFixture<VcsFixture>
 
     private string RepositoryId(string project, string name) =>
         MetadataHelper.GenerateRepositoryId("azure-devops-example" + project, vcs.Store.Find(project, name)!.Guid.ToString());
+
+    private IAzureDevOpsClient Client() => vcs.Services.GetRequiredService<IAzureDevOpsClientFactory>()
+        .CreateClient(new AzureDevOpsCredentialsMessage(CredentialsType.PersonalToken, "example", new AzureDevOpsSecret("token-alice")));
 
     private PrioritizedRepositories Prioritized(string project, string name) => new() { RepositoryId = vcs.Store.Find(project, name)!.Guid.ToString() };
 

@@ -5,6 +5,7 @@ using Jalridex.Mddso.SourceCode.Factories.Gitea;
 using Jalridex.Mddso.SourceCode.Helpers.Gitea;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
 using Mddso.Common.Helpers;
+using Mddso.Common.Models.Pagination;
 using Mddso.Common.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -76,6 +77,21 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         });
         Assert.Equal(["alice/two"], Names(next));
         Assert.Null(next["content"]!["Pagination"]);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task EnumerateStorageContent_SearchWithoutMatchesIsAnEmptySuccess(bool paged)
+    {
+        var response = await Post("strategy/content/Gitea", new
+        {
+            storageId = "storage-gitea",
+            @event = new { search = "no-such-name", pagination = paged ? new { pageSize = 2 } : null }
+        });
+
+        Assert.Equal("Success", (string?)response["result"]);
+        Assert.Empty(Names(response));
     }
 
     [Theory]
@@ -172,6 +188,17 @@ public class GiteaTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var client = vcs.Services.GetRequiredService<IGiteaClientFactory>().CreateClient(new GiteaPersonalTokenCredentialsMessage(vcs.VcsUrl, new GiteaPersonalTokenSecret("token-alice")));
 
         Assert.Equal(isLastPage, await vcs.Services.GetRequiredService<IGiteaPaginationHelper>().IsLastPage(client, cursor, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task PaginationHelper_PassesOnACancellationAndLeavesTheRepositoriesToCome()
+    {
+        var client = vcs.Services.GetRequiredService<IGiteaClientFactory>().CreateClient(new GiteaPersonalTokenCredentialsMessage(vcs.VcsUrl, new GiteaPersonalTokenSecret("token-alice")));
+        List<PrioritizedRepositories> prioritized = [new() { RepositoryId = "alice/one" }, new() { RepositoryId = "team/three" }];
+
+        await Assert.ThrowsAnyAsync<Exception>(() => vcs.Services.GetRequiredService<IGiteaPaginationHelper>()
+            .GetValidatedScannedRepositories(client, "gitea-alice", prioritized, 2, new CancellationToken(true)));
+        Assert.DoesNotContain(prioritized, repository => repository.WasShown);
     }
 
     [Fact]

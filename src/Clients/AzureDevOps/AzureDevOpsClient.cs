@@ -410,10 +410,14 @@ public sealed class AzureDevOpsClient : IAzureDevOpsClient
         try
         {
             // ResponseHeadersRead returns as soon as the headers arrive, so the body is not
-            // buffered in memory and is read straight from the connection. The response is not
-            // disposed here, because disposing it would close the stream handed back; the caller
-            // owns the returned stream and must dispose it.
+            // buffered in memory and is read straight from the connection. The response is
+            // disposed here only when it failed, because disposing it would close the stream
+            // handed back; the caller owns the returned stream and must dispose it.
             var response = await _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+            }
             response.EnsureSuccessStatusCode();
 
             var stream = await response.Content.ReadAsStreamAsync(cancellationToken);

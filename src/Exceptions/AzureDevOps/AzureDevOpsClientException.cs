@@ -5,7 +5,7 @@ namespace Jalridex.Mddso.SourceCode.Exceptions.AzureDevOps
 /// </summary>
 public sealed class AzureDevOpsClientException : System.Exception
     {
-        public AzureDevOpsClientException(string message, System.Net.Http.HttpRequestException ex) : base(message)
+        public AzureDevOpsClientException(string message, System.Net.Http.HttpRequestException ex) : base(message, ex)
         {
         }
 

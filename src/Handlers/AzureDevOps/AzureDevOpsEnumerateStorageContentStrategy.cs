@@ -194,7 +194,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var finalNextPagination = PaginationHelper.CreateNextPagination(
                     pagination, 
                     newhashContentFilter,
-                    null,  // Keep same cursor (don't advance)
+                    pagination.Cursor,  // Keep same cursor (don't advance)
                     finalIsLastPage);
                 
                 return new EnumerateStorageContentRpcResponse

@@ -62,10 +62,9 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                 {
                     var gitRepositories = await _giteaPaginationHelper.GetAllRepos(giteaClient, search, cancellationToken);
 
-                    // An empty result counts as a failure even when a search was given. The later
-                    // empty-search success only happens when conversion drops every fetched
-                    // repository.
-                    if (gitRepositories == null || gitRepositories.Count == 0)
+                    // An empty result counts as a failure only without a search; a search that
+                    // matches nothing gets the empty-search success below.
+                    if (search == null && (gitRepositories == null || gitRepositories.Count == 0))
                     {
                         return new EnumerateStorageContentRpcResponse
                         {
@@ -191,9 +190,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                 var pageBasedPagination = PaginationHelper.ConvertOffsetToPageBasedPagination(currentOffset, numberOfRequestedItems);
                 var giteaPage = await _giteaPaginationHelper.GetReposPage(giteaClient, pageBasedPagination, search, cancellationToken);
 
-                // A failed page discards everything gathered so far, including the prioritized
-                // repositories, and reports a failure.
-                if (giteaPage == null)
+                // Without a search, a failed page discards everything gathered so far, including
+                // the prioritized repositories, and reports a failure. With a search, an empty
+                // page ends the listing.
+                if (giteaPage == null && search == null)
                 {
                     return new EnumerateStorageContentRpcResponse
                     {
@@ -202,8 +202,8 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Gitea
                     };
                 }
 
-                var gitRepositories = giteaPage.Repositories ?? new List<GiteaRepo>();
-                isLastPage = giteaPage.IsLastPage;
+                var gitRepositories = giteaPage?.Repositories ?? new List<GiteaRepo>();
+                isLastPage = giteaPage?.IsLastPage ?? true;
 
                 if (gitRepositories.Count > 0)
                 {

@@ -48,25 +48,26 @@ public sealed class AzureDevOpsPaginationHelper(ILogger<AzureDevOpsPaginationHel
         {
             foreach (var prioritizedRepo in repositoriesToFetch)
             {
+                // This changes the caller's list items in place, and the same list is handed back
+                // below so the caller can keep the flags. Every repository taken is marked, so the
+                // next call moves on to the ones after it.
+                prioritizedRepo.WasShown = true;
                 try
                 {
                     var repoDto = await client.GetRepository(prioritizedRepo.RepositoryId, cancellationToken);
                     // Ordinal, case-sensitive match on the project name. Repositories from other
-                    // projects are skipped without being marked shown, so they stay queued.
+                    // projects are skipped; they do not belong to this project's listing.
                     // Because Take runs before this check, fewer than numberOfRequestedItems may
                     // be returned.
                     if (repoDto.Project.Name.Equals(filter))
                     {
                         repositoriesToReturn.Add(MapToRepository(repoDto, connectionName));
-                        // This changes the caller's list items in place, and the same list is
-                        // handed back below so the caller can keep the flags.
-                        prioritizedRepo.WasShown = true;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
-                    // A failed fetch leaves WasShown false, so that repository is tried again on a
-                    // later call.
+                    // A failed fetch is not tried again on a later call; a cancellation is passed
+                    // on to the caller.
                     _logger.LogWarning(ex, "Failed to fetch prioritized repository {RepositoryId}", prioritizedRepo.RepositoryId);
                     // Continue with other repositories
                 }

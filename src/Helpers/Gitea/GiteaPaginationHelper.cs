@@ -88,7 +88,7 @@ public sealed class GiteaPaginationHelper : IGiteaPaginationHelper
                 prioritizedRepo.WasShown = true;
                 requestedItems--;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "Previously scanned repository with id {RepositoryId} is not accessible with the current connection credentials. Skipping.", prioritizedRepo.RepositoryId);
                 prioritizedRepo.WasShown = true;

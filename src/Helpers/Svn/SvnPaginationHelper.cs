@@ -96,10 +96,10 @@ public sealed class SvnPaginationHelper : ISvnPaginationHelper
                     // The path is parsed with early exit, so the list stops at the first file that
                     // has a size.
                     var file = ParseSvnFilesFromMultiStatusResponse(response, repositoryName, true)
-                        .First();
+                        .FirstOrDefault();
                     // For "/", a sized first entry means files sit at the root. Without that, the
                     // root is dropped like in GetRepositories.
-                    var isSpecialRootDirectory = repositoryName == "/" && file.Size.HasValue;
+                    var isSpecialRootDirectory = repositoryName == "/" && file?.Size.HasValue == true;
                     if (file == null || (repositoryName == "/" && !isSpecialRootDirectory))
                     {
                         // Rejected entries are removed from the returned prioritized list, so they
