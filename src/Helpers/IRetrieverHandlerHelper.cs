@@ -18,5 +18,5 @@ public interface IRetrieverHandlerHelper
     /// <summary>
     /// Does no I/O; it only assembles the download details from values the caller already has.
     /// </summary>
-    RestDownloadObjectInformation GetBibucketRestDownloadInformation(string authenticationScheme, string userToken, string downloadLink, long size);
+    RestDownloadObjectInformation GetBitbucketRestDownloadInformation(string authenticationScheme, string userToken, string downloadLink, long size);
 }

@@ -96,7 +96,7 @@ public class RetrieverHandlerHelper : IRetrieverHandlerHelper
         }
     }
 
-    public RestDownloadObjectInformation GetBibucketRestDownloadInformation(string authenticationScheme, string userToken, string downloadLink, long size)
+    public RestDownloadObjectInformation GetBitbucketRestDownloadInformation(string authenticationScheme, string userToken, string downloadLink, long size)
     {
         RestDownloadObjectInformation downloadObjectForScanInformation = new RestDownloadObjectInformation
         {

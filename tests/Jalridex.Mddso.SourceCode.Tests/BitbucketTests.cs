@@ -175,7 +175,7 @@ public class BitbucketTests(VcsFixture vcs) : IClassFixture<VcsFixture>
         var credentials = (BitbucketCredentialsMessage)(await vcs.Services.GetRequiredService<IDiscoveryHelper>()
             .GetStorageMessage(new StorageMessage { Id = storage, AccountId = account }, ProtocolType.Bitbucket, CancellationToken.None) as SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage>)!.Credentials;
         var client = vcs.Services.GetRequiredService<IBitbucketClientFactory>().CreateBitbucketClient(credentials, "MDSecureSupplyChain");
-        var information = vcs.Services.GetRequiredService<IRetrieverHandlerHelper>().GetBibucketRestDownloadInformation(client.GetScheme(), client.GetCredential(), metadata.LinkSelf, 74);
+        var information = vcs.Services.GetRequiredService<IRetrieverHandlerHelper>().GetBitbucketRestDownloadInformation(client.GetScheme(), client.GetCredential(), metadata.LinkSelf, 74);
         using var file = await vcs.Services.GetRequiredService<IObjectDownloader>().DownloadObjectAsync(information, CancellationToken.None);
         Assert.Equal(await vcs.Store.File(repository, "main", "src/app.js"), await file.Response.Content.ReadAsByteArrayAsync());
     }

@@ -177,7 +177,7 @@ internal class RetryDownloadInfoCommandHandler:
                     var credential = bitbucketClient.GetCredential();
                     // This call is synchronous, unlike the GitHub helper, so no cancellation token
                     // reaches it.
-                    var downloadInformation =  _retrieverHandlerHelper.GetBibucketRestDownloadInformation(authScheme, 
+                    var downloadInformation =  _retrieverHandlerHelper.GetBitbucketRestDownloadInformation(authScheme, 
                                                                     credential,
                                                                     bitbucketObjectDownloadMetadata.LinkSelf,
                                                                     bitbucketObjectDownloadMetadata.ObjectSize);
