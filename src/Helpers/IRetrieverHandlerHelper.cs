@@ -8,7 +8,7 @@ public interface IRetrieverHandlerHelper
     /// <summary>
     /// Takes the user token directly, so each call authenticates on its own.
     /// </summary>
-    Task<RestDownloadObjectInformation> GetGitHubRestDownloadInformation(string userToken, string repositoryName, string objectPath, CancellationToken cancellationToken);
+    Task<RestDownloadObjectInformation> GetGitHubRestDownloadInformation(string userToken, string repositoryUrl, string objectPath, CancellationToken cancellationToken);
 
     /// <summary>
     /// Resolves the file URL into details a retriever can download from.

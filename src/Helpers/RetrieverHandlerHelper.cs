@@ -22,13 +22,13 @@ public class RetrieverHandlerHelper : IRetrieverHandlerHelper
         _logger = logger;
     }
 
-    public async Task<RestDownloadObjectInformation> GetGitHubRestDownloadInformation(string userToken, string repositoryName, string objectPath, CancellationToken cancellationToken)
+    public async Task<RestDownloadObjectInformation> GetGitHubRestDownloadInformation(string userToken, string repositoryUrl, string objectPath, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        // Relative contents path, for example "org/repo/contents/src/a.cs", which is passed
-        // unchanged to GetAsync.
-        string downloadInformationRequestPath = $"{repositoryName}/contents/{objectPath}";
+        // Contents URL, for example "https://api.github.com/repos/org/repo/contents/src/a.cs",
+        // which is passed unchanged to GetAsync.
+        string downloadInformationRequestPath = $"{repositoryUrl}/contents/{objectPath}";
 
         GitHubFileDownloadInformation downloadInformation = await GetGitHubFileDownloadInformation(downloadInformationRequestPath, userToken, cancellationToken) 
             ?? throw new GitHubFileDownloadInformationException("Failed to get GitHub file download information during retry object download");

@@ -169,10 +169,10 @@ internal class RetryDownloadInfoCommandHandler:
                     LinkSelf = bitbucketMetadata.LinkSelf
                 };
             
-                if (storageMessage is SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage> bitbuckCredentialsMessage)
+                if (storageMessage is SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage> bitbucketStorageMessage)
                 {
                     // The second argument is a fixed name passed to the Bitbucket client factory.
-                    var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbuckCredentialsMessage.Credentials, "MDSecureSupplyChain");
+                    var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbucketStorageMessage.Credentials, "MDSecureSupplyChain");
                     var authScheme = bitbucketClient.GetScheme();
                     var credential = bitbucketClient.GetCredential();
                     // This call is synchronous, unlike the GitHub helper, so no cancellation token
