@@ -23,7 +23,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Remediations.SoftDelete;
 /// </summary>
 internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
 {
-    private readonly IHttpClientFactory _clientFactory;
+    private readonly IHttpClientFactory _httpClientFactory;
     private readonly IGitHubClientFactory _gitHubClientFactory;
     private readonly IBitbucketClientFactory _bitbucketClientFactory;
     private readonly IAzureDevOpsClientFactory _azureDevOpsClientFactory;
@@ -33,7 +33,7 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
     
     public SoftDeleteFileHandler(IHttpClientFactory httpClientFactory, IGitHubClientFactory gitHubClientFactory, IBitbucketClientFactory bitbucketClientFactory, IAzureDevOpsClientFactory azureDevOpsClientFactory, IGiteaClientFactory giteaClientFactory, ILogger<SoftDeleteFileHandler> logger)
     {
-        _clientFactory = httpClientFactory;
+        _httpClientFactory = httpClientFactory;
         _gitHubClientFactory = gitHubClientFactory;
         _bitbucketClientFactory = bitbucketClientFactory;
         _azureDevOpsClientFactory = azureDevOpsClientFactory;
@@ -134,7 +134,7 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
                 Branch = request.Branch,
                 CommitMessage = request.Message,
             },
-            _clientFactory,
+            _httpClientFactory,
             cancellationToken);
     }
 
@@ -175,17 +175,17 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
     private async Task PerformBitbucketSoftDelete(BitbucketCredentialsMessage credentialsMessage, DeleteFileCommandRequest request,
         CancellationToken cancellationToken)
     {
-        var bitburcketClient = _bitbucketClientFactory.CreateBitbucketClient(credentialsMessage, "MDSecureSupplyChain");
-        var repositoryIdentity = bitburcketClient.GetIdentity(request.RepositoryId, false);
+        var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(credentialsMessage, "MDSecureSupplyChain");
+        var repositoryIdentity = bitbucketClient.GetIdentity(request.RepositoryId, false);
         var remediationPath = request.Path;
-        var isCloudClient = bitburcketClient.ClientType == BitbucketClientType.Cloud;
+        var isCloudClient = bitbucketClient.ClientType == BitbucketClientType.Cloud;
         // Only Bitbucket Cloud paths are adjusted, and empty paths are skipped.
         if (isCloudClient && !string.IsNullOrEmpty(remediationPath))
         {
             remediationPath = SoftDeleteOperator.AdjustPathForBitbucketCloud(repositoryIdentity, remediationPath);
         }
         // The latest commit is used as sourceCommitId on Server; on Cloud it confirms that the file exists.
-        var newFileSha = await SoftDeleteOperator.GetAndVerifyBitbucketLatestCommit(repositoryIdentity.GetRepositoryOwnerFilter(), repositoryIdentity.GetRepositorySlug(), remediationPath, request.Branch, bitburcketClient, cancellationToken);
+        var latestCommitId = await SoftDeleteOperator.GetAndVerifyBitbucketLatestCommit(repositoryIdentity.GetRepositoryOwnerFilter(), repositoryIdentity.GetRepositorySlug(), remediationPath, request.Branch, bitbucketClient, cancellationToken);
         MultipartFormDataContent bitbucketFormData;
         if (!isCloudClient)
         {
@@ -194,7 +194,7 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
             multipartBitbucketFormData.Add(new StringContent(request.Message), "message");
             // On Server, the empty "content" field is what blanks the file.
             multipartBitbucketFormData.Add(new StringContent(string.Empty), "content");
-            multipartBitbucketFormData.Add(new StringContent(newFileSha), "sourceCommitId");
+            multipartBitbucketFormData.Add(new StringContent(latestCommitId), "sourceCommitId");
             multipartBitbucketFormData.Add(new StringContent(request.Branch), "branch");
             bitbucketFormData = multipartBitbucketFormData;
         }
@@ -212,6 +212,6 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
 
         await SoftDeleteOperator.UpdateBitbucketFileWithEmptyContent(
             repositoryIdentity.GetRepositoryOwnerFilter(), repositoryIdentity.GetRepositorySlug(), remediationPath, request.Branch,
-            bitbucketFormData, bitburcketClient, cancellationToken);
+            bitbucketFormData, bitbucketClient, cancellationToken);
     }
 }
