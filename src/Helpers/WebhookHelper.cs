@@ -90,10 +90,10 @@ public static class WebhookHelper
                 if (!classType.IsSubclassOf(typeof(T))) throw new InvalidOperationException($"Event type does not match the expected type: {typeof(T).Name}");
 
                 // Deserialize the payload to the appropriate class
-                var obj = JsonSerializer.Deserialize(payload, classType);
+                var webhookEvent = JsonSerializer.Deserialize(payload, classType);
 
                 // Return the deserialized object
-                return obj as T;
+                return webhookEvent as T;
             }
             // Data Center payloads carry eventKey; Cloud payloads do not, so the event type is
             // inferred from their properties.
@@ -127,14 +127,14 @@ public static class WebhookHelper
                 }
 
                 // Event names without a matching class throw InvalidOperationException.
-                var obj = DeserializeBitbucketEvent(payload, eventType, isDataCenter);
-                return obj as T;
+                var webhookEvent = DeserializeBitbucketEvent(payload, eventType, isDataCenter);
+                return webhookEvent as T;
             }
             // GitHub payloads are recognised by their shape alone, without any event-name field.
             case not null when typeof(T) == typeof(GitHubWebhookEvent):
             {
-                var obj = DetectGitHubEvent(root, payload);
-                return obj as T;
+                var webhookEvent = DetectGitHubEvent(root, payload);
+                return webhookEvent as T;
             }
             // Only the GitLab, Bitbucket and GitHub base event types are supported.
             default:

@@ -69,10 +69,10 @@ internal sealed class WebhookService(
         var storageVendorType = extractScanMetadataRequest.StorageVendor;
         // An invalid vendor gets a fixed response message. The validator's detail is written only
         // to the log.
-        var isValidVendor = vendorValidator.IsValid(storageVendorType);
-        if (!isValidVendor.IsValid)
+        var vendorValidation = vendorValidator.IsValid(storageVendorType);
+        if (!vendorValidation.IsValid)
         {
-            logger.LogError("Invalid vendor type used: {ErrorMessage}", isValidVendor.ErrorMessage);
+            logger.LogError("Invalid vendor type used: {ErrorMessage}", vendorValidation.ErrorMessage);
             return Task.FromResult(new ExtractScanMetadataResponse
             {
                 Result = RpcResponse.ResultType.Error,
