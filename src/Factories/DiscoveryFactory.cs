@@ -25,7 +25,7 @@ internal sealed class DiscoveryFactory : IDiscoveryFactory
     /// <summary>
     /// _gitHubDiscoveryStrategy is never assigned, so it keeps the enum default value.
     /// </summary>
-    private readonly DiscoveryStrategy _giteaDevOpsDiscoveryStrategy;
+    private readonly DiscoveryStrategy _giteaDiscoveryStrategy;
 
     public DiscoveryFactory(IServiceProvider serviceProvider)
     {
@@ -36,7 +36,7 @@ internal sealed class DiscoveryFactory : IDiscoveryFactory
         // Azure DevOps and Gitea are fixed to ArchiveExtraction rather than read from the
         // environment.
         _azureDevOpsDiscoveryStrategy = DiscoveryStrategy.ArchiveExtraction;
-        _giteaDevOpsDiscoveryStrategy = DiscoveryStrategy.ArchiveExtraction;
+        _giteaDiscoveryStrategy = DiscoveryStrategy.ArchiveExtraction;
     }
 
     public IDiscovery CreateDiscoveryStrategy(ScanTypeMessage scanType, DiscoveryInformation discoveryInformation)
@@ -79,13 +79,13 @@ internal sealed class DiscoveryFactory : IDiscoveryFactory
             ProtocolType.AzureDevOps =>
                 throw new DiscoveryException($"Azure DevOps only supports ArchiveExtractionDiscovery, but {_azureDevOpsDiscoveryStrategy} was requested."),
 
-            ProtocolType.Gitea when _giteaDevOpsDiscoveryStrategy == DiscoveryStrategy.ArchiveExtraction =>
+            ProtocolType.Gitea when _giteaDiscoveryStrategy == DiscoveryStrategy.ArchiveExtraction =>
                 _serviceProvider.GetService<GiteaArchiveExtractionDiscovery>()
                 ?? throw new DiscoveryException(typeof(GiteaArchiveExtractionDiscovery)),
 
             // Gitea does not support other discovery strategies at this time.
             ProtocolType.Gitea =>
-                throw new DiscoveryException($"Gitea only supports ArchiveExtractionDiscovery, but {_giteaDevOpsDiscoveryStrategy} was requested."),
+                throw new DiscoveryException($"Gitea only supports ArchiveExtractionDiscovery, but {_giteaDiscoveryStrategy} was requested."),
 
             _ => throw new DiscoveryException($"Unsupported storage protocol type: {discoveryInformation.StorageProtocolType}")
         };
