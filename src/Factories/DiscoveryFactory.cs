@@ -20,11 +20,11 @@ internal sealed class DiscoveryFactory : IDiscoveryFactory
     private readonly DiscoveryStrategy _gitLabDiscoveryStrategy;
     private readonly DiscoveryStrategy _svnDiscoveryStrategy;
     private readonly DiscoveryStrategy _bitbucketDiscoveryStrategy;
-    private readonly DiscoveryStrategy _gitHubDiscoveryStrategy;
-    private readonly DiscoveryStrategy _azureDevOpsDiscoveryStrategy;
     /// <summary>
     /// _gitHubDiscoveryStrategy is never assigned, so it keeps the enum default value.
     /// </summary>
+    private readonly DiscoveryStrategy _gitHubDiscoveryStrategy;
+    private readonly DiscoveryStrategy _azureDevOpsDiscoveryStrategy;
     private readonly DiscoveryStrategy _giteaDiscoveryStrategy;
 
     public DiscoveryFactory(IServiceProvider serviceProvider)
