@@ -55,10 +55,9 @@ public class StorageResourcesHandler : IStorageResourcesHandler
             var strategy = _workspaceStrategyResolver.ResolveEnumerateWorkspaceStrategy(protocolType);
 
             // Enumerate the workspaces using the strategy
-            var result = await strategy.EnumerateWorkspaces(credentialMessage!);
             // The strategy's response is returned as is, so its Result and message reach the
             // caller unchanged.
-            return result;
+            return await strategy.EnumerateWorkspaces(credentialMessage!);
 
 
         }

@@ -98,7 +98,7 @@ public class RetrieverHandlerHelper : IRetrieverHandlerHelper
 
     public RestDownloadObjectInformation GetBitbucketRestDownloadInformation(string authenticationScheme, string userToken, string downloadLink, long size)
     {
-        RestDownloadObjectInformation downloadObjectForScanInformation = new RestDownloadObjectInformation
+        return new RestDownloadObjectInformation
         {
             Headers = new Dictionary<string, string>
             {
@@ -109,7 +109,5 @@ public class RetrieverHandlerHelper : IRetrieverHandlerHelper
             Length = size,
             Protocol = DownloadProtocol.REST
         };
-
-        return downloadObjectForScanInformation;
     }
 }

@@ -123,9 +123,7 @@ internal class RetryDownloadInfoCommandHandler:
                     // The repository API URL is looked up by id, rather than stored, so the
                     // download link is built from current repository data.
                     var repositoryUri =  gitHubClient.Repository.Get(gitHubObjectMetadata.RepositoryId).Result.Url;
-                    var ObjectPath = gitHubObjectMetadata.ObjectPath;
-                    var downloadInformation = await _retrieverHandlerHelper.GetGitHubRestDownloadInformation(token, repositoryUri, ObjectPath, cancellationToken);
-                    return downloadInformation;
+                    return await _retrieverHandlerHelper.GetGitHubRestDownloadInformation(token, repositoryUri, gitHubObjectMetadata.ObjectPath, cancellationToken);
                 }
                 else
                 {
@@ -177,12 +175,10 @@ internal class RetryDownloadInfoCommandHandler:
                     var credential = bitbucketClient.GetCredential();
                     // This call is synchronous, unlike the GitHub helper, so no cancellation token
                     // reaches it.
-                    var downloadInformation =  _retrieverHandlerHelper.GetBitbucketRestDownloadInformation(authScheme, 
+                    return _retrieverHandlerHelper.GetBitbucketRestDownloadInformation(authScheme, 
                                                                     credential,
                                                                     bitbucketObjectDownloadMetadata.LinkSelf,
                                                                     bitbucketObjectDownloadMetadata.ObjectSize);
-                    
-                    return downloadInformation;
                 }
                 else
                 {

@@ -190,24 +190,22 @@ internal sealed class SoftDeleteFileHandler : ISoftDeleteFileHandler
         if (!isCloudClient)
         {
             //Bitbucket Server logic https://developer.atlassian.com/server/bitbucket/rest/v901/api-group-source/#api-api-latest-projects-projectkey-repos-repositoryslug-browse-path-put
-            var multipartBitbucketFormData = new MultipartFormDataContent();
-            multipartBitbucketFormData.Add(new StringContent(request.Message), "message");
+            bitbucketFormData = new MultipartFormDataContent();
+            bitbucketFormData.Add(new StringContent(request.Message), "message");
             // On Server, the empty "content" field is what blanks the file.
-            multipartBitbucketFormData.Add(new StringContent(string.Empty), "content");
-            multipartBitbucketFormData.Add(new StringContent(latestCommitId), "sourceCommitId");
-            multipartBitbucketFormData.Add(new StringContent(request.Branch), "branch");
-            bitbucketFormData = multipartBitbucketFormData;
+            bitbucketFormData.Add(new StringContent(string.Empty), "content");
+            bitbucketFormData.Add(new StringContent(latestCommitId), "sourceCommitId");
+            bitbucketFormData.Add(new StringContent(request.Branch), "branch");
         }
         else
         {
             //Bitbucket Cloud logic https://developer.atlassian.com/cloud/bitbucket/rest/api-group-source/#api-repositories-workspace-repo-slug-src-post
-            var multipartBitbucketFormData = new MultipartFormDataContent();
-            multipartBitbucketFormData.Add(new StringContent(request.Message), "message");
-            multipartBitbucketFormData.Add(new StringContent(request.Branch), "branch");
+            bitbucketFormData = new MultipartFormDataContent();
+            bitbucketFormData.Add(new StringContent(request.Message), "message");
+            bitbucketFormData.Add(new StringContent(request.Branch), "branch");
             // On Cloud, the form field name is the file path itself, and its empty value writes
             // empty content to that file.
-            multipartBitbucketFormData.Add(new StringContent(string.Empty), remediationPath);
-            bitbucketFormData = multipartBitbucketFormData;
+            bitbucketFormData.Add(new StringContent(string.Empty), remediationPath);
         }
 
         await SoftDeleteOperator.UpdateBitbucketFileWithEmptyContent(
