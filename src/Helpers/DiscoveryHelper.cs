@@ -28,16 +28,16 @@ namespace Jalridex.Mddso.SourceCode.Helpers
         /// Maps the protocol type to the credentials subtype for the discovery message; unlisted
         /// types throw NotSupportedException.
         /// </summary>
-        protected override DiscoveryStorageMessage CreateDiscoveryStorageMessage(GenericStorage storage, global::Mddso.Common.Models.ProtocolType protocolType, CredentialsMessage credentials)
+        protected override DiscoveryStorageMessage CreateDiscoveryStorageMessage(GenericStorage storage, ProtocolType protocolType, CredentialsMessage credentials)
         {
             return protocolType switch
             {
-                global::Mddso.Common.Models.ProtocolType.GitHub => CreateMessage<Models.GitHub.GitHubCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.GitLab => CreateMessage<Models.GitLab.GitLabCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.Svn => CreateMessage<Models.Svn.SvnCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.AzureDevOps => CreateMessage<AzureDevOpsCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.Bitbucket => CreateMessage<BitbucketCredentialsMessage>(storage, protocolType, credentials),
-                global::Mddso.Common.Models.ProtocolType.Gitea => CreateMessage<GiteaCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.GitHub => CreateMessage<Models.GitHub.GitHubCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.GitLab => CreateMessage<Models.GitLab.GitLabCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.Svn => CreateMessage<Models.Svn.SvnCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.AzureDevOps => CreateMessage<AzureDevOpsCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.Bitbucket => CreateMessage<BitbucketCredentialsMessage>(storage, protocolType, credentials),
+                ProtocolType.Gitea => CreateMessage<GiteaCredentialsMessage>(storage, protocolType, credentials),
                 _ => throw new NotSupportedException($"{protocolType} discovery storage message creation is not supported!")
             };
         }
@@ -47,7 +47,7 @@ namespace Jalridex.Mddso.SourceCode.Helpers
         /// InvalidCastException when the credentials do not match the protocol, so the caller must
         /// pair them correctly.
         /// </summary>
-        private static SourceCodeDiscoveryStorageMessage<T> CreateMessage<T>(GenericStorage storage, global::Mddso.Common.Models.ProtocolType protocolType, CredentialsMessage credentials)
+        private static SourceCodeDiscoveryStorageMessage<T> CreateMessage<T>(GenericStorage storage, ProtocolType protocolType, CredentialsMessage credentials)
             where T : CredentialsMessage
         {
             return new SourceCodeDiscoveryStorageMessage<T>()

@@ -14,14 +14,14 @@ namespace Jalridex.Mddso.SourceCode.Services.Strategies;
 /// request.
 /// </summary>
 internal sealed class SourceCodeBundleImportStrategy(
-    global::Mddso.Common.Services.Classes.IStorageClient storageClient,
+    IStorageClient storageClient,
     ICredentialsDeserializer credentialsDeserializer,
     IGitCliClient gitCliClient,
     IIntegrationClientFactory integrationClientFactory,
     ILogger<SourceCodeBundleImportStrategy> logger
 ) : IBundleImportStrategy
 {
-    private global::Mddso.Common.Services.Classes.IStorageClient _storageClient = storageClient;
+    private IStorageClient _storageClient = storageClient;
     private ICredentialsDeserializer _credentialsDeserializer = credentialsDeserializer;
     private IGitCliClient _gitCliClient = gitCliClient;
     private IIntegrationClientFactory _integrationClientFactory = integrationClientFactory;

@@ -32,7 +32,7 @@ internal sealed class SourceCodeFileTransferStrategy(
     private IRepositoryNameHelper _repositoryNameHelper = repositoryNameHelper;
     private IIntegrationClientFactory _integrationClientFactory = integrationClientFactory;
     private IGitCliClient _gitCliClient = gitCliClient;
-    private global::Mddso.Common.Services.Classes.ICrossDomainTransferTracker _transferTracker = transferTracker;
+    private ICrossDomainTransferTracker _transferTracker = transferTracker;
 
     public int ExtraBufferSize => 0;
 
