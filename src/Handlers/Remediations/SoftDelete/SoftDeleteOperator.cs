@@ -188,10 +188,10 @@ internal class SoftDeleteOperator : ISoftDeleteOperator
 
             if (cleanFilesInArchiveResult.IsValid() && cleanFilesInArchiveResult.ResultCount > 0)
             {
-                foreach (var cleanFile in cleanFilesInArchiveResult.DataIds!)
+                foreach (var cleanDataId in cleanFilesInArchiveResult.DataIds!)
                 {
                     // Only the first entry with a matching data id is collected.
-                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.DataId == cleanFile);
+                    var cleanFileInArchive = filesInArchiveList.FirstOrDefault(x => x.DataId == cleanDataId);
                     if (cleanFileInArchive is not null)
                         filesToRemove.Add(cleanFileInArchive);
                 }
