@@ -123,9 +123,7 @@ internal class RetryDownloadInfoCommandHandler:
                     // The repository API URL is looked up by id, rather than stored, so the
                     // download link is built from current repository data.
                     var repositoryUri =  gitHubClient.Repository.Get(gitHubObjectMetadata.RepositoryId).Result.Url;
-                    var ObjectPath = gitHubObjectMetadata.ObjectPath;
-                    var downloadInformation = await _retrieverHandlerHelper.GetGitHubRestDownloadInformation(token, repositoryUri, ObjectPath, cancellationToken);
-                    return downloadInformation;
+                    return await _retrieverHandlerHelper.GetGitHubRestDownloadInformation(token, repositoryUri, gitHubObjectMetadata.ObjectPath, cancellationToken);
                 }
                 else
                 {
@@ -169,20 +167,18 @@ internal class RetryDownloadInfoCommandHandler:
                     LinkSelf = bitbucketMetadata.LinkSelf
                 };
             
-                if (storageMessage is SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage> bitbuckCredentialsMessage)
+                if (storageMessage is SourceCodeDiscoveryStorageMessage<BitbucketCredentialsMessage> bitbucketStorageMessage)
                 {
                     // The second argument is a fixed name passed to the Bitbucket client factory.
-                    var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbuckCredentialsMessage.Credentials, "MDSecureSupplyChain");
+                    var bitbucketClient = _bitbucketClientFactory.CreateBitbucketClient(bitbucketStorageMessage.Credentials, "MDSecureSupplyChain");
                     var authScheme = bitbucketClient.GetScheme();
                     var credential = bitbucketClient.GetCredential();
                     // This call is synchronous, unlike the GitHub helper, so no cancellation token
                     // reaches it.
-                    var downloadInformation =  _retrieverHandlerHelper.GetBibucketRestDownloadInformation(authScheme, 
+                    return _retrieverHandlerHelper.GetBitbucketRestDownloadInformation(authScheme, 
                                                                     credential,
                                                                     bitbucketObjectDownloadMetadata.LinkSelf,
                                                                     bitbucketObjectDownloadMetadata.ObjectSize);
-                    
-                    return downloadInformation;
                 }
                 else
                 {
