@@ -53,18 +53,18 @@ internal sealed class GitLabIntegrationClient : IIntegrationClient
         // global /api/v4/projects?search= on self-hosted.
         var searchTerm = repositoryName.Split('/').Last();
 
-        var p = await FindProjectBySearch(searchTerm, repositoryName, cancellationToken)
+        var project = await FindProjectBySearch(searchTerm, repositoryName, cancellationToken)
                 ?? throw new InvalidOperationException(
                        $"GitLab project not found: {repositoryName}");
 
         // The clone address carries the access token as user info, as GetRepositoryById's does.
         var cloneUrl = RepositoryNameHelper.InjectUserInfo(
-            p.HttpUrlToRepo, RepositoryNameHelper.BuildAuthToken(_credentials));
+            project.HttpUrlToRepo, RepositoryNameHelper.BuildAuthToken(_credentials));
 
         return new RepositoryInfo(
-            Id:            p.Id.ToString(),
-            Name:          p.PathWithNamespace,
-            DefaultBranch: p.DefaultBranch,
+            Id:            project.Id.ToString(),
+            Name:          project.PathWithNamespace,
+            DefaultBranch: project.DefaultBranch,
             HttpUrl:       cloneUrl);
     }
 

@@ -123,7 +123,7 @@ public sealed class GitHubClientFactory : IGitHubClientFactory
                                   Expires = DateTime.UtcNow.AddMinutes(10),
                                   SigningCredentials = signingCredentials
                               };
-        SecurityToken tokenSecure=jwtTokenHandler.CreateToken(tokenDescriptor);
-        return jwtTokenHandler.WriteToken(tokenSecure);
+        SecurityToken securityToken=jwtTokenHandler.CreateToken(tokenDescriptor);
+        return jwtTokenHandler.WriteToken(securityToken);
     }
 }

@@ -64,7 +64,7 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
             var search = enumerateStorageContentEvent.Search;
             
             var gitHubConnectionName = storageMessage.Name;
-            var gitHubOwner = storageMessage.Id;
+            var storageId = storageMessage.Id;
             List<GitHubRepository>? gitHubRepositories;
 
             // Without pagination, a single platform page is returned as is, with no prioritization
@@ -121,10 +121,10 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
             var numberOfItemsRequested = pagination.PageSize.GetValueOrDefault();
             // Prioritized repositories apply only to unfiltered listing; a search drops them so
             // results come purely from the platform query. Without a search, repositories supplied
-            // by the event take precedence over those looked up as already scanned for this owner.
+            // by the event take precedence over those looked up as already scanned for this storage.
             var prioritizedRepositories = search is null
                 ? enumerateStorageContentEvent.PrioritizedRepositories
-                    ?? await _repositoryHelper.GetScannedRepositories(gitHubOwner, cancellationToken) : [];
+                    ?? await _repositoryHelper.GetScannedRepositories(storageId, cancellationToken) : [];
 
             var gitHubClient = _gitHubClientFactory.CreateGitHubClient(gitHubCredentialsMessage, cancellationToken);
             var validatedScannedRepositories = await _gitHubPaginationHelper.GetValidatedScannedRepositories(

@@ -64,13 +64,13 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
             // The full branch list is always fetched, even when a page is requested, because the
             // empty check, the default-branch resolution and the unsearched total all need every
             // branch.
-            var totalBranches = gitLabClient
+            var branches = gitLabClient
                 .GetRepository(repositoryId)
                 .Branches
                 .All
                 .ToList();
 
-            int totalNumberOfBranches = totalBranches.Count;
+            int totalNumberOfBranches = branches.Count;
 
             // A repository with no branches is reported as an error, while a search that matches
             // nothing is a success with a message.
@@ -93,13 +93,13 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
             // differ from the raw project setting.
             string defaultReference = SourceCodeDefaultReferenceHelper.Resolve(
                 defaultRef,
-                totalBranches.Select(b => b.Name));
+                branches.Select(b => b.Name));
 
             // Without pagination, filtering happens in memory and every match is returned; for
             // example 12 branches with 3 names containing "rel" return those 3 and a total of 3.
             if (pagination is null)
             {
-                var allNames = totalBranches
+                var allNames = branches
                     .Where(branch => !isSearching || MatchesSearch(branch.Name, search))
                     .Select(branch => branch.Name)
                     .ToList();
@@ -131,7 +131,7 @@ internal class GitLabEnumerateReferencesStrategy : IEnumerateReferencesStrategy
             // matches over the full branch list with the same case-insensitive rule, so the total
             // stays consistent with unpaged search.
             uint totalCount = isSearching
-                ? result.Total ?? (uint)totalBranches.Count(branch => MatchesSearch(branch.Name, search))
+                ? result.Total ?? (uint)branches.Count(branch => MatchesSearch(branch.Name, search))
                 : (uint)totalNumberOfBranches;
 
             return BuildReferenceResponse(result.BranchNames, totalCount, isSearching, defaultReference);

@@ -152,9 +152,9 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                     if (lastRepo != null)
                     {
                         var paginationUrl = gitLabPaginationHelper.CreatePaginationUrl(baseUrl, 1, null);
-                        var projects2 = await gitLabPaginationHelper.GetGitLabProjects(paginationUrl, gitLabCredentials.AccessToken, cancellationToken);
+                        var probeProjects = await gitLabPaginationHelper.GetGitLabProjects(paginationUrl, gitLabCredentials.AccessToken, cancellationToken);
 
-                        if (projects2 is { Count: > 0 })
+                        if (probeProjects is { Count: > 0 })
                         {
                             nextPagination = PaginationHelper.CreateNextPagination(pagination, prioritizedRepositoriesHash, null, false);
                         }

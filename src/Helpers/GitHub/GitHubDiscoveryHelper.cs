@@ -61,28 +61,28 @@ public sealed class GitHubDiscoveryHelper : IGitHubDiscoveryHelper
         return allFilesWithContents;
     }
 
-    private ObjectDiscoveryFinishedEvent CreateObjectData(GitHubDirectoryDetails directoryDetails, string scanMessageId, RepositoryContent gitHubObj, string path)
+    private ObjectDiscoveryFinishedEvent CreateObjectData(GitHubDirectoryDetails directoryDetails, string scanMessageId, RepositoryContent content, string path)
     {
         // Created is fixed at the UTC minimum because no creation time is taken from the content,
         // and LastModified records the discovery time.
         var info = new ObjectInformation
         {
             ScanId = scanMessageId,
-            Name = gitHubObj.Name,
+            Name = content.Name,
             Path = path,
-            Hash = gitHubObj.Sha,
-            Size = gitHubObj.Size,
+            Hash = content.Sha,
+            Size = content.Size,
             ObjectStorageMetadata = (jalridex.mdcs.common.JsonParser<GitHubSdkObjectStorageMetadata>.Serialize(new GitHubSdkObjectStorageMetadata
             {
-                Path = gitHubObj.Path ?? string.Empty,
+                Path = content.Path ?? string.Empty,
                 RepositoryId = directoryDetails.RepositoryId,
             })) ?? string.Empty,
             Created = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc),
             LastModified = DateTime.UtcNow
         };
         var downloadResolution = GitHubDiscoveryDownloadUriResolver.Resolve(
-            gitHubObj.DownloadUrl,
-            gitHubObj.Url,
+            content.DownloadUrl,
+            content.Url,
             path);
         // Only the fallback source is logged, so a warning marks each file whose event points at
         // the API resource URL.
@@ -91,12 +91,12 @@ public sealed class GitHubDiscoveryHelper : IGitHubDiscoveryHelper
             _logger.LogWarning(
                 "GitHub repository content has no DownloadUrl; using Contents API Url as REST download endpoint (path: {Path}, name: {Name}).",
                 path,
-                gitHubObj.Name);
+                content.Name);
         }
 
         var downloadInformation = new RestDownloadObjectInformation
         {
-            Length = gitHubObj.Size,
+            Length = content.Size,
             Protocol = jalridex.mdcs.common.DownloadProtocol.REST,
             DownloadEndpoint = downloadResolution.Uri
         };

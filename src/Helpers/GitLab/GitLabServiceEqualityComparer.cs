@@ -11,19 +11,19 @@ internal static class GitLabServiceEqualityComparer
         {
             // Round-trips through JSON with case-insensitive options so the stored credentials
             // become the concrete credentials type, letting the type checks below apply.
-            var currentStorageCredentials = JsonSerializer.Deserialize<GitLabCredentialsMessage>(JsonSerializer.Serialize(gitLabStorage.StorageCredentials), global::Mddso.Common.Helpers.JsonSerializerHelper.CaseInsensitiveSerializerOptions);
-            if (currentStorageCredentials != null && currentStorageCredentials.CredentialsType == currentStorage.StorageCredentials?.CredentialsType)
+            var storageCredentials = JsonSerializer.Deserialize<GitLabCredentialsMessage>(JsonSerializer.Serialize(gitLabStorage.StorageCredentials), global::Mddso.Common.Helpers.JsonSerializerHelper.CaseInsensitiveSerializerOptions);
+            if (storageCredentials != null && storageCredentials.CredentialsType == currentStorage.StorageCredentials?.CredentialsType)
             {
                 // Only personal-token credentials are compared; any other matching type falls
                 // through and returns false.
-                if (currentStorageCredentials is GitLabPersonalTokenCredentialsMessage personalTokenCredentials)
+                if (storageCredentials is GitLabPersonalTokenCredentialsMessage personalTokenCredentials)
                 {
-                    var comparewith = currentStorage.StorageCredentials as GitLabPersonalTokenCredentialsMessage;
+                    var currentCredentials = currentStorage.StorageCredentials as GitLabPersonalTokenCredentialsMessage;
                     // Equal only if both token and domain match exactly, using case-sensitive
                     // ordinal string equality.
-                    return comparewith != null &&
-                        personalTokenCredentials.AccessToken.Equals(comparewith.AccessToken) &&
-                        personalTokenCredentials.Domain.Equals(comparewith.Domain);
+                    return currentCredentials != null &&
+                        personalTokenCredentials.AccessToken.Equals(currentCredentials.AccessToken) &&
+                        personalTokenCredentials.Domain.Equals(currentCredentials.Domain);
                 }
             }
         }

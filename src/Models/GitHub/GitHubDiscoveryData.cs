@@ -32,10 +32,10 @@ public sealed class GitHubDiscoveryData : StorageSpecificDiscoveryData
     {
         // Each missing or unresolvable value throws a DiscoveryException carrying the scan ID, so
         // discovery stops here rather than proceeding with an empty repository or branch.
-        var rawNativeProjectId = scanComposite.RepositoryId ?? throw new DiscoveryException($"Expected a repository ID to be provided in Scan extension table for scan with ID: {scanComposite.Id}");
+        var rawRepositoryId = scanComposite.RepositoryId ?? throw new DiscoveryException($"Expected a repository ID to be provided in Scan extension table for scan with ID: {scanComposite.Id}");
         // The raw stored value is resolved to the native repository ID; a null result is treated
         // as a failure, not passed on.
-        var repositoryId = MetadataHelper.GetRepoNativeId(rawNativeProjectId) ?? throw new DiscoveryException($"Could not fetch native repository id for repository with Id: {scanComposite.Id}");
+        var repositoryId = MetadataHelper.GetRepoNativeId(rawRepositoryId) ?? throw new DiscoveryException($"Could not fetch native repository id for repository with Id: {scanComposite.Id}");
         // The reference may name a branch or a tag; it is stored in Branch as given.
         var repositoryBranch = scanComposite.RepositoryReference ?? throw new DiscoveryException($"Expected a repository reference (branch/tag) to be provided in Scan extension table for scan with ID: {scanComposite.Id}");
 
