@@ -37,8 +37,7 @@ public class CustomRequestOptions : RequestOptions
     {
         request.ServerCertificateValidationCallback = ValidateCertificate;
 
-        var response = await base.GetResponseAsync(request, cancellationToken);
-        return response;
+        return await base.GetResponseAsync(request, cancellationToken);
     }
 
     /// <summary>

@@ -175,13 +175,12 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
                     PrioritizedRepositories = prioritizedRepositories,
                     Cursor = pagination.Cursor
                 };
-                var paginatedRepositories = await FetchPaginatedRepositories(
+                return await FetchPaginatedRepositories(
                     gitHubConnection,
                     paginationProps,
                     gitHubRepositories,
                     search,
                     cancellationToken);
-                return paginatedRepositories;
             }
         }
         catch (Exception ex)

@@ -184,9 +184,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
                     Cursor = pagination.Cursor
                 };
 
-                var response = await FetchPaginatedRepositories(gitLabCredentials, paginationProps, repositories, search, cancellationToken);
-
-                return response;
+                return await FetchPaginatedRepositories(gitLabCredentials, paginationProps, repositories, search, cancellationToken);
             }
         }
         catch (Exception e)
@@ -271,9 +269,7 @@ internal class GitLabEnumerateStorageContentStrategy : IEnumerateStorageContentS
 
             // The cursor is the id of the last project fetched before any filtering, so projects
             // dropped as already shown are still moved past on the next request.
-            var lastRepository = projects[^1].Id;
-
-            cursor = lastRepository.ToString();
+            cursor = projects[^1].Id.ToString();
 
             var repositories = projects
                 .Select(project => new RepositoriesToValidate<GitLabProject>

@@ -43,8 +43,7 @@ public sealed class GitHubDiscoveryHelper : IGitHubDiscoveryHelper
                     allFilesWithContents.AddRange(subDirFiles);
                     break;
                 case ContentType.File:
-                    var objDiscometaPath = CreateObjectData(rootDirectory, scanMessageId, content, repoContentPath);
-                    allFilesWithContents.Add(objDiscometaPath);
+                    allFilesWithContents.Add(CreateObjectData(rootDirectory, scanMessageId, content, repoContentPath));
                     break;
                 // Symlinks and submodules yield no event and are not followed.
                 case ContentType.Symlink:

@@ -27,12 +27,10 @@ public sealed class GitLabDiscoveryData : StorageSpecificDiscoveryData
                         throw new DiscoveryException(
                             $"Expected a repository reference (branch/tag) to be provided in Scan extension table for scan with ID: {scanComposite.Id}");
 
-        var res = new GitLabDiscoveryData
+        return new GitLabDiscoveryData
         {
             RepositoryId = repositoryId,
             Branch = branch
         };
-
-        return res;
     }
 }

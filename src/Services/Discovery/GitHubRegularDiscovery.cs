@@ -49,13 +49,11 @@ internal sealed class GitHubRegularDiscovery : IDiscovery
         
         // The handler is chosen by the same discovery mode that chose the directory details above,
         // so the two always agree.
-        var discoveryInformation = await _gitHubDiscoveryHandlerFactory.CreateDiscoveryHandler(discoveryData.DiscoveryInformation.DiscoveryMode).Handle(
+        return await _gitHubDiscoveryHandlerFactory.CreateDiscoveryHandler(discoveryData.DiscoveryInformation.DiscoveryMode).Handle(
             gitHubClient,
             gitHubDirectoryDetails,
             discoveryData.ScanMessage.Id,
             cancellationToken);
-
-        return discoveryInformation;
     }
     
     /// <summary>
@@ -110,7 +108,7 @@ internal sealed class GitHubRegularDiscovery : IDiscovery
         // long.Parse throws FormatException or OverflowException for an id that is not a 64-bit
         // integer, and not a DiscoveryException.
         var discoveryRepository = await gitHubClient.Repository.Get(long.Parse(repositoryId));
-        var gitHubDirectoryDetails = discoveryRepository != null
+        return discoveryRepository != null
             ? new GitHubDirectoryDetails
             {
                 RepositoryId = discoveryRepository.Id,
@@ -118,7 +116,5 @@ internal sealed class GitHubRegularDiscovery : IDiscovery
                 Path = string.Empty
             }
             : throw new DiscoveryException($"Unable to find repository with ID: {repositoryId}");
-
-        return gitHubDirectoryDetails;
     }
 }
