@@ -225,7 +225,7 @@ internal class GitHubEnumerateStorageContentStrategy : IEnumerateStorageContentS
                 gitHubConnectionName, 
                 search, 
                 numberOfItemsRequested, 
-                cursor?.ToString(), 
+                cursor, 
                 cancellationToken);
 
             var repositories = gitHubPage.Repositories;
