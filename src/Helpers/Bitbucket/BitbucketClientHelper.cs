@@ -8,6 +8,7 @@ using Polly.Contrib.WaitAndRetry;
 using Polly.Retry;
 using Jalridex.Mddso.SourceCode.Classes;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Exceptions;
 using Jalridex.Mddso.SourceCode.Exceptions.Bitbucket;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket;
@@ -173,7 +174,7 @@ public static class BitbucketClientHelper
         }
 
         // set client Bitbucket scan timeout to 5 minutes
-        bitbucketHttpClient.Timeout = TimeSpan.FromMinutes(5);
+        bitbucketHttpClient.Timeout = TimeSpan.FromMinutes(BitbucketConstants.HttpRequestTimeoutInMinutes);
 
         return bitbucketHttpClient;
     }

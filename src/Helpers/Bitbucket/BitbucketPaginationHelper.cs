@@ -6,6 +6,7 @@ using Mddso.Common.Services.Interfaces.ServiceSpecific;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket.Cloud;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket.Client;
 
@@ -168,7 +169,7 @@ public sealed class BitbucketPaginationHelper : IBitbucketPaginationHelper
         // An empty cursor means start from page 1.
         if (string.IsNullOrWhiteSpace(cursor))
         {
-            return new Pagination(pageSize, 1);
+            return new Pagination(pageSize, BitbucketConstants.BitbucketFallBackPageNumber);
         }
 
         // The cursor must be a non-negative integer offset. Anything else is rejected instead of
@@ -199,9 +200,9 @@ public sealed class BitbucketPaginationHelper : IBitbucketPaginationHelper
         return bitbucketClient switch
         {
             IBitbucketCloudClient => PaginationHelper.ConvertOffsetToPageBasedPagination(offset, limit,
-                maximumTakeLimit: 100),
+                maximumTakeLimit: BitbucketConstants.BitbucketCloudApiMaxPageSize),
             IBitbucketDataCenterClient => PaginationHelper.ConvertOffsetToPageBasedPagination(offset, limit,
-                maximumTakeLimit: 1000),
+                maximumTakeLimit: BitbucketConstants.BitbucketDataCenterApiMaxPageSize),
             _ => throw new InvalidOperationException("Unsupported Bitbucket client type.")
         };
     }

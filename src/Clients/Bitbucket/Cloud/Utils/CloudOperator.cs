@@ -10,6 +10,7 @@ using Helpers.Bitbucket;
 using global::Mddso.Common.Extensions;
 using global::Mddso.Common.Models.Pagination;
 using System.Text.Json;
+using Constants;
 
 
 public static class CloudOperator
@@ -48,7 +49,7 @@ public static class CloudOperator
 
         // The page size is 100 when no pagination is given, and the page parameter is only added
         // for page numbers above zero.
-        var pageSize = pagination?.PageSize ?? 100;
+        var pageSize = pagination?.PageSize ?? BitbucketConstants.BitbucketCloudApiMaxPageSize;
         string pagePart = pagination?.Page > 0 ? $"&page={pagination.Page}" : "";
 
         // Both filters go into one q value, joined with AND and escaped as a whole.
@@ -88,7 +89,7 @@ public static class CloudOperator
     {
         var branches = new List<BitbucketCloudBranch>();
 
-        var pageSize = pagination?.PageSize ?? 100;
+        var pageSize = pagination?.PageSize ?? BitbucketConstants.BitbucketCloudApiMaxPageSize;
         var pagePart = pagination?.Page > 0 ? $"&page={pagination.Page}" : "";
         // The whole name filter is escaped as a single query value, so quotes and spaces in the
         // search term survive.
@@ -148,7 +149,7 @@ public static class CloudOperator
         
         // This always follows every "next" link, so a large folder is returned in full rather than
         // page by page.
-        var url = $"2.0/repositories/{repositoryFullName}/src/{refSubUrl}{encodedPath}?pagelen={100}";
+        var url = $"2.0/repositories/{repositoryFullName}/src/{refSubUrl}{encodedPath}?pagelen={BitbucketConstants.BitbucketCloudApiMaxPageSize}";
 
         while (!string.IsNullOrEmpty(url))
         {

@@ -1,4 +1,5 @@
 using Jalridex.Mddso.SourceCode.Classes;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Exceptions.Bitbucket;
 using Jalridex.Mddso.SourceCode.Helpers.Bitbucket;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket.Client;
@@ -115,7 +116,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             var isLastPage = false;
             while (!isLastPage && !cancellationToken.IsCancellationRequested)
             {
-                var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>($"{url}?limit={1000}&start={start}", httpClientRetryHandler, cancellationToken);
+                var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>($"{url}?limit={BitbucketConstants.BitbucketDataCenterApiMaxPageSize}&start={start}", httpClientRetryHandler, cancellationToken);
                 // One match is enough to know the search has more results, so the rest of the
                 // pages are not fetched.
                 if (response.Values.Any(repo => repo.Slug.Contains(search!, StringComparison.OrdinalIgnoreCase))) { return false; }
