@@ -85,7 +85,7 @@ public static class BitbucketClientHelper
         // "a/b/c" gives 3.
         var itemsInPath = decodedRepositoryId.Split('/').Length;
         // Accepts 2 or 3 segments, meaning exactly one or two slashes.
-        var isValidPath = itemsInPath <= 03 && itemsInPath > 01;
+        var isValidPath = itemsInPath <= 3 && itemsInPath > 1;
         if (!isValidPath)
         {
             throw new DiscoveryException("Invalid bitbucket RepositoryID, it must include either 1 or 2 / characters but we got: " + decodedRepositoryId);
