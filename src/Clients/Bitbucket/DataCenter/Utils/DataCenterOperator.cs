@@ -70,8 +70,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                var pagination_qeury = DataCenterHelper.GeneratePaginationQueryParam(pagination?.PageSize, pagination?.Page, start);
-                var requestUrl = $"{url}?{pagination_qeury}";
+                var paginationQuery = DataCenterHelper.GeneratePaginationQueryParam(pagination?.PageSize, pagination?.Page, start);
+                var requestUrl = $"{url}?{paginationQuery}";
 
                 var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>(requestUrl, httpClientRetryHandler, cancellationToken);
 
@@ -313,10 +313,10 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             // valid URL path.
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/browse/{filePath}{refSubUrl}";
 
-            // The flag is true when no reference is set, the reverse of the same-named flag
-            // elsewhere, so here true selects "?" and false selects "&".
-            var hasReferenceFilter = string.IsNullOrWhiteSpace(refSubUrl);
-            var requestUrl = $"{url}{(hasReferenceFilter ? "?" : "&")}size=true";
+            // The flag is true when no reference is set, so here true selects "?" and false
+            // selects "&".
+            var noReferenceFilter = string.IsNullOrWhiteSpace(refSubUrl);
+            var requestUrl = $"{url}{(noReferenceFilter ? "?" : "&")}size=true";
 
             var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterFileSize>(requestUrl, httpClientRetryHandler, cancellationToken);
             return response.Size;
