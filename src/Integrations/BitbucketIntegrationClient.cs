@@ -162,14 +162,13 @@ namespace Jalridex.Mddso.SourceCode.Integrations
 
         private async Task<BitbucketClientRepository> GetRepository(IBitbucketIdentity identity, CancellationToken cancellationToken)
         {
-            BitbucketClientRepository repository = _client switch
+            return _client switch
             {
                 IBitbucketCloudClient cloudClient => await cloudClient.GetRepository(identity.GetRepositoryId(), cancellationToken)
                     ?? throw new BitbucketClientException($"Repository not found: {identity.GetRepositoryId()}"),
                 IBitbucketDataCenterClient dataCenterClient => await dataCenterClient.GetRepository(identity.GetRepositoryOwnerFilter(), identity.GetRepositorySlug(), cancellationToken),
                 _ => throw new NotSupportedException($"Unsupported Bitbucket client type: {_client.GetType().Name}")
             };
-            return repository;
         }
 
         private static HttpClient BuildHttpClient(BitbucketCredentialsMessage credentials, IHttpClientProvider httpClientProvider)

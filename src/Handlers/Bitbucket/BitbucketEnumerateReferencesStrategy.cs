@@ -146,15 +146,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Bitbucket
                 };
             }
 
-            var response = new EnumerateRepositoryReferenceResponse
+            return new EnumerateRepositoryReferenceResponse
             {
                 Result = RpcResponse.ResultType.Success,
                 References = [.. paginatedBranches.Select(b => b.Name)],
                 TotalReferences = totalReferences,
                 DefaultReference = defaultReference
             };
-
-            return response;
         }
     }
 }

@@ -170,9 +170,7 @@ internal class BitbucketEnumerateStorageContentStrategy : IEnumerateStorageConte
                 Pagination = pagination,
                 Cursor = pagination.Cursor
             };
-            var response = await FetchPaginatedRepositories(bitbucketPaginationHelper, paginationProps, repositoriesList, search, cancellationToken);
-
-            return response;
+            return await FetchPaginatedRepositories(bitbucketPaginationHelper, paginationProps, repositoriesList, search, cancellationToken);
         }
         catch (Exception ex)
         {

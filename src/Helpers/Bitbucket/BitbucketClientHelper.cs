@@ -199,8 +199,7 @@ public static class BitbucketClientHelper
             try
             {
                 // A JSON "null" body deserializes to null, which is treated as a failure here.
-                var parsedResponse = System.Text.Json.JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
-                return parsedResponse;
+                return System.Text.Json.JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
             }
             catch (JsonException ex)
             {

@@ -154,14 +154,12 @@ public sealed class BitbucketPaginationHelper : IBitbucketPaginationHelper
 
     public async Task<BitbucketClientRepository?> GetBitbucketRepository(IBitbucketIdentity bitbucketIdentity, CancellationToken cancellationToken)
     {
-        BitbucketClientRepository bitbucketClientRepository = bitbucketClient switch
+        return bitbucketClient switch
         {
             IBitbucketCloudClient cloudClient => await cloudClient.GetRepository(bitbucketIdentity.GetRepositoryId(), cancellationToken),
             IBitbucketDataCenterClient dataCenterClient => await dataCenterClient.GetRepository(bitbucketIdentity.GetRepositoryOwnerFilter(), bitbucketIdentity.GetRepositorySlug(), cancellationToken),
             _ => throw new InvalidOperationException("Unsupported Bitbucket client type.")
         };
-
-        return bitbucketClientRepository;
     }
 
     public Pagination CreateBitbucketPagination(string cursor, ushort pageSize)

@@ -409,8 +409,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
       // newest first.
       if (commits.Values.Count != 0)
       {
-        var latestCommitHash = commits.Values.First().Id;
-        return latestCommitHash;
+        return commits.Values.First().Id;
       }
 
       throw new BitbucketClientException("No commits found for the specified file.");
@@ -505,8 +504,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter
     {
       try
       {
-        var branchInfo = await DataCenterOperator.GetBranch(ownerFilter, repositorySlug, branchName, HttpClientRetryHandler, cancellationToken);
-        return branchInfo;
+        return await DataCenterOperator.GetBranch(ownerFilter, repositorySlug, branchName, HttpClientRetryHandler, cancellationToken);
       }
       catch (Exception)
       {

@@ -169,7 +169,7 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
     {
         // The file hash doubles as the commit hash in the storage metadata, and LastModified
         // reuses CreatedAt because the listing supplies only one timestamp.
-        var objectInformation = new ObjectInformation
+        return new ObjectInformation
         {
             ScanId = discoveryData.ScanMessage.Id,
             Name = file.Name,
@@ -186,7 +186,6 @@ internal sealed class BitbucketRegularDiscovery : IDiscovery
             Created = file.CreatedAt,
             LastModified = file.CreatedAt
         };
-        return objectInformation;
     }
 
     private static RestDownloadObjectInformation CreateDownloadObjectInformation(BitbucketClientRepositoryContent file, IBitbucketClient bitbucketClient)

@@ -124,7 +124,7 @@ internal sealed class BitbucketRepositoryArchiveDiscovery : IDiscovery
     {
         // Size and hash stay empty because the archive is not fetched at discovery; timestamps are
         // discovery time, not commit time.
-        var objectInformation = new ObjectInformation
+        return new ObjectInformation
         {
             ScanId = discoveryData.ScanMessage.Id,
             Name = filename,
@@ -142,6 +142,5 @@ internal sealed class BitbucketRepositoryArchiveDiscovery : IDiscovery
             Created = DateTime.UtcNow,
             LastModified = DateTime.UtcNow
         };
-        return objectInformation;
     }
 }

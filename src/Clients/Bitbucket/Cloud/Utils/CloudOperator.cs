@@ -205,9 +205,7 @@ public static class CloudOperator
 
     public static async Task<BitbucketCloudCommit> GetCommit(string repositoryFullName, string hash, HttpClientRetryHandler httpClientRetryHandler, CancellationToken cancellationToken = default)
     {
-        var commit = await BitbucketClientHelper.GetAsync<BitbucketCloudCommit>($"2.0/repositories/{repositoryFullName}/commit/{hash}", httpClientRetryHandler, cancellationToken);
-        
-        return commit;
+        return await BitbucketClientHelper.GetAsync<BitbucketCloudCommit>($"2.0/repositories/{repositoryFullName}/commit/{hash}", httpClientRetryHandler, cancellationToken);
     }
     
     /// <summary>

@@ -24,9 +24,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterRepository>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterRepository>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<List<BitbucketDataCenterProject>> GetAllProjects(HttpClientRetryHandler httpClientRetryHandler, CancellationToken cancellationToken = default)
@@ -102,9 +100,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
                 if (pagination is not null || isLastPage || response.Values.Count == 0 || start == 0) { break; }
             }
 
-            var datacenter_pagination = new BitbucketDataCenterPage { Repositories = repositories, IsLastPage = isLastPage, NextCursor = start };
-
-            return datacenter_pagination;
+            return new BitbucketDataCenterPage { Repositories = repositories, IsLastPage = isLastPage, NextCursor = start };
         }
 
         /// <summary>
@@ -134,9 +130,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             }
             var url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/default-branch";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterDefaultBranch>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterDefaultBranch>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<BitbucketDataCenterBranch> GetBranch(string ownerFilter, string repositorySlug, string reference, HttpClientRetryHandler httpClientRetryHandler, CancellationToken cancellationToken = default)
@@ -198,9 +192,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             var url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/commit/{hash}";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterCommit>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterCommit>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<List<BitbucketRepositoryContentPathChildren>> GetContent(string ownerFilter, string repositorySlug, string path, HttpClientRetryHandler httpClientRetryHandler, string? reference = null, CancellationToken cancellationToken = default)
