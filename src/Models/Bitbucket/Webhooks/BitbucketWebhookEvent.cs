@@ -78,11 +78,11 @@ public abstract record BitbucketWebhookEvent
 		// Throws InsufficientExecutionStackException instead of overflowing the stack when
 		// printing recurses too deeply.
 		System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
-		builder.Append("RepositoryId = "); builder.Append((object?)this.RepositoryId);
-		builder.Append(", RepositoryName = "); builder.Append((object?)this.RepositoryName);
-		builder.Append(", RepositoryReferenceName = "); builder.Append((object?)this.RepositoryReferenceName);
-		builder.Append(", RepositoryPath = "); builder.Append((object?)this.RepositoryPath);
-		builder.Append(", UserName = "); builder.Append((object?)this.UserName);
+		builder.Append("RepositoryId = "); builder.Append(this.RepositoryId);
+		builder.Append(", RepositoryName = "); builder.Append(this.RepositoryName);
+		builder.Append(", RepositoryReferenceName = "); builder.Append(this.RepositoryReferenceName);
+		builder.Append(", RepositoryPath = "); builder.Append(this.RepositoryPath);
+		builder.Append(", UserName = "); builder.Append(this.UserName);
 		builder.Append(", GenericEventKey = "); builder.Append(GenericEventKey.ToString());
 		return true;
 	}
