@@ -21,7 +21,7 @@ namespace Jalridex.Mddso.SourceCode.Helpers.Bitbucket;
 
 public static class BitbucketClientHelper
 {
-    public static string GenerateFilename(IBitbucketIdentity repoIdentity, string reference, global::Mddso.Common.Services.Interfaces.ArchiveType archiveType)
+    public static string GenerateFilename(IBitbucketIdentity repoIdentity, string reference, ArchiveType archiveType)
     {
         // Slashes in the owner filter and the reference become underscores so the name stays one
         // path segment; owner "team/proj", slug "api", reference "feature/x" and a ".zip" extension
@@ -199,7 +199,7 @@ public static class BitbucketClientHelper
             try
             {
                 // A JSON "null" body deserializes to null, which is treated as a failure here.
-                return System.Text.Json.JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
+                return JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
             }
             catch (JsonException ex)
             {

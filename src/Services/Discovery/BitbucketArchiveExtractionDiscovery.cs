@@ -80,7 +80,7 @@ public class BitbucketArchiveExtractionDiscovery : IDiscovery
             ArchiveType = ArchiveType.Zip,
             ScanId = discoveryData.ScanMessage.Id,
             DownloadInformation =
-                global::Mddso.Common.Services.Interfaces.DownloadHelper.GenerateZipDownloadInformation(
+                DownloadHelper.GenerateZipDownloadInformation(
                     downloadLink, filename, authorizationInformation),
             DiscoveryData = discoveryData
         }, cancellationToken) ?? throw new DiscoveryException("DiscoverArchiveResponse is null!");
@@ -93,7 +93,7 @@ public class BitbucketArchiveExtractionDiscovery : IDiscovery
 
         // The handler's discovered files are returned under the Success state.
         return new DiscoveryRequestFinishedInformation(
-            global::Mddso.Common.Events.Discovery.DiscoveryRequestFinishedState.Success)
+            DiscoveryRequestFinishedState.Success)
         {
             DiscoveredObjects = response.DiscoveredFiles
         };
