@@ -8,6 +8,7 @@ using Polly.Contrib.WaitAndRetry;
 using Polly.Retry;
 using Jalridex.Mddso.SourceCode.Classes;
 using Jalridex.Mddso.SourceCode.Clients.Bitbucket;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Exceptions;
 using Jalridex.Mddso.SourceCode.Exceptions.Bitbucket;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket;
@@ -20,7 +21,7 @@ namespace Jalridex.Mddso.SourceCode.Helpers.Bitbucket;
 
 public static class BitbucketClientHelper
 {
-    public static string GenerateFilename(IBitbucketIdentity repoIdentity, string reference, global::Mddso.Common.Services.Interfaces.ArchiveType archiveType)
+    public static string GenerateFilename(IBitbucketIdentity repoIdentity, string reference, ArchiveType archiveType)
     {
         // Slashes in the owner filter and the reference become underscores so the name stays one
         // path segment; owner "team/proj", slug "api", reference "feature/x" and a ".zip" extension
@@ -84,7 +85,7 @@ public static class BitbucketClientHelper
         // "a/b/c" gives 3.
         var itemsInPath = decodedRepositoryId.Split('/').Length;
         // Accepts 2 or 3 segments, meaning exactly one or two slashes.
-        var isValidPath = itemsInPath <= 03 && itemsInPath > 01;
+        var isValidPath = itemsInPath <= 3 && itemsInPath > 1;
         if (!isValidPath)
         {
             throw new DiscoveryException("Invalid bitbucket RepositoryID, it must include either 1 or 2 / characters but we got: " + decodedRepositoryId);
@@ -173,7 +174,7 @@ public static class BitbucketClientHelper
         }
 
         // set client Bitbucket scan timeout to 5 minutes
-        bitbucketHttpClient.Timeout = TimeSpan.FromMinutes(5);
+        bitbucketHttpClient.Timeout = TimeSpan.FromMinutes(BitbucketConstants.HttpRequestTimeoutInMinutes);
 
         return bitbucketHttpClient;
     }
@@ -198,8 +199,7 @@ public static class BitbucketClientHelper
             try
             {
                 // A JSON "null" body deserializes to null, which is treated as a failure here.
-                var parsedResponse = System.Text.Json.JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
-                return parsedResponse;
+                return JsonSerializer.Deserialize<T>(responseBody, JsonSerializerHelper.CaseInsensitiveSerializerOptions) ?? throw new BitbucketClientException("Deserialization produced null for HTTP response " + responseBody + " for type: " + typeof(T).FullName);
             }
             catch (JsonException ex)
             {

@@ -1,4 +1,5 @@
 using Jalridex.Mddso.SourceCode.Classes;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Exceptions.Bitbucket;
 using Jalridex.Mddso.SourceCode.Helpers.Bitbucket;
 using Jalridex.Mddso.SourceCode.Models.Bitbucket.Client;
@@ -23,9 +24,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterRepository>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterRepository>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<List<BitbucketDataCenterProject>> GetAllProjects(HttpClientRetryHandler httpClientRetryHandler, CancellationToken cancellationToken = default)
@@ -69,8 +68,8 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                var pagination_qeury = DataCenterHelper.GeneratePaginationQueryParam(pagination?.PageSize, pagination?.Page, start);
-                var requestUrl = $"{url}?{pagination_qeury}";
+                var paginationQuery = DataCenterHelper.GeneratePaginationQueryParam(pagination?.PageSize, pagination?.Page, start);
+                var requestUrl = $"{url}?{paginationQuery}";
 
                 var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>(requestUrl, httpClientRetryHandler, cancellationToken);
 
@@ -101,9 +100,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
                 if (pagination is not null || isLastPage || response.Values.Count == 0 || start == 0) { break; }
             }
 
-            var datacenter_pagination = new BitbucketDataCenterPage { Repositories = repositories, IsLastPage = isLastPage, NextCursor = start };
-
-            return datacenter_pagination;
+            return new BitbucketDataCenterPage { Repositories = repositories, IsLastPage = isLastPage, NextCursor = start };
         }
 
         /// <summary>
@@ -115,7 +112,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             var isLastPage = false;
             while (!isLastPage && !cancellationToken.IsCancellationRequested)
             {
-                var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>($"{url}?limit={1000}&start={start}", httpClientRetryHandler, cancellationToken);
+                var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterResponse<BitbucketDataCenterRepository>>($"{url}?limit={BitbucketConstants.BitbucketDataCenterApiMaxPageSize}&start={start}", httpClientRetryHandler, cancellationToken);
                 // One match is enough to know the search has more results, so the rest of the
                 // pages are not fetched.
                 if (response.Values.Any(repo => repo.Slug.Contains(search!, StringComparison.OrdinalIgnoreCase))) { return false; }
@@ -133,9 +130,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             }
             var url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/default-branch";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterDefaultBranch>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterDefaultBranch>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<BitbucketDataCenterBranch> GetBranch(string ownerFilter, string repositorySlug, string reference, HttpClientRetryHandler httpClientRetryHandler, CancellationToken cancellationToken = default)
@@ -197,9 +192,7 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
 
             var url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/commit/{hash}";
 
-            var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterCommit>(url, httpClientRetryHandler, cancellationToken);
-
-            return response;
+            return await BitbucketClientHelper.GetAsync<BitbucketDataCenterCommit>(url, httpClientRetryHandler, cancellationToken);
         }
 
         public static async Task<List<BitbucketRepositoryContentPathChildren>> GetContent(string ownerFilter, string repositorySlug, string path, HttpClientRetryHandler httpClientRetryHandler, string? reference = null, CancellationToken cancellationToken = default)
@@ -312,10 +305,10 @@ namespace Jalridex.Mddso.SourceCode.Clients.Bitbucket.DataCenter.Utils
             // valid URL path.
             string url = $"rest/api/latest/{ownerFilter}repos/{repositorySlug}/browse/{filePath}{refSubUrl}";
 
-            // The flag is true when no reference is set, the reverse of the same-named flag
-            // elsewhere, so here true selects "?" and false selects "&".
-            var hasReferenceFilter = string.IsNullOrWhiteSpace(refSubUrl);
-            var requestUrl = $"{url}{(hasReferenceFilter ? "?" : "&")}size=true";
+            // The flag is true when no reference is set, so here true selects "?" and false
+            // selects "&".
+            var noReferenceFilter = string.IsNullOrWhiteSpace(refSubUrl);
+            var requestUrl = $"{url}{(noReferenceFilter ? "?" : "&")}size=true";
 
             var response = await BitbucketClientHelper.GetAsync<BitbucketDataCenterFileSize>(requestUrl, httpClientRetryHandler, cancellationToken);
             return response.Size;
