@@ -192,9 +192,7 @@ public sealed class AzureDevOpsClient : IAzureDevOpsClient
             var projects = await GetProjects(cancellationToken);
             // ToDictionary throws if two projects share an ID; project IDs are expected to be
             // unique.
-            var projectDictionary = projects.Where(p => projectIds.Contains(p.Id)).ToDictionary(p => p.Id, p => p);
-
-            return projectDictionary;
+            return projects.Where(p => projectIds.Contains(p.Id)).ToDictionary(p => p.Id, p => p);
         }
         catch (HttpRequestException ex)
         {
@@ -386,8 +384,7 @@ public sealed class AzureDevOpsClient : IAzureDevOpsClient
             var response = await _httpClient.GetAsync(url, cancellationToken);
             response.EnsureSuccessStatusCode();
 
-            var result = await response.Content.ReadAsStringAsync(cancellationToken);
-            return result;
+            return await response.Content.ReadAsStringAsync(cancellationToken);
         }
         catch (HttpRequestException ex)
         {
@@ -420,8 +417,7 @@ public sealed class AzureDevOpsClient : IAzureDevOpsClient
             }
             response.EnsureSuccessStatusCode();
 
-            var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
-            return stream;
+            return await response.Content.ReadAsStreamAsync(cancellationToken);
         }
         catch (HttpRequestException ex)
         {

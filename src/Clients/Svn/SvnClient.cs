@@ -42,8 +42,7 @@ public sealed class SvnClient : ISvnClient
             throw new HttpRequestException($"SVN Request failed with status code {response.StatusCode}. Error: {error}");
         }
 
-        var result = await response.Content.ReadAsStringAsync(cancellationToken);
-        return result;
+        return await response.Content.ReadAsStringAsync(cancellationToken);
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 // 4. Handle non-paginated requests
                 if (pagination == null || string.IsNullOrEmpty(contentFilter))
                 {
-                    var nonPaginatedResponse = new EnumerateStorageContentRpcResponse
+                    return new EnumerateStorageContentRpcResponse
                     {
                         Result = RpcResponse.ResultType.Success,
                         ResponseMessage = searchTerm != null && totalRepositories == 0 
@@ -112,8 +112,6 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                             Repositories = filteredRepositories
                         }))
                     };
-                    
-                    return nonPaginatedResponse;
                 }
 
                 // 5. Handle paginated requests
@@ -290,7 +288,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 isLastPage);
 
             // Return final response
-            var response = new EnumerateStorageContentRpcResponse
+            return new EnumerateStorageContentRpcResponse
             {
                 Result = RpcResponse.ResultType.Success,
                 ResponseMessage = "Azure DevOps repositories enumerated successfully",
@@ -302,8 +300,6 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                     PrioritizedRepositories = workingPrioritizedRepositories
                 }))
             };
-
-            return response;
         }
 
         #endregion

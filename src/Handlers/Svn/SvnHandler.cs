@@ -28,8 +28,7 @@ public sealed class SvnHandler(
         // credentials from an unreachable server.
         try
         {
-            bool result = await _client.CheckConnection(svnCredentials, cancellationToken);
-            return result;
+            return await _client.CheckConnection(svnCredentials, cancellationToken);
         }
         catch (Exception ex)
         {

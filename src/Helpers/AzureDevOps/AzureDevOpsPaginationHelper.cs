@@ -22,9 +22,7 @@ public sealed class AzureDevOpsPaginationHelper(ILogger<AzureDevOpsPaginationHel
         var repositoryDtos = await client.GetRepositories(filter, cancellationToken);
 
         // Transform to domain model
-        var allRepositories = repositoryDtos.Select(repo => MapToRepository(repo, connectionName)).ToList();
-
-        return allRepositories;
+        return repositoryDtos.Select(repo => MapToRepository(repo, connectionName)).ToList();
     }
 
     /// <summary>
