@@ -69,8 +69,8 @@ public sealed class SvnClient : ISvnClient
 
         if (credentials is SvnBasicAuthCredentialsMessage basic)
         {
-            var byteArray = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{basic.Username}:{basic.Password}"));
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", byteArray);
+            var encodedCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{basic.Username}:{basic.Password}"));
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
         }
         else
         {

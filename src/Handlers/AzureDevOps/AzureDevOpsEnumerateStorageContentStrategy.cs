@@ -185,13 +185,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 // This hash of the updated prioritized list is returned as the next page's content
                 // filter. When that filter is non-empty, EnumerateStorageContent takes the
                 // paginated path for the next request.
-                var newhashContentFilter = ObjectHashHelper.ComputeObjectHash(prioritizedRepositories);
+                var newHashContentFilter = ObjectHashHelper.ComputeObjectHash(prioritizedRepositories);
                 // The page counts as last here only when the validated repositories alone equal
                 // the whole fetched list.
                 var finalIsLastPage = validatedScannedRepositories.Count == allRepositories.Count;
                 var finalNextPagination = PaginationHelper.CreateNextPagination(
                     pagination, 
-                    newhashContentFilter,
+                    newHashContentFilter,
                     pagination.Cursor,  // Keep same cursor (don't advance)
                     finalIsLastPage);
                 

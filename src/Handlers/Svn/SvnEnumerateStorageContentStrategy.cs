@@ -73,9 +73,9 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
             var connectionName = storageMessage.Name;
             var connectionID = storageMessage.Id;
-            var request = enumerateStorageContentEvent.Search;
+            var searchTerm = enumerateStorageContentEvent.Search;
 
-            var paginationProps = enumerateStorageContentEvent.Pagination;
+            var pagination = enumerateStorageContentEvent.Pagination;
 
             try
             {
@@ -133,13 +133,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     };
                 }
 
-                var searchFilteredRepositories = _svnPaginationHelper.GetSearchRepositories(result, request);
+                var searchFilteredRepositories = _svnPaginationHelper.GetSearchRepositories(result, searchTerm);
 
                 var totalRepositories = searchFilteredRepositories.Count;
 
                 // An empty result is reported as a success only when a search term was given. With
                 // no term, the code carries on with zero matches.
-                if (request != null && totalRepositories == 0)
+                if (searchTerm != null && totalRepositories == 0)
                 {
                     _logger.LogInformation("No repositories match search criteria for connection: {ConnectionName}", connectionName);
 
@@ -160,7 +160,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 // Without pagination every match goes back in one response, with no prioritizing
                 // and no cursor.
-                if (paginationProps == null)
+                if (pagination == null)
                 {
                     _logger.LogInformation("Retrieved {Count} Svn repositories", totalRepositories);
 
@@ -181,10 +181,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
 
                 // A missing PageSize becomes 0. The later subtraction from 0 and the while loop
                 // then depend on how the narrowed values compare against zero.
-                var numberOfRequestedItems = paginationProps.PageSize ?? 0;
+                var numberOfRequestedItems = pagination.PageSize ?? 0;
 
                 // If there is a search then we'll not prioritize so we will fetch distinct repository every time.
-                var prioritizedRepositories = request != null
+                var prioritizedRepositories = searchTerm != null
                     ? []
                     : enumerateStorageContentEvent.PrioritizedRepositories ?? await _repositoryHelper.GetScannedRepositories(connectionID ?? "", cancellationToken);
 
@@ -216,7 +216,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     // size of 5, 3 come back scanned and isEnd is true.
                     var allRequestedReposObtained = validatedScannedRepositories.Count == totalRepositories;
 
-                    var nextPagination = PaginationHelper.CreateNextPagination(paginationProps, objectHash, null, allRequestedReposObtained);
+                    var nextPagination = PaginationHelper.CreateNextPagination(pagination, objectHash, null, allRequestedReposObtained);
 
                     _logger.LogInformation("Retrieved {Count} prioritized SVN repositories", validatedScannedRepositories.Count);
 
@@ -237,16 +237,16 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     };
                 }
 
-                var paginationPropsForSvnFetchPaginatedRepositories = new PaginationProps
+                var paginationProps = new PaginationProps
                 {
                     NumberOfRequestedItems = numberOfRequestedItems,
                     PrioritizedRepositories = prioritizedRepositories,
-                    Pagination = paginationProps,
-                    Cursor = paginationProps.Cursor,
+                    Pagination = pagination,
+                    Cursor = pagination.Cursor,
                     ConnectionName = connectionName
                 };
 
-                return SvnEnumerateStorageContentStrategy.FetchPaginatedRepositories(paginationPropsForSvnFetchPaginatedRepositories, validatedScannedRepositories, searchFilteredRepositories);
+                return SvnEnumerateStorageContentStrategy.FetchPaginatedRepositories(paginationProps, validatedScannedRepositories, searchFilteredRepositories);
             }
             catch (Exception ex)
             {

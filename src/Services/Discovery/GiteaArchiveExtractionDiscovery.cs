@@ -38,7 +38,7 @@ public class GiteaArchiveExtractionDiscovery : IDiscovery
     {
         // Only Gitea credentials are accepted; any other storage message type stops discovery
         // before a link or header is built.
-        if (discoveryData.StorageMessage is not SourceCodeDiscoveryStorageMessage<GiteaCredentialsMessage> gitHubStorageMessage)
+        if (discoveryData.StorageMessage is not SourceCodeDiscoveryStorageMessage<GiteaCredentialsMessage> giteaStorageMessage)
         {
             throw new DiscoveryException($"Invalid storage message type: Expected GiteaDiscoveryStorageMessage but got {discoveryData.StorageMessage.GetType()}");
         }
@@ -52,12 +52,12 @@ public class GiteaArchiveExtractionDiscovery : IDiscovery
         // filename are built from.
         var repositoryId = MetadataHelper.GetRepoNativeId(repositoryDiscoveryData.RepositoryId);
         var branch = repositoryDiscoveryData.Branch;
-        var giteaUrlBuilder = new GiteaUrlBuilder(gitHubStorageMessage.Credentials.Domain);
+        var giteaUrlBuilder = new GiteaUrlBuilder(giteaStorageMessage.Credentials.Domain);
         var repositoryDownloadLink = giteaUrlBuilder.BuildRepositoryDownloadLink(repositoryId, branch, ArchiveType.Zip);
         var filename = GiteaClientHelper.GenerateFilename(repositoryId, branch, ArchiveType.Zip);
         // The authorization header is built from the whole storage message, and the archive
         // download sends it along with the link.
-        var auth = GiteaClientHelper.GenerateAuthorizationInformation(gitHubStorageMessage);
+        var auth = GiteaClientHelper.GenerateAuthorizationInformation(giteaStorageMessage);
         
         _logger.LogInformation("Using Gitea Repository Download link: {DownloadLink} with filename {FileName}.", repositoryDownloadLink, filename);
 
