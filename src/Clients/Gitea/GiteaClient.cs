@@ -239,7 +239,7 @@ public sealed class GiteaClient : IGiteaClient
             if (fileMetadata == null)
             {
                 _logger.LogInformation("No metadata found for file {filePath}", filePath);
-                throw new GiteaClientException($"Failed to get Gitea file metadata for '{filePath}' in repository '{repositoryFullName}': {"File metadata was null"}");
+                throw new GiteaClientException($"Failed to get Gitea file metadata for '{filePath}' in repository '{repositoryFullName}': File metadata was null");
             }
 
             return fileMetadata;

@@ -26,7 +26,7 @@ internal sealed class GiteaUrlBuilder
 
     public string BuildGetAuthenticatedUserUrl()
     {
-        return $"{_userBaseUrl}";
+        return _userBaseUrl;
     }
 
     public string BuildGetRepositoriesUrl(string userId, string search, int page, int limit)
