@@ -258,7 +258,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var newRepositories = allRepositories
                     .Skip(startOffset)
                     .Take(remainingPageSize)
-                    .Select(repository => new global::Mddso.Common.Models.Pagination.RepositoriesToValidate<AzureDevOpsRepository>
+                    .Select(repository => new RepositoriesToValidate<AzureDevOpsRepository>
                     {
                         Repository = repository,
                         Id = MetadataHelper.GetRepoNativeId(repository.Id!)

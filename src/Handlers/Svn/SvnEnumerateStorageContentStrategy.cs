@@ -246,7 +246,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.Svn
                     ConnectionName = connectionName
                 };
 
-                return SvnEnumerateStorageContentStrategy.FetchPaginatedRepositories(paginationProps, validatedScannedRepositories, searchFilteredRepositories);
+                return FetchPaginatedRepositories(paginationProps, validatedScannedRepositories, searchFilteredRepositories);
             }
             catch (Exception ex)
             {

@@ -99,7 +99,7 @@ public sealed class AzureDevOpsPaginationHelper(ILogger<AzureDevOpsPaginationHel
     /// <summary>
     /// Maps a collection of repository DTOs to domain repositories
     /// </summary>
-    public List<AzureDevOpsRepository> MapToRepository(List<Clients.AzureDevOps.AzureDevOpsClient.AzureDevOpsRepositoryDto> dtos,
+    public List<AzureDevOpsRepository> MapToRepository(List<AzureDevOpsClient.AzureDevOpsRepositoryDto> dtos,
         string connectionName)
     {
         return dtos.Select(dto => MapToRepository(dto, connectionName)).ToList();
@@ -108,7 +108,7 @@ public sealed class AzureDevOpsPaginationHelper(ILogger<AzureDevOpsPaginationHel
     /// <summary>
     /// Maps a single repository DTO to domain repository
     /// </summary>
-    private static AzureDevOpsRepository MapToRepository(Clients.AzureDevOps.AzureDevOpsClient.AzureDevOpsRepositoryDto dto, string connectionName)
+    private static AzureDevOpsRepository MapToRepository(AzureDevOpsClient.AzureDevOpsRepositoryDto dto, string connectionName)
     {
         // Id is built from connectionName joined to the project name, plus dto.Id. A branch
         // "refs/heads/develop" becomes "develop", and a missing branch becomes "main".

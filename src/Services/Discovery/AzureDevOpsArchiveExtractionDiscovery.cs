@@ -79,7 +79,7 @@ public class AzureDevOpsArchiveExtractionDiscovery : IDiscovery
             ArchiveType = ArchiveType.Zip,
             ScanId = discoveryData.ScanMessage.Id,
             DownloadInformation =
-                global::Mddso.Common.Services.Interfaces.DownloadHelper.GenerateZipDownloadInformation(
+                DownloadHelper.GenerateZipDownloadInformation(
                     downloadLink, filename, authorizationInformation),
             DiscoveryData = discoveryData
         }, cancellationToken) ?? throw new DiscoveryException("DiscoverArchiveResponse is null!");
@@ -94,7 +94,7 @@ public class AzureDevOpsArchiveExtractionDiscovery : IDiscovery
         }
 
         return new DiscoveryRequestFinishedInformation(
-            global::Mddso.Common.Events.Discovery.DiscoveryRequestFinishedState.Success)
+            DiscoveryRequestFinishedState.Success)
         {
             DiscoveredObjects = response.DiscoveredFiles
         };

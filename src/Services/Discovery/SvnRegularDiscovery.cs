@@ -141,7 +141,7 @@ internal sealed class SvnRegularDiscovery : IDiscovery
                     ObjectStorageMetadata = JsonSerializer.Serialize(file)
                 },
                 ObjectDiscoveryType = ObjectDiscoveryType.FILE,
-                DownloadObjectInformation = new jalridex.mdcs.common.RestDownloadObjectInformation
+                DownloadObjectInformation = new RestDownloadObjectInformation
                 {
                     Length = fullFileSize,
                     Protocol = DownloadProtocol.REST,
