@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Factories.Svn;
 using Jalridex.Mddso.SourceCode.Models.Svn;
 
@@ -90,7 +91,7 @@ public sealed class SvnClient : ISvnClient
         // Depth 1 asks for the resource and its immediate children only, not the whole tree.
         return new HttpRequestMessage(DavHttpMethods.PropFind, BuildUri(credentials.Domain, path))
         {
-            Headers = { { "Depth", "1" } }
+            Headers = { { "Depth", SvnConstants.DefaultDepth } }
         };
     }
 

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Mddso.Common.Helpers;
 using Mddso.Common.Models.Pagination;
 using Jalridex.Mddso.SourceCode.Clients.Gitea;
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Models.Gitea;
 
 namespace Jalridex.Mddso.SourceCode.Helpers.Gitea;
@@ -19,7 +20,7 @@ public sealed class GiteaPaginationHelper : IGiteaPaginationHelper
     {
         var allRepos = new List<GiteaRepo>();
         int page = 1;
-        const int pageSize = 100;
+        const int pageSize = GiteaConstants.MaxPageSize;
 
         // On cancellation the loop stops and returns the repositories gathered so far, without
         // throwing.
@@ -110,7 +111,7 @@ public sealed class GiteaPaginationHelper : IGiteaPaginationHelper
     {
         // The cursor is an offset and is turned into a page-based request here; no repository
         // at it means nothing is left.
-        var pagination = PaginationHelper.ConvertOffsetToPageBasedPagination(cursor, 1, 100);
+        var pagination = PaginationHelper.ConvertOffsetToPageBasedPagination(cursor, 1, GiteaConstants.MaxPageSize);
         var giteaPage = await client.GetRepositoriesPage(pagination, null, cancellationToken);
         return giteaPage.Repositories is not { Count: > 0 };
     }
