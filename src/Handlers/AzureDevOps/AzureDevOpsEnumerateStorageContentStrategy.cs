@@ -70,10 +70,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var searchTerm = enumerateStorageContentEvent.Search;
                 var pagination = enumerateStorageContentEvent.Pagination;
 
-                // 1. Create Azure DevOps client
+                // Create Azure DevOps client
                 var azureDevOpsClient = _azureDevOpsClientFactory.CreateClient(azureDevOpsCredentials, cancellationToken);
 
-                // 2. Fetch all repositories
+                // Fetch all repositories
                 var contentFilter = pagination?.ContentFilter;
                 var allRepositories = await _paginationHelper.GetRepositories(azureDevOpsClient, connectionName!, contentFilter!, cancellationToken);
 
@@ -93,11 +93,11 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                     };
                 }
 
-                // 3. Apply search filter
+                // Apply search filter
                 var filteredRepositories = _paginationHelper.GetSearchRepositories(allRepositories, searchTerm!);
                 var totalRepositories = filteredRepositories.Count;
 
-                // 4. Handle non-paginated requests
+                // Handle non-paginated requests
                 if (pagination == null || string.IsNullOrEmpty(contentFilter))
                 {
                     return new EnumerateStorageContentRpcResponse
@@ -114,7 +114,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                     };
                 }
 
-                // 5. Handle paginated requests
+                // Handle paginated requests
                 return await HandlePaginatedRequest(
                     azureDevOpsClient, 
                     filteredRepositories, 
@@ -209,7 +209,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 };
             }
 
-            // Fetch remaining repositories with new logic
+            // Fetch remaining repositories
             var paginationProps = new PaginationProps
             {
                 ConnectionName = connectionName,
