@@ -12,7 +12,6 @@ using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
 using jalridex.mdss.eventbus.common;
 using System.Text.Json;
-using parentBaseModel = Mddso.Common.Models;
 using System.Text.Json.Nodes;
 
 namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
