@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 
+using Jalridex.Mddso.SourceCode.Constants;
 using Jalridex.Mddso.SourceCode.Factories.Svn;
 using Jalridex.Mddso.SourceCode.Models.Svn;
 
@@ -42,8 +43,7 @@ public sealed class SvnClient : ISvnClient
             throw new HttpRequestException($"SVN Request failed with status code {response.StatusCode}. Error: {error}");
         }
 
-        var result = await response.Content.ReadAsStringAsync(cancellationToken);
-        return result;
+        return await response.Content.ReadAsStringAsync(cancellationToken);
     }
 
     /// <summary>
@@ -70,8 +70,8 @@ public sealed class SvnClient : ISvnClient
 
         if (credentials is SvnBasicAuthCredentialsMessage basic)
         {
-            var byteArray = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{basic.Username}:{basic.Password}"));
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", byteArray);
+            var encodedCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{basic.Username}:{basic.Password}"));
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
         }
         else
         {
@@ -91,7 +91,7 @@ public sealed class SvnClient : ISvnClient
         // Depth 1 asks for the resource and its immediate children only, not the whole tree.
         return new HttpRequestMessage(DavHttpMethods.PropFind, BuildUri(credentials.Domain, path))
         {
-            Headers = { { "Depth", "1" } }
+            Headers = { { "Depth", SvnConstants.DefaultDepth } }
         };
     }
 

@@ -12,7 +12,6 @@ using Jalridex.Mddso.SourceCode.Clients.AzureDevOps;
 using Jalridex.Mddso.SourceCode.Models.AzureDevOps;
 using jalridex.mdss.eventbus.common;
 using System.Text.Json;
-using parentBaseModel = Mddso.Common.Models;
 using System.Text.Json.Nodes;
 
 namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
@@ -70,10 +69,10 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var searchTerm = enumerateStorageContentEvent.Search;
                 var pagination = enumerateStorageContentEvent.Pagination;
 
-                // 1. Create Azure DevOps client
+                // Create Azure DevOps client
                 var azureDevOpsClient = _azureDevOpsClientFactory.CreateClient(azureDevOpsCredentials, cancellationToken);
 
-                // 2. Fetch all repositories
+                // Fetch all repositories
                 var contentFilter = pagination?.ContentFilter;
                 var allRepositories = await _paginationHelper.GetRepositories(azureDevOpsClient, connectionName!, contentFilter!, cancellationToken);
 
@@ -93,14 +92,14 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                     };
                 }
 
-                // 3. Apply search filter
+                // Apply search filter
                 var filteredRepositories = _paginationHelper.GetSearchRepositories(allRepositories, searchTerm!);
                 var totalRepositories = filteredRepositories.Count;
 
-                // 4. Handle non-paginated requests
+                // Handle non-paginated requests
                 if (pagination == null || string.IsNullOrEmpty(contentFilter))
                 {
-                    var nonPaginatedResponse = new EnumerateStorageContentRpcResponse
+                    return new EnumerateStorageContentRpcResponse
                     {
                         Result = RpcResponse.ResultType.Success,
                         ResponseMessage = searchTerm != null && totalRepositories == 0 
@@ -112,11 +111,9 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                             Repositories = filteredRepositories
                         }))
                     };
-                    
-                    return nonPaginatedResponse;
                 }
 
-                // 5. Handle paginated requests
+                // Handle paginated requests
                 return await HandlePaginatedRequest(
                     azureDevOpsClient, 
                     filteredRepositories, 
@@ -187,13 +184,13 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 // This hash of the updated prioritized list is returned as the next page's content
                 // filter. When that filter is non-empty, EnumerateStorageContent takes the
                 // paginated path for the next request.
-                var newhashContentFilter = ObjectHashHelper.ComputeObjectHash(prioritizedRepositories);
+                var newHashContentFilter = ObjectHashHelper.ComputeObjectHash(prioritizedRepositories);
                 // The page counts as last here only when the validated repositories alone equal
                 // the whole fetched list.
                 var finalIsLastPage = validatedScannedRepositories.Count == allRepositories.Count;
                 var finalNextPagination = PaginationHelper.CreateNextPagination(
                     pagination, 
-                    newhashContentFilter,
+                    newHashContentFilter,
                     pagination.Cursor,  // Keep same cursor (don't advance)
                     finalIsLastPage);
                 
@@ -211,7 +208,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 };
             }
 
-            // Fetch remaining repositories with new logic
+            // Fetch remaining repositories
             var paginationProps = new PaginationProps
             {
                 ConnectionName = connectionName,
@@ -260,7 +257,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 var newRepositories = allRepositories
                     .Skip(startOffset)
                     .Take(remainingPageSize)
-                    .Select(repository => new global::Mddso.Common.Models.Pagination.RepositoriesToValidate<AzureDevOpsRepository>
+                    .Select(repository => new RepositoriesToValidate<AzureDevOpsRepository>
                     {
                         Repository = repository,
                         Id = MetadataHelper.GetRepoNativeId(repository.Id!)
@@ -290,7 +287,7 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                 isLastPage);
 
             // Return final response
-            var response = new EnumerateStorageContentRpcResponse
+            return new EnumerateStorageContentRpcResponse
             {
                 Result = RpcResponse.ResultType.Success,
                 ResponseMessage = "Azure DevOps repositories enumerated successfully",
@@ -302,8 +299,6 @@ namespace Jalridex.Mddso.SourceCode.Handlers.AzureDevOps
                     PrioritizedRepositories = workingPrioritizedRepositories
                 }))
             };
-
-            return response;
         }
 
         #endregion
